@@ -1,0 +1,17 @@
+namespace Sendezentrale.Einrichtung;
+
+/// <summary>
+/// Eine Zeile des Bereichsschutzes: der Punkt, sein Stand, der Titel und der Text der Zeile.
+/// </summary>
+public sealed record Schonzeile(Schonpunkt Punkt, Schonstand Stand, string Titel, string Zeile);
+
+/// <summary>
+/// Die Profile und Mehrspurprofile, ob Vertical da ist, ob Backtrack an ist, und die
+/// Grafikkarte.
+/// </summary>
+public sealed record Obsschonstand(
+    IReadOnlyList<string> Profile,
+    IReadOnlyList<string> MehrspurProfile,
+    bool VerticalDa,
+    bool BacktrackAn,
+    string Grafikkarte);

@@ -1,0 +1,570 @@
+using System.Net;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using WpfButton = System.Windows.Controls.Button;
+using Sendezentrale.Overlay;
+using Sendezentrale.Regie;
+using Sendezentrale.Settings;
+using Sendezentrale.Sprachen;
+using Sendezentrale.Twitch;
+
+namespace Sendezentrale.App;
+
+public partial class MainWindow : Window
+{
+    #region Stream-Leitstand
+
+    private void LeitstandStandZeigen()
+    {
+        var t = Twitch;
+        // FehlendeRechte is computed even when not signed in, but only used in the last branch; an
+        // empty rights list means the rights are not yet known, not that none are missing.
+        var fehlend = Leitstand.FehlendeRechte(_einstellungen.TwitchRechte);
+        LeitstandStand.Text = !t.Angemeldet
+            ? "Twitch ist nicht angemeldet — Sitzung, Bitrate und Ausgabe gehen trotzdem (aus OBS)."
+            : _einstellungen.TwitchRechte.Length == 0
+                ? Sprache.T("Angemeldet als {0}. Welche Rechte die Anmeldung hat, zeigt sich beim ersten Öffnen der Leiste.", _einstellungen.TwitchBenutzer)
+                : fehlend.Count == 0
+                    ? Sprache.T("Angemeldet als {0} — alle Rechte für den Leitstand sind da.", _einstellungen.TwitchBenutzer)
+                    : Sprache.T("Angemeldet als {0}, aber es fehlen Rechte für: {1}. Einmal neu anmelden.",
+                          _einstellungen.TwitchBenutzer, string.Join(", ", fehlend));
+    }
+
+    /// <summary>Eine Twitch-Handlung aus der Leiste — Meldung ins Fenster, Fehler
+    /// knapp auf diese Zeile statt ins Protokoll.</summary>
+    private async Task LeitstandHandlungAsync(string was,
+        Func<Twitchdienst, Task<string>> tun)
+    {
+        var t = Twitch;
+        if (!t.Angemeldet)
+        {
+            LeitstandSagen(was, "Twitch ist nicht angemeldet (⚙ Kanäle).");
+            return;
+        }
+        try
+        {
+            LeitstandSagen(was, await tun(t));
+        }
+        catch (TwitchFehler e) when (e.Status is HttpStatusCode.Unauthorized
+            or HttpStatusCode.Forbidden)
+        {
+            // Ohne das Recht nicht zu werfen, sondern sagen, was fehlt.
+            LeitstandSagen(was,
+                "Twitch erlaubt das dieser Anmeldung nicht — unter ⚙ Kanäle einmal ab- und neu anmelden.");
+        }
+        catch (Exception e)
+        {
+            LeitstandSagen(was, e.Message);
+        }
+    }
+
+    private void LeitstandSagen(string wer, string was)
+    {
+        wer = Sprache.T(wer);
+        was = Sprache.T(was);
+        RegieMelden($"{wer}: {was}");
+        // The bar shows the message for at least 8 seconds, even if MeldungSekunden is set lower.
+        _leitstand?.Melden(new Twitchereignis(Ereignisart.Regie, wer, was, DateTimeOffset.Now),
+            Math.Max(_einstellungen.MeldungSekunden, 8));
+    }
+
+    /// <summary>«Verschieben» — die laufende Werbepause einen Takt nach hinten.</summary>
+    private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", async t =>
+    {
+        var frist = await t.WerbungVerschiebenAsync(default);
+        return $"um {_einstellungen.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist:HH:mm}";
+    });
+
+    private Task WerbungStartenAsync() => LeitstandHandlungAsync("Werbung",
+        t => t.WerbungStartenAsync(60, default));
+
+    private Task MarkerSetzenAsync() => LeitstandHandlungAsync("Marker", async t =>
+        Sprache.T("gesetzt bei {0}", await t.MarkerSetzenAsync(
+            $"Sendezentrale {DateTime.Now:HH:mm:ss}", default)));
+
+    /// <summary>Clip vom Twitch-Stream — der Link geht in die Zwischenablage.</summary>
+    private Task TwitchClipAsync() => LeitstandHandlungAsync("Clip", async t =>
+    {
+        var url = await t.ClipErstellenAsync(default);
+        // A clipboard failure is swallowed so the clip is still reported with its address on the
+        // line.
+        try { System.Windows.Clipboard.SetText(url); } catch (Exception) { }
+        return Sprache.T("angelegt — Adresse in der Zwischenablage: {0}", url);
+    });
+
+    private void LeitstandOeffnen(bool vonSelbst)
+    {
+        if (_leitstand != null) return;
+        var e = _einstellungen;
+        var bereich = SystemParameters.WorkArea;
+        // Wo man ihn zuletzt abgelegt hat (gemerkt wird nur die Ecke oben links).
+        var x = e.LeitstandLinks != 0 || e.LeitstandOben != 0
+            ? Math.Clamp(e.LeitstandLinks, SystemParameters.VirtualScreenLeft,
+                SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 120)
+            : bereich.Left + bereich.Width / 2 - 350;
+        var y = e.LeitstandLinks != 0 || e.LeitstandOben != 0
+            ? Math.Clamp(e.LeitstandOben, SystemParameters.VirtualScreenTop,
+                SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - 60)
+            : bereich.Top + 12;
+        var fenster = new Leitstandfenster(x, y, e.LeitstandGesperrt, e.LeitstandDurchklicken,
+            e.LeitstandSenkrecht);
+        fenster.AusrichtungGeaendert += senkrecht =>
+        {
+            e.LeitstandSenkrecht = senkrecht;
+            LeitstandHakenNachziehen();
+            EinstellungenStillSichern();
+        };
+        // Position changes only update the settings in memory and are written with the next save;
+        // saving on every move is left out here.
+        fenster.PlatzGeaendert += (l, o) =>
+        {
+            e.LeitstandLinks = l;
+            e.LeitstandOben = o;
+        };
+        fenster.GesperrtGeaendert += an =>
+        {
+            e.LeitstandGesperrt = an;
+            LeitstandHakenNachziehen();
+            EinstellungenStillSichern();
+        };
+        fenster.DurchklickenGeaendert += an =>
+        {
+            e.LeitstandDurchklicken = an;
+            LeitstandHakenNachziehen();
+            EinstellungenStillSichern();
+        };
+        fenster.WerbungVerschieben += () => _ = WerbungVerschiebenAsync();
+        fenster.WerbungStarten += () => _ = WerbungStartenAsync();
+        fenster.MarkerSetzen += () => _ = MarkerSetzenAsync();
+        fenster.ClipErstellen += () => _ = TwitchClipAsync();
+        fenster.Closed += (_, _) =>
+        {
+            // A window closed by LeitstandSchliessen or LeitstandBeenden has already been
+            // detached, so only a bar closed by the user itself clears the state and saves here; a
+            // newer bar is never touched by an old one closing.
+            if (_leitstand != fenster) return;
+            _leitstand = null;
+            _leitstandVonSelbst = false;
+            e.LeitstandAn = false;
+            LeitstandHakenNachziehen();
+            EinstellungenStillSichern();
+        };
+        _leitstand = fenster;
+        _leitstandVonSelbst = vonSelbst;
+        e.LeitstandAn = true;
+        // The field and LeitstandAn are set before Show so that Show can run with the bar already
+        // registered; if Show throws, both are rolled back and nothing is saved.
+        try { fenster.Show(); }
+        catch (Exception ex)
+        {
+            _leitstand = null;
+            e.LeitstandAn = false;
+            Fehler("Leitstand", ex);
+            return;
+        }
+
+        // Resetting to MinValue makes the next Twitch query due at once, so the freshly opened bar
+        // gets current data without waiting a full interval.
+        _twitchGefragt = DateTime.MinValue;
+        LeitstandHakenNachziehen();
+        RegieMelden(vonSelbst ? "Leitstand geöffnet (Live-Szene)." : "Leitstand geöffnet.");
+    }
+
+    private void LeitstandSchliessen()
+    {
+        var l = _leitstand;
+        if (l == null) return;
+        // The field is cleared before Close so the Closed handler sees a different window and
+        // skips its own cleanup and save.
+        _leitstand = null;
+        _leitstandVonSelbst = false;
+        _einstellungen.LeitstandAn = false;
+        try { l.Close(); } catch (InvalidOperationException) { }
+        LeitstandHakenNachziehen();
+    }
+
+    /// <summary>Die Leiste endgültig weg — Takt angehalten, Fenster zu, Eventsub getrennt.</summary>
+    private void LeitstandBeenden()
+    {
+        // The timer stops first so no tick reaches the bar or the Eventsub connection while they
+        // are being torn down.
+        _leitstandTakt.Stop();
+        var l = _leitstand;
+        _leitstand = null;
+        try { l?.Close(); } catch (InvalidOperationException) { }
+        if (_eventsub is { } e)
+        {
+            _eventsub = null;
+            // Disposal is not awaited, so shutdown does not wait for the connection to close; its
+            // errors are not observed here.
+            _ = e.DisposeAsync().AsTask();
+        }
+    }
+
+    /// <summary>Die Steuerungszeile sagt Ja und Nein zu denselben Schaltern.</summary>
+    private void LeitstandHakenNachziehen()
+    {
+        foreach (var (name, an) in new[]
+        {
+            (nameof(_einstellungen.LeitstandAn), _einstellungen.LeitstandAn),
+            (nameof(_einstellungen.LeitstandGesperrt), _einstellungen.LeitstandGesperrt),
+            (nameof(_einstellungen.LeitstandDurchklicken), _einstellungen.LeitstandDurchklicken),
+            (nameof(_einstellungen.LeitstandSenkrecht), _einstellungen.LeitstandSenkrecht),
+        })
+        {
+            // Only boxes whose state differs are set, so setting them does not re-fire change
+            // handlers in a loop; names without a field are skipped.
+            if (_felder.TryGetValue(name, out var f) && f is System.Windows.Controls.CheckBox c
+                && c.IsChecked != an) c.IsChecked = an;
+        }
+    }
+
+    /// <summary>
+    /// Failures to save are reported on the Regie line instead of being thrown, because this runs
+    /// from window event handlers.
+    /// </summary>
+    private void EinstellungenStillSichern()
+    {
+        // Was beim Start nicht lesbar war, wird auch nicht beim Schalten geschrieben.
+        if (!_stand.DarfSpeichern) return;
+        try { EinstellungenSpeicher.Speichern(_einstellungen); }
+        catch (Exception ex) { RegieMelden(Sprache.T("Leitstand: Einstellungen nicht gespeichert — {0}", ex.Message)); }
+    }
+
+    /// <summary>Like &amp; Abo sofort einblenden lassen.</summary>
+    private void LikeAboJetzt()
+    {
+        // Only the counter is raised; whatever reads it shows the overlay in the scenes holding
+        // the element.
+        _likeAboZaehler++;
+        Melden("Like & Abo wird eingeblendet — in den Szenen, in denen das Element liegt.");
+    }
+
+    /// <summary>Baut die Einstellungen des Like-&amp;-Abo-Elements im Elementteil auf.</summary>
+    private void LikeelementZeigen(Overlaydesign d, Designelement? el)
+    {
+        static WrapPanel Mit(UIElement feld, string einheit)
+        {
+            var reihe = new WrapPanel();
+            reihe.Children.Add(feld);
+            reihe.Children.Add(Wort(einheit));
+            return reihe;
+        }
+        static System.Windows.Controls.TextBlock Wort(string w) => new()
+        { Text = w, VerticalAlignment = VerticalAlignment.Center };
+
+        if (ElementTeilLike is null) return;
+        ElementTeilLike.Children.Clear();
+        if (el is null || el.Typ != "likeabo") return;
+        // An element without Like settings gets defaults here, so the editor and the handlers
+        // below can rely on a non-null object.
+        el.Like ??= new Likeangaben();
+        var a = el.Like;
+        // The flag marks that fields are being filled by code, so change handlers can tell this
+        // from edits by the user; finally clears it even when building throws.
+        _likeWirdGesetzt = true;
+        try
+        {
+            var f = Feldgitter();
+            var text = new TextBox
+            {
+                Text = Likeabo.Text(el), ToolTip = "Der Text des Hinweises",
+            };
+            text.LostFocus += (_, _) => GeaendertSchreiben(false);
+            Zeile(f, "Text", text);
+            Zeile(f, "Stil", AuswahlEintragen(Likeabo.Textstile, a.Textstil,
+                v => a.Textstil = v, "Wie der Text aussieht"));
+            Zeile(f, "Ablauf", AuswahlEintragen(Likeabo.Ablaeufe, a.Ablauf,
+                v => a.Ablauf = v, "Wie der Text erscheint und wieder geht"));
+            var inhalt = new ComboBox { ToolTip = "Nur Text oder Text mit Symbolen" };
+            inhalt.Items.Add("Text und Symbol");
+            inhalt.Items.Add("Nur Text");
+            inhalt.SelectedIndex = a.MitSymbol ? 0 : 1;
+            Zeile(f, "Inhalt", inhalt);
+
+            var symGrid = Feldgitter();
+            var symReihe = new WrapPanel();
+            foreach (var (kennung, anzeige) in Likeabo.Symbolarten)
+            {
+                var cb = new System.Windows.Controls.CheckBox
+                {
+                    Content = anzeige,
+                    Margin = new Thickness(0, 0, 12, 0),
+                    IsChecked = a.Symbole.Contains(kennung, StringComparer.OrdinalIgnoreCase),
+                };
+                cb.Click += (_, _) =>
+                {
+                    // The list is rebuilt without this entry (case-insensitive) and re-added only
+                    // when checked, so a kind never appears twice in Symbole.
+                    var bestellt = a.Symbole
+                        .Where(s => !string.Equals(s, kennung, StringComparison.OrdinalIgnoreCase))
+                        .ToList();
+                    if (cb.IsChecked == true) bestellt.Add(kennung);
+                    a.Symbole = bestellt.ToArray();
+                };
+                symReihe.Children.Add(cb);
+            }
+            Zeile(symGrid, "Symbole", symReihe);
+            var bewegung = AuswahlEintragen(Likeabo.Bewegungen, a.Bewegung,
+                v => a.Bewegung = v, "Wie sich die flachen Symbole bewegen — die 3D-Symbole haben ihre eigene Bewegung");
+            var haut = AuswahlEintragen(Likeabo.Haut.Select(h => (h.Wert, h.Anzeige)).ToArray(),
+                a.Haut, v => a.Haut = v, "Hautton der Knet-Hand");
+            // Start empty so ZeilenZeigen, captured by the Symbolstil handler, has arrays to work
+            // with before the rows exist.
+            UIElement[] bewegungZeile = [], hautZeile = [];
+            var symStil = AuswahlEintragen(Likeabo.Symbolstile,
+                a.Symbolstil, v =>
+                {
+                    a.Symbolstil = v;
+                    ZeilenZeigen();
+                }, "Linie, Flach, Sticker, Plakette, Pixel — oder 3D");
+            Zeile(symGrid, "Symbolstil", symStil);
+            bewegungZeile = ZeileGeben(symGrid, "Bewegung", bewegung);
+            hautZeile = ZeileGeben(symGrid, "Haut", haut);
+
+            static void BewegungSetzen(bool an, UIElement?[]? zeilen)
+            {
+                if (zeilen == null) return;
+                foreach (var z in zeilen)
+                    if (z != null) z.Visibility = an ? Visibility.Visible : Visibility.Collapsed;
+            }
+            // 3D-Symbole haben ihre eigene Bewegung — die Wahl der flachen Symbole
+            // greift dort nicht; dafür zeigt sich die Haut der Knet-Hand.
+            void ZeilenZeigen()
+            {
+                // Motion applies only to flat symbols and skin only to the 3D hand, so exactly one
+                // of the two rows is visible.
+                var dreiD = string.Equals(a.Symbolstil, "3d", StringComparison.OrdinalIgnoreCase);
+                BewegungSetzen(!dreiD, bewegungZeile);
+                BewegungSetzen(dreiD, hautZeile);
+            }
+            ZeilenZeigen();
+            var farbe = new TextBox
+            {
+                Width = 90, Text = a.Farbe,
+                ToolTip = "Farbe der Symbole als #RRGGBB — leer = Akzentfarbe des Designs",
+            };
+            farbe.LostFocus += (_, _) =>
+            {
+                a.Farbe = farbe.Text.Trim();
+                GeaendertJetzt();
+            };
+            Zeile(symGrid, "Farbe", farbe);
+            Zeile(symGrid, "Grösse Symbole", Kennzif(a.Symbolgroesse,
+                v => a.Symbolgroesse = v, "Grösse der Symbole — unabhängig vom Text"));
+            symGrid.Visibility = a.MitSymbol ? Visibility.Visible : Visibility.Collapsed;
+            inhalt.SelectionChanged += (_, _) =>
+            {
+                a.MitSymbol = inhalt.SelectedIndex == 0;
+                symGrid.Visibility = a.MitSymbol ? Visibility.Visible : Visibility.Collapsed;
+            };
+
+            var groesse = Feldgitter();
+            Zeile(groesse, "Grösse Text", Kennzif(a.Textgroesse, v => a.Textgroesse = v,
+                "Grösse des Texts — unabhängig von den Symbolen"));
+            var auto = new System.Windows.Controls.CheckBox
+            {
+                Content = "automatisch", IsChecked = a.Automatisch,
+                ToolTip = "Aus = nur auf Knopfdruck («Jetzt zeigen», Stream Deck /regie/likeabo)",
+            };
+            Zeile(groesse, "Zeitsteuerung", auto);
+
+            var zeit = Feldgitter();
+            Zeile(zeit, "Erstes Mal", Mit(Kennzif(a.ErstesNach, v => a.ErstesNach = v, 0, 240,
+                "Minuten nach dem Live-Beginn"), " Min. nach Live-Beginn"));
+            Zeile(zeit, "Wiederholen", Mit(Kennzif(a.Minuten, v => a.Minuten = v, 1, 240,
+                "Abstand in Minuten"), " Min. Abstand"));
+            Zeile(zeit, "Höchstens", Mit(Kennzif(a.Hoechstens, v => a.Hoechstens = v, 0, 99,
+                "Wie oft je Sendung — 0 = ohne Grenze"), " Mal je Sendung"));
+            zeit.Visibility = a.Automatisch ? Visibility.Visible : Visibility.Collapsed;
+            auto.Click += (_, _) =>
+            {
+                a.Automatisch = auto.IsChecked == true;
+                zeit.Visibility = a.Automatisch ? Visibility.Visible : Visibility.Collapsed;
+            };
+
+            var dauer = Feldgitter();
+            Zeile(dauer, "Dauer", Mit(Kennzif(a.Sekunden, v => a.Sekunden = v, 3, 60,
+                "Wie lange der Hinweis steht"), " Sekunden"));
+            var jetzt = new WpfButton
+            {
+                Content = "Jetzt zeigen",
+                Padding = new Thickness(12, 3, 12, 3),
+                HorizontalAlignment = HorizontalAlignment.Left,
+                ToolTip = "Blendet den Hinweis im Stream sofort ein — wie /regie/likeabo vom Stream Deck",
+            };
+            // The request carries a copy of the settings, so edits made while the overlay is shown
+            // do not change the running display.
+            jetzt.Click += (_, _) => _ = ElementZeigenAsync(new SzenenbefehlAnfrage
+            {
+                Typ = "likeabo", Seite = d.ZielPro(),
+                Like = KopieVon(el) ?? new Likeangaben(),
+                Dauer = el.Dauer,
+            });
+            Zeile(dauer, string.Empty, jetzt);
+
+            ElementTeilLike.Children.Add(f);
+            ElementTeilLike.Children.Add(symGrid);
+            ElementTeilLike.Children.Add(groesse);
+            ElementTeilLike.Children.Add(zeit);
+            ElementTeilLike.Children.Add(dauer);
+        }
+        finally
+        {
+            _likeWirdGesetzt = false;
+        }
+    }
+
+    #endregion
+
+    #region Stream-Regie: Liveszenen
+
+    /// <summary>Die Liveszenen-Zeile wird im Takt nachgezogen.</summary>
+    private void LiveszenenEinrichten()
+    {
+        _liveszenenTakt.Tick += (_, _) => LiveszenenZeigen();
+        _liveszenenTakt.Start();
+    }
+
+    private IReadOnlyList<Designszene> Liveszenen()
+    {
+        // No live scenes unless a show is selected and streaming or recording is active; fewer
+        // than two switchable scenes give no row, since there is nothing to switch between.
+        if (_sendung == null || !(_streamAktiv || _aufnahmeSendung)) return [];
+        var d = DesignFuer(_sendung);
+        if (d == null) return [];
+        var szenen = Uebergaenge.Umschaltbar(d.Szenen);
+        return szenen.Count < 2 ? [] : szenen;
+    }
+
+    /// <summary>Eine Schaltfläche je umschaltbarer Szene der laufenden Sendung — die
+    /// aktive hervorgehoben, die Tasten der Szenen global angemeldet. Neu gebaut wird
+    /// nur, wenn sich die Szenen oder die aktive Szene ändern.</summary>
+    private void LiveszenenZeigen()
+    {
+        if (RegieLiveszenenreihe == null) return;
+        var szenen = Liveszenen();
+        // The key joins names, keys and the active scene; the row and the global keys are rebuilt
+        // only when it changes, not on every tick.
+        var stand = string.Join("|", szenen.Select(s => s.Name + "·" + s.Taste)) + "#" + _aktiveSzene;
+        if (stand == _liveszenenStand) return;
+        _liveszenenStand = stand;
+
+        RegieLiveszenenreihe.Children.Clear();
+        foreach (var s in szenen)
+        {
+            var aktiv = Gleich(_aktiveSzene, s.Name.Trim());
+            var frei = string.Equals(s.Rolle, "frei", StringComparison.OrdinalIgnoreCase);
+            var inhalt = new System.Windows.Controls.StackPanel();
+            var obere = new System.Windows.Controls.DockPanel();
+            if (s.Taste.Length > 0)
+            {
+                var taste = new System.Windows.Controls.TextBlock
+                {
+                    Text = s.Taste, FontSize = 10, Margin = new Thickness(10, 0, 0, 0),
+                    Foreground = (Brush)FindResource("MutedBrush"),
+                };
+                System.Windows.Controls.DockPanel.SetDock(taste, System.Windows.Controls.Dock.Right);
+                obere.Children.Add(taste);
+            }
+            obere.Children.Add(new System.Windows.Controls.TextBlock
+            {
+                Text = s.Name.Trim(), FontWeight = aktiv ? FontWeights.SemiBold : FontWeights.Normal,
+            });
+            inhalt.Children.Add(obere);
+            if (frei)
+                inhalt.Children.Add(new System.Windows.Controls.TextBlock
+                {
+                    Text = s.Sekunden > 0 ? Sprache.T("frei · {0} s, dann zurück", s.Sekunden) : Sprache.T("frei"),
+                    FontSize = 10, Foreground = (Brush)FindResource("MutedBrush"),
+                });
+            var schalter = new WpfButton
+            {
+                Content = inhalt, MinWidth = 150, Padding = new Thickness(12, 6, 12, 6),
+                Margin = new Thickness(0, 0, 8, 6), HorizontalContentAlignment = HorizontalAlignment.Stretch,
+                Tag = s.Name.Trim(), ToolTip = Sprache.T("In «{0}» umschalten", s.Name.Trim()),
+            };
+            if (aktiv)
+            {
+                schalter.BorderBrush = (Brush)FindResource("AccentBrush");
+                schalter.BorderThickness = new Thickness(2);
+            }
+            // A local copy for the click handler, so each button switches to its own scene.
+            var szene = s;
+            schalter.Click += async (_, _) => await LiveszeneSchaltenAsync(szene);
+            RegieLiveszenenreihe.Children.Add(schalter);
+        }
+        RegieLiveszenen.Visibility = szenen.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        TastenAnmelden(szenen);
+    }
+
+    /// <summary>Die Tasten der sichtbaren Szenen als globale Tasten anmelden; Tasten,
+    /// die ein anderes Programm schon hat, werden gemeldet.</summary>
+    private void TastenAnmelden(IReadOnlyList<Designszene> szenen)
+    {
+        // Scenes without a key register nothing; with no keys at all the existing registration is
+        // cleared but the object kept.
+        var tasten = szenen.Select(s => s.Taste).Where(t => t.Length > 0).ToList();
+        if (tasten.Count == 0)
+        {
+            _globaltasten?.Leeren();
+            return;
+        }
+        if (_globaltasten == null)
+        {
+            _globaltasten = new Globaltasten(this);
+            _globaltasten.Gedrueckt += taste =>
+                Dispatcher.InvokeAsync(() => GlobaltasteAsync(taste));
+        }
+        var belegt = _globaltasten.Setzen(tasten);
+        if (belegt.Count > 0)
+            RegieMelden(Sprache.T("Taste belegt (ein anderes Programm hat sie): {0}", string.Join(", ", belegt)));
+    }
+
+    private async Task<string> LiveszeneSchaltenAsync(Designszene s)
+    {
+        if (_obs?.Verbunden != true)
+        {
+            Melden("OBS ist nicht verbunden.");
+            return Sprache.T("OBS ist nicht verbunden.");
+        }
+        // Switching is refused while the start or end sequence runs, so it does not fight those
+        // scene changes.
+        if (_ablaufLaeuft || _endeLaeuft) return Sprache.T("Gerade läuft Start oder Ende.");
+        var name = s.Name.Trim();
+        var vorher = _aktiveSzene;
+        try
+        {
+            // The transition is set before the scene change so OBS uses it for this switch; if OBS
+            // lacks it, the switch still goes ahead with its current transition.
+            if (!await _obs.SzenenuebergangSetzenAsync(name, Uebergaenge.ObsArt(s.Uebergang),
+                    s.UebergangMs, default))
+                RegieMelden(Sprache.T("Übergang «{0}» gibt es in OBS nicht — es bleibt der von OBS.", s.Uebergang));
+            await _obs.SzeneSetzenAsync(name, default);
+            _aktiveSzene = name;
+            var live = string.Equals(s.Rolle, "live", StringComparison.OrdinalIgnoreCase);
+            if (live)
+            {
+                _variantenwahl["live"] = name;
+                VariantenZeigen();
+            }
+            RegieMelden(Sprache.T("Szene: {0}", name));
+            // A non-live scene gets the previous scene as its return target, a live scene none.
+            FreiZurueckPlanen(s, live ? null : vorher);
+            // Clearing the stored key forces the row to be rebuilt even if the tick already
+            // matched it.
+            _liveszenenStand = string.Empty;
+            LiveszenenZeigen();
+            RegieKnoepfeZeigen();
+            return name;
+        }
+        catch (Exception e)
+        {
+            RegieMelden(Sprache.T("Umschalten auf «{0}»: {1}", name, e.Message));
+            return e.Message;
+        }
+    }
+
+    #endregion
+}

@@ -1,0 +1,440 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Sendezentrale.Einrichtung;
+using Sendezentrale.Overlay;
+using Sendezentrale.Regie;
+using Sendezentrale.Settings;
+using Sendezentrale.Streams;
+using Sendezentrale.Sprachen;
+
+namespace Sendezentrale.App;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Schaltet auf die angegebene Szene und meldet es in der Regie. Was sich nicht schalten liess, steht
+    /// ebenfalls in der Regie.
+    /// </summary>
+    private async Task SchaltenAsync(string szene, string meldung)
+    {
+        // Without a connection or with a blank scene name, nothing is switched and nothing is
+        // reported in the Regie.
+        if (_obs == null || szene.Trim().Length == 0) return;
+        // This flag marks a scene switch in progress. The finally block clears it even when the
+        // switch throws, so a failed switch never leaves it set.
+        _einblendSchaltet = true;
+        try
+        {
+            await _obs.SzeneSetzenAsync(szene.Trim());
+            // The active scene is only recorded after the switch succeeded. If it fails, the
+            // previous value stays.
+            _aktiveSzene = szene.Trim();
+            RegieMelden(meldung);
+        }
+        catch (Exception ex) { RegieMelden(Sprache.T("Zurückschalten nach «{0}»: {1}", szene, ex.Message)); }
+        finally { _einblendSchaltet = false; }
+    }
+
+    // -------------------------------------------------- Einblendungen fahren
+
+    /// <summary>
+    /// Die Regiezeile: läuft eine Einblendung, steht da, wann sie zurückschaltet; steht die nächste an,
+    /// lässt sie sich auf Knopfdruck zeigen — aber nur während Live.
+    /// </summary>
+    private void EinblendzeileZeigen(Overlaydesign? design)
+    {
+        if (RegieEinblendung == null) return;
+        if (design == null || _einblendplan == null || _einblendplan.Leer)
+        { RegieEinblendung.Visibility = Visibility.Collapsed; return; }
+
+        // A running overlay takes precedence over the next one. While it runs, both buttons stay
+        // disabled so nothing can be shown or skipped over it.
+        if (_einblendungLaeuft is { } laeuft)
+        {
+            if (laeuft.Bis is { } bis)
+                RegieEinblendungText.Text = Sprache.T("«{0}» läuft — zurück in {1}", laeuft.Szene.Name, Uhr((bis - DateTime.Now).TotalSeconds));
+            else RegieEinblendungText.Text = Sprache.T("«{0}» läuft — bis du weiterschaltest", laeuft.Szene.Name);
+            RegieEinblendungJetzt.IsEnabled = false;
+            RegieEinblendungAuslassen.IsEnabled = false;
+            RegieEinblendung.Visibility = Visibility.Visible;
+            return;
+        }
+        // If the plan has nothing pending at the current live second, the row is hidden.
+        if (_einblendplan.Naechste(_liveSekunden) is not (Designszene szene, double in_))
+        { RegieEinblendung.Visibility = Visibility.Collapsed; return; }
+
+        var live = IstLive(design);
+        RegieEinblendungText.Text = live
+            ? Sprache.T("«{0}» in {1}", szene.Name, Uhr(in_))
+            : Sprache.T("«{0}» in {1} · wartet auf Live", szene.Name, Uhr(in_));
+        // Showing by hand needs live and no Ablauf or Ende in progress. Skipping is always
+        // allowed, even before live.
+        RegieEinblendungJetzt.IsEnabled = live && !_ablaufLaeuft && !_endeLaeuft;
+        RegieEinblendungAuslassen.IsEnabled = true;
+        RegieEinblendung.Visibility = Visibility.Visible;
+    }
+
+    private static string Uhr(double sekunden)
+    {
+        // Rounds up and clamps negatives to zero. For example, 61.2 s gives 62, which is "1:02",
+        // and -3 s gives "0:00".
+        var gesamt = (int)Math.Ceiling(Math.Max(0, sekunden));
+        return $"{gesamt / 60}:{gesamt % 60:00}";
+    }
+
+    /// <summary>
+    /// Einblenden von Hand: die Einblendung, die als Nächstes ansteht, sofort zeigen — nur während Live.
+    /// </summary>
+    private async void RegieEinblendungJetzt_Click(object sender, RoutedEventArgs e)
+    {
+        // The pending overlay and the live state are checked again here, because they may have
+        // changed since the row was drawn.
+        if (_einblendplan?.Naechste(_liveSekunden) is not (Designszene szene, _) || _sendung == null) return;
+        if (DesignFuer(_sendung) is not { } design) return;
+        if (!IstLive(design)) { Melden("Eingeblendet wird nur während Live."); return; }
+        // The row is redrawn only after the switch has finished, so it can reflect the running
+        // overlay.
+        await EinblendenAsync(szene);
+        EinblendzeileZeigen(design);
+    }
+
+    private void RegieEinblendungAuslassen_Click(object sender, RoutedEventArgs e)
+    {
+        if (_einblendplan?.Naechste(_liveSekunden) is not (Designszene szene, _)) return;
+        // Marks the overlay done at the current live second. Its next appearance is then counted
+        // from here, every AlleMinuten minutes if that is above zero.
+        _einblendplan.Erledigt(szene, _liveSekunden);
+        RegieMelden(szene.AlleMinuten > 0
+            ? Sprache.T("Einblendung «{0}» ausgelassen — die nächste in {1} min Live.", szene.Name, szene.AlleMinuten)
+            : Sprache.T("Einblendung «{0}» ausgelassen.", szene.Name));
+        // The row is only redrawn when a broadcast is set.
+        if (_sendung != null) EinblendzeileZeigen(DesignFuer(_sendung));
+    }
+
+    // ---------------------------------------------------------- Einrichtung
+
+    private void EinrichtungEinrichten()
+    {
+        GebietListe.Items.Clear();
+        foreach (Sachgebiet gebiet in Enum.GetValues<Sachgebiet>())
+            GebietListe.Items.Add(Gebietskachel(gebiet));
+        GebietWaehlen(Sachgebiet.Obs);
+    }
+
+    /// <summary>Ein Sachgebiet in der Liste links: Name und Stand; fehlen Pflichtfelder, steht der Stand in Warnfarbe.</summary>
+    private ListBoxItem Gebietskachel(Sachgebiet gebiet)
+    {
+        // Stand gives the filled and total counts. Zustand below decides whether the area counts
+        // as finished, skipped or open.
+        var stand = Konfigurationsplan.Stand(gebiet, _einstellungen);
+        var stapel = new StackPanel();
+        stapel.Children.Add(new TextBlock
+        {
+            Text = Konfigurationsplan.Name(gebiet), FontSize = 14, FontWeight = FontWeights.SemiBold,
+            Foreground = (Brush)FindResource("TextBrush"),
+        });
+        var zustand = Konfigurationsablauf.Zustand(gebiet, _einstellungen);
+        var offen = Konfigurationsablauf.Offen(gebiet, _einstellungen).Count;
+        // A finished area with no filled fields shows only "✓ fertig", without "0 von N".
+        var etwas = zustand switch
+        {
+            Gebietszustand.Fertig => stand.Gefuellt > 0 ? Sprache.T("✓ fertig · {0} von {1}", stand.Gefuellt, stand.Gesamt) : "✓ fertig",
+            Gebietszustand.Uebersprungen => "übersprungen",
+            _ => Sprache.T("{0} von {1} · {2} offen", stand.Gefuellt, stand.Gesamt, offen),
+        };
+        stapel.Children.Add(new TextBlock
+        {
+            Text = etwas,
+            FontSize = 11,
+            Foreground = (Brush)FindResource(zustand == Gebietszustand.Offen && !stand.Vollstaendig ? "WarnBrush"
+                       : zustand == Gebietszustand.Offen ? "TextBrush" : "MutedBrush"),
+            Margin = new Thickness(0, 2, 0, 0),
+        });
+        return new ListBoxItem
+        {
+            Content = stapel,
+            Tag = gebiet,
+            Padding = new Thickness(10, 8, 10, 8),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+    }
+
+    private void AnleitungZeigen(string thema)
+    {
+        // Typed values are committed before a modal dialog opens, so nothing entered is lost while
+        // it is shown.
+        OffeneFelderUebernehmen();
+        // Twitch and YouTube have their own channel help instead of the general help dialog.
+        if (thema is "twitch" or "youtube") { KanalhilfeZeigen(this, thema); return; }
+        if (Einrichtungshilfe.Finden(thema) is { } hilfe) new Hilfedialog(hilfe) { Owner = this }.ShowDialog();
+    }
+
+    // ------------------------------------------------------ der Einrichtungsablauf
+
+    private void AblaufWeiter_Click(object sender, RoutedEventArgs e) => AblaufVor();
+
+    private void AblaufUeberspringen_Click(object sender, RoutedEventArgs e)
+    {
+        // Typed values are saved before the area is marked skipped, so partial input survives the
+        // skip.
+        OffeneFelderUebernehmen();
+        Konfigurationsablauf.Ueberspringen(_gebiet, _einstellungen);
+        EinstellungenSichern();
+        Melden(Sprache.T("«{0}» übersprungen — links bleibt es anklickbar.", Sprache.T(Konfigurationsplan.Name(_gebiet))));
+        AblaufVor();
+    }
+
+    private void AblaufZurueck_Click(object sender, RoutedEventArgs e)
+    {
+        // Voriges is null on the first area, and then the button does nothing.
+        if (Konfigurationsablauf.Voriges(_gebiet) is { } voriges) GebietWaehlen(voriges);
+    }
+
+    private void AblaufVor()
+    {
+        OffeneFelderUebernehmen();
+        // The save comes before asking for the next area, because Naechstes decides from the saved
+        // state.
+        EinstellungenSichern();
+        if (Konfigurationsablauf.Naechstes(_gebiet, _einstellungen) is { } naechstes)
+        {
+            GebietWaehlen(naechstes);
+            // The status is refreshed after the switch, so the list tiles reflect the values just
+            // saved.
+            StandNachziehen();
+        }
+        else
+        {
+            StandNachziehen();
+            Melden("Einstellungen durchgegangen — alles fertig oder übersprungen.");
+            // With no open area left, the flow jumps to step 7.
+            SchrittZeigen(7, false);
+        }
+    }
+
+    private void GebietListe_Changed(object sender, SelectionChangedEventArgs e)
+    {
+        // Only items tagged with a Sachgebiet react. Other selections are ignored.
+        if (GebietListe.SelectedItem is ListBoxItem { Tag: Sachgebiet gebiet }) GebietWaehlen(gebiet);
+    }
+
+    private void GebietWaehlen(Sachgebiet gebiet)
+    {
+        // This must run before _gebiet changes: _felder still holds the old area's boxes, and
+        // FelderZeigen clears them.
+        OffeneFelderUebernehmen();
+        _gebiet = gebiet;
+        // Setting SelectedItem raises GebietListe_Changed, which calls this method again. That
+        // inner call finds the selection already set and does not recurse further.
+        foreach (ListBoxItem item in GebietListe.Items.OfType<ListBoxItem>())
+            if (item.Tag is Sachgebiet g && g == gebiet) { GebietListe.SelectedItem = item; break; }
+        FelderZeigen();
+        AblaufZeigen();
+    }
+
+    /// <summary>Was im Feld steht — im Klartext lesbar, auch wo der Plan es bloss auf Ziffern stellt.</summary>
+    private string Feldanzeige(Einstellungspunkt punkt)
+        { var wert = punkt.Wert(_einstellungen); return wert is int zahl && punkt.Art == Feldart.Dauer ? Dauerformat.Zeigen(zahl) : wert?.ToString() ?? string.Empty; }
+
+    /// <summary>Was seit der Anzeige in die Boxen getippt wurde, vor jedem Speichern und jedem Neuzeichnen sichern.</summary>
+    private void OffeneFelderUebernehmen()
+    {
+        // Iterates over a copy, so saving and status refresh inside the loop cannot break the
+        // enumeration of _felder.
+        foreach (var (kennung, feld) in _felder.ToList())
+            if (feld is TextBox box && box.Tag is Einstellungspunkt punkt && punkt.Kennung == kennung)
+            {
+                var eingabe = box.Text.Trim();
+                // Only text that differs from the display is written. If Setzen rejects the input,
+                // nothing is saved.
+                if (!string.Equals(Feldanzeige(punkt), eingabe, StringComparison.Ordinal)
+                    && punkt.Setzen(_einstellungen, eingabe))
+                { EinstellungenSichern(); StandNachziehen(); }
+            }
+    }
+
+    /// <summary>Das gewählte Sachgebiet zeigen: Titel, die Kästen, die zu ihm gehören, und seine Felder.</summary>
+    private void FelderZeigen()
+    {
+        // Clearing _felder together with the panel keeps OffeneFelderUebernehmen from reading
+        // boxes that are no longer shown.
+        Felderliste.Children.Clear();
+        _felder.Clear();
+        GebietTitel.Text = Konfigurationsplan.Name(_gebiet);
+        GebietTitel.ToolTip = Konfigurationsplan.Wofuer(_gebiet);
+        GebietZweck.Visibility = Visibility.Collapsed;
+        ObsBefundKasten.Visibility = _gebiet == Sachgebiet.Obs ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Obs) ObsBefundZeigen();
+        KanaeleKasten.Visibility = _gebiet == Sachgebiet.Kanaele ? Visibility.Visible : Visibility.Collapsed;
+        KiKasten.Visibility = _gebiet == Sachgebiet.Ki ? Visibility.Visible : Visibility.Collapsed;
+        DiscordKasten.Visibility = _gebiet == Sachgebiet.Discord ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Discord) DiscordStandZeigen();
+        WebseiteKasten.Visibility = _gebiet == Sachgebiet.Webseite ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Webseite) EinbettenZeigen();
+        // The extra-websites box always follows the visibility of the website box.
+        WeitereWebseitenKasten.Visibility = WebseiteKasten.Visibility;
+        if (_gebiet == Sachgebiet.Webseite) WeitereWebseitenZeigen();
+        ClanKasten.Visibility = _gebiet == Sachgebiet.ClanPortale ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.ClanPortale) ClanZeigen();
+        BetriebKasten.Visibility = _gebiet == Sachgebiet.Betrieb ? Visibility.Visible : Visibility.Collapsed;
+        EinzaehlerKasten.Visibility = _gebiet == Sachgebiet.Einzaehler ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Einzaehler) EinzaehlerStandZeigen();
+        MikroanzeigeKasten.Visibility = _gebiet == Sachgebiet.Mikroanzeige ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Mikroanzeige) MikroanzeigeStandZeigen();
+        LeitstandKasten.Visibility = _gebiet == Sachgebiet.Leitstand ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Leitstand) LeitstandStandZeigen();
+        if (_gebiet == Sachgebiet.Kanaele) TwitchKontoZeigen();
+        if (_gebiet == Sachgebiet.Betrieb)
+        {
+            SicherungAnzeigen();
+            StreamdeckStandZeigen();
+        }
+        QuellenKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
+        QualitaetKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
+        TonKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Quellen) TonpegelZeigen();
+        KamerasKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
+        SozialKasten.Visibility = _gebiet == Sachgebiet.Kanaele ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Kanaele) SozialkanaeleZeigen();
+        if (_gebiet == Sachgebiet.Quellen) KamerasZeigen();
+        if (_gebiet == Sachgebiet.Quellen) QualitaetZeigen();
+        // Source status is only shown once sources have been read from the streaming software.
+        if (_gebiet == Sachgebiet.Quellen && _obsQuellen.Count > 0) QuellenstandZeigen();
+
+        foreach (var punkt in Konfigurationsplan.Gebiet(_gebiet))
+        {
+            // Im Baukasten fehlen die Felder, die nur im Webspace gelten.
+            if (_gebiet == Sachgebiet.Webseite && Baukasten && NurWebspace.Contains(punkt.Kennung)) continue;
+            // Die Portalfelder stehen im eigenen Kasten.
+            if (punkt.Gebiet == Sachgebiet.ClanPortale) continue;
+            Felderliste.Children.Add(Feldkachel(punkt));
+        }
+    }
+
+    /// <summary>Ein Einstellungspunkt als Kachel: Titel mit Hinweis, ob er fehlt, das Bedienelement mit der Erklärung
+    /// als Tooltip, dazu Anleitung und Download, wo vorhanden.</summary>
+    private Border Feldkachel(Einstellungspunkt punkt)
+    {
+        var inhalt = new StackPanel();
+        var kopf = new StackPanel { Orientation = Orientation.Horizontal };
+        kopf.Children.Add(new TextBlock
+        {
+            Text = punkt.Titel, FontSize = 13, FontWeight = FontWeights.SemiBold,
+            Foreground = (Brush)FindResource("TextBrush"),
+        });
+        if (punkt.Gewicht == Gewicht.Pflicht && !punkt.Gefuellt(_einstellungen))
+            kopf.Children.Add(new TextBlock
+            {
+                Text = "  " + Sprache.T("fehlt"), FontSize = 11,
+                Foreground = (Brush)FindResource("WarnBrush"), VerticalAlignment = VerticalAlignment.Center,
+            });
+        else if (punkt.Gewicht == Gewicht.Optional && !punkt.Gefuellt(_einstellungen))
+            kopf.Children.Add(new TextBlock
+            {
+                Text = "  " + Sprache.T("nur bei Bedarf"), FontSize = 11,
+                Foreground = (Brush)FindResource("MutedBrush"), VerticalAlignment = VerticalAlignment.Center,
+            });
+        kopf.Margin = new Thickness(0, 0, 0, 6);
+        inhalt.Children.Add(kopf);
+
+        var erklaerung = punkt.Anleitung.Length > 0
+            ? Sprache.T(punkt.Wozu) + "\n\n" + Sprache.T(punkt.Anleitung)
+            : Sprache.T(punkt.Wozu);
+        var feld = Bedienelement(punkt);
+        // A tooltip already set by Bedienelement is kept. The explanation only fills in where none
+        // exists.
+        if (feld != null && feld.ToolTip == null) feld.ToolTip = erklaerung;
+        // The tooltip is set before wrapping, so it stays on the inner control rather than on the
+        // wrapper.
+        if (punkt.Kennung == "OpenAiModell") feld = OpenAiMitModellabruf(feld);
+        if (punkt.Kennung == "OpenAiSchluesselGeschuetzt" && feld is Panel tafel)
+            tafel.Children.Add(OpenAiSchluesselEntfernenKnopf());
+        kopf.ToolTip = erklaerung;
+
+        if (punkt.Herunterladen.Length > 0 || punkt.Hilfe.Length > 0)
+        {
+            var zeile = new DockPanel();
+            if (punkt.Hilfe.Length > 0)
+            {
+                var anleitung = new Button
+                {
+                    Content = "Anleitung …",
+                    Margin = new Thickness(6, 0, 0, 0),
+                    VerticalAlignment = VerticalAlignment.Top,
+                };
+                // The topic is copied into a local so the click handler keeps this tile's value.
+                var thema = punkt.Hilfe;
+                anleitung.Click += (_, _) => AnleitungZeigen(thema);
+                DockPanel.SetDock(anleitung, Dock.Right);
+                zeile.Children.Add(anleitung);
+            }
+            var herunterladen = new Button
+            {
+                Content = "Herunterladen ↗",
+                Margin = new Thickness(6, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Top,
+                ToolTip = Sprache.T("Öffnet {0} im Browser", punkt.Herunterladen),
+            };
+            // The download button is always created but hidden without a link, so a help-only row
+            // keeps the same layout.
+            herunterladen.Visibility = punkt.Herunterladen.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            var adresse = punkt.Herunterladen;
+            herunterladen.Click += (_, _) =>
+            {
+                try
+                {
+                    // UseShellExecute hands the address to the system's default handler, normally
+                    // the browser.
+                    Process.Start(new ProcessStartInfo(adresse) { UseShellExecute = true });
+                    Melden(Sprache.T("Im Browser geöffnet: {0}", adresse));
+                }
+                catch (Exception ex)
+                {
+                    Melden(Sprache.T("Der Browser liess sich nicht öffnen: {0} — Adresse: {1}", ex.Message, adresse));
+                }
+            };
+            DockPanel.SetDock(herunterladen, Dock.Right);
+            zeile.Children.Add(herunterladen);
+            // The field is added last, so the DockPanel gives it the remaining width to the left
+            // of the buttons.
+            zeile.Children.Add(feld);
+            inhalt.Children.Add(zeile);
+        }
+        else inhalt.Children.Add(feld);
+
+        if (punkt.Kennung == "OpenAiAdresse") inhalt.Children.Add(OpenAiVorlagenzeile());
+
+        return new Border
+        {
+            Background = (Brush)FindResource("TileBrush"),
+            CornerRadius = (CornerRadius)FindResource("SmallCorner"),
+            Padding = new Thickness(14, 12, 14, 12),
+            Margin = new Thickness(0, 0, 0, 8),
+            Child = inhalt,
+        };
+    }
+
+    /// <summary>Frei getippten Text einer Auswahlbox übernehmen; eine neue Werbekennzeichnung kommt mit in die Auswahl.</summary>
+    private void AuswahlfreiUebernehmen(Einstellungspunkt punkt, ComboBox feld)
+    {
+        var eingabe = (feld.Text ?? string.Empty).Trim();
+        // An unchanged entry returns early: nothing is set, saved or added to the list.
+        if (string.Equals(punkt.Wert(_einstellungen)?.ToString() ?? string.Empty, eingabe, StringComparison.Ordinal)) return;
+        punkt.Setzen(_einstellungen, eingabe);
+        // Merken returns true only when the label was new. Only then is the option list rebuilt.
+        if (punkt.Kennung == "WerbungKennzeichnung" && Werbekennzeichnung.Merken(_einstellungen.WerbungKennzeichnungen, eingabe))
+        {
+            // Replacing ItemsSource can reset the editable text, so it is kept and restored.
+            var text = feld.Text;
+            feld.ItemsSource = Werbekennzeichnung.Optionen(_einstellungen.WerbungKennzeichnungen).ToList();
+            feld.Text = text;
+        }
+        EinstellungenSichern();
+        StandNachziehen();
+    }
+}
