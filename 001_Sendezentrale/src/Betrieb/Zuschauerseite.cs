@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Sendezentrale.Planung;
-using Sendezentrale.Protokoll;
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Streams;

@@ -113,7 +113,7 @@ public static partial class Hilfebuch
 
     /// <summary>Die Erklärvideos zu dieser Version, in der Reihenfolge der Einrichtung — oben die des
     /// ersten Starts, unten die für die Meister-Funktionen.</summary>
-    public static IReadOnlyList<(string Schritt, string Ort, Hilfevideo Video)> Erklaervideos { get; } =
+    public static IReadOnlyList<(string Kapitel, string Abschnitt, Hilfevideo Video)> Erklaervideos { get; } =
     [
         ("erste-schritte", "Der erste Start", new Hilfevideo("erstinstallation", "Installieren und einrichten", "2:01")),
         ("anleitungen", "Mehrere YouTube-Kanäle", new Hilfevideo("youtube-kanaele", "Mehrere YouTube-Kanäle", "2:26")),
@@ -209,7 +209,7 @@ public static partial class Hilfebuch
 
     /// <summary>Ein Einrichtungsschritt als ein Text, übersetzt — Links mit ihrer Adresse, Kopierfelder
     /// mit ihrem Wert.</summary>
-    internal static string SchrittText(Sendezentrale.Einrichtung.Anleitungsschritt s) =>
+    internal static string Schritttext(Sendezentrale.Einrichtung.Anleitungsschritt s) =>
         string.Join(" ", s.Teile.Select(t => t.Art switch
         {
             Sendezentrale.Einrichtung.Teilart.Link
