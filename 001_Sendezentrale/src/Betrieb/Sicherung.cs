@@ -163,7 +163,7 @@ public static class Sicherung
         using var schreiber = new StreamWriter(zettel);
         schreiber.Write(System.Text.Json.JsonSerializer.Serialize(new
         {
-            Rechner = Environment.MachineName + "\\" + Environment.UserName,
+            Konto = Wiederherstellung.KontoKennung(),
             Zeit = DateTime.Now.ToString("o"),
             Version = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "",
         }));
