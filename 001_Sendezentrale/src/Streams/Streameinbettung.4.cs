@@ -16,7 +16,7 @@ namespace Sendezentrale.Streams
     /// </para>
     /// <b>Die drei Ansichten:</b> Streamplan · Serien mit Tabellen · Unsere Woche.
     /// </summary>
-    public static class Streameinbettung
+    public static partial class Streameinbettung
     {
         // ─── Die reinen Sachen: Auswahlen und Skriptfassung ─────────────────────────────
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using Sendezentrale.Rendering;
 
 namespace Sendezentrale.Streams;
 
