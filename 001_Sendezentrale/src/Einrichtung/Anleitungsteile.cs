@@ -4,7 +4,7 @@ using Sendezentrale.Sprachen;
 namespace Sendezentrale.Einrichtung;
 
 /// <summary>Was ein Anleitungsstück ist: Text, Link oder ein Wert zum Kopieren.</summary>
-public enum Teilart { Text, Link, Kopieren }
+public enum Teilart { Text, Link, Kopieren, Kopierfeld = Kopieren }
 
 /// <summary>
 /// Wert stays empty for text parts. It holds the link address or the text to copy.
@@ -18,15 +18,6 @@ public sealed record Anleitungsteil(Teilart Art, string Text, string Wert = "")
     public static Anleitungsteil T(string text) => new(Teilart.Text, Sprache.T(text));
     public static Anleitungsteil L(string text, string adresse) => new(Teilart.Link, Sprache.T(text), adresse);
     public static Anleitungsteil K(string beschriftung, string wert) => new(Teilart.Kopieren, Sprache.T(beschriftung), wert);
-}
-
-/// <summary>Was hinter einem Schritt der Anleitung steht.</summary>
-public enum Schrittanhang
-{
-    /// <summary>Ein gewöhnlicher Schritt.</summary>
-    Nichts,
-    Schnappschuss,
-    Terminalbild,
 }
 
 /// <summary>Ein Schritt der Anleitung: seine Teile und was hinter ihm steht.</summary>

@@ -42,6 +42,18 @@ public enum Bauart
     Video,
     TeamCoach,
     Geraet,
+    /// <summary>Ein Eingang nach dem Vorbild der jetzigen Sammlung.</summary>
+    Eingang = Abschauen,
+    /// <summary>Ein Eingang, neu angelegt mit dem Gerät.</summary>
+    EingangAnlegen = Geraet,
+    /// <summary>Die Browserquelle des Overlays.</summary>
+    Browserquelle = Overlay,
+    /// <summary>Das Bild des Spiels.</summary>
+    Spielbild = Spiel,
+    /// <summary>Der Ton eines Programms.</summary>
+    Tonquelle = Programmton,
+    Videoquelle = Video,
+    Bildquelle = Bild,
 }
 
 /// <summary>
@@ -62,6 +74,18 @@ public enum Feldart
     Auswahlfrei,
     Szene,
     Ton,
+    /// <summary>Ein Schalter, ja oder nein.</summary>
+    JaNein = Schalter,
+    /// <summary>Ein geheimer Wert, nie angezeigt.</summary>
+    Geheimnis = Kennwort,
+    GanzeZahl = Zahl,
+    Bilddatei = Datei,
+    /// <summary>Ein Ordner, gewählt über die Ordnersuche.</summary>
+    BilddateiOderOrdner = Ordner,
+    /// <summary>Der Ton einer Meldung, mit Vorspielen.</summary>
+    EreignisTon = Ton,
+    /// <summary>Eine Auswahl, die auch eigenen Text nimmt.</summary>
+    Ersetzung = Auswahlfrei,
 }
 
 public enum Gebietszustand
@@ -80,8 +104,12 @@ public enum Gewicht
     /// How strongly a setup area is needed.
     /// </summary>
     Noetig,
+    /// <summary>Nicht nötig, aber dringend angeraten; zählt im Ablauf wie nötig.</summary>
+    Starkempfohlen,
     WennGenutzt,
     Freiwillig,
+    Pflicht = Noetig,
+    Optional = WennGenutzt,
 }
 
 public enum Guete
@@ -92,6 +120,7 @@ public enum Guete
     ZuWenig,
     Passt,
     Verschwendet,
+    NichtAusreichend = ZuWenig,
 }
 
 public static class Programmtonvorrang
@@ -119,6 +148,9 @@ public enum Quellenrolle
     Spiel,
     Browser,
     Medien,
+    Programm = Programmton,
+    Bild = Medien,
+    Sonstige = Browser,
 }
 
 /// <summary>
@@ -144,6 +176,11 @@ public enum Sachgebiet
     Einzaehler,
     Mikroanzeige,
     Betrieb,
+    /// <summary>Die Clan-Portale in ihrem eigenen Kasten.</summary>
+    ClanPortale,
+    /// <summary>Quellen, Qualität, Ton und Kameras in ihren Kästen.</summary>
+    Quellen,
+    Technik,
 }
 
 public enum Sammlungsschritt
@@ -156,6 +193,14 @@ public enum Sammlungsschritt
     Anlegen,
     Unverknuepft,
     Gesperrt,
+    KeineVerknuepft = Unverknuepft,
+    Bleiben = Nichts,
+    Wechselt = Wechseln,
+    /// <summary>Die Sammlung gibt es in OBS nicht.</summary>
+    Fehlt = Anlegen,
+    FehltInObs = Anlegen,
+    /// <summary>Während einer Sendung wird nicht gewechselt.</summary>
+    Belegt = Gesperrt,
 }
 
 public enum Schrittanhang
@@ -182,6 +227,23 @@ public enum Schrittanhang
     StummVerbinden,
     MyaiProfilmenue,
     MyaiApiKeys,
+    /// <summary>Die Anmeldung, mit den Feldern davor.</summary>
+    AnmeldungMitFelder,
+    Eingabefelder = Felder,
+    BotAnwendungsId = DiscordAnwendung,
+    BotToken = DiscordToken,
+    BotEinladen = DiscordEinladen,
+    BotServerId = DiscordServer,
+    BotPruefen = DiscordPruefen,
+    BotKanaele = DiscordKanaele,
+    DateiIcon = DiscordIcon,
+    DateiBanner = DiscordBanner,
+    VerifizierungsBild = DiscordVerifizierung,
+    DiscordAnwendungZeigen = StummAnwendung,
+    DiscordSecretZeigen = StummSecret,
+    DiscordVerbinden = StummVerbinden,
+    GeminiProfilmenue = MyaiProfilmenue,
+    GeminiSchluessel = MyaiApiKeys,
 }
 
 public enum Sendeziel
@@ -194,13 +256,8 @@ public enum Sendeziel
     YouTube,
     Beide,
     NurAufnehmen,
-}
-
-public enum Teilart
-{
-    Text,
-    Link,
-    Kopieren,
+    Beides = Beide,
+    NurZeigen = NurAufnehmen,
 }
 
 public enum Videocodec

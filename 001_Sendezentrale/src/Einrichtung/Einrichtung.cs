@@ -1,5 +1,23 @@
 namespace Sendezentrale.Einrichtung;
 
+/// <summary>Was der Bereichsschutz prüft oder anrät: Enhanced Broadcasting, Backtrack, die
+/// Bildrate im Spiel und den Start als Administrator.</summary>
+public enum Schonpunkt
+{
+    EnhancedBroadcasting,
+    Backtrack,
+    Bildrate,
+    Administrator,
+}
+
+/// <summary>Wie es um einen Punkt steht: gut, nur ein Hinweis, oder schlecht.</summary>
+public enum Schonstand
+{
+    Gut,
+    Hinweis,
+    Schlecht,
+}
+
 /// <summary>
 /// Eine Zeile des Bereichsschutzes: der Punkt, sein Stand, der Titel und der Text der Zeile.
 /// </summary>

@@ -19,14 +19,14 @@ namespace Sendezentrale.Einrichtung;
 /// <c>true</c>, wenn der Wert ein Zugangsgeheimnis ist.
 /// </param>
 /// <param name="Gefuellt">Prüft, ob der Wert gesetzt ist.</param>
-/// <param name="Art">Die Darstellung.</param>
-/// <param name="Anleitung">Ein Satz dazu, wo der Wert zu finden ist.</param>
-/// <param name="Optionen">
-/// Die auswählbaren Werte. Vorhanden nur bei <see cref="Feldart.Auswahl"/>.
+/// <param name="Feldart">Die Darstellung (<see cref="Art"/>).</param>
+/// <param name="Hilfe">Ein Satz dazu, wo der Wert zu finden ist (<see cref="Anleitung"/>).</param>
+/// <param name="Auswahlwerte">
+/// Die auswählbaren Werte (<see cref="Optionen"/>). Vorhanden nur bei <see cref="Feldart.Auswahl"/>.
 /// </param>
 /// <param name="Einheit">Die Einheit neben dem Wert.</param>
-/// <param name="Herunterladen">
-/// Name der Datei, mit der die Herunterladen-Schaltfläche angeboten wird.
+/// <param name="Angebot">
+/// Die Adresse, die die Herunterladen-Schaltfläche öffnet (<see cref="Herunterladen"/>).
 /// </param>
 public sealed record Einstellungspunkt(
     string Kennung,
@@ -36,14 +36,26 @@ public sealed record Einstellungspunkt(
     Gewicht Gewicht,
     bool Geheim,
     Func<Einstellungen, bool> Gefuellt,
-    Feldart Art = Feldart.Text,
-    string Anleitung = "",
-    IReadOnlyList<Auswahloption>? Optionen = null,
+    Feldart Feldart = Feldart.Text,
+    string Hilfe = "",
+    IReadOnlyList<Auswahloption>? Auswahlwerte = null,
     string Einheit = "",
-    string Herunterladen = "")
+    string Angebot = "")
 {
+    /// <summary>Die Darstellung.</summary>
+    public Feldart Art => Feldart;
+
+    /// <summary>Ein Satz dazu, wo der Wert zu finden ist.</summary>
+    public string Anleitung { get; } = Hilfe;
+
+    /// <summary>Die auswählbaren Werte.</summary>
+    public IReadOnlyList<Auswahloption>? Optionen => Auswahlwerte;
+
+    /// <summary>Die Adresse hinter der Herunterladen-Schaltfläche.</summary>
+    public string Herunterladen => Angebot;
+
     /// <summary>
-    /// Der als Hilfetext mitzuliefernde Satz. Leer, wenn das Thema fehlt.
+    /// Das Hilfethema zum Punkt (<c>obs</c>, <c>twitch</c>, …). Leer, wenn das Thema fehlt.
     /// </summary>
     public string Hilfe =>
         Konfigurationsplan.Hilfethemen.TryGetValue(Kennung, out var t) ? t : "";

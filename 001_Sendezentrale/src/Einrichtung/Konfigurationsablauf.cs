@@ -15,7 +15,7 @@ public static class Konfigurationsablauf
 
     /// <summary>
     /// Was in einem Sachgebiet gerade auf der Reihe ist: die
-    /// <see cref="Gewicht.Muss"/>- und <see cref="Gewicht.Starkempfohlen"/>-
+    /// <see cref="Gewicht.Noetig"/>- und <see cref="Gewicht.Starkempfohlen"/>-
     /// Punkte, die noch keinen Wert tragen.
     /// </summary>
     public static IReadOnlyList<Einstellungspunkt> Offen(

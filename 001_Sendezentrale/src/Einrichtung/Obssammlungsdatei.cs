@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using Sendezentrale.Befehle;
-using Sendezentrale.Senden;
 
 namespace Sendezentrale.Einrichtung;
 

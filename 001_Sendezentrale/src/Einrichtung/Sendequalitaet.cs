@@ -1,6 +1,5 @@
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
-using Sendezentrale.Videoencoder;
 
 namespace Sendezentrale.Einrichtung;
 
