@@ -166,7 +166,7 @@ public static class Twitchplanabgleich
     }
 
     /// Minute der Woche von Montag, 00:00
-    private static int MinuteDerWoche(DateTime t) => ((int)t.DayOfWeek + 6) % 7 * 24 * 60 + t.Hour * 60 + t.Minute;
+    internal static int MinuteDerWoche(DateTime t) => ((int)t.DayOfWeek + 6) % 7 * 24 * 60 + t.Hour * 60 + t.Minute;
 
     /// Gleicht nur den Urlaub auf Twitch ab, ohne die Reihen anzufassen.
     public static async Task<Twitchplanergebnis> UrlaubAbgleichenAsync(Planungsdaten daten, ITwitchplanziel ziel, DateTime jetzt, CancellationToken abbruch = default) {
