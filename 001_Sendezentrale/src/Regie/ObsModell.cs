@@ -24,6 +24,9 @@ public sealed record Ausgangsstand(
     /// <summary>Ob die Ausgabe gerade neu verbindet.</summary>
     public bool VerbindetNeu { get; init; }
 
+    /// <summary>Ob die Aufnahme angehalten ist.</summary>
+    public bool Pausiert { get; init; }
+
     /// <summary>Ausgang aus.</summary>
     public static readonly Ausgangsstand Aus = new(false, "00:00:00", 0, 0, 0, 0);
 }

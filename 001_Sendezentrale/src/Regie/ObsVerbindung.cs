@@ -2010,7 +2010,8 @@ public sealed partial class ObsVerbindung : System.IAsyncDisposable
             d.TryGetProperty("outputTotalFrames", out var gesamt) ? gesamt.GetInt32() : 0,
             d.TryGetProperty("outputCongestion", out var stau) ? stau.GetDouble() : 0)
         {
-            VerbindetNeu = d.TryGetProperty("outputReconnecting", out var neu) && neu.ValueKind == JsonValueKind.True
+            VerbindetNeu = d.TryGetProperty("outputReconnecting", out var neu) && neu.ValueKind == JsonValueKind.True,
+            Pausiert = d.TryGetProperty("outputPaused", out var pause) && pause.ValueKind == JsonValueKind.True
         };
     }
 

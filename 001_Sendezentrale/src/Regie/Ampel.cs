@@ -1,0 +1,23 @@
+namespace Sendezentrale.Regie;
+
+/// <summary>
+/// Die Farbe einer Lampe, nach Schwere geordnet: der grössere Wert ist der schlimmere, so nimmt
+/// <see cref="Obsampel.Gesamt"/> den grössten.
+/// </summary>
+public enum Ampel
+{
+    /// <summary>Nichts läuft, nichts zu melden.</summary>
+    Aus,
+    Gruen,
+    Gelb,
+    Rot,
+
+    /// <summary>Name der Prüfungsanzeige für <see cref="Gruen"/>.</summary>
+    Ok = Gruen,
+
+    /// <summary>Name der Prüfungsanzeige für <see cref="Gelb"/>.</summary>
+    Warn = Gelb,
+
+    /// <summary>Name der Prüfungsanzeige für <see cref="Rot"/>.</summary>
+    Alarm = Rot,
+}
