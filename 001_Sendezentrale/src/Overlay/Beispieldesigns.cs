@@ -1,5 +1,3 @@
-using Sendezentrale.Chat;
-
 namespace Sendezentrale.Overlay;
 
 /// <summary>

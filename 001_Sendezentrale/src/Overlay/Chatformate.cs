@@ -47,7 +47,7 @@ public static class Chatformate
     /// Nach wie vielen Sekunden eine Zeile ausgeblendet wird. Die Null
     /// heißt nie: dann schieben neue Zeilen die alten hinaus.
     /// </summary>
-    public static readonly IReadOnlyList<(int Wert, string Hinweis)> Ausblenden =
+    public static readonly IReadOnlyList<(int Sekunden, string Beschrieb)> Ausblenden =
     [
         (0, "nie — neue schieben alte hinaus"),
         (15, "nach 15 Sekunden"),

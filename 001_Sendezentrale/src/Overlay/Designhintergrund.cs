@@ -85,7 +85,7 @@ public sealed class Designhintergrund
         if (!KameramassTaugt || LeinwandBreite <= 0 || rahmenBreite <= 0) return 0;
         // Der Schnittausschnitt bestimmt die Breite, das Kippen das Mass — Zahl und Rahmen rechnen dieselbe Grundfläche
         var (breit, hoch) = KameraSichtbar;
-        var kipp = Kameraplatz.Umriss(breit, hoch, KameraDrehung).breit;
+        var kipp = Kameraplatz.Umriss(breit, hoch, KameraDrehung).Breite;
         // A crop that eats the whole width leaves zero, and dividing by it would give infinity, so
         // 0 is returned instead.
         if (kipp <= 0) return 0;

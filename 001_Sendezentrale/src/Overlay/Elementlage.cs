@@ -215,7 +215,7 @@ public static class Elementlage
     {
         // The mode is trimmed and lower-cased before matching. The first role whose mode fits is
         // used.
-        var rolle = Szenenrollen.Alle.FirstOrDefault(r => Szenenrollen.Modus(r.Kennung) == (modus ?? string.Empty).Trim().ToLowerInvariant()).Kennung;
+        var rolle = Szenenrollen.Alle.FirstOrDefault(r => Szenenrollen.Modus(r.Rolle) == (modus ?? string.Empty).Trim().ToLowerInvariant()).Rolle;
         if (rolle is null)
         {
             // An unknown or empty mode yields no elements instead of failing.
@@ -236,7 +236,7 @@ public static class Elementlage
             return false;
         }
 
-        var szene = Szenenrollen.Alle.FirstOrDefault(r => Szenenrollen.Modus(r.Kennung) == (modus ?? string.Empty).Trim().ToLowerInvariant()).Kennung;
+        var szene = Szenenrollen.Alle.FirstOrDefault(r => Szenenrollen.Modus(r.Rolle) == (modus ?? string.Empty).Trim().ToLowerInvariant()).Rolle;
         // False when no role fits the mode or the role has no valid scene.
         return szene is not null && (Szenenliste.Gueltige(d.Szenen, szene) is { } s && el.InSzene(s.Kennung));
     }

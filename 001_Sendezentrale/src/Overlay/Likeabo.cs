@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
-using Sendezentrale.Design;
-using Sendezentrale.Models;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.Overlay;

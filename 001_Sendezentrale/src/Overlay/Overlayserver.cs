@@ -158,7 +158,7 @@ public sealed class Overlayserver : IAsyncDisposable
     public string Url => $"http://127.0.0.1:{_port}/";
 
     /// <summary>Die Anschrift eines Designs: «/overlay/&lt;kennung&gt;.html?modus=…».</summary>
-    public string OverlayUrl(Overlaydesign d, string modus)
+    public string OverlayUrl(Overlaydesign d, string modus = "")
     {
         var anfrage = string.IsNullOrWhiteSpace(modus) ? string.Empty : "?modus=" + modus;
         return Url + "overlay/" + Overlaydesign.Dateikennung(d.Name) + ".html" + anfrage;

@@ -6,15 +6,6 @@ using System.Linq;
 
 namespace Sendezentrale.Overlay;
 
-/// <summary>Was die Übernahme im Ordner vorfand — und wie es auch namenlos aufging.</summary>
-public enum Videorolle { Unbekannt, Intro, IntroSchlussbild, Pause, Outro, OutroSchlussbild }
-
-/// <summary>
-/// One hit from the folder: Datei is relative to the scanned folder, Kennung is empty when no style
-/// identifier was found in the name.
-/// </summary>
-public sealed record Videofund(string Datei, Videorolle Rolle, string Kennung);
-
 /// <summary>
 /// Liest den angelieferten Ordner und legt die Stile an, die darin liegen.
 /// Die Dateinamen tragen die Bedeutung: «intro.mp4», «comic-intro.webm», «retro-pause.mp4» sind klar genug; für alles andere
