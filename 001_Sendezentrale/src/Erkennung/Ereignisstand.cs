@@ -1,5 +1,5 @@
 using Sendezentrale.Highlights;
-using Sendezentrale.Highlights.Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.Erkennung;

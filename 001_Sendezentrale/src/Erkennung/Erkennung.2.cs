@@ -8,6 +8,9 @@ public enum Ereignisrolle
     Moment,
     Rundengrenze,
     Rundenausgang,
+    // Dieselben Rollen unter den Namen, mit denen andere Teile sie rufen.
+    Keine = Moment,
+    JeRunde = Rundenausgang,
 }
 
 public enum Erkennungsstand
@@ -19,6 +22,16 @@ public enum Erkennungsstand
     Nutzbar,
     Bereit,
     Werkmuster,
+    Nachweis,
+    Fehlt,
+    Aufnehmen,
+    // Dieselben Stände unter den Namen, die die Auswertung vergibt (zu wenig, nutzbar, bereit, Werkmuster).
+    Unbekannt = ZuWenig,
+    Angelernt = Nutzbar,
+    Eingeimpft = Bereit,
+    Verstanden = Werkmuster,
+    Kandidat = Nutzbar,
+    Aktiv = Bereit,
 }
 
 public interface IKianfrage
@@ -42,6 +55,14 @@ public enum Kiaufgabe
     Text,
     Bildanalyse,
     Bilderzeugung,
+    Analyse,
+    Bestaetigung,
+    Bildlesung,
+    Designwerkstatt,
+    Erkennung,
+    RahmenZeichnen,
+    Start,
+    Startbildhandlung,
 }
 
 public enum Kikosten
@@ -49,6 +70,11 @@ public enum Kikosten
     Preisliste,
     Abo,
     Lokal,
+    Unbekannt,
+    // Nach Preisliste gerechnet heißt auch frei bzw. kostenlos im Gratistarif; die Pauschale ist das Abo.
+    Frei = Preisliste,
+    Kostenlos = Preisliste,
+    Pauschale = Abo,
 }
 
 public enum Kilaufende
@@ -68,6 +94,10 @@ public enum Kiweg
     Manuell,
     Gefuehrt,
     Total,
+    // Dieselben Wege unter den Namen, mit denen andere Teile sie rufen.
+    Aus = Manuell,
+    Loop = Gefuehrt,
+    Strecke = Total,
 }
 
 /// <summary>Die Seite, auf der ein Name steht.</summary>
@@ -76,6 +106,11 @@ public enum Namensseite
     Egal,
     Links,
     Rechts,
+    // Ohne Seite heißt auch keine bzw. beliebig; beim Kill steht der Gegner rechts (eigener Name links), beim Tod der eigene Name.
+    Keine = Egal,
+    Beliebig = Egal,
+    Gegner = Links,
+    Eigene = Rechts,
 }
 
 public enum Rundenseite

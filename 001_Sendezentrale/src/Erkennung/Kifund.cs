@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using Sendezentrale.Highlights.Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 
 namespace Sendezentrale.Erkennung;
 
@@ -60,7 +60,7 @@ public static class Kiauftrag
     /// <summary>Beschreibung eines Ereignisses fuer die Frage: Rolle und Seite in Worten.</summary>
     private static string Beschreibung(Erkennungsereignis e) => e.Rolle switch
     {
-        Ereignisrolle.Rundengrenze => e.Name + " — der Bildschirm, der eine Runde " + (e.Seite == Runde.Seite.Start ? "beginnen" : "enden") + " lässt.",
+        Ereignisrolle.Rundengrenze => e.Name + " — der Bildschirm, der eine Runde " + (e.Seite == Rundenseite.Beginn ? "beginnen" : "enden") + " lässt.",
         Ereignisrolle.Rundenausgang => e.Name + " — der Bildschirm am Ende einer Runde, der sie als «" + e.Name + "» ausweist.",
         _ => e.Namensseite switch
         {

@@ -1,5 +1,5 @@
 using Sendezentrale.Erkennung;
-using Sendezentrale.Highlights.Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.Erkennung;
@@ -135,7 +135,7 @@ public sealed class Kilauf
                     // NUR DIE OFFENEN EREIGNISSE gehen in die Anweisung — was sein Ziel erreicht hat,
                     // wird nicht mehr gesucht.
                     var ereignisseOffen = ereignisse.Where(e => offen.Contains(e.Ereignis.Kennung)).ToList();
-                    var anweisung = Kiauftrag.Anweisung(spiel, ereignisseOffen, spielername, stand.Weg, jpegs.Count);
+                    var anweisung = Kiauftrag.Anweisung(spiel, ereignisseOffen, spielername, stand.Weg ?? Kiweg.Gefuehrt, jpegs.Count);
 
                     var antwort = await FragenMitGeduldAsync(stand, anweisung, jpegs, abbruch);
 

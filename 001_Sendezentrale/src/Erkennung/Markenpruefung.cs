@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 
 using Sendezentrale.Highlights;
-using Sendezentrale.Highlights.Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 
 namespace Sendezentrale.Erkennung;
 

@@ -2,7 +2,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Sendezentrale.Highlights;
-using Sendezentrale.Highlights.Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 
 namespace Sendezentrale.Erkennung;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Sendezentrale.Erkennung;
-using Sendezentrale.Spieler;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.Highlights;

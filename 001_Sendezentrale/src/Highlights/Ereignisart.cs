@@ -81,7 +81,7 @@ public sealed class Ereignisart
     };
 
     /// <summary>Der Name einer Sekundenmarke: Kill und Tod aus den <see cref="Grundmarken"/>, sonst der Name der Ereignisart.</summary>
-    public static string NameVon(Kampfmoment m, IEnumerable<Ereignisart>? arten) => NameVon(m, arten, null);
+    public static string NameVon(Kampfmoment m, IEnumerable<Ereignisart>? arten = null) => NameVon(m, arten, null);
 
     /// <summary>
     /// A non-empty base-mark name overrides the translated default; for ordinary events an unknown

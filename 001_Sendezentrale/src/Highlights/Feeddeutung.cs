@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Filmabtastung;
+using static Sendezentrale.Highlights.Filmabtastung;
 
 /// <summary>
 /// Deutet Zeilen aus dem Feed: eine Ereignisart an ihren Schlüsselwörtern, sonst einen Kill oder
@@ -185,6 +185,9 @@ public static partial class Feeddeutung
         return rechts.Count == 0 ? new Feedfund(Momentart.Tod, zeile, genau, links[^1].Text, "")
                                   : new Feedfund(Momentart.Kill, zeile, genau, rechts[0].Text, "");
     }
+
+    /// <summary>Steht das Schlüsselwort im Text? Beide normalisiert (<see cref="Normalisieren"/>), ohne Lücken.</summary>
+    public static bool WortDrin(string text, string wort) => wort.Length > 0 && text.Contains(wort, StringComparison.Ordinal);
 
     /// <summary>Taugt ein Wort als Name (<see cref="MindestNamenslaenge"/> Buchstaben, keine Klammern)?</summary>
     public static bool Namensartig(Feedwort w)

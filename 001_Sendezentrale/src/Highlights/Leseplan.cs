@@ -1,6 +1,6 @@
 namespace Sendezentrale.Highlights;
 
-using Feedzone = Filmabtastung.Feedzone;
+using Feedzone = Sendezentrale.Highlights.Filmabtastung.Feedzone;
 
 /// <summary>
 /// Der Leseplan fuer einen Kampf: welche Momente gesucht sind und — wo ein Feld

@@ -558,7 +558,7 @@ public static class Ranglistenleser
         var gewinnt = stimmen.OrderByDescending(g => g.Count).First();
         // Within the winning group the most frequent exact spelling wins; on a tie, GroupBy keeps
         // first-seen order, so the earliest reading's spelling is used.
-        var name = gewinnt.GroupBy(n => n, StringComparer.Ordinal).OrderByDescending(g => g.Count()).First().Key;
+        var gewaehlt = gewinnt.GroupBy(n => n, StringComparer.Ordinal).OrderByDescending(g => g.Count()).First().Key;
 
         // Status is voted over all rows for the place, not only the winning name group, so a
         // minority name can still tip the status.
@@ -569,7 +569,7 @@ public static class Ranglistenleser
 
         return new Ranglisteneintrag
         {
-            Platz = platz, Name = name, Status = status, Startnummer = startnummer,
+            Platz = platz, Name = gewaehlt, Status = status, Startnummer = startnummer,
             Stimmen = gewinnt.Count, Bilder = zeilen.Count,
             Lesarten = zeilen.Select(z => z.Name).Distinct(StringComparer.Ordinal).ToList(),
         };

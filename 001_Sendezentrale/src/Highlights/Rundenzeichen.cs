@@ -1,10 +1,5 @@
 namespace Sendezentrale.Highlights;
 
-/// <summary>Ein Vorschlag zum Anmarken: der Text, seine Zuordnung, ob er angehakt ist und ob er
-/// bekannt ist.</summary>
-public sealed record Rundenvorschlag(string Text, Rundenzeichen Zuordnung, bool Angehakt,
-    bool Bekannt);
-
 /// <summary>Ein abgelesenes Bild: Datei, Medienzeit und die darauf gelesenen Zeilen; der Text fügt
 /// sie von oben nach unten zusammen.</summary>
 public sealed record Rundenmarkenbild(string Datei, double Sekunde,

@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Sendezentrale.Erkennung;
-using Sendezentrale.Spieler;
 
 namespace Sendezentrale.Highlights;
 

@@ -108,7 +108,7 @@ public static partial class LmuErgebnisse
         var kopf = Sitzungsbeginn().Match(anfang);
         // The header's session type wins over the file name. An unknown letter in the name gives
         // an empty type, and the file is then skipped.
-        var sitzung = kopf.Success ? Art(kopf.Groups["art"].Value) : nachName?.sitzung ?? string.Empty;
+        var sitzung = kopf.Success ? Art(kopf.Groups["art"].Value) : nachName?.Sitzung ?? string.Empty;
         if (sitzung.Length == 0) return null;
 
         DateTime? zeit = null;
@@ -116,7 +116,7 @@ public static partial class LmuErgebnisse
         // anywhere in the opening text, then the file name. A file without any of them is dropped.
         if (kopf.Success && Unixzeit(kopf.Groups["zeit"].Value) is DateTime a) zeit = a;
         else if (Feld(anfang, "DateTime") is string z && Unixzeit(z) is DateTime b) zeit = b;
-        zeit ??= nachName?.zeit;
+        zeit ??= nachName?.Zeit;
         if (zeit is null) return null;
 
         return new Ergebnisdatei
@@ -129,7 +129,7 @@ public static partial class LmuErgebnisse
     }
 
     /// <summary>Zeit und Sitzungsart aus dem Dateinamen; bei fremden Dateinamen <c>null</c>.</summary>
-    public static (DateTime zeit, string sitzung)? Dateiname(string name)
+    public static (DateTime Zeit, string Sitzung)? Dateiname(string name)
     {
         var treffer = Dateimuster().Match(name);
         if (!treffer.Success) return null;
@@ -274,7 +274,7 @@ public static partial class LmuErgebnisse
 
     // ----------------------------------------------------------------- XML
 
-    static XDocument Laden(string xml)
+    internal static XDocument Laden(string xml)
     {
         // DTDs are parsed but no resolver is set, so external entities are never fetched, and
         // entity expansion is capped at 4096 characters per document.
