@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Sendezentrale.Betrieb;
-using Sendezentrale.Core;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.App;

@@ -12,7 +12,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Twitch;
-using Sendezentrale.Twitch.Leitstand;
+using static Sendezentrale.Twitch.Leitstand;
 
 namespace Sendezentrale.App;
 

@@ -1,4 +1,3 @@
-using Sendezentrale.Forecast;
 using Sendezentrale.Highlights;
 using Sendezentrale.Einrichtung;
 using Sendezentrale.Settings;

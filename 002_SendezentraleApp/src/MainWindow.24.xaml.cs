@@ -7,17 +7,13 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using Sendezentrale.Anzeigenamen;
 using Sendezentrale.Betrieb;
-using Sendezentrale.Kalender;
 using Sendezentrale.Planung;
-using Sendezentrale.Server;
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Storage;
 using Sendezentrale.Streams;
 using Sendezentrale.Twitch;
-using Sendezentrale.Veroeffentlichung;
 using Sendezentrale.YouTube;
 using MessageBox = System.Windows.MessageBox;
 

@@ -10,7 +10,6 @@ using Sendezentrale.Regie;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Streams;
 using Sendezentrale.Twitch;
-using Sendezentrale.Werkzeug;
 using Sendezentrale.YouTube;
 using WinForms = System.Windows.Forms;
 using Wpf = System.Windows;

@@ -2,7 +2,7 @@ using System.IO;
 
 using Sendezentrale.Erkennung;
 using Sendezentrale.Highlights;
-using Sendezentrale.Highlights.Markenablage;
+using static Sendezentrale.Highlights.Markenablage;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Spiele;
 using Sendezentrale.YouTube;

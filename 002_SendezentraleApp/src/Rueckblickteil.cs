@@ -1,5 +1,6 @@
 namespace Sendezentrale.App;
 
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,6 @@
 namespace Sendezentrale.App;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

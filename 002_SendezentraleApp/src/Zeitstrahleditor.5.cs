@@ -10,7 +10,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Sendezentrale.Highlights;
 using Sendezentrale.Sprachen;
-using Sendezentrale.UI;
 
 namespace Sendezentrale.App;
 
