@@ -1,0 +1,27 @@
+using System.Runtime.CompilerServices;
+using Sendezentrale.Storage;
+
+// Die Tests teilen sich einen Datenordner; sie laufen darum nacheinander.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sendezentrale.Tests;
+
+/// <summary>Legt vor allen Tests einen frischen Datenordner im Temp-Verzeichnis an.</summary>
+internal static class Testumgebung
+{
+    [ModuleInitializer]
+    internal static void Einrichten()
+    {
+        var ordner = Path.Combine(Path.GetTempPath(), "sendezentrale-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        Environment.SetEnvironmentVariable(Ablage.Umgebungsvariable, ordner);
+    }
+
+    /// <summary>Ein frischer, leerer Ordner für einen Test.</summary>
+    internal static string NeuerOrdner()
+    {
+        var ordner = Path.Combine(Ablage.Ordner, "t-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ordner);
+        return ordner;
+    }
+}
