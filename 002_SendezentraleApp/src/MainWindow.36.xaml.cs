@@ -160,7 +160,6 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _startGenau = new();
     private readonly Dictionary<string, DateTime> _fernbefehleLaufen = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, DateTime> _fernbefehlZuletzt = new(StringComparer.OrdinalIgnoreCase);
-    private DateTime _warnungenGeprueft = DateTime.MinValue;
     private int _werbeNr = -1;
     private readonly Random _werbeWurf = new();
 
