@@ -176,6 +176,63 @@ public class OverlayTests
         Assert.Equal(kennung, Rahmenbild.Bearbeitung.AusAbfrage(kennung).Kennung());
     }
 
+    [Theory]
+    [InlineData("?weiss=100", 25, 50, 0, -1, -1, -1)]                  // Weißes wird durchsichtig
+    [InlineData("?weiss=100", 75, 50, 255, 50, 50, 50)]                // Dunkles bleibt
+    [InlineData("?schnitt=20,20,20,20,0", 50, 50, 0, -1, -1, -1)]      // die Mitte freigestellt
+    [InlineData("?schnitt=20,20,20,20,0", 10, 50, 255, 255, 255, 255)] // der Rand bleibt
+    [InlineData("?farbe=FF0000&toenung=100", 75, 50, 255, 50, 0, 0)]   // getönt nach der Helligkeit
+    [InlineData("?farbe=FF0000&toenung=100", 25, 50, 255, 255, 0, 0)]
+    public void Rahmenbild_bearbeitet_nach_der_Abfrage(string abfrage, int x, int y, int a, int r, int g, int b)
+    {
+        using var quelle = new Bitmap(100, 100);
+        using (var zeichnen = Graphics.FromImage(quelle))
+        {
+            zeichnen.Clear(Color.White);
+            using var dunkel = new SolidBrush(Color.FromArgb(50, 50, 50));
+            zeichnen.FillRectangle(dunkel, 50, 0, 50, 100);
+        }
+        using var strom = new MemoryStream();
+        quelle.Save(strom, System.Drawing.Imaging.ImageFormat.Png);
+
+        var png = Rahmenbild.Bearbeiten(strom.ToArray(), Rahmenbild.Bearbeitung.AusAbfrage(abfrage));
+
+        using var bild = new Bitmap(new MemoryStream(png));
+        Assert.Equal((100, 100), (bild.Width, bild.Height));
+        var punkt = bild.GetPixel(x, y);
+        Assert.Equal(a, (int)punkt.A);
+        if (a > 0) Assert.Equal((r, g, b), ((int)punkt.R, (int)punkt.G, (int)punkt.B));
+    }
+
+    [Fact]
+    public async Task Overlayserver_rechnet_ausgetauschten_Rahmen_neu_und_liefert_unlesbaren_unbearbeitet()
+    {
+        var datei = Path.Combine(Overlayserver.Rahmenordner, "tausch-" + Guid.NewGuid().ToString("N")[..6] + ".png");
+        File.WriteAllBytes(datei, WeissesPng(40, 30));
+        var kaputt = Path.Combine(Overlayserver.Rahmenordner, "kaputt-" + Guid.NewGuid().ToString("N")[..6] + ".png");
+        File.WriteAllBytes(kaputt, [1, 2, 3, 4, 5]);
+        var fehler = new List<string>();
+        await using var server = new Overlayserver(FreierPort(), _ => null!,
+            () => new Overlaydaten(string.Empty, string.Empty, null, string.Empty, string.Empty, DateTime.Now));
+        server.Fehler += m => { lock (fehler) fehler.Add(m); };
+        server.Starten();
+        using var http = Klient();
+        async Task<(int, int)> Groesse(string name)
+        {
+            using var bild = new Bitmap(new MemoryStream(await http.GetByteArrayAsync(server.Url + "rahmen/" + name + "?weiss=10")));
+            return (bild.Width, bild.Height);
+        }
+
+        Assert.Equal((40, 30), await Groesse(Path.GetFileName(datei)));
+        File.WriteAllBytes(datei, WeissesPng(20, 10));
+        File.SetLastWriteTimeUtc(datei, DateTime.UtcNow.AddMinutes(1));
+        Assert.Equal((20, 10), await Groesse(Path.GetFileName(datei)));
+
+        // Was sich nicht bearbeiten lässt, kommt wie es ist — und der Fehler wird gemeldet.
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, await http.GetByteArrayAsync(server.Url + "rahmen/" + Path.GetFileName(kaputt) + "?weiss=10"));
+        lock (fehler) Assert.Contains(fehler, m => m.Contains(Path.GetFileName(kaputt)));
+    }
+
     private static Pruefumfeld Umfeld() =>
         new(new Einstellungen(), string.Empty, n => Overlayserver.RahmenPfad(n)!, File.Exists, _ => null);
 
