@@ -233,6 +233,32 @@ public class OverlayTests
         lock (fehler) Assert.Contains(fehler, m => m.Contains(Path.GetFileName(kaputt)));
     }
 
+    [Fact]
+    public void Overlayablage_findet_umbenanntes_Design_unter_alter_Anschrift()
+    {
+        var ablage = new Overlayablage(Testumgebung.NeuerOrdner());
+        var d = Overlayvorlagen.Neu();
+        d.Name = "Erster Name";
+        ablage.Speichern(d);
+        // Umbenennen wie im Programm: alte Datei weg, Notiz, neue Datei.
+        foreach (var (alt, neu) in new[] { ("Erster Name", "Zweiter Name"), ("Zweiter Name", "Dritter Name") })
+        {
+            ablage.Loeschen(new Overlaydesign { Name = alt });
+            ablage.Umbenannt(alt, neu);
+            d.Name = neu;
+            ablage.Speichern(d);
+        }
+
+        // Die Browserquelle in OBS fragt noch unter der ersten Kennung.
+        Assert.Equal("Dritter Name", ablage.Finden("erster-name")?.Name);
+        Assert.Equal("Dritter Name", ablage.Finden("Zweiter Name")?.Name);
+        Assert.Null(ablage.Finden("nie-da"));
+        // Ein Kreis in einer von Hand geänderten Notiz endet, statt ewig zu laufen.
+        File.AppendAllLines(Path.Combine(ablage.Ordner, "umbenannt.txt"), ["kreis-a\tKreis B", "kreis-b\tKreis A"]);
+        Assert.Null(ablage.Finden("Kreis A"));
+        Assert.Equal("Dritter Name", ablage.Finden("erster-name")?.Name);
+    }
+
     private static Pruefumfeld Umfeld() =>
         new(new Einstellungen(), string.Empty, n => Overlayserver.RahmenPfad(n)!, File.Exists, _ => null);
 
