@@ -391,6 +391,8 @@ namespace Sendezentrale.App
                 KdBauenAsync();
             };
             _kdEditor.Meldung += KdStandZeigen;
+            // A round mark set by hand teaches the game's round words from the picture there.
+            _kdEditor.RundenmarkeGesetzt += marke => _ = KdRundenbeispielAsync(marke);
             _kdEditor.NachlesenGewuenscht += delegate (IReadOnlyList<Sendezentrale.Highlights.Kampfmoment> marken)
             {
                 KdNachlesenAsync(marken);
@@ -405,9 +407,9 @@ namespace Sendezentrale.App
                 Einstellungen einstellungen = _einstellungen;
                 Einstellungen einstellungen2 = _einstellungen;
                 var zaehler = _kdEditor.Zaehler;
-                bool item = zaehler.Quer;
+                bool item = zaehler.Item1;
                 bool? kdZaehlerQuer = item;
-                item = zaehler.Short;
+                item = zaehler.Item2;
                 // The landscape value is stored as a nullable bool, the Short value as a plain
                 // bool.
                 einstellungen.KdZaehlerQuer = kdZaehlerQuer;

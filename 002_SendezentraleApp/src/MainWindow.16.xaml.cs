@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", async t =>
     {
         var frist = await t.WerbungVerschiebenAsync(default);
-        return $"um {_einstellungen.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist:HH:mm}";
+        return $"um {_einstellungen.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist.NaechsteWerbung?.ToLocalTime():HH:mm}";
     });
 
     private Task WerbungStartenAsync() => LeitstandHandlungAsync("Werbung",
@@ -271,6 +271,15 @@ public partial class MainWindow : Window
             {
                 Text = Likeabo.Text(el), ToolTip = "Der Text des Hinweises",
             };
+            // Übernimmt den Hinweistext ins Element und speichert; ohne «auchGleich» nur, wenn er
+            // sich geändert hat.
+            void GeaendertSchreiben(bool auchGleich)
+            {
+                var neu = text.Text.Trim();
+                if (!auchGleich && neu == el.Text.Trim()) return;
+                el.Text = neu;
+                GeaendertJetzt();
+            }
             text.LostFocus += (_, _) => GeaendertSchreiben(false);
             Zeile(f, "Text", text);
             Zeile(f, "Stil", AuswahlEintragen(Likeabo.Textstile, a.Textstil,
@@ -301,14 +310,15 @@ public partial class MainWindow : Window
                         .Where(s => !string.Equals(s, kennung, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     if (cb.IsChecked == true) bestellt.Add(kennung);
-                    a.Symbole = bestellt.ToArray();
+                    a.Symbole = bestellt;
+                    GeaendertJetzt();
                 };
                 symReihe.Children.Add(cb);
             }
             Zeile(symGrid, "Symbole", symReihe);
             var bewegung = AuswahlEintragen(Likeabo.Bewegungen, a.Bewegung,
                 v => a.Bewegung = v, "Wie sich die flachen Symbole bewegen — die 3D-Symbole haben ihre eigene Bewegung");
-            var haut = AuswahlEintragen(Likeabo.Haut.Select(h => (h.Wert, h.Anzeige)).ToArray(),
+            var haut = AuswahlEintragen(Likeabo.Haut.Select(h => (h.Item1, h.Item2)).ToArray(),
                 a.Haut, v => a.Haut = v, "Hautton der Knet-Hand");
             // Start empty so ZeilenZeigen, captured by the Symbolstil handler, has arrays to work
             // with before the rows exist.
@@ -335,7 +345,7 @@ public partial class MainWindow : Window
             {
                 // Motion applies only to flat symbols and skin only to the 3D hand, so exactly one
                 // of the two rows is visible.
-                var dreiD = string.Equals(a.Symbolstil, "3d", StringComparison.OrdinalIgnoreCase);
+                var dreiD = Likeabo.Ist3d(a.Symbolstil);
                 BewegungSetzen(!dreiD, bewegungZeile);
                 BewegungSetzen(dreiD, hautZeile);
             }
@@ -358,6 +368,7 @@ public partial class MainWindow : Window
             {
                 a.MitSymbol = inhalt.SelectedIndex == 0;
                 symGrid.Visibility = a.MitSymbol ? Visibility.Visible : Visibility.Collapsed;
+                GeaendertJetzt();
             };
 
             var groesse = Feldgitter();
@@ -382,6 +393,7 @@ public partial class MainWindow : Window
             {
                 a.Automatisch = auto.IsChecked == true;
                 zeit.Visibility = a.Automatisch ? Visibility.Visible : Visibility.Collapsed;
+                GeaendertJetzt();
             };
 
             var dauer = Feldgitter();
@@ -415,6 +427,103 @@ public partial class MainWindow : Window
             _likeWirdGesetzt = false;
         }
     }
+
+    /// <summary>Speichert eine Änderung am Like-&amp;-Abo-Element gleich und zeichnet die Bühne neu —
+    /// nicht, solange der Elementteil gefüllt wird.</summary>
+    private void GeaendertJetzt()
+    {
+        if (_likeWirdGesetzt || OverlayGewaehlt is not { } d) return;
+        OverlayDesignSpeichern(d);
+        BuehneZeigen();
+    }
+
+    /// <summary>Eine Auswahlliste aus (Wert, Anzeige); die Wahl geht an <paramref name="setzen"/> und wird gespeichert.</summary>
+    private ComboBox AuswahlEintragen((string, string)[] liste, string jetzt, Action<string> setzen, string tipp)
+    {
+        var box = new ComboBox { ToolTip = tipp };
+        foreach (var (wert, anzeige) in liste)
+            box.Items.Add(new ComboBoxItem { Content = anzeige, Tag = wert });
+        // A stored value that matches no entry selects the first one; the handler comes after
+        // this, so the first selection saves nothing.
+        box.SelectedItem = box.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == jetzt) ?? box.Items[0];
+        box.SelectionChanged += (_, _) =>
+        {
+            if (_likeWirdGesetzt || box.SelectedItem is not ComboBoxItem { Tag: string wert }) return;
+            setzen(wert);
+            GeaendertJetzt();
+        };
+        return box;
+    }
+
+    /// <summary>Ein Regler für eine Grösse in Prozent (30–300, in Fünferschritten); übernommen beim Loslassen.</summary>
+    private FrameworkElement Kennzif(int wert, Action<int> setzen, string tipp)
+    {
+        var feld = new DockPanel { ToolTip = tipp };
+        // The label shows the stored value even outside the slider's range; the slider itself is
+        // clamped.
+        var anzeige = new TextBlock
+        {
+            Width = 48, Text = $"{wert} %", TextAlignment = TextAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        DockPanel.SetDock(anzeige, Dock.Right);
+        var regler = new Slider
+        {
+            Minimum = 30, Maximum = 300, Value = Math.Clamp(wert, 30, 300),
+            TickFrequency = 5, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center,
+        };
+        regler.ValueChanged += (_, _) => anzeige.Text = $"{(int)regler.Value} %";
+        void Uebernehmen()
+        {
+            if (_likeWirdGesetzt || (int)regler.Value == wert) return;
+            wert = (int)regler.Value;
+            setzen(wert);
+            GeaendertJetzt();
+        }
+        regler.PreviewMouseLeftButtonUp += (_, _) => Uebernehmen();
+        regler.LostKeyboardFocus += (_, _) => Uebernehmen();
+        feld.Children.Add(anzeige);
+        feld.Children.Add(regler);
+        return feld;
+    }
+
+    /// <summary>Ein Zahlenfeld von <paramref name="min"/> bis <paramref name="max"/>; übernommen beim Verlassen.</summary>
+    private TextBox Kennzif(int wert, Action<int> setzen, int min, int max, string tipp)
+    {
+        var feld = new TextBox
+        {
+            Width = 50, Text = wert.ToString(System.Globalization.CultureInfo.InvariantCulture), ToolTip = tipp,
+        };
+        feld.LostFocus += (_, _) =>
+        {
+            // Unreadable input falls back to the last value; the field shows what was kept.
+            var neu = int.TryParse(feld.Text.Trim(), System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out var n) ? Math.Clamp(n, min, max) : wert;
+            feld.Text = neu.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (_likeWirdGesetzt || neu == wert) return;
+            wert = neu;
+            setzen(neu);
+            GeaendertJetzt();
+        };
+        return feld;
+    }
+
+    /// <summary>Wie <see cref="Zeile(Grid, string, UIElement)"/>, gibt aber Beschriftung und Feld
+    /// zurück, damit die ganze Zeile ein- und ausgeblendet werden kann.</summary>
+    private UIElement[] ZeileGeben(Grid g, string name, UIElement feld)
+    {
+        Zeile(g, name, feld);
+        // Zeile appends the label and the field as the last two children of the grid.
+        return [g.Children[g.Children.Count - 2], g.Children[g.Children.Count - 1]];
+    }
+
+    /// <summary>Eine Kopie der Like-Angaben des Elements, damit ein laufender Hinweis von späteren
+    /// Änderungen unberührt bleibt.</summary>
+    private static Likeangaben? KopieVon(Designelement el) => el.Like?.Kopie();
+
+    /// <summary>Blendet ein Element sofort ein — auf demselben Weg wie der Befehl /regie/&lt;typ&gt;
+    /// vom Stream Deck.</summary>
+    private Task ElementZeigenAsync(SzenenbefehlAnfrage anfrage) => FernbefehlAsync(anfrage.Typ);
 
     #endregion
 
@@ -520,6 +629,13 @@ public partial class MainWindow : Window
         var belegt = _globaltasten.Setzen(tasten);
         if (belegt.Count > 0)
             RegieMelden(Sprache.T("Taste belegt (ein anderes Programm hat sie): {0}", string.Join(", ", belegt)));
+    }
+
+    /// <summary>Eine globale Taste kam: die Liveszene mit dieser Taste schalten.</summary>
+    private async Task GlobaltasteAsync(string? taste)
+    {
+        if (Liveszenen().FirstOrDefault(s => string.Equals(s.Taste, taste, StringComparison.OrdinalIgnoreCase)) is { } szene)
+            await LiveszeneSchaltenAsync(szene);
     }
 
     private async Task<string> LiveszeneSchaltenAsync(Designszene s)

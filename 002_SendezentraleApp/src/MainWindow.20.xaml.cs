@@ -130,12 +130,14 @@ public partial class MainWindow : Window
         };
         // Each chat source is limited to 50 entries and the mix is also capped at 50. A source is
         // left out only when the design turns it off explicitly; a missing design keeps both.
-        daten.Chat = Chatquellen.Mischen(
-            design?.ChatTwitch == false ? null : _twitchchat?.Letzte(50),
-            design?.ChatYouTube == false ? null : _youtubechat?.Letzte(50),
-            50);
-        daten.ChatGemischt = _youtubechat != null && (design?.ChatYouTube ?? true) && (design?.ChatTwitch ?? true);
-        return daten;
+        return daten with
+        {
+            Chat = Chatquellen.Mischen(
+                design?.ChatTwitch == false ? null : _twitchchat?.Letzte(50),
+                design?.ChatYouTube == false ? null : _youtubechat?.Letzte(50),
+                50),
+            ChatGemischt = _youtubechat != null && (design?.ChatYouTube ?? true) && (design?.ChatTwitch ?? true),
+        };
     }
 
     /// <summary>Hält den Twitch-Chat auf dem eingestellten Kanal — ohne Kanal wird er beendet.</summary>

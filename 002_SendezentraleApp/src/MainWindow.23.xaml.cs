@@ -63,8 +63,8 @@ public partial class MainWindow : Window
         kopfZeile.Children.Add(PlanKnopf(nachgezogen ? "Nachziehen" : "Alle eintragen", () => SerieEintragenAsync(gewaehlteSerie),
             "Alle Läufe als Termine in «02 Plan» — auf einmal, unabhängig vom Wochenplan", !nachgezogen));
         kopfZeile.Children.Add(PlanKnopf("Bearbeiten …", () => SerieBearbeiten(gewaehlteSerie), null));
-        kopfZeile.Children.Add(PlanKnopf("Wertung …", () => WertungOeffnen(gewaehlteSerie), "Tabellen je Klasse und gesamt, Fahrer und Team"));
-        kopfZeile.Children.Add(PlanKnopf("Kanalseite …", () => SerieKanalseiteAsync(gewaehlteSerie), "Die Playlist der Serie als Regal auf die YouTube-Kanalseite"));
+        kopfZeile.Children.Add(PlanKnopf("Wertung …", () => WertungZeigen(gewaehlteSerie), "Tabellen je Klasse und gesamt, Fahrer und Team"));
+        kopfZeile.Children.Add(PlanKnopf("Kanalseite …", () => SerienRegalAsync(gewaehlteSerie), "Die Playlist der Serie als Regal auf die YouTube-Kanalseite"));
         kopfZeile.Children.Add(PlanKnopf(gewaehlteSerie.Abgeschlossen ? "Wieder öffnen" : "Abschliessen",
             () => { gewaehlteSerie.Abgeschlossen = !gewaehlteSerie.Abgeschlossen; PlanungSpeichern(); PlanAnsichtAuffrischen(); }));
         kopfZeile.Children.Add(PlanKnopf("Löschen …", () => SerieLoeschen(gewaehlteSerie)));
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             System.Windows.Controls.Button ergebnis = new() { Content = "Ergebnis …", Padding = new Thickness(10, 2, 10, 2), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, ToolTip = "Ergebnis einlesen (LMU-Ergebnisdatei), prüfen und bestätigen" };
             // The lambda captures this iteration's run, so each button opens the result for its
             // own row.
-            ergebnis.Click += (_, _) => ErgebnisEinlesenAsync(gewaehlteSerie, l);
+            ergebnis.Click += (_, _) => ErgebnisBearbeitenAsync(gewaehlteSerie, l);
             Grid.SetColumn(ergebnis, 6); zeile.Children.Add(ergebnis);
             laeufe.Children.Add(new Border { Child = zeile, BorderBrush = Pinsel("LineBrush"), BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(0, 3, 0, 3) });
         }

@@ -47,13 +47,13 @@ public partial class MainWindow : Window
             text.Children.Add(PlanText((start.Einmalig ? PlanZeit(start.Von, "ddd dd.MM.yyyy", "ddd M/d/yyyy")
                     : $"{start.Von:dd.MM.yyyy} – {start.Bis:dd.MM.yyyy}")
                 + (start.Grund.Trim().Length > 0 ? " · " + start.Grund.Trim() : string.Empty),
-                size: 13, gedaempft: start.Bis < heute, hervorheben: true));
+                groesse: 13, leise: start.Bis < heute, fett: true));
             text.Children.Add(PlanText(string.Join(" · ",
                 new[] { Sprache.T("zurück am {0}", PlanZeit(start.Rueckkehr, "ddd dd.MM.", "ddd M/d")),
                         start.TwitchUrlaub ? Sprache.T("Twitch-Urlaub") : null,
                         start.Webseite ? Sprache.T("Webseite") : null,
                         start.AuchSerien ? Sprache.T("auch Serien") : null }
-                    .Where(t => t != null)), size: 11));
+                    .Where(t => t != null)), groesse: 11));
             grid.Children.Add(text);
             var loeschen = new Button { Content = "Löschen", VerticalAlignment = VerticalAlignment.Top, Padding = new Thickness(10, 2, 10, 2) };
             // Handled stops the click from also reaching the block's own click, which would open
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             liste.Children.Add(PlanBlock(grid, Pinsel("MutedBrush"), 1, true, () => PauseBearbeiten(start)));
         }
         if (Planung.Pausen.Count == 0)
-            liste.Children.Add(PlanText("Keine Pause geplant.", size: 13));
+            liste.Children.Add(PlanText("Keine Pause geplant.", groesse: 13));
         aussen.Children.Add(new ScrollViewer { Content = liste, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         return aussen;
     }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         foreach (var termin in ergebnis.Weg)
         {
             _datenbank.StreamLoeschen(termin.Kennung);
-            await TerminDraussenLoeschenAsync(termin);
+            await AusZeitplaenenEntfernenAsync(termin);
         }
 
         PlanungSpeichern();

@@ -150,6 +150,21 @@ public partial class MainWindow : Window
         return angefasst;
     }
 
+    /// <summary>Ob der Stil der gesuchte ist: gleicher Name, Gross- und Kleinschreibung egal.</summary>
+    private static bool StilPasst(Stil s, string name)
+        => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Merkt eine Videoquelle (Szene, Rolle, Video, Schleife, Schlussbild) für jede Szene des
+    /// Designs mit der Szenenrolle vor; eine Rolle ohne Szene merkt nichts vor.
+    /// </summary>
+    private static void VideoquelleVormerken(List<(string, string, string, bool, string)> plan, Overlaydesign design,
+        string szenenrolle, string rolle, string video, bool schleife, string bild)
+    {
+        foreach (string szene in Szenenauskunft.AlleFuerRolle(design, szenenrolle))
+            plan.Add((szene, rolle, video, schleife, bild));
+    }
+
     /// <summary>
     /// A music file is laid into every scene whose role matches. "start" music covers both the
     /// "bild" and "start" roles, and Distinct keeps a scene from being handled twice.

@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 
         Func<string>? get = null;
         Action<string>? set = null;
-        Func<Task<string>>? serie = null;
+        Func<Task<string?>>? serie = null;
         string art;
         if (t.Herkunft == "wochenplan")
         {
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         set = pfad => s.Value.Item1.Folgebild = pfad;
         serie = () => s.Value.Item1.Rezept.Trim().Length > 0
             ? JimengClient.BildErzeugenNachRezeptAsync(s.Value.Item1.Rezept)
-            : Task.FromResult(s.Value.Item2.Strecke.Trim());
+            : SerienbildErzeugenAsync(s.Value.Item1, s.Value.Item2, t);
         }
         // Appointments set to "ki" are left alone here and report false, like those without any
         // picture source.
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         // The freshly stored copy of the appointment is preferred over the passed object, so a
         // picture already set there is never overwritten; only when no stored match exists is the
         // passed object itself updated.
-        Streamtermin ziel = _datenbank.Streams().FirstOrDefault(x => Gleich(x, t)) ?? t;
+        Streamtermin ziel = _datenbank.Streams().FirstOrDefault(x => x.Kennung == t.Kennung) ?? t;
         if (ziel.HatBild) return true;
         ziel.Bild = pfadNeu;
         _datenbank.StreamSpeichern(ziel);
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
                 // The picture is first prepared into the "vorschaubilder" storage location and
                 // that prepared file is uploaded.
                 string bild = Sendezentrale.YouTube.Vorschaubild.FuerYouTube(t.Bild, Sendezentrale.Storage.Ablage.Datei("vorschaubilder"));
-                await Task.Run(() => youtube.VorschaubildSetzenAsync(t, bild));
+                await Task.Run(() => youtube.VorschaubildSetzenAsync(youtube.Kennung(t), bild));
                 RegieMelden(Sprache.T("YouTube: Vorschaubild für «{0}» gesetzt.", t.Titel));
             }
             catch (Exception ex)

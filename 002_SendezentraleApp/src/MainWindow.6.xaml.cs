@@ -14,6 +14,13 @@ namespace Sendezentrale.App;
 
 public partial class MainWindow : Window
 {
+    /// <summary>Die Spielzone des Designs, wie die Bühne sie zeigt: in die Leinwand gebracht; ohne
+    /// Zone oder bei einer, die die ganze Leinwand füllt, null.</summary>
+    private static Zone? BuehnenSpielzone(Overlaydesign d) => Sammlungsbau.Spielzone(d);
+
+    /// <summary>Der Name eines Elements in Meldungen: sein Name, sonst Datei, Text oder Art.</summary>
+    private static string Elementname(Designelement el) => el.Anzeigename;
+
     /// <summary>Zeichnet die Spielzone als Randlinie und deckt den Hintergrund ausserhalb mit der
     /// Modellfarbe zu, wenn die Zone das verlangt.</summary>
     private void ZoneZeichnen(Overlaydesign d)

@@ -30,7 +30,7 @@ public partial class MainWindow
     var quelle = Kamerabild.QuelleVon(el, _einstellungen.KameraQuelle);
 
     var namen = new List<string>();
-    try { if (!OhneGeraete) namen.AddRange(await WindowskamerasLesenAsync()); }
+    try { if (!OhneGeraete) namen.AddRange(await AufnahmegeraeteListeAsync()); }
     catch (System.Exception e) { RegieMelden(T("Kameras von Windows lesen: {0}", e.Message)); }
     // OBS is asked only when Windows gave no names. That covers a failed read, an empty result and
     // runs without devices, and only if the element has a source. OBS's default entry is skipped,
@@ -224,7 +224,7 @@ public partial class MainWindow
     IReadOnlyList<string> aufgenommen;
     try
     {
-      var gelesen = await WindowskamerasLesenAsync();
+      var gelesen = await AufnahmegeraeteListeAsync();
       _windowskameras = Windowskameras.Ordnen(gelesen);
     }
     catch (System.Exception ex)
@@ -275,7 +275,7 @@ public partial class MainWindow
     // Format: eine der eingebauten Grössen oder eine eigene Eingabe.
     var formatwahl = new ComboBox
     {
-      IsEditable = true, Margin = new Thickness(6, 0, 0, 0),
+      IsEditable = true, Margin = new Thickness(6, 0, 0, 0), Tag = platz,
       ItemsSource = Kamera.Formate.Select(o => o.Anzeige).ToList(),
       Text = kamera.Formattext,
       ToolTip = "Was diese Kamera liefert — Breite×Höhe. Ist OBS verbunden, gilt eine neue Grösse dort sofort; beim «Erstellen» wird sie in OBS eingestellt."
@@ -323,6 +323,62 @@ public partial class MainWindow
     grid.Children.Add(schild);
     grid.Children.Add(knoepfe);
     return grid;
+  }
+
+  /// Das Namensfeld einer Kamerazeile verlassen: die Kamera umbenennen — in
+  /// der Liste, in den Designs und in OBS.
+  private void KameraNameFeld_LostFocus(object sender, RoutedEventArgs e)
+  {
+    if (sender is not TextBox feld || feld.Tag is not int platz || platz >= _einstellungen.Kameras.Count) return;
+    var kamera = _einstellungen.Kameras[platz];
+    var neu = (feld.Text ?? string.Empty).Trim();
+    // Empty input or an unchanged name restores the field text and does nothing else.
+    if (neu.Length == 0 || neu == kamera.Name) { feld.Text = kamera.Name; return; }
+    // Names must be unique ignoring case and surrounding spaces; the camera being renamed is
+    // excluded so changing only its case is allowed.
+    if (_einstellungen.Kameras.Any(k => k != kamera && string.Equals(k.Name.Trim(), neu, System.StringComparison.OrdinalIgnoreCase)))
+    {
+      Melden(T("«{0}» steht schon in der Liste.", neu));
+      feld.Text = kamera.Name;
+      return;
+    }
+    var alt = kamera.Name;
+    kamera.Name = neu;
+    // References are updated before saving, and OBS receives both names so it can rename the
+    // existing source instead of creating one.
+    KameraUmbenannt(alt, neu);
+    KameraMerken();
+    _ = KameraInObsAsync(neu, alt, false);
+  }
+
+  private void KameraFormat_LostFocus(object sender, RoutedEventArgs e)
+  {
+    if (sender is ComboBox format) KameraFormatSetzen(format, null);
+  }
+
+  private void KameraFormat_Gewaehlt(object sender, SelectionChangedEventArgs e)
+  {
+    // A selection change passes the selected item because the combo's Text is not yet updated at
+    // that point.
+    if (sender is ComboBox format) KameraFormatSetzen(format, format.SelectedItem as string);
+  }
+
+  /// Das Format einer Kamerazeile übernehmen — gespeichert und, wenn es sich
+  /// ändert, in OBS eingestellt.
+  private void KameraFormatSetzen(ComboBox format, string? gewaehlt)
+  {
+    if (format.Tag is not int platz || platz >= _einstellungen.Kameras.Count) return;
+    var kamera = _einstellungen.Kameras[platz];
+    // Only the text before a parenthesis is taken as the format, so "1920x1080 (16:9)" yields
+    // "1920x1080".
+    var fmt = (gewaehlt ?? format.Text ?? string.Empty).Trim().Split('(')[0].Trim();
+    var akt = kamera.Formattext;
+    kamera.FormatSetzen(fmt);
+    // When the camera's format text does not change, the field is reset to the current text and
+    // neither saving nor OBS is triggered.
+    if (kamera.Formattext == akt) { format.Text = akt; return; }
+    KameraMerken();
+    _ = KameraInObsAsync(kamera.Name, null, true);
   }
 
   /// Nach jeder Änderung: nachziehen, sichern, nachzählen, zeigen.

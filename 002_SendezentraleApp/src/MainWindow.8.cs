@@ -253,7 +253,7 @@ public partial class MainWindow
         {
             // The view is refreshed after entering, so the «zuletzt eingetragen» time in this tile
             // updates.
-            await PlanEintragenAsync(parent: this);
+            await PlanEintragenAsync(vonHand: true);
             PlanAnsichtAuffrischen();
         }));
 

@@ -68,8 +68,8 @@ public partial class MainWindow
 		// Checked and Unchecked each report the new state; during filling the code sets IsChecked,
 		// which raises them too.
 		_qSpuren = new CheckBox { Content = "Spuren je Quelle", Margin = new Thickness(0, 6, 0, 0), ToolTip = T("Mikrofon, Spiel und Discord zusätzlich auf Spur {0}–{1} — zum Nachregeln beim Schneiden. Der fertige Mix bleibt die erste Spur; nur die nimmt YouTube. Die Spuren werden beim nächsten Aufbau der Sammlung gesetzt.", 3, 5) };
-		_qSpuren.Checked += (_, _) => QualitaetSpurenGeaendert(true);
-		_qSpuren.Unchecked += (_, _) => QualitaetSpurenGeaendert(false);
+		_qSpuren.Checked += (_, _) => SpurenJeQuelleSetzen(true);
+		_qSpuren.Unchecked += (_, _) => SpurenJeQuelleSetzen(false);
 		a.Children.Add(_qSpuren);
 		_qAufnahmeStand = Standzeile(a);
 
@@ -111,6 +111,39 @@ public partial class MainWindow
 		}
 		marke.MouseLeftButtonUp += (_, _) => QualitaetVorschlagUebernehmen(q);
 		return q;
+	}
+
+	/// <summary>Eine Wahl in einem der Felder: was in den Feldern steht, geht in die Qualität und wird gesichert.</summary>
+	private void QualitaetFeldGeaendert()
+	{
+		// Filling the boxes raises SelectionChanged too; those changes are not the user's.
+		if (_qualitaetFuellt) return;
+		bool geaendert = false;
+		foreach (Qfeld q in _qfelder)
+		{
+			if (q.Feld.SelectedItem is not ComboBoxItem { Tag: string wert } || wert == q.Lesen(Wahl)) continue;
+			q.Schreiben(Wahl, wert);
+			geaendert = true;
+		}
+		if (geaendert) QualitaetMerken();
+	}
+
+	/// <summary>Eine eingetippte Bitrate übernehmen — nur die Ziffern zählen, 0 oder nichts bleibt beim alten Wert.</summary>
+	private void Bildbitrate_setzen(Qfeld q, string text)
+	{
+		if (_qualitaetFuellt) return;
+		int zahl = Zahl(text);
+		if (zahl <= 0 || Zahltext(zahl) == q.Lesen(Wahl)) return;
+		q.Schreiben(Wahl, Zahltext(zahl));
+		QualitaetMerken();
+	}
+
+	/// <summary>Ein Klick auf die Marke ↺ setzt den Vorschlag in das Feld.</summary>
+	private void QualitaetVorschlagUebernehmen(Qfeld q)
+	{
+		if (q.Vorschlag?.Invoke(QualitaetVorschlagJetzt()) is not { } soll || soll == q.Lesen(Wahl)) return;
+		q.Schreiben(Wahl, soll);
+		QualitaetMerken();
 	}
 
 	private TextBlock Spaltenkopf(string text) => new()
@@ -199,7 +232,7 @@ public partial class MainWindow
 				}
 			}
 			QualitaetLeinwandWahl.Items.Clear();
-			Bildformat? bezug = Leinwandbezug().Fachwerk;
+			Bildformat? bezug = Leinwandbezug().Aufloesung;
 			// With a reference layout, the suggestion derives from it. Otherwise a canvas is
 			// suggested only when the current one is not 16:9.
 			Bildformat? empfohlen = bezug is Bildformat b ? Breitbild.LeinwandVorschlag(b) : (Breitbild.IstSechzehnNeuntel(Leinwand) ? null : Breitbild.LeinwandVorschlag(Leinwand));

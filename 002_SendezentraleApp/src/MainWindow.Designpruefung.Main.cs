@@ -1,4 +1,5 @@
 using System.Windows;
+using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.App;
 
@@ -38,12 +39,12 @@ public partial class MainWindow
                     Melden(Sprache.T("Szenensammlung «{0}» für «{1}» …", r.Sammlung, d.Name));
                     // The target collection is derived from the design and the prefix again here,
                     // not taken from r.Sammlung.
-                    await SammlungAufbauenAsync(d, Sendezentrale.Einrichtung.Sammlungspflicht.Sollsammlung(d, Sammlungsvorsilbe), neu: false, stumm: true);
+                    await SammlungAufbauenAsync(d, Sendezentrale.Einrichtung.Sammlungspflicht.Sollsammlung(d, Sammlungsvorsilbe), dazu: false, speichern: false);
                 }
                 catch (Exception ex) { RegieMelden("«" + d.Name + "»: " + ex.Message); }
             }
             // OBS is put back on the collection of the current appointment after all the rebuilds.
-            await ObsFolgtTerminAsync(nurBeimSender: true);
+            await ObsFolgtTerminAsync(erzwingen: true);
         }
         catch (Exception ex) { Fehler("Sammlungen neu erstellen", ex); }
         finally
@@ -113,7 +114,7 @@ public partial class MainWindow
         // Each design's dash state is stored on its own, so one failure does not stop the others.
         foreach (var d in _overlays) try
         {
-            if (Overlay.Designpruefung.DashstandUebernehmen(d, DashlayoutLesen)) OverlayDesignSpeichern(d);
+            if (Overlay.Designpruefung.DashstandUebernehmen(d, DashlayoutLesen, false)) OverlayDesignSpeichern(d);
         }
         catch (Exception ex) { Melden(Sprache.T("SimDash-Stand nicht gemerkt: {0}", ex.Message)); }
         Overlay.Overlayablage.Programmfassung = Eigene;

@@ -131,6 +131,40 @@ public partial class MainWindow
             };
         }
         Zeile(grid, "X Y B H", felder);
+
+        // Der Entwurf aus den vier Feldern: je Feld die eingetippte Zahl, ohne lesbare Zahl null.
+        double?[] EntwurfsBauFuer() => textfelder
+            .Select(f => double.TryParse(f.Text.Trim(), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.CurrentCulture, out var w) ? w : (double?)null)
+            .ToArray();
+
+        // Die Zielwerte: ein Feld, das noch den angezeigten (gerundeten) Wert trägt oder keine Zahl,
+        // behält die genaue Geometrie des Elements — nur was eingetippt wurde, gilt.
+        void ZielWerte(double?[] entwurf, Designelement element, double[] gezeigt,
+                       out double x, out double y, out double b, out double h)
+        {
+            var genau = Layoutrechner.RechteckVon(d, element, BuehnenSzeneOderNull()) ?? rechteck;
+            double Wert(int i, double sonst) => entwurf[i] is { } w && w != gezeigt[i] ? w : sonst;
+            x = Wert(0, genau.X);
+            y = Wert(1, genau.Y);
+            b = Wert(2, genau.Breite);
+            h = Wert(3, genau.Hoehe);
+        }
+
+        // Legt das Element mit diesen Werten frei ins Layout, speichert und zeichnet die Bühne neu.
+        // Stimmen sie mit der Lage überein, bleibt alles, wie es ist — ein blosses Verlassen des
+        // Feldes löst das Element nicht aus seiner Zone.
+        void FreiUebernehmenEntwurf(double x, double y, double b, double h)
+        {
+            var neu = new Rechteck(x, y, b, h);
+            if (Layoutrechner.RechteckVon(d, el, BuehnenSzeneOderNull()) == neu) return;
+            Layoutrechner.FreiLegen(el, l, neu);
+            // When the game element moves, the game zone of the design follows it.
+            if (el.Typ == "spiel")
+                Layoutrechner.SpielzoneNachziehen(d);
+            OverlayDesignSpeichern(d);
+            BuehneZeigen();
+        }
     }
 
     /// <summary>Startet den Takt, der die Chatbox öffnet, schließt und füllt.</summary>

@@ -58,7 +58,7 @@ public partial class MainWindow
                 KdStandZeigen("Texterkennung von Windows fehlt — Windows-Einstellungen → Sprache → Sprachoptionen → Texterkennung (OCR) hinzufügen, dann neu starten.");
                 return;
             }
-            var takt = Highlightplan.Takte.FirstOrDefault(o => (int)o.Wert == plan.Takt)?.Anzeige;
+            var takt = Highlightplan.Takte.FirstOrDefault(o => o.Wert == plan.Takt.ToString(System.Globalization.CultureInfo.InvariantCulture))?.Anzeige;
             var taktText = takt is not null ? Sprache.T(takt) : Sprache.T("alle {0} Sekunden", plan.Takt);
             var namen = leseplan.Namen(Sprache.T);
             var bereiche = leseplan.Lesebereiche(feedWissen?.Feedzone).Count;
@@ -81,7 +81,7 @@ public partial class MainWindow
             var fortschritt = new Progress<Feedsuche.Fortschritt>(f =>
             {
                 KdStandZeigen(Sprache.T("Liest den Feed … {0} von {1} — {2} Ereignisse", f.Sekunde, f.Dauer, f.Momente));
-                KdFortschrittZeigen(f.Sekunde, f.Dauer, f.Bilder, Sprache.T("{0} Ereignisse", f.Momente));
+                KdFortschrittZeigen(f.Sekunde, f.Dauer, true, Sprache.T("{0} Ereignisse", f.Momente));
             });
             // Ein unterbrochener Lauf liest ab seinem gemerkten Stand weiter.
             var frueher = KdLesestand.Laden(aufnahme, "feed");

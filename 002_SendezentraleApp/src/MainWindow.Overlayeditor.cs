@@ -155,7 +155,7 @@ public partial class MainWindow
             // design is shown again.
             EbenenListe.ItemsSource = null;
             // The list shows the layers in reverse, so the top row is the front-most layer.
-            EbenenListe.ItemsSource = d.Ebenen.Reverse().ToList(); // oben = vorn
+            EbenenListe.ItemsSource = Enumerable.Reverse(d.Ebenen).ToList(); // oben = vorn
             // The earlier choice is restored only if that layer still belongs to the design.
             if (gewaehlt != null && d.Ebenen.Contains(gewaehlt))
             {
@@ -407,12 +407,25 @@ public partial class MainWindow
         // Bildaufbau auslöst.
         if (e is TextChangedEventArgs || e is RoutedPropertyChangedEventArgs<double>)
         {
-            SpaeterAusfuehren(ebene, EbeneZeigenUndSpeichern);
+            SpaeterAusfuehren(ebene, () => EbeneZeigenUndSpeichern(d, ebene));
         }
         else
         {
             ElementJetztSpeichern();
-            EbeneZeigenUndSpeichern();
+            EbeneZeigenUndSpeichern(d, ebene);
         }
+    }
+
+    /// <summary>
+    /// Schreibt die bearbeitete Ebene in ihr Element — die an- oder abgewählten Zustände samt ihren
+    /// Szenen —, speichert das Design und zeichnet Liste, Bühne und Stand neu.
+    /// </summary>
+    private void EbeneZeigenUndSpeichern(Overlaydesign d, Ebene ebene)
+    {
+        Designmodellumzug.InsElement(d, ebene, _ebeneGeaendert);
+        OverlayDesignSpeichern(d);
+        EbenenListe.Items.Refresh();
+        BuehneZeigen();
+        DesignStandZeigen();
     }
 }

@@ -174,9 +174,9 @@ public partial class MainWindow
                 if (Planung.TwitchSerien.Count > 0)
                 {
                     // Old recurring segments are removed first, so the vacation sync below works
-                    // on a schedule without them. ausUebernahme is false here because the schedule
+                    // on a schedule without them. urlaubAuch is false here because the schedule
                     // itself stays on.
-                    await Twitchplanabgleich.AbbauenAsync(Planung, twitch, ausUebernahme: false);
+                    await Twitchplanabgleich.AbbauenAsync(Planung, twitch, urlaubAuch: false);
                 }
 
                 ergebnis = await Twitchplanabgleich.UrlaubAbgleichenAsync(Planung, twitch, DateTime.Now);
@@ -185,7 +185,7 @@ public partial class MainWindow
             {
                 // Der Zeitplan ist aus, aber die Anwendung hält noch einen Stand von einem früheren
                 // Twitch-Plan — den baut sie ab.
-                ergebnis = await Twitchplanabgleich.AbbauenAsync(Planung, twitch, ausUebernahme: true);
+                ergebnis = await Twitchplanabgleich.AbbauenAsync(Planung, twitch, urlaubAuch: true);
             }
 
             // null means none of the three modes applied, so there is nothing to save or report.
@@ -253,8 +253,8 @@ public partial class MainWindow
 
         Sendezentrale.Streams.Webtabelle Tabelle(Wertungstabelle t) => new(
             t.Name,
-            t.Fahrer.Select(z => Zeile(z, false)).ToList(),
-            t.Teams.Select(z => Zeile(z, true)).ToList());
+            t.Fahrer.Select(z => Webzeile(z, false)).ToList(),
+            t.Teams.Select(z => Webzeile(z, true)).ToList());
 
         var stand = Meisterschaft.Berechnen(serie, Planung);
         // The overall table is passed separately. All other tables go into the list, so it never

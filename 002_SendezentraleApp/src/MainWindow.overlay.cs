@@ -260,12 +260,12 @@ public partial class MainWindow
 
         foreach (var art in Bausteine)
         {
-            if (!BausteinSichtbar(d, art.kennung))
+            if (!BausteinSichtbar(d, art.Kennung))
                 continue;
-            var (w, h) = (art.breite, art.hoehe);
-            string inhalt = art.inhalt;
+            var (w, h) = (art.Breite, art.Hoehe);
+            string inhalt = art.Text;
             // Auf der Bühne genau die Tafel, die im Fernsehen steht.
-            if (art.kennung == "kamera")
+            if (art.Kennung == "kamera")
             {
                 // Camera, advertising, chat, card and like/subscribe sizes are halved for the
                 // stage, so the stage works at half the broadcast size. For example, a 1920 x 1080
@@ -273,35 +273,35 @@ public partial class MainWindow
                 var (rb, rh) = d.Hintergrund.Kamerarahmen();
                 (w, h) = (rb / 2.0, rh / 2.0);   // die Tafel im Fernsehen, an der gezogen wird
             }
-            if (art.kennung == "werbung")
+            if (art.Kennung == "werbung")
             {
                 var (_, _, wb, wh) = d.WerbungMasse();
                 (w, h) = (wb / 2.0, wh / 2.0);
             }
-            if (art.kennung == "chat")
+            if (art.Kennung == "chat")
             {
                 var (cb, ch) = d.ChatMasse();
                 (w, h) = (cb / 2.0, ch / 2.0);
             }
-            if (art.kennung == "ticker")
+            if (art.Kennung == "ticker")
             {
                 // Auf der Bühne so breit und hoch wie im Fernsehen — mit der
                 // Szene aus dem Baukasten darf auch die Größe je Szene sein.
                 var (ex, ey) = Overlay.Elementlage.Laufbandmass(SzenenElement(d, "laufband", null) ?? Overlay.Elementlage.Element(d, "laufband", null));
                 (w, h) = (ex * BuehneX, ey * BuehneY);
             }
-            if (art.kennung == "titelleiste")
+            if (art.Kennung == "titelleiste")
             {
                 // Auf der Bühne so lang und so hoch, wie sie im Fernsehen stehen
                 // wird.
                 var (ex, ey) = Overlay.Elementlage.Titelleistemass(SzenenElement(d, "titelleiste", null) ?? Overlay.Elementlage.Element(d, "titelleiste", null), d);
                 (w, h) = (ex * BuehneX, ey * BuehneY);
             }
-            if (art.kennung is "pausenkarte" or "endkarte")
+            if (art.Kennung is "pausenkarte" or "endkarte")
             {
                 // Karten wechseln ihre Maße mit dem Text — die Buehne zeigt sie
                 // genau so.
-                string text = art.kennung == "pausenkarte" ? d.PausenText : d.EndText;
+                string text = art.Kennung == "pausenkarte" ? d.PausenText : d.EndText;
                 var (kb, kh) = d.Kartenmasse(text);
                 (w, h) = (kb / 2.0, kh / 2.0);
                 // Card text is used as tile content only when it is not blank, and it is trimmed.
@@ -309,7 +309,7 @@ public partial class MainWindow
                 if (text.Trim().Length > 0)
                     inhalt = text.Trim();
             }
-            if (art.kennung == "likeabo")
+            if (art.Kennung == "likeabo")
             {
                 // Bühne wie Fernsehen.
                 var element = SzenenElement(d, "likeabo", null) ?? Overlay.Elementlage.Element(d, "likeabo", null);   // Baukasten-Felder
@@ -322,30 +322,30 @@ public partial class MainWindow
                     inhalt = (Overlay.Likeabo.SymboleVon(element.Like ?? new Overlay.Likeangaben()).Count > 0 ? "👍 " : string.Empty) + Liketext(element);
                 }
             }
-            Border block = Bausteinkachel(d, art.kennung, inhalt, w, h);
-            MitBausteinrahmen(block, d, art.kennung);
+            Border block = Bausteinkachel(d, art.Kennung, inhalt, w, h);
+            MitBausteinrahmen(block, d, art.Kennung);
             // Die Deckkraft legt das Feld der geöffneten Szene fest, sofern sie es kennt.
-            var (elTyp, elName) = BausteinElement(art.kennung);
+            var (elTyp, elName) = BausteinElement(art.Kennung);
             var szenenElement = SzenenElement(d, elTyp, elName);
             if (szenenElement is not null)
                 block.Opacity = 0.96 * szenenElement.Deckkraft;
             BuehneBausteine.Children.Add(block);
-            KachelStellen(block, LageVon(d, art.kennung), Buehnenrand(art.kennung));
+            KachelStellen(block, LageVon(d, art.Kennung), Buehnenrand(art.Kennung));
 
             // Weitere Vorkommen von Kamera und Logo auf der Bühne mitmalen.
-            if (art.kennung is "kamera" or "logo")
+            if (art.Kennung is "kamera" or "logo")
             foreach (
                 var weiteres in BuehnenElemente(d)
                     .Where(x => !x.IstEbene && x.Typ == elTyp)
                     .Skip(1))
             {
-                var kopie = Bausteinkachel(d, art.kennung, inhalt, w, h);
+                var kopie = Bausteinkachel(d, art.Kennung, inhalt, w, h);
                 kopie.Tag = WeiteresTag + weiteres.Kennung;
                 kopie.Opacity = 0.96 * weiteres.Deckkraft;
-                MitBausteinrahmen(kopie, d, art.kennung);
+                MitBausteinrahmen(kopie, d, art.Kennung);
                 BuehneBausteine.Children.Add(kopie);
                 // An extra occurrence without its own position is placed where the main tile is.
-                KachelStellen(kopie, weiteres.Lage ?? LageVon(d, art.kennung), Buehnenrand(art.kennung));
+                KachelStellen(kopie, weiteres.Lage ?? LageVon(d, art.Kennung), Buehnenrand(art.Kennung));
             }
         }
         // Layers are drawn in two passes, once before and once after the building blocks, so that
@@ -357,6 +357,52 @@ public partial class MainWindow
         // place in the element order.
         BuehneStapeln(d);
         AuswahlHervorheben();
+    }
+
+    /// <summary>
+    /// Die Trennlinien des Layouts der Bühnenszene: die Teilungen des Zonenbaums und die Grenzen
+    /// der aufgeteilten Zonen. Jede Linie lässt sich ziehen — ein Druck darauf legt sie mit
+    /// ihrem Strich in <c>_linieZug</c>.
+    /// </summary>
+    private void LayoutZeichnen(Overlaydesign d)
+    {
+        if (BuehnenLayout(d) is not { } layout)
+            return;
+        var akzent = Pinsel(d.Akzent, "#8B7CF6");
+        var linien = Layoutrechner.Linien(layout)
+            .Concat(Layoutrechner.Teillinien(d, layout, _buehnenSzene));
+        foreach (var linie in linien)
+        {
+            // A 7-point strip so the mouse can catch it; the visible line is its middle.
+            var strich = new Border
+            {
+                Tag = linie,
+                Width = linie.Senkrecht ? 7 : linie.Bereich.Breite * BuehneX,
+                Height = linie.Senkrecht ? linie.Bereich.Hoehe * BuehneY : 7,
+                Background = System.Windows.Media.Brushes.Transparent,
+                Cursor = linie.Senkrecht ? System.Windows.Input.Cursors.SizeWE : System.Windows.Input.Cursors.SizeNS,
+                ToolTip = linie.Knoten is null
+                    ? Sprachen.Sprache.T("Grenze in «{0}» — ziehen teilt die Zone anders auf", Sprachen.Sprache.T(linie.Zone))
+                    : "Trennlinie — ziehen ändert die Grösse der Zonen",
+                Child = new Border
+                {
+                    Background = akzent, Opacity = 0.7, IsHitTestVisible = false,
+                    Width = linie.Senkrecht ? 1.5 : double.NaN,
+                    Height = linie.Senkrecht ? double.NaN : 1.5,
+                },
+            };
+            Canvas.SetLeft(strich, linie.Senkrecht ? linie.Lage * BuehneX - 3.5 : linie.Bereich.X * BuehneX);
+            Canvas.SetTop(strich, linie.Senkrecht ? linie.Bereich.Y * BuehneY : linie.Lage * BuehneY - 3.5);
+            // 1400 keeps the lines above the tiles and below the guides (1500).
+            Panel.SetZIndex(strich, 1400);
+            strich.MouseLeftButtonDown += (_, e) =>
+            {
+                _linieZug = (linie, strich);
+                strich.CaptureMouse();
+                e.Handled = true;
+            };
+            BuehneBausteine.Children.Add(strich);
+        }
     }
 
     /// <summary>

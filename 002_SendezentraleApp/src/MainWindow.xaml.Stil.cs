@@ -132,7 +132,7 @@ public partial class MainWindow
 
 		// The source is left out both by reference and by name, ignoring case, so a same-named
 		// copy is not overwritten.
-		List<Streamstil> ziele = AlleStile.Where(s => !ReferenceEquals(s, quelle) && !String.Equals(s.Name, quelle.Name, StringComparison.OrdinalIgnoreCase)).ToList();
+		List<Stil> ziele = AlleStile.Where(s => !ReferenceEquals(s, quelle) && !String.Equals(s.Name, quelle.Name, StringComparison.OrdinalIgnoreCase)).ToList();
 
 		if (ziele.Count == 0)
 		{
@@ -150,7 +150,7 @@ public partial class MainWindow
 			return;
 		}
 
-		foreach (Streamstil ziel in ziele)
+		foreach (Stil ziel in ziele)
 		{
 			ziel.Startmusik = quelle.Startmusik;
 

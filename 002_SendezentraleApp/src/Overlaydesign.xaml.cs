@@ -445,7 +445,7 @@ public partial class MainWindow
             item.Click += (_, _) => tu();
             menue.Items.Add(item);
         }
-        Punkt("Bearbeiten …", async () => await SpontanNeuAsync(k));
+        Punkt("Bearbeiten …", async () => await SpontanBearbeitenAsync(k));
         Punkt("Umbenennen …", async () =>
         {
             string? neu = await Eingabefenster.FragenAsync(Sprache.T("So heisst der Knopf"), "", this, Sprache.T("Umbenennen"),
@@ -473,6 +473,11 @@ public partial class MainWindow
         });
         return menue;
     }
+
+    /// <summary>Fragt nach, ehe etwas wegfällt: die Frage, darunter die Erklärung; «Ja» gilt.</summary>
+    private Task<bool> Entscheidung(string frage, string erklaerung, string titel)
+        => Task.FromResult(MessageBox.Show(this, frage + "\n\n" + erklaerung, titel,
+            MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes);
 
     private void SpontanSpeichern()
     {

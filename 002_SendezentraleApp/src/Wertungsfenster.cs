@@ -154,8 +154,10 @@ public static class Wertungsfenster {
             // Points are worked out from the live field values, so every status, class or «zählt»
             // change is written into the rows before scoring.
             Einlesen();
-            List<Fahrerlauf> wertung =
-                Meisterschaft.Lauf(ergebnis, vorlage, lauf.Punktetabelle);
+            // Each row is scored within its own class, as the class tables will count it.
+            List<Fahrerlauf> wertung = ergebnis.Zeilen.Select(z => z.Klasse.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .SelectMany(k => Meisterschaft.Lauf(ergebnis, vorlage, lauf.Punktetabelle, k)).ToList();
             foreach ((Ergebniszeile z, _, _, _, _, _, TextBlock p) in zeilen) {
                 // Rows are matched to scored drivers by name, ignoring case. Two rows with the
                 // same name both show the first match, and a row whose name has no scored entry

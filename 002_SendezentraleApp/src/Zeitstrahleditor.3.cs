@@ -76,10 +76,10 @@ public sealed partial class Zeitstrahleditor
         // Per-round modes need rounds; with none they fall through to the even distribution.
         var gruppen = _verteilart switch
         {
-            Zeitstrahleditor.Verteilart.DerReiheNach => Shortaufteilung.DerReiheNach(einheiten, hoechstens),
-            Zeitstrahleditor.Verteilart.JeRunde when _runden.Count > 0
+            Verteilart.DerReiheNach => Shortaufteilung.DerReiheNach(einheiten, hoechstens),
+            Verteilart.JeRunde when _runden.Count > 0
                 => Shortaufteilung.JeRunde(einheiten, _runden, hoechstens),
-            Zeitstrahleditor.Verteilart.JeRundeGleichmaessig when _runden.Count > 0
+            Verteilart.JeRundeGleich when _runden.Count > 0
                 => Shortaufteilung.JeRunde(einheiten, _runden, hoechstens, gleichmaessig: true),
             _ => Shortaufteilung.Gleichmaessig(einheiten, hoechstens),
         };
@@ -125,7 +125,7 @@ public sealed partial class Zeitstrahleditor
         var verwendet = alle.Where(m => m.ShortNummer != -1).ToList();
 
         // Nachziehen nur, wo von Hand verteilt wird: die anderen Arten verteilen die Shorts jedes Mal neu.
-        var verteilt = _verteilart == Zeitstrahleditor.Verteilart.VonHand
+        var verteilt = _verteilart == Verteilart.VonHand
             ? Shortaufteilung.Nachziehen(verwendet, p, hoechstens)
             : NachArtVerteilen(verwendet, p, hoechstens);
         if (verteilt)
@@ -137,7 +137,7 @@ public sealed partial class Zeitstrahleditor
 
         // Only hand distribution hands the stored count to Gruppen; the other modes pass 0. The
         // count is then taken from what Gruppen returns.
-        var gruppen = Shortaufteilung.Gruppen(Schnittplan.Einheiten(verwendet, p), (_verteilart == Zeitstrahleditor.Verteilart.VonHand) ? _shortAnzahl : 0);
+        var gruppen = Shortaufteilung.Gruppen(Schnittplan.Einheiten(verwendet, p), (_verteilart == Verteilart.VonHand) ? _shortAnzahl : 0);
         _shortAnzahl = gruppen.Count;
 
         int? zuletztGruppiertInRunde = null;
@@ -320,7 +320,7 @@ public sealed partial class Zeitstrahleditor
             {
                 // Removal must switch to hand distribution first; any other mode would
                 // redistribute on the redraw and the removed short would come back.
-                _verteilart = Zeitstrahleditor.Verteilart.VonHand;             // eine Spalte fällt weg — sonst verteilt die Art neu, und das angehakte Short ist wieder da
+                _verteilart = Verteilart.VonHand;             // eine Spalte fällt weg — sonst verteilt die Art neu, und das angehakte Short ist wieder da
                 Shortaufteilung.Herausnehmen(_liste, nummer);
                 // Excluded numbers above the removed one shift down with the columns. Example:
                 // removing short 2 turns excluded {1, 3, 4} into {1, 2, 3}.
@@ -361,7 +361,7 @@ public sealed partial class Zeitstrahleditor
             if (e.Data.GetData(typeof(Einheit)) is not Einheit einheit || einheit.Momente.All(m => m.ShortNummer == nummer)) return;
             // A drop onto the "do not use" column (-1) keeps the current mode, because -1 moments
             // are filtered out of every distribution anyway.
-            if (!park) _verteilart = Zeitstrahleditor.Verteilart.VonHand;        // was man verschiebt, wird von Hand verteilt
+            if (!park) _verteilart = Verteilart.VonHand;        // was man verschiebt, wird von Hand verteilt
             foreach (var m in einheit.Momente) m.ShortNummer = nummer;
             ShortsZeichnen();
             Geaendert?.Invoke();

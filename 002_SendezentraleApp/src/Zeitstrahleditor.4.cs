@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -8,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Sendezentrale.Highlights;
 using Sendezentrale.Sprachen;
 
@@ -16,6 +18,262 @@ namespace Sendezentrale.App
     public sealed partial class Zeitstrahleditor
     {
         // --- Aufbau, Marken und Chips ------------------------------------------------------
+
+        /// <summary>
+        /// Baut die Ansicht: oben die Wahl zwischen Zeitstrahl und Shorts, darunter der
+        /// Markenbereich — Spieler, Marken-Knöpfe, Rundenleiste, Strahl, Liste und die gewählte
+        /// Marke — oder die Shorts, unten die Auswahl der Videos und der Bauknopf. Bis eine
+        /// Aufnahme geladen ist, ist alles gesperrt.
+        /// </summary>
+        public Zeitstrahleditor(FrameworkElement besitzer, Func<Highlightplan> plan, string arbeitsordner)
+        {
+            _besitzer = besitzer;
+            _plan = plan;
+            _arbeitsordner = arbeitsordner;
+            Brush Farbe(string schluessel) => (Brush)besitzer.FindResource(schluessel);
+            _leise = Farbe("MutedBrush");
+            _text = Farbe("TextBrush");
+            _kachel = Farbe("TileBrush");
+            _akzent = Farbe("AccentBrush");
+            _rot = Farbe("AlertBrush");
+            _gelb = Farbe("WarnBrush");
+            _gruen = Farbe("OkBrush");
+            _erhaben = Farbe("RaisedBrush");
+            _liste = new List<Kampfmoment>();
+            _erkannt = new List<Runde>();
+            _runden = new List<Runde>();
+            _stuecke = new Dictionary<Kampfmoment, Einheit>();
+            _doppel = new Dictionary<Kampfmoment, Kampfmoment>();
+            _warnzeichen = new Dictionary<Kampfmoment, TextBlock>();
+            _wunschhaken = new Dictionary<Videowunsch, CheckBox>();
+            _pinsel = new Dictionary<string, Brush>();
+            _bedienteile = new List<Control>();
+            _shortsAus = new HashSet<int>();
+            _rundenAus = new HashSet<int>();
+            _arten = Array.Empty<Ereignisart>();
+            _grund = Grundmarken.Beide;
+            Aufnahme = string.Empty;
+            Ffmpeg = string.Empty;
+
+            TextBlock Wort(string text) => new()
+            {
+                Text = Sprache.T(text), Foreground = _leise, VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 6, 0), MinWidth = 28,
+            };
+            StackPanel Reihe(double oben, params UIElement[] teile)
+            {
+                var reihe = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, oben, 0, 0) };
+                foreach (var teil in teile) reihe.Children.Add(teil);
+                return reihe;
+            }
+
+            // Spieler und Standbild liegen übereinander; läuft der Film, ist das Standbild weg.
+            _spieler = new Filmspieler(besitzer.Dispatcher);
+            _spieler.Geoeffnet += SpielerBereit;
+            _spieler.Fehlgeschlagen += SpielerFehler;
+            _spieler.Beendet += SpielerFertig;
+            _spieler.Lautstaerke = GemerkteLautstaerke / 100;
+            _vorschau = new Image { Stretch = Stretch.Uniform };
+            var bild = new Grid
+            {
+                Height = 270, Background = Brushes.Black, Cursor = Cursors.Hand,
+                ToolTip = "Klick: abspielen oder anhalten (Leertaste)",
+            };
+            bild.Children.Add(_spieler.Bild);
+            bild.Children.Add(_vorschau);
+            bild.MouseLeftButtonDown += VorschauGeklickt;
+            _bildTakt = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+            _bildTakt.Tick += BildTaktTick;
+            _laufTakt = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+            _laufTakt.Tick += LaufTaktTick;
+
+            var zehnZurueck = Knopf("−10 s", "Zehn Sekunden zurück (Umschalt+←)");
+            zehnZurueck.Click += ZehnSekundenZurueck;
+            var einsZurueck = Knopf("−1 s", "Eine Sekunde zurück (←)", 4);
+            einsZurueck.Click += EineSekundeZurueck;
+            _spielKnopf = Knopf("▶", "Abspielen oder anhalten (Leertaste)", 4);
+            _spielKnopf.MinWidth = 40;
+            _spielKnopf.IsEnabled = false;
+            _spielKnopf.Click += SpielKnopfGeklickt;
+            var einsVor = Knopf("+1 s", "Eine Sekunde vor (→)", 4);
+            einsVor.Click += EineSekundeVor;
+            var zehnVor = Knopf("+10 s", "Zehn Sekunden vor (Umschalt+→)", 4);
+            zehnVor.Click += ZehnSekundenVor;
+            _tempoWahl = new ComboBox { Margin = new Thickness(8, 0, 0, 0), ToolTip = "Tempo — Ton nur bei 1×" };
+            foreach (var tempo in new[] { 0.25, 0.5, 1.0, 2.0, 4.0, 8.0 })
+                _tempoWahl.Items.Add(new ComboBoxItem { Content = tempo.ToString("0.##", CultureInfo.CurrentCulture) + "×", Tag = tempo });
+            _tempoWahl.SelectedIndex = 2;
+            _lautsprecher = new TextBlock { Foreground = _leise, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 4, 0) };
+            _lautstaerkeRegler = new Slider { Minimum = 0, Maximum = 100, Value = GemerkteLautstaerke, Width = 90, VerticalAlignment = VerticalAlignment.Center };
+            // The handlers are hooked after the start values are set, so setting them reports
+            // nothing.
+            _tempoWahl.SelectionChanged += TempoGewaehlt;
+            _lautstaerkeRegler.ValueChanged += LautstaerkeGeaendert;
+            _lautstaerkeRegler.IsVisibleChanged += LautstaerkeSichtbarGeaendert;
+            _zeigerzeile = new TextBlock
+            {
+                Foreground = _leise, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0),
+                TextTrimming = TextTrimming.CharacterEllipsis,
+            };
+            LautstaerkeZeigen();
+
+            _markenknoepfe = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+            // The round strip takes the strip's width when drawn, so it sits left-aligned above it.
+            _rundenleiste = new Canvas
+            {
+                Height = 22, Margin = new Thickness(0, 4, 0, 2), HorizontalAlignment = HorizontalAlignment.Left,
+                ClipToBounds = true, Visibility = Visibility.Collapsed,
+            };
+            _strahl = new Canvas { Height = 64, Background = _kachel, ClipToBounds = true, Cursor = Cursors.Hand };
+            _strahl.MouseLeftButtonDown += StrahlGeklickt;
+            _strahl.SizeChanged += StrahlGroesseGeaendert;
+            _zeitachse = new Grid { Margin = new Thickness(0, 2, 0, 0) };
+            _stand = new TextBlock { Foreground = _leise, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 6) };
+
+            _listbox = new ListBox
+            {
+                SelectionMode = SelectionMode.Extended, MinHeight = 160,
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+            };
+            ScrollViewer.SetHorizontalScrollBarVisibility(_listbox, ScrollBarVisibility.Disabled);
+            _listbox.SelectionChanged += ListeGewaehlt;
+
+            _laengeZeile = new TextBlock { Foreground = _text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) };
+            _vonFeld = new TextBox { Width = 70, ToolTip = "Anfang des Ausschnitts in Sekunden" };
+            _vonFeld.LostFocus += VonFeldVerlassen;
+            _bisFeld = new TextBox { Width = 70, ToolTip = "Ende des Ausschnitts in Sekunden" };
+            _bisFeld.LostFocus += BisFeldVerlassen;
+            var vonZeiger = Knopf("Am Zeiger", "Der Ausschnitt beginnt am Zeiger", 6);
+            vonZeiger.Click += VonSetzen;
+            var bisZeiger = Knopf("Am Zeiger", "Der Ausschnitt endet am Zeiger", 6);
+            bisZeiger.Click += BisSetzen;
+            var nachlesen = Knopf("Genau nachlesen", "Die markierten Marken Bild für Bild noch einmal lesen");
+            nachlesen.Click += NachlesenGeklickt;
+            var entfernen = Knopf("Entfernen", "Die gewählte Marke entfernen (Entf)", 6);
+            entfernen.Click += EntfernenGeklickt;
+
+            _einzelnHaken = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Aus jedem Zwischenfall ein eigenes Short" };
+            _querHaken = new CheckBox
+            {
+                Content = Sprache.T("Querformat"), IsChecked = true, VerticalAlignment = VerticalAlignment.Center,
+                ToolTip = "Ein Video im Querformat aus den angehakten Marken",
+            };
+            _hochHaken = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+            _querZaehlerHaken = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Ein Zähler im Querformat-Video" };
+            _hochZaehlerHaken = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Ein Zähler in den Shorts" };
+            _jeRundeHaken = new CheckBox
+            {
+                Content = Sprache.T("Je Runde"), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed,
+                ToolTip = "Je gewählte Runde ein eigenes Video im Querformat",
+            };
+            _ganzHaken = new CheckBox
+            {
+                Content = Sprache.T("Ganze Runden"), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed,
+                ToolTip = "Jede gewählte Runde ganz, ohne Schnitt",
+            };
+            _rundenendeHaken = new CheckBox
+            {
+                Content = Sprache.T("Rundenenden"), VerticalAlignment = VerticalAlignment.Center, Visibility = Visibility.Collapsed,
+                ToolTip = "Setzt an jedes erkannte Rundenende eine Marke",
+            };
+            _vorFeld = new TextBox { Width = 40, ToolTip = "Sekunden vor jeder Marke" };
+            _nachFeld = new TextBox { Width = 40, ToolTip = "Sekunden nach jeder Marke" };
+            _shortFeld = new TextBox { Width = 44, VerticalAlignment = VerticalAlignment.Center, ToolTip = "Höchstlänge eines Shorts in Sekunden" };
+            _videowahl = new StackPanel { Margin = new Thickness(0, 8, 0, 4) };
+            _wahlInhalt = new WrapPanel();
+            _wahlFormat = new WrapPanel();
+            _wahlQuer = new StackPanel { Orientation = Orientation.Horizontal };
+            _wahlShort = new StackPanel { Orientation = Orientation.Horizontal };
+            _wahlRunde = new StackPanel { Orientation = Orientation.Horizontal };
+            _wahlLaenge = new StackPanel { Orientation = Orientation.Horizontal };
+
+            _shortSpalten = new WrapPanel();
+            _shortKopf = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+            _shortBilanz = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            _shortWarnung = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            _shortBereich = new Border { Visibility = Visibility.Collapsed, Padding = new Thickness(0, 4, 0, 0) };
+
+            _bauen = new Button
+            {
+                Content = "Videos bauen", Style = (Style)besitzer.FindResource("Hauptknopf"),
+                HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0),
+            };
+            _bauen.Click += (_, _) =>
+            {
+                // A value typed into Von or Bis counts even while the field still has focus.
+                FeldUebernehmen();
+                if (_hochHaken.IsChecked == true && ShortsVorDemBauenZeigen()) return;
+                if (Wahl() is null)
+                {
+                    Meldung?.Invoke(Aufnahme.Length == 0 ? "Erst eine Aufnahme aus der Liste wählen."
+                        : _liste.Any(m => m.Genommen) ? "Nichts zu bauen — Zusammenstellung, Format oder ein Short anhaken."
+                        : "Es ist keine einzige Marke angehakt.");
+                    return;
+                }
+                BauenGewuenscht?.Invoke();
+            };
+            _bedienteile.AddRange([_bauen, zehnZurueck, einsZurueck, einsVor, zehnVor, _tempoWahl, _vonFeld, _bisFeld,
+                vonZeiger, bisZeiger, nachlesen, entfernen, _einzelnHaken, _querHaken, _hochHaken, _querZaehlerHaken, _hochZaehlerHaken]);
+
+            // Oben Spieler, Knöpfe und Strahl; rechts die gewählte Marke; die Liste füllt den Rest.
+            var oben = new StackPanel();
+            oben.Children.Add(bild);
+            oben.Children.Add(Reihe(6, zehnZurueck, einsZurueck, _spielKnopf, einsVor, zehnVor, _tempoWahl,
+                _lautsprecher, _lautstaerkeRegler, _zeigerzeile));
+            oben.Children.Add(_markenknoepfe);
+            oben.Children.Add(_rundenleiste);
+            oben.Children.Add(_strahl);
+            oben.Children.Add(_zeitachse);
+            oben.Children.Add(_stand);
+            DockPanel.SetDock(oben, Dock.Top);
+            var marke = new StackPanel { Width = 260, Margin = new Thickness(12, 0, 0, 0) };
+            marke.Children.Add(_laengeZeile);
+            marke.Children.Add(Reihe(4, Wort("Von"), _vonFeld, vonZeiger));
+            marke.Children.Add(Reihe(4, Wort("Bis"), _bisFeld, bisZeiger));
+            marke.Children.Add(Reihe(8, nachlesen, entfernen));
+            DockPanel.SetDock(marke, Dock.Right);
+            _markenbereich = new DockPanel();
+            _markenbereich.Children.Add(oben);
+            _markenbereich.Children.Add(marke);
+            _markenbereich.Children.Add(_listbox);
+            // Hidden, for example on switching to the shorts, the film stops.
+            _markenbereich.IsVisibleChanged += (_, _) => { if (!_markenbereich.IsVisible) AnhaltenUndStandbild(); };
+
+            _zeitstrahlKnopf = Ansichtsknopf("Zeitstrahl", "Marken setzen und prüfen — das Spiel läuft daneben", besitzer);
+            _shortsKnopf = Ansichtsknopf("Shorts", "Welche Marke in welches Short kommt — Marken zwischen den Shorts ziehen", besitzer);
+            _zeitstrahlKnopf.IsChecked = true;
+            _shortsKnopf.Visibility = Visibility.Collapsed;
+            _zeitstrahlKnopf.Checked += (_, _) => AnsichtZeigen();
+            _shortsKnopf.Checked += (_, _) => AnsichtZeigen();
+
+            var mitte = new Grid();
+            mitte.Children.Add(_markenbereich);
+            mitte.Children.Add(_shortBereich);
+            var unten = new StackPanel();
+            unten.Children.Add(_videowahl);
+            unten.Children.Add(_bauen);
+            var ganz = new DockPanel { Focusable = true, FocusVisualStyle = null, Background = Brushes.Transparent };
+            var ansichten = Reihe(0, _zeitstrahlKnopf, _shortsKnopf);
+            ansichten.Margin = new Thickness(0, 0, 0, 8);
+            DockPanel.SetDock(ansichten, Dock.Top);
+            DockPanel.SetDock(unten, Dock.Bottom);
+            ganz.Children.Add(ansichten);
+            ganz.Children.Add(unten);
+            ganz.Children.Add(mitte);
+            ganz.KeyDown += (_, e) =>
+            {
+                if (!e.Handled && Taste(e.Key, Keyboard.Modifiers, Keyboard.FocusedElement))
+                    e.Handled = true;
+            };
+            // The strip has no width before layout; once loaded it is drawn for real.
+            ganz.Loaded += (_, _) => StrahlZeichnen();
+            Ansicht = ganz;
+
+            ShortbereichBauen();
+            Leeren();
+            MarkenknoepfeBauen();
+            VideowahlBauen();
+        }
 
         /// <summary>Ein kleiner, linksbündiger Knopf mit Hinweis.</summary>
         private static Button Kleinknopf(string text, string hinweis) => new()
@@ -31,7 +289,7 @@ namespace Sendezentrale.App
             _gewaehlt = m;
             ListeWaehlen(m);
             FelderZeigen();
-            ZeigerSetzen(m.Sekunde, anfassen: true);
+            ZeigerSetzen(m.Sekunde, bildSofort: true);
         }
 
         /// <summary>Ein Eintrag der Marken-Liste: Zeitpunkt und Name. Ein Doppelklick zeigt die
