@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Sendezentrale.Overlay;
+using Sendezentrale.Planung;
 using Sendezentrale.Sprachen;
 using Shapes = System.Windows.Shapes;
 

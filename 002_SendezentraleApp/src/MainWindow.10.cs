@@ -82,7 +82,7 @@ public partial class MainWindow
             // Events are handled only while this connection is still the current one. Callbacks
             // queued from a replaced or failed connection are dropped.
             if (ReferenceEquals(_obs, neu))
-                RegieEreignis(art, daten);
+                ObsEreignis(art, daten);
         });
         neu.Getrennt += grund => Dispatcher.InvokeAsync(async () =>
         {
@@ -512,8 +512,66 @@ public partial class MainWindow
         StreamsLaden();
     }
 
+    /// <summary>
+    /// Die Sendung bei Twitch und YouTube vorbereiten: Titel und Kategorie des Kanals auf den Termin
+    /// stellen; geht er auch live auf YouTube, dort die Sendung anlegen oder nachziehen und an den
+    /// Stream binden — ihr Schlüssel steht danach in der Regie. Je Ziel eine Zeile für die Meldung.
+    /// </summary>
+    private async Task<List<string>> SendungVorbereitenAsync(Streamtermin t)
+    {
+        var zeilen = new List<string>();
+        if (t.NurAufnahme)
+        {
+            zeilen.Add(Sprache.T("«{0}» ist nur eine Aufnahme — bei Twitch und YouTube gibt es nichts vorzubereiten.", t.Titel));
+            return zeilen;
+        }
+        var twitch = Twitch;
+        if (twitch.Angemeldet)
+        {
+            try
+            {
+                zeilen.Add(await Task.Run(() => twitch.SendungVorbereitenAsync(t)));
+            }
+            catch (Exception ex)
+            {
+                zeilen.Add(Sprache.T("Twitch: {0}", ex.Message));
+            }
+        }
+        else
+        {
+            zeilen.Add(Sprache.T("Twitch: nicht angemeldet (⚙ Kanäle)."));
+        }
+        if (!t.LiveAufYouTube)
+            return zeilen;
+        var youtube = YouTubeFuerTermin(t);
+        if (!youtube.Angemeldet)
+        {
+            zeilen.Add(Sprache.T("YouTube: niemand angemeldet (⚙ Kanäle)."));
+            return zeilen;
+        }
+        try
+        {
+            // A broadcast that no longer exists on the channel is created anew, like a missing one.
+            var neu = t.YouTubeKennung.Length == 0 || !await youtube.AendernAsync(t.YouTubeKennung, t, CancellationToken.None);
+            if (neu)
+            {
+                t.YouTubeKennung = await youtube.AnlegenAsync(t, CancellationToken.None);
+                _datenbank.StreamSpeichern(t);
+            }
+            RegieYouTubeSchluessel.Text = await youtube.SendungAnbindenAsync(t.YouTubeKennung);
+            zeilen.Add(neu
+                ? Sprache.T("YouTube: Sendung angelegt und an den Stream gebunden — der Schlüssel steht in der Regie.")
+                : Sprache.T("YouTube: Sendung nachgezogen und an den Stream gebunden — der Schlüssel steht in der Regie."));
+        }
+        catch (Exception ex)
+        {
+            zeilen.Add(Sprache.T("YouTube: {0}", ex.Message));
+        }
+        return zeilen;
+    }
+
     /// <summary>Zuschauer-Vorschaubild an die YouTube-Sendung senden.</summary>
-    private async Task YouTubeVorschaubildSetzenAsync(YouTubeKonto konto, string kennung, string bild)
+    private async Task YouTubeVorschaubildSetzenAsync(YouTubedienst konto, string kennung, string bild)
     {
         string datei;
         try { datei = YouTube_Vorschaubild(bild); }
@@ -525,7 +583,7 @@ public partial class MainWindow
         }
         try
         {
-            await new YouTubeKlient(konto.Name, _verbindung).VorschaubildSetzenAsync(kennung, datei);
+            await konto.VorschaubildSetzenAsync(kennung, datei);
             Dispatcher.Invoke(() => RegieMelden(Sprache.T("Vorschaubild an YouTube gesendet: {0}", bild)));
         }
         catch (Exception ex)

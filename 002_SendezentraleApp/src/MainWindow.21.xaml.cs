@@ -310,6 +310,182 @@ public partial class MainWindow
         OverlayDesignSpeichern(d);
     }
 
+    /// <summary>Beim Ziehen mit Strg: die Zone unter dem Zeiger hervorheben und mit einem Strich zeigen, wo das
+    /// Element zwischen den anderen einrastet.</summary>
+    void ZielZeigen(Overlay.Overlaydesign d, Border kachel, Point p)
+    {
+        ZielWeg();
+        if (!EinrastenGewuenscht || kachel.Tag is not string kennung
+            || BuehnenElement(d, kennung) is not { Typ: not "fremd" } el
+            || BuehnenLayout(d) is not { } l)
+            return;
+        double x = p.X / BuehneX, y = p.Y / BuehneY;
+        if (Layoutrechner.ZoneBei(l, x, y) is not { } zone || Layoutrechner.Zonenflaeche(l, zone) is not { } flaeche)
+            return;
+        var akzent = Pinsel(d.Akzent, "#8B7CF6");
+        // The target catches no mouse input and lies above the tiles but below the guides.
+        var ziel = new Border
+        {
+            Tag = "zonenziel",
+            IsHitTestVisible = false,
+            Width = flaeche.Breite * BuehneX,
+            Height = flaeche.Hoehe * BuehneY,
+            BorderBrush = akzent,
+            BorderThickness = new Thickness(2),
+            Background = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+        };
+        Canvas.SetLeft(ziel, flaeche.X * BuehneX);
+        Canvas.SetTop(ziel, flaeche.Y * BuehneY);
+        Panel.SetZIndex(ziel, 1400);
+        BuehneBausteine.Children.Add(ziel);
+        if (Layoutrechner.Einfuegestrich(d, el, l, zone, x, y, BuehnenSzeneOderNull() ?? string.Empty) is not { } strich)
+            return;
+        // A wide zone lays its parts side by side, so the stroke stands upright there.
+        var einfuegen = new Border
+        {
+            Tag = "zonenziel",
+            IsHitTestVisible = false,
+            Background = akzent,
+            Width = strich.Senkrecht ? 3 : strich.Bereich.Breite * BuehneX,
+            Height = strich.Senkrecht ? strich.Bereich.Hoehe * BuehneY : 3,
+        };
+        Canvas.SetLeft(einfuegen, strich.Senkrecht ? strich.Lage * BuehneX - 1.5 : strich.Bereich.X * BuehneX);
+        Canvas.SetTop(einfuegen, strich.Senkrecht ? strich.Bereich.Y * BuehneY : strich.Lage * BuehneY - 1.5);
+        Panel.SetZIndex(einfuegen, 1401);
+        BuehneBausteine.Children.Add(einfuegen);
+    }
+
+    /// <summary>Nimmt das Zonenziel wieder von der Bühne.</summary>
+    void ZielWeg()
+    {
+        foreach (var alt in BuehneBausteine.Children.OfType<Border>()
+                     .Where(b => b.Tag is string t && t == "zonenziel").ToList())
+            BuehneBausteine.Children.Remove(alt);
+    }
+
+    /// <summary>Eine Kachel im Layout der Bühne ablegen: mit Strg rastet sie in die Zone unter dem Zeiger ein,
+    /// sonst liegt ein Element mit Platz im Layout danach frei, wo die Kachel steht. Elemente ohne Platz und
+    /// ohne Strg folgen weiter ihrer Lage — dann <c>false</c>.</summary>
+    bool LayoutAblegen(Overlay.Overlaydesign d, Border kachel, string kennung, Point p, bool einrasten)
+    {
+        ZielWeg();
+        if (BuehnenElement(d, kennung) is not { Typ: not "fremd" } el || BuehnenLayout(d) is not { } l)
+            return false;
+        string szene = BuehnenSzeneOderNull() ?? string.Empty;
+        if (einrasten && Layoutrechner.ZoneBei(l, p.X / BuehneX, p.Y / BuehneY) is { } zone)
+        {
+            Layoutrechner.EinrastenBei(d, el, l, zone, p.X / BuehneX, p.Y / BuehneY, szene);
+            Melden(Sprache.T("«{0}» ist in die Zone «{1}» eingerastet.", Elementname(el), Sprache.T(zone)));
+        }
+        else if (Layoutrechner.Platz(el, l) is not null)
+        {
+            var (b, h) = Kachelmass(kachel);
+            Layoutrechner.FreiLegen(el, l, new Rechteck(Canvas.GetLeft(kachel) / BuehneX, Canvas.GetTop(kachel) / BuehneY,
+                b / BuehneX, h / BuehneY));
+        }
+        else
+        {
+            return false;
+        }
+        // The game zone of the design follows the game element.
+        if (el.Typ == "spiel")
+            Layoutrechner.SpielzoneNachziehen(d);
+        OverlayDesignSpeichern(d);
+        BuehneZeigen();
+        if (ReferenceEquals(ElementAusAuswahl(), el))
+            ElementPlatzZeigen(d, el);
+        return true;
+    }
+
+    /// <summary>Zieht die gegriffene Trennlinie des Layouts mit; übernommen wird sie beim Loslassen.</summary>
+    bool LinieZiehen(MouseEventArgs e)
+    {
+        if (_linieZug is not { } zug)
+            return false;
+        // With the button already up the move is still claimed, so the release handler takes over.
+        if (e.LeftButton != MouseButtonState.Pressed)
+            return true;
+        var p = e.GetPosition(BuehneBausteine);
+        var bereich = zug.Linie.Bereich;
+        var (sb, sh) = Kachelmass(zug.Strich);
+        // The line stays inside its region, at least the minimum share away from either side.
+        if (zug.Linie.Senkrecht)
+        {
+            double rand = bereich.Breite * Layoutrechner.Mindestanteil / 100;
+            double x = Math.Clamp(p.X / BuehneX, bereich.X + rand, bereich.Rechts - rand);
+            Canvas.SetLeft(zug.Strich, x * BuehneX - sb / 2);
+        }
+        else
+        {
+            double rand = bereich.Hoehe * Layoutrechner.Mindestanteil / 100;
+            double y = Math.Clamp(p.Y / BuehneY, bereich.Y + rand, bereich.Unten - rand);
+            Canvas.SetTop(zug.Strich, y * BuehneY - sh / 2);
+        }
+        return true;
+    }
+
+    /// <summary>Die Trennlinie losgelassen: ihre Lage kommt ins Layout — eine Linie des Zonenbaums oder eine
+    /// Grenze zwischen den Teilen einer Zone —, das Design wird gesichert und die Bühne neu gezeichnet.</summary>
+    bool LinieLoslassen()
+    {
+        if (_linieZug is not { } zug)
+            return false;
+        _linieZug = null;
+        Mouse.Capture(null);
+        if (OverlayGewaehlt is not { } d || BuehnenLayout(d) is not { } l)
+            return true;
+        var (sb, sh) = Kachelmass(zug.Strich);
+        double lage = zug.Linie.Senkrecht
+            ? (Canvas.GetLeft(zug.Strich) + sb / 2) / BuehneX
+            : (Canvas.GetTop(zug.Strich) + sh / 2) / BuehneY;
+        // Tree lines carry no zone; the borders between the parts of a zone carry it.
+        if (zug.Linie.Zone.Length > 0)
+            Layoutrechner.TeillinieSetzen(d, l, zug.Linie, lage, BuehnenSzeneOderNull() ?? string.Empty);
+        else
+            Layoutrechner.LinieSetzen(zug.Linie, lage);
+        Layoutrechner.SpielzoneNachziehen(d);
+        OverlayDesignSpeichern(d);
+        BuehneZeigen();
+        return true;
+    }
+
+    /// <summary>Zieht am Griff eines frei liegenden Elements seine Grösse auf; übernommen wird sie beim Loslassen.</summary>
+    bool FreiGroesseZiehen(MouseEventArgs e)
+    {
+        if (_freiGroesse is not { } zug)
+            return false;
+        if (e.LeftButton != MouseButtonState.Pressed)
+            return true;
+        var p = e.GetPosition(BuehneBausteine);
+        // The rectangle before the drag is in percent of the canvas; the new size is at least two
+        // percent either way and never reaches past the stage.
+        zug.Kachel.Width = Math.Clamp(zug.Vorher.Breite * BuehneX + p.X - zug.Start.X, 2 * BuehneX, (100 - zug.Vorher.X) * BuehneX);
+        zug.Kachel.Height = Math.Clamp(zug.Vorher.Hoehe * BuehneY + p.Y - zug.Start.Y, 2 * BuehneY, (100 - zug.Vorher.Y) * BuehneY);
+        return true;
+    }
+
+    /// <summary>Den Griff losgelassen: das Element liegt mit der neuen Grösse frei im Layout.</summary>
+    bool FreiGroesseLoslassen()
+    {
+        if (_freiGroesse is not { } zug)
+            return false;
+        _freiGroesse = null;
+        Mouse.Capture(null);
+        if (OverlayGewaehlt is not { } d || zug.Kachel.Tag is not string kennung
+            || BuehnenElement(d, kennung) is not { } el || BuehnenLayout(d) is not { } l)
+            return true;
+        // The element keeps its place; only its size follows the handle.
+        var (b, h) = Kachelmass(zug.Kachel);
+        Layoutrechner.FreiLegen(el, l, zug.Vorher with { Breite = b / BuehneX, Hoehe = h / BuehneY });
+        if (el.Typ == "spiel")
+            Layoutrechner.SpielzoneNachziehen(d);
+        OverlayDesignSpeichern(d);
+        BuehneZeigen();
+        if (ReferenceEquals(ElementAusAuswahl(), el))
+            ElementPlatzZeigen(d, el);
+        return true;
+    }
+
     void Vorlage_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         if (sender is not Border kachel || kachel.Tag is not string kennung

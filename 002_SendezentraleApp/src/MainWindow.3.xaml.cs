@@ -522,9 +522,9 @@ public partial class MainWindow : Window
          // With no layout yet, only a non-empty answer counts as a change; after that, any
          // difference from the last raw answer, including an empty one on failure, counts and
          // redraws the stage.
-         var neu = bisher.Layout is null
+         var neu = bisher.felder is null
             ? json.Length > 0
-            : !string.Equals(bisher.Antwort, json, StringComparison.Ordinal);
+            : !string.Equals(bisher.sendung, json, StringComparison.Ordinal);
          // The timestamp is stored even when every request failed, so a dead dashboard is asked
          // again only after the four-second age check, not on every redraw.
          _dashLayouts[adresse] = (DateTime.UtcNow, json, LmuDashLayout.Lesen(json));

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     async Task<string> ThumbnailErzeugenAsync(Streamtermin t)
     {
         var schluessel = Settings.EinstellungenSpeicher.Lesen(_einstellungen.KiSchluesselGeschuetzt);
-        if (_einstellungen.KiAnbieter != Kianbieter.Ohne || schluessel.Length == 0)
+        if (_einstellungen.KiAnbieter != Kianbieter.Gemini || schluessel.Length == 0)
             throw new InvalidOperationException(Kiwahl.Fehlt(Kiaufgabe.Start));
         var kidienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Start);
         if (kidienst is not null)
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         // Cancelled terms and terms that already have a picture are left alone.
         if (t.HatBild || t.Abgesagt) return;
         // Erst ein Bild aus dem Plan, dann die KI.
-        if (await PlanBildStattKiAsync(t)) return;
+        if (await BildFuerTerminAsync(t)) return;
         // Checked after the plan picture, so a picture from the plan is used even when AI
         // generation is not possible.
         if (!ThumbnailMoeglich) return;
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         }
         else
         {
-            var stumm = new CheckBox { Content = "stumm", IsChecked = zeilen.All(p => p.Stumm),
+            var stumm = new CheckBox { Content = "stumm", IsChecked = zeilen.All(p => p.Stumm), Tag = zeilen,
                                        VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0),
                                        ToolTip = gruppe is null ? "Schaltet alle Quellen stumm — oder alle wieder an." : "Schaltet die ganze Gruppe stumm — oder wieder an." };
             stumm.Checked += TonStummAendern;   stumm.Unchecked += TonStummAendern;
@@ -339,6 +339,9 @@ public partial class MainWindow : Window
             if (verschiebung.Count > 0) TonAnwenden(verschiebung, _tonKopf.Bezeichnung);
             else if (_tonKopf.Aktiv) TonAnwenden(_tonKopf.Ziel(), _tonKopf.Bezeichnung);
         };
+        // Grabbing the slider makes this head the one being moved: its steps go to the sources below it.
+        regler.PreviewMouseLeftButtonDown += (_, _) => _tonKopf = new Tonkopf(titel, zeilen);
+        regler.GotKeyboardFocus += (_, _) => _tonKopf = new Tonkopf(titel, zeilen);
         // This refresh action re-reads the effective level from the rows and sets the slider under
         // the guard flag, so the ValueChanged handler above treats it as no step.
         _tonkoepfe.Add(() => { var d = EffektivDb(zeilen); _tonWirdGesetzt = true; regler.Value = d; wert.Text = Sprache.T("Mittel {0}", Dezibeltext(d)); _tonWirdGesetzt = false; });
@@ -358,6 +361,42 @@ public partial class MainWindow : Window
         if (gruppe is null) return zeile;
         return new Border { Background = (Brush)FindResource("TileBrush"), CornerRadius = new CornerRadius(6),
                             Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(0, 6, 0, 6), Child = zeile };
+    }
+
+    /// <summary>Der mittlere Pegel einer Gruppe: der Durchschnitt ihrer Quellen in dB, ohne Quellen -60 («aus»).</summary>
+    static double EffektivDb(IReadOnlyCollection<Tonpegel> zeilen)
+        => zeilen.Count == 0 ? -60 : Math.Round(zeilen.Average(p => p.Dezibel), 1);
+
+    /// <summary>Übernimmt die Pegel dieser Quellen: Zeilen und Köpfe nachziehen, merken und an OBS geben.</summary>
+    void TonAnwenden(IEnumerable<Tonpegel> welche, string wofuer)
+    {
+        var liste = welche.ToList();
+        if (liste.Count == 0) return;
+        TonGeaendert(liste);
+        ZeilenNachziehen();
+        TonpegelStand.Text = Sprache.T("{0}: {1} Quelle(n) nachgezogen.", wofuer, liste.Count);
+    }
+
+    /// <summary>«stumm» am Kopf: schaltet alle Quellen der Gruppe stumm — oder alle wieder an.</summary>
+    void TonStummAendern(object sender, RoutedEventArgs e)
+    {
+        // The head's box carries its rows; values set from code are not sent on.
+        if (_tonWirdGesetzt || sender is not CheckBox { Tag: List<Tonpegel> zeilen } box) return;
+        var stumm = box.IsChecked == true;
+        foreach (var p in zeilen) p.Stumm = stumm;
+        TonGeaendert(zeilen);
+        ZeilenNachziehen();
+    }
+
+    /// <summary>«Entfernen» bei den nicht mehr verwendeten Quellen: die Zeilen gehen aus der Liste, in OBS ändert sich nichts.</summary>
+    void VereinsfremdeEntfernen(List<Tonpegel> zeilen)
+    {
+        var weg = zeilen.ToList();
+        _tonpegel.RemoveAll(p => weg.Contains(p));
+        TonpegelMerken();
+        EinstellungenSichern();
+        TonlisteBauen();
+        TonpegelStand.Text = Sprache.T("{0} Zeile(n) entfernt — in OBS ändert sich nichts.", weg.Count);
     }
 
     /// <summary>Alle Quellenzeilen auf die Stände der Zusammenfassungen ziehen — ohne Aufzeichnung.</summary>

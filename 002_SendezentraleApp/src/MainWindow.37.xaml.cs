@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         Haken(PruefFernbedienung, fernbedienungAn,
             fernbedienungAn ? "Fernbedienung an" : _einstellungen.FernbedienungAn ? "Fernbedienung wartet auf den Server" : "Fernbedienung aus");
         var guete = Bildguetehaken();
-        Haken(PruefGuete, guete.Gut, guete.Text);
+        Haken(PruefGuete, guete.Ok, guete.Text);
         // Only the first design that reports doubled audio is used; any later ones surface once
         // that one is fixed and the list is shown again.
         var doppelt = Designs.Select(d => Tonweg.Doppelt(_einstellungen, d)).FirstOrDefault(b => b is not null);
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         // Reordering the branches changes which single fix the user is shown.
         PruefHinweis.Text = doppelt is not null
             ? Sprache.T("{0} — «Ton des Rechners» trägt ihn noch einmal. {1}", doppelt, Tonweg.Rat(doppelt))
-            : !guete.Gut && obsDa
+            : !guete.Ok && obsDa
                 ? Sprache.T("Die Aufnahme geht mit zu wenig Bits raus — im fertigen YouTube-Video zerfällt das Bild bei Bewegung in Blöcke. ⚙ Einstellungen → Bild und Ton → Qualität: «Vorschläge einsetzen», dann «In OBS übernehmen».")
                 : !obsDa
                     ? "OBS Studio ist nicht am erwarteten Ort. ⚙ Einstellungen → OBS → «Wo OBS liegt» eintragen — oder OBS von obsproject.com installieren."

@@ -72,6 +72,21 @@ public partial class MainWindow
         finally { _gemeinsamBeschaeftigt = false; }
     }
 
+    /// <summary>Das Partnerbild im Overlay: der Teamkollege, solange er fährt (das Dashboard meldet das
+    /// Teamauto) — oder so, wie es von Hand geschaltet ist.</summary>
+    private async Task PartnerbildPruefenAsync(Partnerplan plan)
+    {
+        var kollege = Partner.Teamkollege(plan);
+        // Without a team mate there is nobody to show; a manual choice overrides the dashboard.
+        var zeigen = kollege is not null && (_partnerbildVonHand ?? await KollegeFaehrtAsync());
+        var bild = zeigen ? kollege!.Kanal : string.Empty;
+        if (bild == _partnerbild) return;
+        _partnerbild = bild;
+        RegieMelden(bild.Length > 0
+            ? Sprache.T("Partnerbild: {0} fährt — sein Bild steht im Overlay.", bild)
+            : Sprache.T("Partnerbild aus."));
+    }
+
     private void GemeinsamZuruecksetzen()
     {
         _gemeinsamTermin = null;

@@ -272,17 +272,27 @@ public partial class MainWindow : Window
     ///  Einstellungen.</summary>
     private void Feld_Geaendert(object sender, RoutedEventArgs e)
     {
-        // Only controls that carry their Einstellungspunkt in Tag are handled. A ComboBox produces
-        // no value in this switch and is ignored here.
+        // Only controls that carry their Einstellungspunkt in Tag are handled. An editable choice
+        // box takes its typed text through AuswahlfreiUebernehmen, a sound device goes through
+        // Windowston, and any other choice box gives its selected value.
         if (sender is not FrameworkElement { Tag: Einstellungspunkt punkt }) return;
+        if (sender is ComboBox { IsEditable: true } frei) { AuswahlfreiUebernehmen(punkt, frei); return; }
 
         object? wert = sender switch
         {
             CheckBox schalter => schalter.IsChecked ?? false,
             TextBox eingabe => eingabe.Text.Trim(),
+            ComboBox auswahl => auswahl.SelectedValue as string,
             _ => null
         };
         if (wert is null) return;
+        if (sender is ComboBox && Tongeraetfeld(punkt.Kennung) is bool mikrofon)
+        {
+            // Showing the device that is already chosen is no choice.
+            if (!string.Equals(Windowston.Angezeigt(_einstellungen, mikrofon), (string)wert, StringComparison.Ordinal))
+                TongeraetGewaehlt(mikrofon, (string)wert);
+            return;
+        }
         // When a value is rejected, the user is told and all fields are rebuilt, so the box shows
         // the old value again instead of the rejected text.
         if (!punkt.Setzen(_einstellungen, wert))
@@ -330,6 +340,13 @@ public partial class MainWindow : Window
                 stufenauswahl.SelectedValue = _einstellungen.LeitstandStufe;
         }
 
+        // A chosen dashboard level sets its tiles; the fields then show them.
+        if (punkt.Kennung == nameof(Einstellungen.LeitstandStufe))
+        {
+            Leitstand.StufeAnwenden(_einstellungen);
+            Dispatcher.BeginInvoke(FelderZeigen);
+        }
+
         if (punkt.Kennung == nameof(Einstellungen.WebAdresse)) EinbettCodeZeigen();
 
         if (punkt.Kennung == nameof(Einstellungen.MeldungTonOrdner))
@@ -362,6 +379,31 @@ public partial class MainWindow : Window
         // example the actual autostart state.
         EinstellungenSichern();
         StandNachziehen();
+    }
+
+    /// <summary>«Öffnen» beim Ordner der Meldungstöne: den Ordner im Explorer zeigen.</summary>
+    private void MeldungstonOrdner_Oeffnen(object sender, RoutedEventArgs e)
+    {
+        var ordner = Meldungstoene.Ordner(_einstellungen, null);
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ordner) { UseShellExecute = true });
+        }
+        catch (Exception fehler)
+        {
+            Melden(Sprache.T("Der Ordner liess sich nicht öffnen: {0} — {1}", fehler.Message, ordner));
+        }
+    }
+
+    /// <summary>«▶» neben einem Meldungston: den gewählten Ton vorspielen.</summary>
+    private void Meldungston_Vorspielen(object sender, RoutedEventArgs e)
+    {
+        // The button sits in the same row as its choice box, which carries the setting.
+        if (sender is not FrameworkElement { Parent: Panel reihe }
+            || reihe.Children.OfType<ComboBox>().FirstOrDefault() is not { Tag: Einstellungspunkt punkt } auswahl)
+            return;
+        var art = Meldungstoene.Arten.First(a => Meldungstoene.Kennung(a) == punkt.Kennung);
+        MeldungstonProbe(art, auswahl.SelectedValue as string ?? string.Empty);
     }
 
     private void Kennwort_Geaendert(object sender, RoutedEventArgs e)

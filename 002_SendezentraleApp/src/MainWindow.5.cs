@@ -147,6 +147,11 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>Eine Kopie der Marken einer Aufnahme — die Vorschau des Zusammenlegens zählt an ihr, ohne die geladenen
+    /// Marken anzurühren.</summary>
+    private static Stand ErkMarkenKopie(Stand stand)
+        => System.Text.Json.JsonSerializer.Deserialize<Stand>(System.Text.Json.JsonSerializer.Serialize(stand))!;
+
     private void ErkEreignisEntfernen_Click(object sender, WR e)
     {
         if (_erkWissen is null || _erkSammlung is null || ErkGewaehlt is not { } ereignis)
@@ -229,7 +234,7 @@ public partial class MainWindow
             if (!aufnahmen.Any(a => string.Equals(a.Datei, einzel, StringComparison.OrdinalIgnoreCase)))
             {
                 var info = new FileInfo(einzel);
-                aufnahmen.Add(new Aufnahme(einzel, YouTube.Aufnahmezeit.AusDateiname(einzel) ?? info.LastWriteTime, info.Length));
+                aufnahmen.Add(new Aufnahme(einzel, Aufnahmezeit.AusDateiname(einzel) ?? info.LastWriteTime, info.Length));
             }
         }
         if (_erkGestellt)

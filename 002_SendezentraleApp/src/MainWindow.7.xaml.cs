@@ -237,6 +237,242 @@ public partial class MainWindow : Window
         AblaufZeigen();
     }
 
+    /// <summary>Wo der Einrichtungsablauf steht: das wievielte Sachgebiet, wie viele schon erledigt sind und was im
+    /// gewählten noch offen ist.</summary>
+    private void AblaufZeigen()
+    {
+        if (GebietZweck is null) return;
+        var (erreicht, gesamt) = Konfigurationsablauf.Fortschritt(_einstellungen);
+        var offen = Konfigurationsablauf.Offen(_gebiet, _einstellungen);
+        var text = Sprache.T("Sachgebiet {0} von {1} · {2} von {1} erledigt",
+            Konfigurationsablauf.IndexVon(_gebiet) + 1, gesamt, erreicht);
+        if (offen.Count > 0)
+            text += " · " + Sprache.T("hier noch offen: {0}", string.Join(", ", offen.Select(p => Sprache.T(p.Titel))));
+        GebietZweck.Text = text;
+        GebietZweck.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>Die weiteren Webseiten, auf die der Plan per SFTP geht: je eine Zeile mit Schalter, «Bearbeiten …» und
+    /// «Entfernen», darunter «+ Weitere Webseite …».</summary>
+    private void WeitereWebseitenZeigen()
+    {
+        // The list sits in the second panel of the box, below its label.
+        if (WeitereWebseitenKasten.Child is not StackPanel { Children.Count: > 1 } kasten || kasten.Children[1] is not StackPanel liste)
+            return;
+        liste.Children.Clear();
+        foreach (var seite in _einstellungen.Webseiten)
+        {
+            var zeile = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+            var bearbeiten = new Button { Content = "Bearbeiten …", Margin = new Thickness(6, 0, 0, 0) };
+            bearbeiten.Click += (_, _) =>
+            {
+                if (!WebseiteBearbeiten(seite)) return;
+                EinstellungenSichern();
+                WeitereWebseitenZeigen();
+            };
+            var entfernen = new Button { Content = "Entfernen", Margin = new Thickness(6, 0, 0, 0) };
+            entfernen.Click += (_, _) =>
+            {
+                if (MessageBox.Show(this, Sprache.T("«{0}» aus der Liste nehmen? Auf der Seite selbst bleibt alles, wie es ist.", seite.Name),
+                        Sprache.T("Weitere Webseite"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                    return;
+                _einstellungen.Webseiten.Remove(seite);
+                EinstellungenSichern();
+                WeitereWebseitenZeigen();
+            };
+            DockPanel.SetDock(entfernen, Dock.Right);
+            DockPanel.SetDock(bearbeiten, Dock.Right);
+            zeile.Children.Add(entfernen);
+            zeile.Children.Add(bearbeiten);
+            var an = new CheckBox
+            {
+                IsChecked = seite.An, VerticalAlignment = VerticalAlignment.Center,
+                Foreground = (Brush)FindResource("TextBrush"),
+                Content = (seite.Name.Length > 0 ? seite.Name : seite.Adresse)
+                          + (seite.Gemeinsam ? " · " + Sprache.T("gemeinsam") : string.Empty)
+                          + (seite.Adresse.Length > 0 ? " · " + seite.Adresse : string.Empty),
+                ToolTip = "Geht der Plan auf diese Seite?",
+            };
+            an.Click += (_, _) => { seite.An = an.IsChecked == true; EinstellungenSichern(); };
+            zeile.Children.Add(an);
+            liste.Children.Add(zeile);
+        }
+        var neu = new Button { Content = "+ Weitere Webseite …", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 0) };
+        neu.Click += (_, _) =>
+        {
+            var seite = new Webseite();
+            if (!WebseiteBearbeiten(seite)) return;
+            _einstellungen.Webseiten.Add(seite);
+            EinstellungenSichern();
+            WeitereWebseitenZeigen();
+        };
+        liste.Children.Add(neu);
+    }
+
+    /// <summary>Der Dialog einer weiteren Webseite: eigene oder gemeinsame Seite, SFTP-Zugang, Adresse und was
+    /// hingeht. Mit «Übernehmen» stehen die Angaben in <paramref name="seite"/>.</summary>
+    private bool WebseiteBearbeiten(Webseite seite)
+    {
+        OffeneFelderUebernehmen();
+        var text = (Brush)FindResource("TextBrush");
+        var raster = new Grid();
+        raster.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
+        raster.ColumnDefinitions.Add(new ColumnDefinition());
+        void Zeile(string titel, UIElement feld, string tipp = "")
+        {
+            // The row index is the count before adding, so rows appear in call order; rows 2 and 3
+            // are the ones that only a shared site shows.
+            int reihe = raster.RowDefinitions.Count;
+            raster.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var beschriftung = new TextBlock
+            {
+                Text = Sprache.T(titel), Margin = new Thickness(0, 4, 12, 4), VerticalAlignment = VerticalAlignment.Center,
+                Foreground = text, ToolTip = tipp.Length > 0 ? Sprache.T(tipp) : null,
+            };
+            Grid.SetRow(beschriftung, reihe);
+            Grid.SetRow(feld, reihe);
+            Grid.SetColumn(feld, 1);
+            if (feld is FrameworkElement element) element.Margin = new Thickness(0, 4, 0, 4);
+            raster.Children.Add(beschriftung);
+            raster.Children.Add(feld);
+        }
+        TextBox Feld(string wert, double breite) => new() { Text = wert, Width = breite, HorizontalAlignment = HorizontalAlignment.Left };
+
+        var name = Feld(seite.Name, 260);
+        var art = new ComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
+        art.Items.Add(Sprache.T("Eigene Seite"));
+        art.Items.Add(Sprache.T("Gemeinsame Seite mehrerer Streamer"));
+        art.SelectedIndex = seite.Gemeinsam ? 1 : 0;
+        var mitglied = Feld(seite.Mitglied, 220);
+        var farbe = Feld(seite.Farbe, 110);
+        var server = Feld(seite.Server, 260);
+        var port = Feld(seite.Port.ToString(System.Globalization.CultureInfo.InvariantCulture), 70);
+        var benutzer = Feld(seite.Benutzer, 220);
+        var kennwort = new PasswordBox { Width = 220, HorizontalAlignment = HorizontalAlignment.Left };
+        var ziel = Feld(seite.Zielordner, 220);
+        var adresse = Feld(seite.Adresse, 320);
+        Zeile("Name", name);
+        Zeile("Art", art, "Auf eine gemeinsame Seite legt jeder Streamer seinen Plan, die Seite zeigt alle zusammen.");
+        Zeile("Mein Name dort", mitglied, "Leer heisst: der Twitch-Name.");
+        Zeile("Meine Farbe", farbe, "#RRGGBB — leer heisst: eine aus dem Namen.");
+        Zeile("SFTP-Server", server);
+        Zeile("Port", port);
+        Zeile("SFTP-Benutzer", benutzer);
+        Zeile("SFTP-Kennwort", kennwort, seite.KennwortGeschuetzt.Length > 0 ? "Hinterlegt — leer lassen, dann bleibt es." : "");
+        Zeile("Zielordner", ziel);
+        Zeile("Adresse der Seite", adresse);
+        void ArtZeigen()
+        {
+            foreach (UIElement kind in raster.Children)
+                if (Grid.GetRow(kind) is 2 or 3)
+                    kind.Visibility = art.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
+        }
+        art.SelectionChanged += (_, _) => ArtZeigen();
+        ArtZeigen();
+
+        // Was hingeht: wie bei der Clan-Seite nur eine Auswahl, wenn gewünscht.
+        var nurAuswahl = new CheckBox { Content = Sprache.T("Nur eine Auswahl"), IsChecked = seite.NurAuswahl, Foreground = text, Margin = new Thickness(0, 8, 0, 0) };
+        var auswahlTeil = new WrapPanel { Margin = new Thickness(18, 6, 0, 0), MaxWidth = 520 };
+        var spielKaesten = _datenbank.Streams().Select(t => t.Spiel.Trim())
+            .Concat(Planung.Serien.Select(x => x.Spiel.Trim())).Concat(seite.Spiele)
+            .Where(x => x.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(x => x, StringComparer.CurrentCultureIgnoreCase)
+            .Select(x => new CheckBox { Content = x, IsChecked = seite.Spiele.Contains(x, StringComparer.OrdinalIgnoreCase), Margin = new Thickness(0, 2, 14, 2) })
+            .ToList();
+        var serienKaesten = Planung.Serien.Select(x => (Box: new CheckBox { Content = Sprache.T("Serie «{0}»", x.Name),
+            IsChecked = seite.Serien.Contains(x.Kennung), Margin = new Thickness(0, 2, 14, 2) }, x.Kennung)).ToList();
+        var events = new CheckBox { Content = Sprache.T("Events (Messen, Auftritte)"), IsChecked = seite.Events, Margin = new Thickness(0, 2, 14, 2) };
+        foreach (var k in spielKaesten) auswahlTeil.Children.Add(k);
+        foreach (var (box, _) in serienKaesten) auswahlTeil.Children.Add(box);
+        auswahlTeil.Children.Add(events);
+        void AuswahlZeigen() => auswahlTeil.Visibility = nurAuswahl.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+        nurAuswahl.Click += (_, _) => AuswahlZeigen();
+        AuswahlZeigen();
+
+        var stand = new TextBlock { Foreground = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 520, Margin = new Thickness(0, 10, 0, 0) };
+        void Uebernehmen(Webseite s)
+        {
+            s.Name = name.Text.Trim();
+            s.Gemeinsam = art.SelectedIndex == 1;
+            s.Mitglied = mitglied.Text.Trim();
+            s.Farbe = Streameinbettung.Farbe(farbe.Text) ?? string.Empty;
+            s.Server = server.Text.Trim();
+            // Empty, non-numeric or out-of-range text gives the SFTP default 22.
+            s.Port = int.TryParse(port.Text.Trim(), out var zahl) && zahl > 0 && zahl < 65536 ? zahl : 22;
+            s.Benutzer = benutzer.Text.Trim();
+            // An empty box keeps the stored password.
+            if (kennwort.Password.Length > 0) s.KennwortGeschuetzt = EinstellungenSpeicher.Schuetzen(kennwort.Password);
+            s.Zielordner = ziel.Text.Trim().Length > 0 ? ziel.Text.Trim().Replace('\\', '/') : "/";
+            s.Adresse = adresse.Text.Trim().Replace('\\', '/');
+            s.NurAuswahl = nurAuswahl.IsChecked == true;
+            s.Spiele = spielKaesten.Where(k => k.IsChecked == true).Select(k => (string)k.Content).ToList();
+            s.Serien = serienKaesten.Where(k => k.Box.IsChecked == true).Select(k => k.Kennung).ToList();
+            s.Events = events.IsChecked == true;
+        }
+
+        var hilfe = new Button { Content = Sprache.T("Anleitung …"), Padding = new Thickness(14, 4, 14, 4) };
+        var code = new Button { Content = Sprache.T("Code kopieren"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(6, 0, 0, 0) };
+        var pruefen = new Button { Content = Sprache.T("Verbindung prüfen"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 0, 6, 0) };
+        var ok = new Button { Content = Sprache.T("Übernehmen"), IsDefault = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 0, 6, 0) };
+        var abbruch = new Button { Content = Sprache.T("Abbrechen"), IsCancel = true, Padding = new Thickness(14, 4, 14, 4) };
+        var knoepfe = new DockPanel { Margin = new Thickness(0, 14, 0, 0) };
+        var links = new StackPanel { Orientation = Orientation.Horizontal };
+        links.Children.Add(hilfe);
+        links.Children.Add(code);
+        DockPanel.SetDock(links, Dock.Left);
+        knoepfe.Children.Add(links);
+        var rechts = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        rechts.Children.Add(pruefen);
+        rechts.Children.Add(ok);
+        rechts.Children.Add(abbruch);
+        knoepfe.Children.Add(rechts);
+        var inhalt = new StackPanel { MinWidth = 560 };
+        inhalt.Children.Add(raster);
+        inhalt.Children.Add(nurAuswahl);
+        inhalt.Children.Add(auswahlTeil);
+        inhalt.Children.Add(stand);
+        inhalt.Children.Add(knoepfe);
+        var fenster = new Window
+        {
+            Title = Sprache.T("Weitere Webseite"), Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
+            MaxHeight = SystemParameters.WorkArea.Height - 40, ResizeMode = ResizeMode.NoResize,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Background,
+            Content = new ScrollViewer { Content = new Border { Padding = new Thickness(16), Child = inhalt }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+        };
+
+        hilfe.Click += (_, _) =>
+        {
+            if (Einrichtungshilfe.Finden(Einrichtungshilfe.WeitereWebseite) is { } thema)
+                new Hilfedialog(thema) { Owner = fenster }.ShowDialog();
+        };
+        code.Click += (_, _) =>
+        {
+            var seitenAdresse = adresse.Text.Trim().Replace('\\', '/');
+            if (seitenAdresse.Length == 0) { stand.Text = Sprache.T("Erst die Adresse der Webseite eintragen."); return; }
+            // The embed always shows the plan view with at least five entries.
+            var wahl = Streameinbettung.Wahl.Aus(_einstellungen) with { Ansicht = "plan", Anzahl = Math.Max(5, _einstellungen.EinbettAnzahl) };
+            try { Clipboard.SetText(Streameinbettung.Schnipsel("webspace", seitenAdresse, string.Empty, wahl, "")); }
+            catch (Exception fehler) { stand.Text = fehler.Message; return; }
+            stand.Text = Sprache.T("Code für diese Seite kopiert — auf der Seite dort einfügen, wo die Termine stehen sollen.");
+        };
+        pruefen.Click += async (_, _) =>
+        {
+            // The check runs on a copy with the stored password, so unconfirmed edits never reach the site.
+            var probe = new Webseite { KennwortGeschuetzt = seite.KennwortGeschuetzt };
+            Uebernehmen(probe);
+            stand.Text = Sprache.T("Prüfe …");
+            pruefen.IsEnabled = false;
+            try { stand.Text = await Task.Run(() => new Sendezentrale.Betrieb.Webhochladen(probe.AlsZugang()).ZugangPruefen()); }
+            catch (Exception fehler) { stand.Text = fehler.Message; }
+            finally { pruefen.IsEnabled = true; }
+        };
+        ok.Click += (_, _) => fenster.DialogResult = true;
+        if ((FensterZeigen?.Invoke(fenster) ?? fenster.ShowDialog()) != true)
+            return false;
+        Uebernehmen(seite);
+        return true;
+    }
+
     /// <summary>Was im Feld steht — im Klartext lesbar, auch wo der Plan es bloss auf Ziffern stellt.</summary>
     private string Feldanzeige(Einstellungspunkt punkt)
         { var wert = punkt.Wert(_einstellungen); return wert is int zahl && punkt.Art == Feldart.Dauer ? Dauerformat.Zeigen(zahl) : wert?.ToString() ?? string.Empty; }

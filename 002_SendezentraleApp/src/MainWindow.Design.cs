@@ -80,10 +80,10 @@ public partial class MainWindow
             DesignSchrittZeigen(Ablauf[0]);
     }
 
-    /// <summary>Die Leiste der weiterführenden Schritte bleibt ausgeblendet.</summary>
+    /// <summary>Die Leiste der weiterführenden Schritte steht nur im erweiterten Modus da.</summary>
     private void ErweiterteSchritteZeigen()
     {
-        DesignSchritteErweitert.Visibility = Visibility.Collapsed;
+        DesignSchritteErweitert.Visibility = _einstellungen.ErweiterterModus ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Gleicht das Kameraformat des gewählten Designs mit OBS ab —

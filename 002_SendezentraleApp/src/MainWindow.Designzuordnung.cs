@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Sendezentrale.Sprachen;
 using Regie = Sendezentrale.Regie;
 
 namespace Sendezentrale.App;
@@ -115,7 +116,7 @@ public partial class MainWindow
             if (_obs is { Verbunden: true } obsNachsehen)
             {
                 var s = await obsNachsehen.SzenensammlungenAsync();
-                inObs = s.Sammlungen;
+                inObs = s.Item2;
                 erreichbar = true;
             }
         }

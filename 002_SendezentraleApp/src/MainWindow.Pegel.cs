@@ -534,4 +534,212 @@ public partial class MainWindow
         _ablaufAbbruch?.Cancel();
         return true;
     }
+
+    /// <summary>
+    /// Der Start einer Sendung — START, der Automat und die Spontan-Knöpfe gehen hier hinein: OBS bereit
+    /// machen, Profil, Overlay, Videoquellen und Startbild legen, Twitch und YouTube vorbereiten, dann den
+    /// Stream (bei «Nur Aufnahme» die Aufnahme) anwerfen und Startbild → Startszene → Intro → Liveszene
+    /// zeigen. Bis gesendet wird, bricht ein zweiter START alles ab; danach heisst er «JETZT LIVE» und
+    /// springt gleich in die Liveszene. <paramref name="automatisch"/>: vom Automaten — kein Dialog, und
+    /// ein gescheiterter Termin wird nicht noch einmal versucht. <paramref name="zaehler"/>: so lange wird
+    /// vor dem Start heruntergezählt.
+    /// </summary>
+    private async Task SendungAblaufAsync(Streamtermin t, bool automatisch, TimeSpan? zaehler)
+    {
+        if (_ablaufLaeuft || _endeLaeuft)
+        {
+            Melden("Gerade läuft schon ein Start oder das Ende.");
+            return;
+        }
+        if (_sendung != null)
+        {
+            Melden(Sprache.T("Es läuft schon eine Sendung («{0}») — erst ENDE.", _sendung.Titel));
+            return;
+        }
+        // Der Automat kommt ohne eigene Prüfung hierher: ohne Lizenz geht keine Sendung hinaus.
+        if (!LizenzErlaubt("Auf Sendung gehen", automatisch))
+        {
+            if (automatisch)
+                _automatikGescheitert = t.Kennung;
+            return;
+        }
+        _ablaufLaeuft = true;
+        _ablaufTermin = t;
+        _sendungGestartet = false;
+        _ausgangImAblauf = false;
+        _ablaufBeginn = DateTime.Now;
+        _ablaufAbbruch = new CancellationTokenSource();
+        var ct = _ablaufAbbruch.Token;
+        RegieKnoepfeZeigen();
+        RegieMelden(Sprache.T("=== START «{0}» ===", t.Titel));
+        var stil = StilFuer(t);
+        var mitBild = false;
+        var angeworfen = false;
+        try
+        {
+            try
+            {
+                if (zaehler is { } frist && frist > TimeSpan.Zero)
+                    await CountdownAsync("Start in", frist, ct);
+                Schritt("OBS wird bereit gemacht …");
+                await ObsSicherstellenAsync(ct, DesignFuer(t)?.Szenensammlung.Trim());
+                await BrowserkomponentePruefenAsync(t, automatisch, ct);
+                await ObsProfilFuerTerminAsync(t, ct);
+                await MehrspielVorbereitenAsync(t, ct);
+                stil = await StilAnObsAsync(StilFuer(t), ct);
+                // In der gemeinsamen Sammlung mehrerer Spiele liegen die Overlays schon in ihren Szenen.
+                if (_mehrspielKopien is null)
+                    await OverlayFuerSendungAsync(t, stil, ct);
+                await VideoquellenSchaltenAsync(stil, ct);
+                await ThumbnailFuerSendungAsync(t, stil, ct);
+                if (!t.NurAufnahme)
+                    foreach (var zeile in await SendungVorbereitenAsync(t))
+                        RegieMelden(zeile);
+                ct.ThrowIfCancellationRequested();
+                await EinzaehlerAsync(ct);
+                Schritt(t.NurAufnahme ? "Die Aufnahme startet …" : "Der Stream startet …");
+                angeworfen = true;
+                mitBild = t.NurAufnahme
+                    ? await AufnahmeAnwerfenAsync(t, stil, ct)
+                    : await StreamAnwerfenAsync(t, stil, ct);
+            }
+            catch (Exception ex) when (angeworfen)
+            {
+                // Läuft der Ausgang schon, hält ein Fehler danach — oder ein zweiter START — die Sendung
+                // nicht mehr auf; sonst gilt der Start als abgebrochen oder gescheitert.
+                bool laeuft;
+                try
+                {
+                    laeuft = t.NurAufnahme
+                        ? _obs is { Verbunden: true } obs && (await obs.AufnahmeStandAsync()).Aktiv
+                        : _streamAktiv;
+                }
+                catch (Exception)
+                {
+                    laeuft = false;
+                }
+                if (!laeuft)
+                {
+                    _aufnahmeSendung = false;
+                    throw;
+                }
+                if (ex is not OperationCanceledException)
+                    RegieMelden(Sprache.T("Start: {0} — die Sendung läuft trotzdem.", ex.Message));
+            }
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            EinzaehlerSchliessen();
+            MehrspielZuruecksetzen();
+            RegieMelden(Sprache.T("Start abgebrochen — es wurde nichts gesendet."));
+            Schritt("Start abgebrochen.");
+            Melden("Start abgebrochen.");
+            await AblaufBeendenAsync();
+            return;
+        }
+        catch (Exception ex)
+        {
+            EinzaehlerSchliessen();
+            MehrspielZuruecksetzen();
+            var meldung = Sprache.T("Start «{0}» gescheitert: {1}", t.Titel, ex.Message);
+            RegieMelden(meldung);
+            Schritt(meldung);
+            if (automatisch)
+            {
+                // Ein gescheiterter Automatikstart wird nicht bei jedem Takt wiederholt — «Neu ansetzen …» holt ihn zurück.
+                _automatikGescheitert = t.Kennung;
+                Melden(meldung);
+                Hinweisen(meldung, true);
+            }
+            else
+            {
+                Fehler("Start", ex);
+            }
+            await AblaufBeendenAsync();
+            return;
+        }
+
+        // Ab hier wird gesendet.
+        _sendungGestartet = true;
+        _sendung = t;
+        _sendungStil = stil;
+        _letzteSendung = t;
+        t.GestartetAm = DateTime.Now;
+        _datenbank.StreamSpeichern(t);
+        EinzaehlerAufSendung();
+        // Ein neuer Abbruch für den Vorlauf: ein zweiter START heisst jetzt «JETZT LIVE».
+        _ablaufAbbruch = new CancellationTokenSource();
+        var weiter = _ablaufAbbruch.Token;
+        RegieKnoepfeZeigen();
+        try
+        {
+            if (mitBild)
+            {
+                await CountdownAsync("Startbild — dann die Startszene in",
+                    TimeSpan.FromSeconds(Math.Clamp(stil.BildSekunden, 1, 60)), weiter);
+                await AblaufSzeneAsync(t, stil.Startszene, weiter);
+            }
+            // Die Startszene steht bis zum Beginn des Termins, höchstens so lange wie der Vorlauf.
+            var bisLive = t.Beginn - DateTime.Now;
+            if (stil.Startszene.Trim().Length > 0 && bisLive > TimeSpan.Zero)
+                await CountdownAsync("Startszene — live in", bisLive < Vorlauf ? bisLive : Vorlauf, weiter);
+            await MusikAusblendenAsync(stil, "start", 3, weiter);
+            if (await AblaufSzeneAsync(t, stil.Introszene, weiter))
+                await CountdownAsync("Intro — live in", TimeSpan.FromSeconds(Math.Clamp(stil.IntroSekunden, 1, 120)), weiter);
+        }
+        catch (OperationCanceledException) when (weiter.IsCancellationRequested)
+        {
+            RegieMelden(Sprache.T("JETZT LIVE — der Vorlauf ist übersprungen."));
+        }
+        catch (Exception ex)
+        {
+            RegieMelden(Sprache.T("Vorlauf: {0} — es geht gleich live.", ex.Message));
+        }
+
+        try
+        {
+            if (!await AblaufSzeneAsync(t, stil.Liveszene, CancellationToken.None))
+                RegieMelden(Sprache.T("⚠ Die Live-Szene des Stils «{0}» gibt es in OBS nicht — Schritt «01 Design» → 4 Stile prüfen.", stil.Name));
+        }
+        catch (Exception ex)
+        {
+            RegieMelden(Sprache.T("Szene: {0}", ex.Message));
+        }
+        await MusikPegelZurueckAsync(stil, "start");
+        var fertig = t.NurAufnahme
+            ? Sprache.T("«{0}» läuft — nur Aufnahme.", t.Titel)
+            : Sprache.T("«{0}» ist auf Sendung.", t.Titel);
+        RegieMelden(fertig);
+        Schritt(t.NurAufnahme ? "Aufnahme läuft." : "Auf Sendung.");
+        Melden(fertig);
+        StreamsLaden();
+        RegieTermineLaden();
+        await AblaufBeendenAsync();
+    }
+
+    /// <summary>Schaltet im Start auf eine Szene, wenn es sie in OBS gibt; <c>false</c> ohne Szene.</summary>
+    private async Task<bool> AblaufSzeneAsync(Streamtermin t, string szene, CancellationToken ct)
+    {
+        szene = szene.Trim();
+        if (szene.Length == 0)
+            return false;
+        var obs = await ObsImAblaufAsync(ct, t);
+        if (!await obs.SzeneExistiertAsync(szene, ct))
+            return false;
+        await obs.SzeneSetzenAsync(szene, ct);
+        _aktiveSzene = szene;
+        RegieMelden(Sprache.T("Szene: {0}", szene));
+        return true;
+    }
+
+    /// <summary>Der Start ist vorbei — ob gesendet, abgebrochen oder gescheitert: die Knöpfe gelten wieder.</summary>
+    private async Task AblaufBeendenAsync()
+    {
+        _ablaufLaeuft = false;
+        _ausgangImAblauf = false;
+        _ablaufAbbruch = null;
+        RegieKnoepfeZeigen();
+        RegieNaechsterZeigen();
+        await RegieStandAsync();
+    }
 }

@@ -209,6 +209,50 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>Ein geänderter Platz gilt: die Spielzone folgt dem Spiel-Element, das Design wird gesichert, Bühne
+    /// und Platzfeld zeigen den neuen Stand.</summary>
+    private void DesignaendernMitKorrektur(string was, string layout)
+    {
+        if (OverlayGewaehlt is not { } d)
+        {
+            return;
+        }
+        Layoutrechner.SpielzoneNachziehen(d);
+        OverlayDesignSpeichern(d);
+        BuehneZeigen();
+        ElementPlatzZeigen(d, ElementAusAuswahl());
+        Melden(Sprache.T("{0} — Layout «{1}».", was, layout));
+    }
+
+    /// <summary>Der Ausschnitt wirkt nur, wenn das Bild sein Feld füllt oder vergrössert ist — sonst bleibt nichts
+    /// abzuschneiden.</summary>
+    private static bool AusschnittBedienbar(Overlaydesign d, Designelement el)
+        => Einpassart.FuelltFeld(d, el) || Einpassart.Zoom(el) > 100;
+
+    /// <summary>Nach einer anderen Einpassart das Platzfeld neu zeigen — der Ausschnitt erscheint, wo er jetzt wirkt.</summary>
+    private void AusschnittBedienbarMachen()
+    {
+        // Rebuilt after the choice box has finished its own selection event.
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (OverlayGewaehlt is { } d && ElementAusAuswahl() is { } el)
+            {
+                ElementPlatzZeigen(d, el);
+            }
+        });
+    }
+
+    /// <summary>Ein Rechteck der Leinwand in Bildpunkten: Lage und Grösse, wie OBS sie legt.</summary>
+    private string Pixeltext(Rechteck r)
+    {
+        // The canvas OBS reported wins; without it the design's canvas, and without that 1920×1080.
+        var (breite, hoehe) = _obsLeinwand is { } obs ? (obs.Breite, obs.Hoehe)
+            : OverlayGewaehlt?.Hintergrund is { LeinwandBreite: > 0, LeinwandHoehe: > 0 } h ? (h.LeinwandBreite, h.LeinwandHoehe)
+            : (1920, 1080);
+        var (x, y, b, hh) = r.AufLeinwand(breite, hoehe);
+        return $"{x:0} / {y:0} · {b:0} × {hh:0} px";
+    }
+
     /// <summary>Das Gitter des Feldbereichs: Name links, Feld rechts — die Namensspalte teilt ihre Breite über
     /// `SharedSizeGroup`.</summary>
     private static Grid Feldgitter()

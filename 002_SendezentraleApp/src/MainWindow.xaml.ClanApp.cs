@@ -25,7 +25,7 @@ public partial class MainWindow
 
         var knopfzeile = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
         var assistent = Knopf("Clan-Assistent …", ClanAssistentZeigen,
-            "Führt Schritt für Schritt durch die Einrichtung — als Admin oder als Mitglied", akzent: true);
+            "Führt Schritt für Schritt durch die Einrichtung — als Admin oder als Mitglied", haupt: true);
         assistent.Margin = new Thickness(0, 0, 6, 0);
         knopfzeile.Children.Add(assistent);
         knopfzeile.Children.Add(Knopf("Anleitung …", ClanAnleitung));
@@ -76,10 +76,10 @@ public partial class MainWindow
         seitenInhalt.Children.Add(seiteAn);
         var seitenzeile = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         seitenzeile.Children.Add(Knopf("Verbindung prüfen", PruefeSeite));
-        seitenzeile.Children.Add(Knopf("Auswahl …", SeiteAuswahl, "Nur bestimmte Spiele, Serien und Events auf die Clan-Seite"));
+        seitenzeile.Children.Add(Knopf("Auswahl …", () => { ClanAuswahlBearbeiten(); ClanZeigen(); }, "Nur bestimmte Spiele, Serien und Events auf die Clan-Seite"));
         seitenzeile.Children.Add(Knopf("Code kopieren", () => ClanCodeKopieren(seiteStand),
             "Die zwei Zeilen für den Kalender auf der Clan-Seite — für den, der die Seite pflegt"));
-        seitenzeile.Children.Add(Knopf("Jetzt veröffentlichen", ClanSeiteNeuLesenBeiVeroeffentlichung, akzent: true));
+        seitenzeile.Children.Add(Knopf("Jetzt veröffentlichen", ClanSeiteNeuLesenBeiVeroeffentlichung, haupt: true));
         seitenInhalt.Children.Add(seitenzeile);
         seitenInhalt.Children.Add(seiteStand);
 
@@ -100,7 +100,7 @@ public partial class MainWindow
             ("Absender", Klein(ClanAbsender(), "TextBrush"))));
         discordInhalt.Children.Add(eventsAn);
         var eigezeile = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-        eigezeile.Children.Add(Knopf("Verbinden …", () => KanalVerbinden(Quellenart.ClanDiscord, 920, 700), "Clan-Bot und Kanäle wählen"));
+        eigezeile.Children.Add(Knopf("Verbinden …", () => KanalVerbinden(Quellenart.ClanDiscord), "Clan-Bot und Kanäle wählen"));
         eigezeile.Children.Add(Knopf("Probe senden", () => WebhookTesten(Quellenart.ClanDiscord)));
         discordInhalt.Children.Add(eigezeile);
         discordInhalt.Children.Add(discordStand);
@@ -130,7 +130,7 @@ public partial class MainWindow
         paketInhalt.Children.Add(Klein(Sprache.T("Bleibt immer bei dir: Name und Farbe im Clan · Twitch, YouTube, eigener Discord · OBS, Kameras, Mikrofon · KI-Schlüssel · Lizenz · eigene Webseite · deine Termine."), "MutedBrush"));
         ClanInhalt.Children.Add(Kasten("Clan-Paket — Einstellungen teilen", paketInhalt,
             Knopf("Clan-Paket einspielen …", ClanPaketEinspielen),
-            Knopf("Clan-Paket erstellen …", ClanPaketErstellen, akzent: true)));
+            Knopf("Clan-Paket erstellen …", () => ClanPaketErstellen(), haupt: true)));
 
         // ─── Wer veröffentlicht ───
         var platten = new StackPanel();
@@ -190,6 +190,50 @@ public partial class MainWindow
             platten.Children.Add(Klein(Sprache.T("Gelesen {0:HH:mm} · {1} Streamer auf der Seite", _clanPlanGelesen, mitglieder.Count), "MutedBrush"));
         ClanInhalt.Children.Add(Kasten("Wer veröffentlicht auf der Clan-Seite",
             platten, Knopf("Neu einlesen", async () => await ClanEinlesenAsync())));
+    }
+
+    /// <summary>Der eigene Name im Clan — ohne Eintrag der Twitch-Name.</summary>
+    private string ClanMitglied() => Clan.Mitglied.Trim().Length > 0 ? Clan.Mitglied.Trim() : TwitchName;
+
+    /// <summary>«Anleitung …»: die Einrichtungshilfe zum Clan.</summary>
+    private void ClanAnleitung() => AnleitungZeigen("clan");
+
+    /// <summary>«▶ Film: Clan einrichten»: das Erklärvideo im Browser.</summary>
+    private void ClanFilmOeffnen() => FilmOeffnen("clan-admin");
+
+    /// <summary>«Verbindung prüfen»: meldet, ob der SFTP-Zugang zur Clan-Seite stimmt.</summary>
+    private async void PruefeSeite()
+    {
+        if (!Clan.Seite.HatZugang) { Melden(Sprache.T("Erst den Zugang zur Clan-Seite eintragen.")); return; }
+        ClanSpeichern();
+        Melden(Sprache.T("Prüfe die Verbindung zur Clan-Seite …"));
+        var meldung = await Task.Run(() => new Webhochladen(Clan.Seite.AlsZugang()).ZugangPruefen());
+        Melden(Sprache.T("Clan-Seite: {0}", meldung));
+    }
+
+    /// <summary>«Jetzt veröffentlichen»: den eigenen Plan hinauf — danach zeigt die Liste, wer auf der Clan-Seite steht.</summary>
+    private async void ClanSeiteNeuLesenBeiVeroeffentlichung()
+    {
+        ClanSpeichern();
+        await StreamsVeroeffentlichenAsync(true);
+        if (Clan.Seite.HatZugang)
+            await ClanEinlesenAsync();
+    }
+
+    /// <summary>«Verbinden …»: beim Clan-Discord Bot, Server und Kanäle wählen.</summary>
+    private void KanalVerbinden(Quellenart art)
+    {
+        if (art != Quellenart.ClanDiscord) return;
+        if (!ClanKanalwahl.Zeigen(this, Clan)) return;
+        ClanSpeichern();
+        ClanZeigen();
+    }
+
+    /// <summary>«Probe senden»: eine Meldung in den ersten gewählten Kanal des Clan-Discords.</summary>
+    private async void WebhookTesten(Quellenart art)
+    {
+        if (art != Quellenart.ClanDiscord) return;
+        Melden(Sprache.T("Clan-Discord: {0}", await ClanProbeAsync()));
     }
 
     /// <summary>

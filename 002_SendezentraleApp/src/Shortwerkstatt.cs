@@ -69,6 +69,30 @@ public sealed class Shortwerkstatt : Grid
     private Point _start;
     private bool _gezogen;
 
+    /// <summary>
+    /// Baut die Werkstatt für das Fenster <paramref name="besitzer"/> (Farben und Stile kommen von dort)
+    /// und zeigt <paramref name="design"/>.
+    /// </summary>
+    public Shortwerkstatt(Window besitzer, Shortumfeld umfeld, Shortdesign design)
+    {
+        _besitzer = besitzer;
+        _umfeld = umfeld;
+        _leise = (Brush)besitzer.FindResource("MutedBrush");
+        _text = (Brush)besitzer.FindResource("TextBrush");
+        _akzent = (Brush)besitzer.FindResource("AccentBrush");
+        _linie = (Brush)besitzer.FindResource("LineBrush");
+        // The stage needs a background to take clicks; the exact picture lies above it and lets
+        // clicks through, so a click on it brings the layers back.
+        _buehne = new Canvas { Width = BW, Height = BH, ClipToBounds = true, Background = Brushes.Black };
+        _genau = new Image { Width = BW, Height = BH, Stretch = Stretch.Fill, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        _liste = new ListBox { BorderThickness = new Thickness(0), Background = Brushes.Transparent };
+        _optionen = new StackPanel();
+        _regeln = new StackPanel();
+        _reiter = new TabControl();
+        Aufbauen();
+        Laden(design);
+    }
+
     public Shortdesign Design { get; private set; } = null!;
     public event Action? Geaendert;
 

@@ -311,6 +311,25 @@ public sealed partial class Zeitstrahleditor
             : string.Join(" + ", teile);
     }
 
+    /// <summary>Hängt die Zahl einer Art Video an die Aufzählung an — keine, eins oder mehrere.</summary>
+    static void Teil(List<string> teile, int anzahl, string eins, string mehrere)
+    {
+        if (anzahl > 0)
+            teile.Add(anzahl == 1 ? Sprache.T(eins) : Sprache.T(mehrere, anzahl));
+    }
+
+    /// <summary>Eine ganze Runde, geschnitten nach ihrer Zeit.</summary>
+    static bool IstGanzeRunde(Bauauftrag a) => a.Ganz is not null;
+
+    /// <summary>Ein Video im Querformat aus den Marken.</summary>
+    static bool IstQuerformat(Bauauftrag a) => !a.Hochkant && a.Ganz is null;
+
+    /// <summary>Ein Short aus der Verteilung — es trägt seine Schnitteinheiten.</summary>
+    static bool IstShort(Bauauftrag a) => a.Hochkant && a.Stuecke is not null;
+
+    /// <summary>Ein Einzel-Short: eine Marke für sich, ohne Verteilung.</summary>
+    static bool IstEinzelShort(Bauauftrag a) => a.Hochkant && a.Stuecke is null && a.Ganz is null;
+
     /// <summary>Die Marken im Video, ohne die Rundenmarken.</summary>
     int EinzelZahl() =>
         _liste.Count(m => m.ImVideo && m.Art is not (Momentart.Rundenstart or Momentart.Rundenende));
