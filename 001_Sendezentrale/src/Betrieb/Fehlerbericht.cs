@@ -32,10 +32,10 @@ public static class Fehlerbericht
         // pieces counts, case ignored.
         var name = feldname;
         bool enthaelt = Geheim.Any(stueck => name.Contains(stueck, StringComparison.OrdinalIgnoreCase));
-        // Key and Schluessel count only at the end, so "ApiKey" is secret but "Monkey" and
-        // "Keyframe" are decided by the other list alone.
+        // Key and Schluessel count only as the last word, written with its capital, so "ApiKey"
+        // is secret but "Monkey" and "Keyframe" are decided by the other list alone.
         bool amEnde = GeheimAmEnde.Any(stueck =>
-            name.EndsWith(stueck, StringComparison.OrdinalIgnoreCase));
+            name.EndsWith(stueck, StringComparison.Ordinal));
         return enthaelt || amEnde;
     }
 
