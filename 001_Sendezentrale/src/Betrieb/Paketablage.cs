@@ -50,7 +50,7 @@ public static class Paketablage
     public static string? ImOrdner(string zielordner, string relativ)
     {
         // The trailing separator stops "C:\Ziel2" from passing as inside "C:\Ziel".
-        var basis = Path.GetFullPath(zielordner).TrimEnd('\\') + "\\";
+        var basis = Path.GetFullPath(zielordner).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var ziel = Path.GetFullPath(Path.Combine(basis, relativ));
         // The folder itself is rejected too: a path that resolves to exactly the base has no file
         // name.
