@@ -225,11 +225,11 @@ public partial class MainWindow
 		var (deckel, gestellt, abgewiesen, _) = kontingent.Heute(konto, DateTime.UtcNow);
 		kontingent.Modelle.TryGetValue(konto, out var modell);
 
-		var anweisung = Kiauftrag.Anweisung(spiel, gewuenscht, wissen.Name, stand.Weg,
+		var anweisung = Kiauftrag.Anweisung(spiel, gewuenscht, wissen.Name, stand.Weg ?? Kiweg.Gefuehrt,
 			stand.Weg == Kiweg.Total ? 1 : 2 * stand.Umkreis + 1);
 		var plan = Kiplan.Rechnen(new Kiwunsch
 		{
-			Weg = stand.Weg,
+			Weg = stand.Weg ?? Kiweg.Gefuehrt,
 			Aufnahme = stand.Aufnahme,
 			Dauer = stand.Dauer,
 			Videobreite = stand.Videobreite,
@@ -242,7 +242,7 @@ public partial class MainWindow
 			Modell = stand.Modell,
 			Anbieter = stand.Anbieter,
 			Anbietername = anbietername,
-			Kosten = stand.Kosten,
+			Kosten = stand.Kosten ?? Kikosten.Unbekannt,
 			Kostenlos = stand.Kostenlos,
 			ChfJeUsd = _einstellungen.KiKurs,
 			Anweisung = anweisung,
@@ -403,6 +403,89 @@ public partial class MainWindow
 	private void ErkTrefferPruefen_Click(object sender, RoutedEventArgs e)
 	{
 		_ = ErkTrefferPruefenAsync();
+	}
+
+	/// <summary>«Treffer prüfen»: an jeder von Hand gesetzten Marke der Aufnahmen dieses Spiels das Bild
+	/// ablesen und prüfen, ob die Erkennung dort ihr eigenes Ereignis trifft und kein fremdes. Das Ergebnis
+	/// geht als Markenprüfung ins Spielwissen und zählt bei der Trefferquote mit.</summary>
+	private async Task ErkTrefferPruefenAsync()
+	{
+		if (_erkAbbruch != null || _erkBeschaeftigt) return;
+		if (_erkWissen == null || _erkSammlung == null)
+		{
+			ErkStand.Text = "Erst links ein Spiel wählen.";
+			return;
+		}
+		var ffmpeg = Shortschnitt.Finden(_einstellungen.FfmpegPfad);
+		if (ffmpeg == null)
+		{
+			ErkStand.Text = "ffmpeg fehlt — ⚙ Nach der Sendung → «Wo ffmpeg liegt».";
+			return;
+		}
+		if (!Feedleser.Verfuegbar)
+		{
+			ErkStand.Text = "Texterkennung von Windows fehlt — Windows-Einstellungen → Sprache → Sprachoptionen → Texterkennung (OCR) hinzufügen, dann neu starten.";
+			return;
+		}
+		var wissen = _erkWissen;
+		var stellen = ErkMarkenDesSpiels(wissen.Spiel).SelectMany(Trefferpruefung.Stellen).ToList();
+		if (stellen.Count == 0)
+		{
+			ErkStand.Text = Sprache.T("Für «{0}» gibt es noch keine von Hand gesetzten Marken — erst in der Analyse welche setzen.", wissen.Spiel);
+			return;
+		}
+
+		_erkBeschaeftigt = true;
+		try
+		{
+			// Each spot of a recording is read once, even when it is checked for two events (a round
+			// end and its outcome).
+			var orte = stellen.Select(s => (s.Aufnahme, s.Sekunde)).Distinct().ToList();
+			var gelesen = new Dictionary<(string, double), (IReadOnlyList<Feedzeile> Zeilen, double Breite, double Hoehe)>();
+			var bild = Path.Combine(ErkArbeitsordner, "pruefen.jpg");
+			for (var i = 0; i < orte.Count; i++)
+			{
+				var (aufnahme, sekunde) = orte[i];
+				ErkStand.Text = Sprache.T("Liest die Marken ab … {0} von {1}", i + 1, orte.Count);
+				if (!File.Exists(aufnahme)) continue;
+				try
+				{
+					var datei = await Filmabtastung.EinzelbildAsync(ffmpeg, aufnahme, sekunde, bild);
+					if (datei.Length == 0) continue;
+					var (woerter, breite, hoehe) = await Feedleser.LesenMitGroesseAsync(datei);
+					gelesen[(aufnahme, sekunde)] = (Feedleser.Zeilen(woerter), breite, hoehe);
+				}
+				// A spot that cannot be read is left out of the check rather than counted as a miss.
+				catch (Exception) { }
+			}
+			var gelesene = stellen.Where(s => gelesen.ContainsKey((s.Aufnahme, s.Sekunde)))
+				.Select(s =>
+				{
+					var stelle = gelesen[(s.Aufnahme, s.Sekunde)];
+					return new GeleseneStelle(s, stelle.Zeilen, stelle.Breite, stelle.Hoehe);
+				})
+				.ToList();
+			wissen.Markenpruefungen = Trefferpruefung.MitMarken(wissen, wissen.Name, gelesene,
+				Werkmusterablage.Fuer(wissen.Spiel), ErkNamen);
+			if (!ErkSpeichern(wissen)) return;
+			if (ReferenceEquals(_erkWissen, wissen))
+				ErkEreignisseZeigen();
+			var treffer = wissen.Markenpruefungen.Values.Sum(m => m.Treffer);
+			var geprueft = wissen.Markenpruefungen.Values.Sum(m => m.Geprueft);
+			var fehlalarme = wissen.Markenpruefungen.Values.Sum(m => m.Fehlalarme.Count);
+			var stand = Sprache.T("Marken geprüft: {0} von {1} getroffen, {2} Fehlalarme ({3} von {4} Stellen gelesen).",
+				treffer, geprueft, fehlalarme, gelesen.Count, orte.Count);
+			ErkStand.Text = stand;
+			RegieMelden(Sprache.T("Erkennung «{0}»: {1}", wissen.Spiel, stand));
+		}
+		catch (Exception e)
+		{
+			Fehler(Sprache.T("Erkennung"), e);
+		}
+		finally
+		{
+			_erkBeschaeftigt = false;
+		}
 	}
 
 	private string ErkProgrammfassung =>

@@ -22,6 +22,7 @@ using WpfKey = System.Windows.Input.Key;
 using Keyboard = System.Windows.Input.Keyboard;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
 using Color = System.Windows.Media.Color;
+using Ereignisart = Sendezentrale.Highlights.Ereignisart;
 
 namespace Sendezentrale.App;
 
@@ -86,7 +87,7 @@ public partial class MainWindow : Window
                 _kdAblesungen = Ablesung.Ersetzen(_kdAblesungen, bereiche, ergebnis.Ablesungen,
                     0.5 / Math.Max(1, plan.Takt));
                 bilanz = Ablesung.Bilanz(ergebnis.Ablesungen,
-                    art => KdWissen.BenannteArt(Ereignisarten.Name(art)));
+                    art => wissen?.Ereignisse.FirstOrDefault(e => e.Kennung == art)?.Zaehlername ?? art);
             }
             // Swaps the marks inside the ranges for the new ones and returns how many were there
             // before, which the status line reports as "vorher".

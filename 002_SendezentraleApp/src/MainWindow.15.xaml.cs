@@ -128,6 +128,11 @@ namespace Sendezentrale.App
         private static string Bewegungstext(string kennung, string text) =>
             kennung == "steht" && Sprache.IstEnglisch ? "Static" : Sprache.T(text);
 
+        /// <summary>Das Fach, das in einem Klappfeld der Titelleiste gewählt ist; ohne Wahl leer,
+        /// dann gilt die Vorgabe dieser Stelle.</summary>
+        private static string FachAusAuswahl(ComboBox box) =>
+            (box.SelectedItem as ComboBoxItem)?.Tag as string ?? string.Empty;
+
         /// <summary>Die Wahl in einem Klappfeld der Leiste — sofort auf die Show.</summary>
         private void Leiste_Geaendert(object sender, SelectionChangedEventArgs e)
         {

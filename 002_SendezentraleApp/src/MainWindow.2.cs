@@ -439,8 +439,8 @@ public partial class MainWindow : Window
             _ebeneWirdGesetzt = true;
             try
             {
-                felder.Ueber.IsEnabled = eigen is not null;
-                felder.Ueber.Text = eigen is null
+                felder.rand.IsEnabled = eigen is not null;
+                felder.rand.Text = eigen is null
                     ? string.Empty
                     : eigen.Ueberstand.ToString("0.#", System.Globalization.CultureInfo.CurrentCulture);
             }

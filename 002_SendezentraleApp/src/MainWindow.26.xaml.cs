@@ -210,7 +210,7 @@ namespace Sendezentrale.App
             // warning about a missing link.
             if (_sammlungen.Count == 0 && gewuenscht.Length == 0)
             {
-                SammlungHinweisSetzen(string.Empty, null);
+                SammlungHinweisZeigen(string.Empty, null);
                 return;   // ohne Sammlungen gibt es hier nichts zu sagen
             }
             // The last argument is passed as false here; the result decides only the hint text,
@@ -219,21 +219,21 @@ namespace Sendezentrale.App
             switch (auftrag.Schritt)
             {
                 case Einrichtung.Sammlungsschritt.KeineVerknuepft:
-                    SammlungHinweisSetzen("⚠ Keine Szenensammlung verknüpft", auftrag.Grund);
+                    SammlungHinweisZeigen("⚠ Keine Szenensammlung verknüpft", auftrag.Grund);
                     break;
                 case Einrichtung.Sammlungsschritt.Bleiben:
-                    SammlungHinweisSetzen(Sprachen.Sprache.T("✓ «{0}» ist offen", auftrag.Sammlung),
+                    SammlungHinweisZeigen(Sprachen.Sprache.T("✓ «{0}» ist offen", auftrag.Sammlung),
                         "Beim Vorbereiten eines Termins ist nichts zu tun.");
                     break;
                 case Einrichtung.Sammlungsschritt.Wechseln:
-                    SammlungHinweisSetzen("→ «" + auftrag.Sammlung + "»",
+                    SammlungHinweisZeigen("→ «" + auftrag.Sammlung + "»",
                         Sprachen.Sprache.T("Beim Vorbereiten eines Termins wird zu «{0}» gewechselt.", auftrag.Sammlung));
                     break;
                 case Einrichtung.Sammlungsschritt.FehltInObs:
-                    SammlungHinweisSetzen(Sprachen.Sprache.T("⚠ «{0}» fehlt in OBS", auftrag.Sammlung), auftrag.Grund);
+                    SammlungHinweisZeigen(Sprachen.Sprache.T("⚠ «{0}» fehlt in OBS", auftrag.Sammlung), auftrag.Grund);
                     break;
                 default:
-                    SammlungHinweisSetzen(auftrag.Grund, null);
+                    SammlungHinweisZeigen(auftrag.Grund, null);
                     break;
             }
         }

@@ -281,13 +281,13 @@ public partial class MainWindow
         if (_einstellungen.Tonpegel.Count == 0) return 0;
         using CancellationTokenSource abbruch = new(TimeSpan.FromSeconds(20));
         if (_obs?.Verbunden ?? false)
-            return await TonpegelAnwendenAsync(_obs, abbruch.Token);
+            return await TonwegNachSammlungAsync(_obs, abbruch.Token);
         Obsbefund befund = Obserkennung.Erkennen(null);
         if (!befund.Bereit || !Obserkennung.Laeuft())
             return -1;
         await using ObsVerbindung obs = new(befund.Adresse, befund.KennwortNoetig ? befund.Kennwort : string.Empty);
         await obs.VerbindenAsync(abbruch.Token);
-        return await TonpegelAnwendenAsync(obs, abbruch.Token);
+        return await TonwegNachSammlungAsync(obs, abbruch.Token);
     }
 
     async Task<int> TonwegSetzenAsync(ObsVerbindung obs, Overlaydesign? design, CancellationToken abbruch)

@@ -111,7 +111,7 @@ public partial class MainWindow : System.Windows.Window
         if (termin is null && ende is not null
             && Aufnahmezeit.Ermitteln(ende) is { } zeit
             && File.GetLastWriteTime(ende) - zeit >= TimeSpan.FromMinutes(10)
-            && Sendeplan.ZurAufnahme(_datenbank.Streams(), zeit, aufnahmezeitGehoertNamen: 30, gestartetToleranzMinuten: 4) is { GestartetAm: not null } andereSendung)
+            && Sendeplan.ZurAufnahme(_datenbank.Streams(), zeit, 30, 4) is { GestartetAm: not null } andereSendung)
         {
             termin = andereSendung;
             RegieMelden(Sprache.T("Aufnahme ohne Vormerkung — gehört zur gestarteten Sendung «{0}» (Aufnahmezeit), wird dafür hochgeladen.", andereSendung.Titel));

@@ -46,6 +46,64 @@ public partial class MainWindow
                                          .Select(geändert => geändert with { Inhalt = File.ReadAllBytes(geändert.Ablageort) })];
         string geschrieben = Clanveroeffentlichung.Veroeffentlichen(ablage, hoch, Bildunterlagen, null);
         return geschrieben;
+
+        // Die Dateien eines Plans für diese Seite: Termine, Code zum Einbinden und Kalender.
+        List<Aenderung> Bildunterlagen(string plan) =>
+        [
+            Schreiben("streams.json", plan, Sprache.T("Stream-Termine")),
+            Schreiben("streams-einbetten.js", Streameinbettung.BauenAusDaten(plan, seite.Adresse), Sprache.T("Termine zum Einbinden")),
+            Schreiben("streams.ics", Webverteilung.Kalender(plan, seite.Name, DateTimeOffset.Now), Sprache.T("Kalender zum Abonnieren")),
+        ];
+
+        // Legt eine Datei im Arbeitsordner der Seite ab; der Pfad auf der Seite bleibt mit «/».
+        Aenderung Schreiben(string pfad, string inhalt, string grund)
+        {
+            string voll = Path.Combine(ordner, pfad.Replace('/', Path.DirectorySeparatorChar));
+            Streamplan.Schreiben(inhalt, voll);
+            return new Aenderung { Pfad = pfad, Voll = voll, Groesse = new FileInfo(voll).Length, Art = Aenderungsart.Neu, Grund = grund };
+        }
+    }
+
+    /// <summary>Der Plan auf die weiteren Webseiten und die Clan-Seite — jede eingeschaltete mit Zugang
+    /// bekommt ihre Auswahl. Liefert eine Zeile für die Statuszeile und ob eine Seite scheiterte.</summary>
+    private async Task<(string Meldung, bool Fehler)> WeitereWebseitenAsync()
+    {
+        List<Webseite> seiten = _einstellungen.Webseiten.Where(s => s.An && s.HatZugang).ToList();
+        // Die Clan-Seite trägt Namen und Farbe aus «Ich im Clan».
+        if (Clan.Seite is { An: true, HatZugang: true } clanseite)
+        {
+            clanseite.Mitglied = ClanMitglied();
+            clanseite.Farbe = Clan.Farbe;
+            seiten.Add(clanseite);
+        }
+        if (seiten.Count == 0)
+            return (string.Empty, false);
+        DateTime jetzt = DateTime.Now;
+        List<Streamtermin> termine = _datenbank.Streams();
+        Auftritt auftritt = Auftritt.Aus(_einstellungen);
+        string json = Streamplan.AlsJson(termine, jetzt, auftritt, Planung, WebTabellen, true, _planungsablage.Eventbilderordner);
+        List<Aenderung> bilder = ThumbnailsBereitstellen(Streamplan.Auswahl(termine, jetzt));
+        bilder.AddRange(EventbilderBereitstellen(jetzt));
+        Progress<string> fortschritt = new(WebProtokollieren);
+        List<string> teile = [];
+        bool fehler = false;
+        foreach (Webseite seite in seiten)
+        {
+            string name = seite.Name.Trim().Length > 0 ? seite.Name.Trim() : seite.Adresse.Trim();
+            try
+            {
+                await Task.Run(() => EineWebseite(seite, json, bilder, auftritt.Kanal, _einstellungen.TwitchBenutzer.Trim(), fortschritt));
+                teile.Add(Sprache.T("«{0}» auf Stand", name));
+            }
+            catch (Exception ex)
+            {
+                // Eine Seite, die scheitert, hält die übrigen nicht auf.
+                fehler = true;
+                teile.Add(Sprache.T("«{0}»: {1}", name, ex.Message));
+                WebProtokollieren(Sprache.T("«{0}»: {1}", name, ex.Message));
+            }
+        }
+        return (string.Join(" · ", teile), fehler);
     }
 
     /// <summary>Die Werbefelder aus dem Design füllen.</summary>
@@ -97,9 +155,9 @@ public partial class MainWindow
         // Before the fields were ever filled they hold nothing, so the design is left untouched.
         if (!_werbungEingerichtet)
             return;
-        ziel.WerbungAufbau = Overlay.Werbeaufbau.Normieren(Wert(WerbungAufbau));
-        ziel.WerbungFolge = Werbevorrat.AlsWert(Werbevorrat.FolgeAus(Wert(WerbungFolge)));
-        ziel.WerbungArt = Overlay.Werbearten.Normieren(Wert(WerbungArt));
+        ziel.WerbungAufbau = Overlay.Werbeaufbau.Normieren(Planformular.Wert(WerbungAufbau));
+        ziel.WerbungFolge = Werbevorrat.AlsWert(Werbevorrat.FolgeAus(Planformular.Wert(WerbungFolge)));
+        ziel.WerbungArt = Overlay.Werbearten.Normieren(Planformular.Wert(WerbungArt));
         // Unparsable numbers keep the previous value; parsed ones are clamped, for example 0
         // minutes becomes 1 and 1000 seconds becomes 600.
         if (int.TryParse(WerbungAlle.Text.Trim(), out int alle))

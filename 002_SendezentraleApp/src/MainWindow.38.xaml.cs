@@ -55,7 +55,7 @@ public partial class MainWindow : Window
                 fehler += ergebnis.Fehler.Count;
 
                 // Twitch stellt Termine nur Affiliates und Partnern bereit — der Kanal ist gar keiner.
-                if (ReferenceEquals(ziel, Twitch) &&
+                if (ziel is Twitchdienst &&
                     ergebnis.Fehler.Contains("Twitch lässt diesen Kanal keine einzelnen Termine in den Zeitplan eintragen — das dürfen nur Affiliates und Partner. Die Termine stehen weiter auf YouTube und auf der Webseite; ist der Kanal Affiliate, trägt «Twitch + YouTube abgleichen» sie nach."))
                 {
                     // An empty channel type is written and saved right away, so the setting still
@@ -74,7 +74,7 @@ public partial class MainWindow : Window
                 var warum = Twitchzeitplan.Warum(_einstellungen);
                 // The Twitch explanation is put first only when Twitch was not itself a target.
                 // Otherwise the Twitch result already says it, and it would appear twice.
-                if (!string.IsNullOrEmpty(warum) && !ziele.Any(z => ReferenceEquals(z.Item1, Twitch)))
+                if (!string.IsNullOrEmpty(warum) && !ziele.Any(z => z.Item1 is Twitchdienst))
                 {
                     meldungen.Insert(0, warum);
                 }
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
             Melden(string.Join("  ", meldungen));
             // `jetzt` is the time the sync started, so entries that end during the sync are still
             // handled like the others.
-            await YouTubeVorschaubilderAsync(_datenbank.Streams(), jetzt);
+            await YouTubeVorschaubilderSetzenAsync(_datenbank.Streams(), jetzt);
 
             // The per-target messages go to the Regie log only when at least one target reported
             // an error. A clean run stays in the status line.
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
             Melden("Weitere Webseiten: {0}".T(meldung));
         }
         // Returns true when the own website was published, or when the other websites returned a
-        // message and reported an error.
-        return eigene || (meldung.Length > 0 && fehler);
+        // message and none of them failed.
+        return eigene || (meldung.Length > 0 && !fehler);
     }
 }

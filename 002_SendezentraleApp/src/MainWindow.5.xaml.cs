@@ -13,6 +13,7 @@ using Sendezentrale;
 using Sendezentrale.Betrieb;
 using Sendezentrale.Planung;
 using Sendezentrale.Sprachen;
+using Sendezentrale.Streams;
 using Sendezentrale.App;
 namespace Sendezentrale.App;
 

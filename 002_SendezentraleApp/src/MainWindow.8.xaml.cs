@@ -256,7 +256,7 @@ public partial class MainWindow : Window
     private void EinzaehlerOeffnen()
     {
         EinzaehlerSchliessen();                         // Steht schon einer — das Alte gehört nicht darunter.
-        Einzaehlerfenster fenster = new Einzaehlerfenster(EinzaehlerPlatz(), platzieren: false);
+        Einzaehlerfenster fenster = new Einzaehlerfenster(EinzaehlerPlatz(), verschiebbar: false);
         // Schließt der Nutzer ihn von Hand, wird er vergessen.
         fenster.Closed += (_, _) => { if (ReferenceEquals(_einzaehler, fenster)) _einzaehler = null; };
         _einzaehler = fenster;
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
             if (_einzaehlerPlatzierung is not null) return;
         }
         // Sitzt einer gerade schon dort, wird er nur nach vorne geholt — kein zweiter schwebt darunter.
-        Einzaehlerfenster fenster = new Einzaehlerfenster(EinzaehlerPlatz(), platzieren: true);
+        Einzaehlerfenster fenster = new Einzaehlerfenster(EinzaehlerPlatz(), verschiebbar: true);
         _einzaehlerPlatzierung = fenster;
         // Same reference check as for the count-in, so a closed older placement window cannot
         // clear a newer one.

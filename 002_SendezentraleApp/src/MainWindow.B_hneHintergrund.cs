@@ -238,6 +238,27 @@ public partial class MainWindow
             RegieMelden(bericht);
     }
 
+    /// <summary>
+    /// Takes the camera size that OBS reports into the design's background and fits the main
+    /// camera's fields to its aspect ratio. Null when OBS gives no picture for the camera, empty
+    /// when everything already matched, otherwise the line for the Regie log. Saving is left to
+    /// the caller.
+    /// </summary>
+    private async Task<string?> KameraAusObsUebernehmenAsync(ObsVerbindung obs, Overlaydesign d, string kamera, CancellationToken ct)
+    {
+        if (await obs.QuellgroesseAsync(kamera, ct) is not { } format)
+            return null;
+        var h = d.Hintergrund;
+        bool neu = h.KameraBreite != format.Breite || h.KameraHoehe != format.Hoehe;
+        h.KameraBreite = format.Breite;
+        h.KameraHoehe = format.Hoehe;
+        bool angepasst = Kamerafeld.AnBildAnpassen(d, _einstellungen.KameraQuelle);
+        if (!neu && !angepasst)
+            return string.Empty;
+        return Sprache.T("Kamera «{0}»: {1}×{2} aus OBS übernommen", kamera, format.Breite, format.Hoehe)
+            + (angepasst ? Sprache.T(" — die Kamerafelder folgen dem Format.") : ".");
+    }
+
     private void KameraformatZeigen(Overlaydesign d)
     {
         if (HgKameraformat is null)

@@ -286,6 +286,19 @@ public partial class MainWindow
         LayoutGeaendert(d, Sprache.T("Layout «{0}» entfernt.", l.Name));
     }
 
+    /// <summary>Was die Vorlagenwahl eines Layouts anbietet: die eingebauten Vorlagen unter ihrer Kennung, dann
+    /// die eigenen als «★ Name» unter «eigen:» und ihrem Namen.</summary>
+    private List<(string Top, string Titel, Designlayout Layout)> Layoutauswahl()
+    {
+        // Nur «Breitbild oben» richtet sich nach dem Format des Spiels.
+        var auswahl = Layoutvorlagen.Alle
+            .Select(v => (Top: v.Kennung, Titel: v.Text, Layout: Layoutvorlagen.Neu(v.Kennung,
+                v.Kennung == Layoutvorlagen.BreitbildOben ? Spielformat().Seitenhaeltnis : 0)))
+            .ToList();
+        auswahl.AddRange(_einstellungen.Layoutvorlagen.Select(v => (Top: "eigen:" + v.Name, Titel: "★ " + v.Name, Layout: v)));
+        return auswahl;
+    }
+
     /// <summary>Das Layout als eigene Vorlage ablegen: für dieses und jedes kommende Design. Eine gleichnamige
     /// Vorlage wird ersetzt.</summary>
     private void LayoutAlsVorlage(Designlayout l)

@@ -46,7 +46,7 @@ partial class MainWindow
         _designpruefungNachUpdate = false;
         DesignpruefungLaufen();
         DesignpruefungZeigen();
-        SchrittZeigen(7, warten: false);
+        SchrittZeigen(7, false);
     }
 
     private void DesignpruefungLaufen()
@@ -271,7 +271,7 @@ partial class MainWindow
         if (d == null) { Melden(Sprache.T("Das Design «{0}» gibt es nicht mehr.", design)); return; }
         // Switches to the design step before selecting, so OverlayGewaehlt reflects the chosen
         // design.
-        SchrittZeigen(3, warten: false);
+        SchrittZeigen(3, false);
         OverlayListe.SelectedItem = d;
         if (OverlayGewaehlt is not { } ausgewaehlt ||
             Elementliste.Finden(ausgewaehlt.Elemente, b.Element ?? string.Empty) is not { } element)

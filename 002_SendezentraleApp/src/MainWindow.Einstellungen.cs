@@ -471,7 +471,7 @@ public partial class MainWindow
         var twitchAn = _einstellungen.TwitchErneuerungGeschuetzt.Length > 0;
         Zeile();
         Als(Plattform("TWITCH"), 0);
-        Als(Kontoname(twitchAn ? _einstellungen.TwitchBenutzer.Length > 0 ? _einstellungen.TwitchBenutzer : "angemeldet" : "—"), 1);
+        Als(Kontoname(twitchAn ? _einstellungen.TwitchBenutzer.Length > 0 ? _einstellungen.TwitchBenutzer : "angemeldet" : "—", null), 1);
         Als(Stand(twitchAn ? "verbunden" : "nicht angemeldet", !twitchAn), 2);
         var twitchKnoepfe = Knoepfe();
         var twitch = new Button { Content = twitchAn ? "Neu anmelden …" : "Bei Twitch anmelden …", ToolTip = "Anmeldung bei Twitch per Code" };
@@ -522,8 +522,8 @@ public partial class MainWindow
                 var vorgeben = new Button { Content = "Als Vorgabe", IsEnabled = !ist, Margin = new Thickness(0, 0, 6, 0), ToolTip = "Termine, Uploads und Shorts ohne eigene Kanalwahl gehen auf diesen Kanal" };
                 vorgeben.Click += (_, _) =>
                 {
-                    _einstellungen.YouTubeVorgabe = konto.Id;
-                    YouTubeKonto(konto).VorgabeBeiYouTube();
+                    YouTubeZuordnungFestschreiben();
+                    YouTubekonten.AlsVorgabe(_einstellungen, konto);
                     // Save first, then redraw, so that the "Als Vorgabe" button is disabled on the
                     // new default.
                     EinstellungenSpeicher.Speichern(_einstellungen);
@@ -544,7 +544,7 @@ public partial class MainWindow
                     return;
                 // The confirmation above must return Yes before the login is removed; any other
                 // answer leaves everything unchanged.
-                YouTubeKonto(konto).Verbindung();
+                YouTubeKontoTrennen(konto);
                 YouTubeKontenZeigen();
             };
             knoepfe.Children.Add(trennen);
@@ -557,7 +557,7 @@ public partial class MainWindow
         if (konten.Count == 0)
         {
             Als(Plattform("YOUTUBE"), 0);
-            Als(Kontoname("—"), 1);
+            Als(Kontoname("—", null), 1);
             Als(Stand("nicht angemeldet", true), 2);
         }
         var neu2 = new Button

@@ -103,6 +103,30 @@ public partial class MainWindow
         finally { _obsWirdBeendet = false; }
     }
 
+    /// <summary>Läuft in OBS noch Stream, Aufnahme oder Wiederholungspuffer? Ohne eigene Verbindung
+    /// wird kurz eine aufgemacht; null, wenn OBS keine Auskunft gibt.</summary>
+    private async Task<bool?> ObsAusgaengeAktivAsync()
+    {
+        try
+        {
+            using var abbruch = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            if (_obs is { Verbunden: true } verbunden)
+                return await AktivAsync(verbunden, abbruch.Token);
+            var befund = Sendezentrale.Einrichtung.Obserkennung.Erkennen(null);
+            if (!befund.Bereit || !Sendezentrale.Einrichtung.Obserkennung.Laeuft())
+                return null;
+            await using var obs = new ObsVerbindung(befund.Adresse, befund.KennwortNoetig ? befund.Kennwort : string.Empty);
+            await obs.VerbindenAsync(abbruch.Token);
+            return await AktivAsync(obs, abbruch.Token);
+        }
+        catch (Exception) { return null; }   // OBS antwortet nicht
+
+        static async Task<bool> AktivAsync(ObsVerbindung obs, CancellationToken abbruch) =>
+            (await obs.StreamStandAsync(abbruch)).Aktiv
+            || (await obs.AufnahmeStandAsync(abbruch)).Aktiv
+            || await obs.WiederholungspufferAktivAsync(abbruch);
+    }
+
     /// <summary>Befehle von aussen. Das Stream Deck (oder ein Makro) ruft
     /// start, pause, clip, twitchclip, marker, werbung-verschieben, ende,
     /// stand.json usw. auf.</summary>
@@ -559,8 +583,8 @@ public partial class MainWindow
             zweit = new Ausgangsstand(false, string.Empty, 0L, 0, 0, 0);
         var (verstrichen, voriger, vorigerZweit) = _zielMessung;
         double sek = (jetzt - verstrichen).TotalSeconds;
-        var bitrate = Bitraten(stream.Bytes, voriger, sek);
-        var bitrateZweit = Bitraten(zweit.Bytes, vorigerZweit, sek);
+        var bitrate = BitrateText(stream.Bytes, voriger, sek);
+        var bitrateZweit = BitrateText(zweit.Bytes, vorigerZweit, sek);
         // The current state is stored as the baseline for the next measurement.
         _zielMessung = (jetzt, stream.Bytes, zweit.Bytes);
 

@@ -301,7 +301,7 @@ public partial class MainWindow
         if (Ausschnittfenster.Zeigen(this, f, leinwand?.LeinwandBreite ?? 0, leinwand?.LeinwandHoehe ?? 0) is not { } a)
             return;
         f.Frei = true;
-        f.AusschnittSetzen(a.Links, a.Oben, a.Breit, a.Hoch);
+        f.AusschnittSetzen(a.X, a.Y, a.Breite, a.Hoehe);
         FremdZeileNeu(f);
         Fremd_Changed(this, new RoutedEventArgs());
         Melden(Sprache.T("«{0}»: Ausschnitt übernommen — auf der Bühne an seinen Platz ziehen.", f.Name));

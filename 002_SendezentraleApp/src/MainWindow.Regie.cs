@@ -110,7 +110,7 @@ public partial class MainWindow
             {
                 // RegieVerbindenAsync replaces _obs, so the connection is read again from the
                 // field, not from the local copy.
-                if (await RegieVerbindenAsync(verborgen: true) && _obs is { Verbunden: true } wieder)
+                if (await RegieVerbindenAsync(leise: true) && _obs is { Verbunden: true } wieder)
                     return wieder;
                 await Task.Delay(2000, ct);
             }
@@ -236,7 +236,7 @@ public partial class MainWindow
     {
         // A connected but unresponsive OBS falls through to reconnecting and, if needed, starting.
         if (_obs is { Verbunden: true } && await ObsAntwortetAsync()) return;
-        if (await RegieVerbindenAsync(verborgen: true) && await ObsAntwortetAsync()) return;
+        if (await RegieVerbindenAsync(leise: true) && await ObsAntwortetAsync()) return;
         var pfad = ObsProgramm.Finden(_einstellungen.ObsPfad)
                    ?? throw new InvalidOperationException(Sprachen.Sprache.T(
                        "OBS antwortet nicht, und obs64.exe wurde nicht gefunden — Pfad in den Einstellungen (OBS) eintragen."));
@@ -261,7 +261,7 @@ public partial class MainWindow
         {
             await Task.Delay(3000, ct);
             Schritt(Sprachen.Sprache.T("Warte auf OBS … {0:00} s", (bis - DateTime.Now).Seconds));
-            if (await RegieVerbindenAsync(verborgen: true) && await ObsAntwortetAsync()) return;
+            if (await RegieVerbindenAsync(leise: true) && await ObsAntwortetAsync()) return;
             // «not ready» — OBS hängt (z. B. in einem Wechsel der Szenensammlung): nach 30 s einmal selbst
             // schliessen, neu starten und hier weitermachen — OBS speichert seine Einstellungen beim Beenden.
             if (neuGestartet || !(_obsNichtBereit || await ObsTaubAsync()))
@@ -387,6 +387,9 @@ public partial class MainWindow
         k.Pausenszene  = asv("Pause",   stil.Pausenszene);
         k.Endszene     = asv("Ende",    stil.Endszene);
         return k;
+
+        // Die Szene der Rolle, wenn OBS sie kennt; sonst gemeldet und leer.
+        string asv(string was, string wunsch) => SzenePruefen(was, wunsch, szenen, stil.Name);
     }
 
     /// <summary>

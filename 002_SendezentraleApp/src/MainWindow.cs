@@ -22,7 +22,7 @@ public partial class MainWindow
                 return;
             var name = design.Szenensammlung;
             // Ohne Lizenz wird das Design gespeichert, die OBS-Sammlung aber nicht angelegt
-            if (!LizenzErlaubt("Die Szenensammlung in OBS anlegen", anerkennung: false))
+            if (!LizenzErlaubt("Die Szenensammlung in OBS anlegen", leise: false))
             {
                 _standVerbindung =
                     Sprache.T("Design gespeichert. Die Sammlung in OBS entsteht mit einer Lizenz — ⚙ Einstellungen → Lizenz.");
@@ -40,11 +40,11 @@ public partial class MainWindow
             // The connection overlay and the schedule follow only when the collection was actually
             // built; the status refreshes in every case.
             if (await SammlungAufbauenAsync(design, name,
-                    designWechseln: false,
-                    abweichendeSachen: true))
+                    dazu: false,
+                    speichern: true))
             {
                 await OverlayNachVerbindungAsync();
-                await ObsFolgtTerminAsync(neuBauen: true);
+                await ObsFolgtTerminAsync(erzwingen: true);
             }
             DesignStandZeigen();
             await OverlayObsStandAsync();
@@ -272,7 +272,7 @@ public partial class MainWindow
             ElementLagewahl.SelectedItem = (el != null && MitAnScreen(el) && IstAnScreen(el))
                 ? AnScreen
                 : Lagewahlen.FirstOrDefault(l => l.Wert == (el?.Lage?.Anker ?? string.Empty)).Anzeige ?? Sprache.T("frei gezogen");
-            var quellen = _obsQuellen.Select(q => q.Name).ToList();
+            var quellen = _obsQuellen.Select(q => q.Item1).ToList();
             // Cameras from the settings come first, then the OBS sources, and a name in both lists
             // appears once regardless of case.
             ElementQuelle.ItemsSource = el?.Typ == "kamera"
@@ -297,32 +297,32 @@ public partial class MainWindow
         var inArbeitszone = el != null
             && BuehnenLayout(d) is { } festeLayout
             && Layoutrechner.Platz(el, festeLayout) != null;
-        ZeileZeigen(ElementLageName, ElementLagewahl, art != "countdown" && !inArbeitszone);
-        ZeileZeigen(ElementQuelleName, ElementQuelle, Elementtypen.BrauchtQuelle(art) && art != "spiel");
-        ZeileZeigen(ElementTeilSpiel, null, art == "spiel");
+        SichtbarSetzen(ElementLageName, ElementLagewahl, art != "countdown" && !inArbeitszone);
+        SichtbarSetzen(ElementQuelleName, ElementQuelle, Elementtypen.BrauchtQuelle(art) && art != "spiel");
+        SichtbarSetzen(ElementTeilSpiel, null, art == "spiel");
         if (art == "spiel")
             BildquelleZeigen(d, el);
         var ebene = el is { IstEbene: true };
-        ZeileZeigen(ElementDateiName, ElementDatei.Parent as System.Windows.UIElement, Elementtypen.BrauchtDatei(art) && art != "logo");
-        ZeileZeigen(ElementTextName, ElementText, art == "text" && !rahmen && !ebene);
-        ZeileZeigen(ElementDeckkraftName, ElementDeckkraftZeile, art.Length > 0 && art != "spiel" && !ebene);
-        ZeileZeigen(ElementTeilKamera, null, art == "kamera");
-        ZeileZeigen(ElementTeilLogo, null, art == "logo");
-        ZeileZeigen(ElementTeilTitelleiste, null, art == "titelleiste");
-        ZeileZeigen(ElementTeilLaufband, null, art == "laufband");
+        SichtbarSetzen(ElementDateiName, ElementDatei.Parent as System.Windows.UIElement, Elementtypen.BrauchtDatei(art) && art != "logo");
+        SichtbarSetzen(ElementTextName, ElementText, art == "text" && !rahmen && !ebene);
+        SichtbarSetzen(ElementDeckkraftName, ElementDeckkraftZeile, art.Length > 0 && art != "spiel" && !ebene);
+        SichtbarSetzen(ElementTeilKamera, null, art == "kamera");
+        SichtbarSetzen(ElementTeilLogo, null, art == "logo");
+        SichtbarSetzen(ElementTeilTitelleiste, null, art == "titelleiste");
+        SichtbarSetzen(ElementTeilLaufband, null, art == "laufband");
         if (art is "titelleiste" or "laufband")
             LeisteFelderZeigen(el);
-        ZeileZeigen(ElementTeilWerbung, null, art == "werbung");
-        ZeileZeigen(ElementTeilChat, null, art == "chat");
-        ZeileZeigen(ElementTeilVideo, null, art == "video");
+        SichtbarSetzen(ElementTeilWerbung, null, art == "werbung");
+        SichtbarSetzen(ElementTeilChat, null, art == "chat");
+        SichtbarSetzen(ElementTeilVideo, null, art == "video");
         if (art == "video")
             VideoFelderZeigen(el);
-        ZeileZeigen(ElementTeilKarte, null, rahmen);
+        SichtbarSetzen(ElementTeilKarte, null, rahmen);
         // The three card text fields are chosen by the card's fixed name; el is non-null here
         // because rahmen already requires it.
-        ZeileZeigen(OverlayStartText, null, rahmen && el!.Name == "Startkarte");
-        ZeileZeigen(OverlayPausenText, null, rahmen && el!.Name == "Pausentext");
-        ZeileZeigen(OverlayEndText, null, rahmen && el!.Name == "Abschiedstext");
+        SichtbarSetzen(OverlayStartText, null, rahmen && el!.Name == "Startkarte");
+        SichtbarSetzen(OverlayPausenText, null, rahmen && el!.Name == "Pausentext");
+        SichtbarSetzen(OverlayEndText, null, rahmen && el!.Name == "Abschiedstext");
         ElementRahmenEinrichten(d, el);
         ElementPlatzZeigen(d, el);
         SozialelementZeigen(d, el);
