@@ -49,7 +49,7 @@ public sealed record Overlaydaten(
     public string Wechsel { get; init; } = string.Empty;
 
     /// <summary>
-    /// Serialized as like_abo. Unlike the DateTime fields, which are written as ISO "o" strings,
+    /// Serialized as likeabo. Unlike the DateTime fields, which are written as ISO "o" strings,
     /// this is a plain number.
     /// </summary>
     public int LikeAbo { get; init; }
@@ -69,7 +69,7 @@ public sealed record Overlaydaten(
     /// <summary>Die JSON, die die Einbindung der Anzeige liest: der Zustand der Sendung, alles.</summary>
     public string AlsJson() => JsonSerializer.Serialize(new
     {
-        mit_dabei = MitDabei,
+        mitdabei = MitDabei,
         partnerbild = Partnerbild,
         titel = Titel,
         spiel = Spiel,
@@ -80,9 +80,9 @@ public sealed record Overlaydaten(
         modus = Modus,
         mikro_stumm = MikroStumm,
         wechsel = Wechsel,
-        like_abo = LikeAbo,
+        likeabo = LikeAbo,
         szene = Szene,
-        live_seit = LiveSeit?.ToString("o"),
+        liveseit = LiveSeit?.ToString("o"),
         werbung = Werbung is { Motive.Count: > 0 } w ? new
         {
             motive = w.Motive.Select(m => new { bild = m.Bild, titel = m.Titel, text = m.Text, link = m.Link }).ToList(),

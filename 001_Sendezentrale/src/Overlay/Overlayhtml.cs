@@ -435,20 +435,20 @@ function chat(){var e=q('chat');if(!e)return;var l=e.querySelector('.cliste'),ze
    i.alt=p.text;i.src='https://static-cdn.jtvnw.net/emoticons/v2/'+p.emote+'/default/dark/2.0';t.appendChild(i);}else t.appendChild(document.createTextNode(p.text));});
   z.appendChild(t);l.appendChild(z);});}
 function werbung(){var e=q('werbung');if(!e)return;var w=daten.werbung;if(!w||!w.motive||!w.motive.length){e.setAttribute('data-bereit','0');return;}
- var t=(Date.now()-geladen)/1000,dauer=Math.max(3,w.dauersekunden||10),alle=Math.max(dauer,w.allesekunden||600),erst=Math.max(0,w.erstesmalsekunden||0),n=w.motive.length,an,i;
+ var t=(Date.now()-geladen)/1000,dauer=Math.max(3,w.dauer_sekunden||10),alle=Math.max(dauer,w.alle_sekunden||600),erst=Math.max(0,w.erstes_mal_sekunden||0),n=w.motive.length,an,i;
  if(w.art==='dauernd'){an=true;i=Math.floor(t/dauer)%n;}
  else if(w.art==='durchlauf'){var p=(t-erst)%Math.max(alle,dauer*n);an=t>=erst&&p<dauer*n;i=Math.floor(p/dauer)%n;}
  else{an=t>=erst&&(t-erst)%alle<dauer;i=Math.floor((t-erst)/alle)%n;}
  var m=w.motive[Math.max(0,i)],b=e.querySelector('.wb');if(b.getAttribute('src')!==m.bild)b.setAttribute('src',m.bild);
  e.querySelector('.wt b').textContent=m.titel||'';e.querySelector('.wt span').textContent=m.text||'';e.querySelector('.wt i').textContent=m.link||'';
- var k=e.querySelector('.wk');k.textContent=w.kennung||'';k.className='wk wk-'+(w.kennunglage||'oben-links');e.setAttribute('data-bereit',an?'1':'0');}
+ var k=e.querySelector('.wk');k.textContent=w.kennung||'';k.className='wk wk-'+(w.kennung_lage||'oben-links');e.setAttribute('data-bereit',an?'1':'0');}
 var streckeName=null,streckeSeit=0;
 function strecke(){var e=q('strecke');if(!e)return;var s=daten.strecke;if(!s){streckeName=null;e.setAttribute('data-bereit','0');return;}
  if(s.name!==streckeName){streckeName=s.name;streckeSeit=Date.now();e.querySelector('[data-s=name]').textContent=s.name||'';
   e.querySelector('[data-s=ort]').textContent=[s.ort,s.land].filter(function(x){return x;}).join(', ');
   var u=e.querySelector('ul');u.textContent='';[s.laenge?texte.laenge+': '+s.laenge:'',s.kurven?texte.kurven+': '+s.kurven:'',s.eroeffnet?texte.eroeffnet+' '+s.eroeffnet:'']
    .concat(s.fakten||[]).filter(function(x){return x;}).slice(0,5).forEach(function(x){var li=document.createElement('li');li.textContent=x;u.appendChild(li);});
-  var b=e.querySelector('img');b.hidden=!s.hatumriss;if(s.hatumriss)b.src='/streckenkarte.png?akzent='+akzent+'&s='+encodeURIComponent(s.name||'');}
+  var b=e.querySelector('img');b.hidden=!s.hat_umriss;if(s.hat_umriss)b.src='/streckenkarte.png?akzent='+akzent+'&s='+encodeURIComponent(s.name||'');}
  e.setAttribute('data-bereit',Date.now()-streckeSeit<Math.max(5,s.dauer||60)*1000?'1':'0');}
 function laufen(){[].forEach.call(document.querySelectorAll('.laeuft .lauf'),function(l){var p=+(l.parentNode.getAttribute('data-tempo'))||110;
  var d=Math.max(5,(l.scrollWidth||1920)/p);if(Math.abs((parseFloat(l.style.animationDuration)||0)-d)>1)l.style.animationDuration=d+'s';});}
@@ -462,9 +462,6 @@ function anwenden(){
   if(an)lage(e);if(e.hidden===an)e.hidden=!an;});
  chat();fuellen();laufen();}
 function holen(){fetch(datenpfad,{cache:'no-store'}).then(function(r){return r.json();}).then(function(j){
- Object.keys(j).forEach(function(k){if(k.indexOf('_')>=0)j[k.replace(/_/g,'')]=j[k];});
- if(j.werbung)Object.keys(j.werbung).forEach(function(k){if(k.indexOf('_')>=0)j.werbung[k.replace(/_/g,'')]=j.werbung[k];});
- if(j.strecke)Object.keys(j.strecke).forEach(function(k){if(k.indexOf('_')>=0)j.strecke[k.replace(/_/g,'')]=j.strecke[k];});
  daten=j;abgeholt=Date.now();anwenden();}).catch(function(){});}
 anwenden();holen();setInterval(holen,1000);
 
