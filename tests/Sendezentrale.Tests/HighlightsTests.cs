@@ -204,13 +204,22 @@ public class HighlightsTests
         Assert.Equal(new[] { 0.0, 1.0, 2.0 }, schluessel.Select(s => s.Sekunde));
         Assert.All(schluessel, s => Assert.True(File.Exists(s.Datei)));
 
-        // Eine ganze Runde als K/D-Video neben der Aufnahme.
-        var ziel = Highlightschnitt.Zieldatei(film, false, "Runde 1", Highlightschnitt.Videoordner(film, ""));
+        // Die K/D-Videos neben der Aufnahme: eine ganze Runde, und die Momente mit dem Zähler darüber.
+        var videoordner = Highlightschnitt.Videoordner(film, "");
+        var ziel = Highlightschnitt.Zieldatei(film, false, "Runde 1", videoordner);
         Assert.Equal(Path.Combine(ordner, "aufnahme_kd_runde1.mp4"), ziel);
         var runde = await Highlightschnitt.RundeSchneidenAsync(Testfilm.Ffmpeg, film, 1, 2.5, ziel);
         Assert.Equal(ziel, runde);
         Assert.Equal(1.5, await Filmabtastung.DauerAsync(Testfilm.Ffmpeg, runde), 1);
-        Assert.True(Highlightschnitt.IstKdDatei(runde));
+        List<Kampfmoment> momente = [new() { Sekunde = 0.5, Art = Momentart.Kill }, new() { Sekunde = 2.5, Art = Momentart.Tod }];
+        var gemeldet = new List<(int, int)>();
+        var short_ = await Highlightschnitt.BauenAsync(Testfilm.Ffmpeg, film, momente, new Highlightplan { SekundenVor = 1, SekundenNach = 0 },
+            true, Path.Combine(ordner, "arbeit"), Highlightschnitt.Zieldatei(film, true, "", videoordner), (n, alle) => gemeldet.Add((n, alle)),
+            CancellationToken.None, zaehler: new Videozaehler { Posten = Videozaehler.KdPosten, Marken = momente });
+        Assert.Equal(Path.Combine(ordner, "aufnahme_kd_short.mp4"), short_);
+        Assert.Equal((2.0, (1080, 1920)), await Filmabtastung.KopfAsync(Testfilm.Ffmpeg, short_));
+        Assert.Equal(new[] { (1, 2), (2, 2) }, gemeldet);
+        Assert.True(Highlightschnitt.IstKdShort(short_));
     }
 
     [Fact]
@@ -249,5 +258,195 @@ public class HighlightsTests
         var plan = new Highlightplan { SekundenVor = 6, SekundenNach = 3 };
         var einheiten = Schnittplan.Einheiten(momente, plan);
         Assert.Equal(new[] { (24.0, 33.0), (114.0, 123.0), (294.0, 303.0) }, einheiten.Select(e => (e.Anfang, e.Ende)));
+    }
+
+    // ---- Regeln und Fehlerwege ------------------------------------------------
+
+    [Theory]
+    [InlineData(0, 0, 1, 1, true)]
+    [InlineData(0.5, 0.5, 0.5, 0.50005, true)]   // die Rundung darf einen Hauch überstehen
+    [InlineData(0.5, 0.5, 0.6, 0.5, false)]
+    [InlineData(-0.01, 0, 0.5, 0.5, false)]
+    [InlineData(0.2, 0.2, 0.004, 0.5, false)]
+    public void Feedzone_gilt_nur_mit_Flaeche_im_Bild(double x, double y, double breite, double hoehe, bool gueltig)
+    {
+        var zone = new Filmabtastung.Feedzone(x, y, breite, hoehe);
+        Assert.Equal(gueltig, zone.Gueltig);
+        // Ungültige Bereiche schneiden nichts zu: das Bild bleibt ganz.
+        Assert.Equal(gueltig, Ranglistenleser.LesebildArgumente("a.mp4", "b.png", 1, zone).Contains("crop="));
+    }
+
+    [Fact]
+    public async Task Filmabtastung_Fehlerwege()
+    {
+        var ordner = Testumgebung.NeuerOrdner();
+        var film = Testfilm.Machen(ordner);
+        var kein = Path.Combine(ordner, "kein.mp4");
+        File.WriteAllText(kein, "kein Film");
+        var alt = Thread.CurrentThread.CurrentCulture;
+        try
+        {
+            // Zahlen gehen mit Punkt an ffmpeg, auch in einer Kultur mit Komma.
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-CH");
+            Assert.Equal("crop=iw*0.5:ih*0.25:iw*0.125:ih*0", new Filmabtastung.Feedzone(0.125, 0, 0.5, 0.25).Crop);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = alt; }
+
+        // Hinter dem Ende kommt kein Bild: leer statt einer Ausnahme, und kein altes Bild bleibt.
+        var ziel = Path.Combine(ordner, "bild.jpg");
+        File.WriteAllText(ziel, "alt");
+        Assert.Equal(string.Empty, await Filmabtastung.EinzelbildAsync(Testfilm.Ffmpeg, film, 10, ziel));
+        Assert.False(File.Exists(ziel));
+        // Kein Film, kein Programm, eine überschrittene Frist: die Gründe kommen als Fehler.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Filmabtastung.KopfAsync(Testfilm.Ffmpeg, kein));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Filmabtastung.DauerAsync(Path.Combine(ordner, "ffmpeg-fehlt"), film));
+        var langsam = "-hide_banner -loglevel error -re -f lavfi -i testsrc=duration=30 -f null -";
+        var uhr = Stopwatch.StartNew();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Filmabtastung.LaufenAsync(Testfilm.Ffmpeg, langsam, 1));
+        Assert.True(uhr.Elapsed < TimeSpan.FromSeconds(10));
+        using var abbruch = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Filmabtastung.LaufenAsync(Testfilm.Ffmpeg, langsam, 0, abbruch.Token));
+        // Eine Runde aus einem kaputten Film: leer, und keine halbe Datei bleibt liegen.
+        var runde = Path.Combine(ordner, "kein_kd.mp4");
+        Assert.Equal(string.Empty, await Highlightschnitt.RundeSchneidenAsync(Testfilm.Ffmpeg, kein, 0, 2, runde));
+        Assert.False(File.Exists(runde));
+    }
+
+    [Theory]
+    [InlineData("aufnahme_kd.mp4", true, false)]
+    [InlineData("aufnahme_kd_short.mp4", true, true)]          // «Kills und Tode» als Short: ohne Kennung
+    [InlineData("aufnahme_kd_r3kills (2)_short.mp4", true, true)]
+    [InlineData("aufnahme_kd_runde1 (2).mp4", true, false)]
+    [InlineData("aufnahme_short.mp4", false, false)]
+    [InlineData("aufnahme_kdx.mp4", false, false)]
+    public void KD_Videos_und_Shorts_am_Namen(string datei, bool kd, bool kurz)
+    {
+        Assert.Equal((kd, kurz), (Highlightschnitt.IstKdDatei(datei), Highlightschnitt.IstKdShort(datei)));
+        Assert.Equal(!kd && !datei.Contains("_short"), Aufnahmeliste.IstAufnahme(datei));
+    }
+
+    [Fact]
+    public void Lmu_Ergebnis_mit_ungewoehnlichem_Inhalt()
+    {
+        // Mit BOM, ohne DateTime in der Sitzung (der Dateiname hilft aus), mit Fahrerwechsel, mit
+        // unvollständigen Runden und Berichten, die nicht zum Muster passen.
+        var xml = "\uFEFF" + """
+            <?xml version="1.0" encoding="utf-8"?>
+            <rFactorXML version="1.0">
+            <RaceResults>
+              <Stats><Driver><Name>Niemand</Name></Driver></Stats>
+              <Practice1></Practice1>
+              <Race2>
+                <Stream>
+                  <Incident>Max Muster(12) reported contact (900.0) with another vehicle Erik(7)</Incident>
+                  <Incident et="10.0">Max Muster(12) reported contact (viel) with another vehicle Erik(7)</Incident>
+                  <Incident et="11.0">Max Muster meldet etwas</Incident>
+                  <Incident et="20.0">Erik(7) reported contact (300.0) with another vehicle Tina Wechsel(12)</Incident>
+                  <Incident et="20.5">Tina Wechsel(12) reported contact (250.0) with another vehicle Erik(7)</Incident>
+                  <Incident et="21.2">Tina Wechsel(12) reported contact (260.0) with another vehicle Erik(7)</Incident>
+                  <Penalty Driver="Tina Wechsel" Penalty="Drive Through" />
+                  <Penalty et="40.0" Driver="Tina Wechsel" Penalty="Drive Through" />
+                  <TrackLimits et="50.0" Driver="Tina Wechsel"></TrackLimits>
+                  <TrackLimits et="60.0" Driver="Tina Wechsel">Penalty</TrackLimits>
+                </Stream>
+                <Driver>
+                  <Name>Max Muster</Name><Swap>Tina Wechsel</Swap><GridPos>x</GridPos>
+                  <Lap num="1" et="3.0">--.----</Lap>
+                  <Lap p="2" et="90.0">88.0</Lap>
+                  <Lap num="2" p="2" et="90.0">88.0</Lap>
+                </Driver>
+              </Race2>
+            </RaceResults>
+            </rFactorXML>
+            """;
+        var name = DateTime.Now.Date.AddHours(21).ToString("yyyy_MM_dd_HH_mm_ss") + "-5R2.xml";
+
+        var sitzung = Assert.Single(Lmuzwischenfaelle.LesenText(xml, ["TINA WECHSEL"], 200, name));
+
+        Assert.Equal(("rennen", DateTime.Now.Date.AddHours(21), "Tina Wechsel", 0), (sitzung.Sitzung, sitzung.Beginn, sitzung.Fahrer, sitzung.Startplatz));
+        Assert.Equal(new[] { "Tina Wechsel", "Max Muster" }, sitzung.AlleFahrer);
+        Assert.Equal(new[] { (20.0, "kontakt", 300.0), (21.2, "kontakt", 260.0), (40.0, "strafe", 0.0), (60.0, "abflug", 0.0) },
+            sitzung.Zwischenfaelle.Select(z => (z.Sitzungszeit, z.Kennung, z.Staerke)));
+        Assert.Equal(new[] { new Lmurunde(1, 3.0, 0, 0), new Lmurunde(2, 90.0, 2, 88.0) }, sitzung.Runden);
+        // Kaputtes XML ist ein Fehler, kein leeres Ergebnis.
+        Assert.ThrowsAny<System.Xml.XmlException>(() => Lmuzwischenfaelle.LesenText("<RaceResults><Race>", ["x"], 200));
+    }
+
+    [Theory]
+    [InlineData("1.", 1)]
+    [InlineData("P3", 3)]
+    [InlineData("12th", 12)]
+    [InlineData("IL.", 11)]
+    [InlineData("O.", null)]
+    [InlineData("Oli", null)]
+    [InlineData("Pia.", null)]
+    [InlineData("1000", null)]
+    public void Ranglistenleser_liest_Platzzahlen(string wort, int? platz) => Assert.Equal(platz, Ranglistenleser.PlatzAus(wort));
+
+    [Theory]
+    [InlineData("DNF", "dnf")]
+    [InlineData("0NF", "dnf")]
+    [InlineData("OSQ", "dsq")]
+    [InlineData("[DNS]", "dns")]
+    [InlineData("Finished", "ziel")]
+    [InlineData("Muster", null)]
+    public void Ranglistenleser_liest_Wertungsworte(string wort, string? status) => Assert.Equal(status, Ranglistenleser.StatusAus(wort));
+
+    [Fact]
+    public void Rangliste_ohne_lesbare_Plaetze_wird_an_den_Namen_ausgerichtet()
+    {
+        // Ohne Platzspalte; im zweiten Bild fehlt eine Zeile, im dritten steht «DNF» dabei.
+        IReadOnlyList<Feedwort> Bild(params string[] namen) =>
+            namen.SelectMany((n, i) => Zeile(40 + i * 30, (60, n))).ToList();
+        var bilder = new[]
+        {
+            Bild("Erik Beispiel", "Max Muster", "Anna Fremd"),
+            Bild("Erik Beispiel", "Anna Fremd"),
+            Bild("Erik Beispiel", "Max Muster", "Anna Fremd DNF"),
+        }.Select(w => Ranglistenleser.Deuten(w, 640)).ToList();
+        Assert.All(bilder, b => Assert.All(b, z => Assert.False(z.PlatzGelesen)));
+
+        var eintraege = Ranglistenleser.Zusammenfuehren(bilder);
+
+        Assert.Equal(new[] { (1, "Erik Beispiel", 3, "ziel"), (2, "Max Muster", 2, "ziel"), (3, "Anna Fremd", 3, "ziel") },
+            eintraege.Select(e => (e.Platz, e.Name, e.Bilder, e.Status)));
+        Assert.Empty(Ranglistenleser.Zusammenfuehren([[], []]));
+    }
+
+    [Theory]
+    [InlineData("EINSATZGEBIET DUST", "EINSATZGEBIET", true)]
+    [InlineData("EINSATZGEBEIT DUST", "EINSATZGEBIET", true)]      // ein Lesefehler im langen Wort
+    [InlineData("EINSATZBEGIET DUST", "EINSATZGEBIET", true)]
+    [InlineData("EINSAZZBEGIET DUST", "EINSATZGEBIET", false)]     // drei sind zu viel
+    [InlineData("Sieg der Mannschaft", "SIEG", false)]             // kurze Worte nur in Großbuchstaben
+    [InlineData("SIEG!", "SIEG", true)]
+    [InlineData("NÄCHSTE RUNDE", "NÄCHSTE RUNDE", true)]
+    [InlineData("RUNDE NÄCHSTE", "NÄCHSTE RUNDE", false)]
+    public void Rundensuche_erkennt_Rundenworte(string gelesen, string ausdruck, bool drin) =>
+        Assert.Equal(drin, Rundensuche.Drin(Rundensuche.Worte(gelesen), ausdruck));
+
+    [Fact]
+    public void Rundenmarken_von_Hand_ohne_Gegenstueck()
+    {
+        var erkannt = new List<Runde>
+        {
+            new() { Anfang = 100, Ende = 400, Karte = "DUST", Ausgang = "Sieg", EndeGelesen = true },
+            new() { Anfang = 500, Ende = 900, Karte = "NUKE" },
+        };
+        Kampfmoment Hand(double sekunde, Momentart art) => new() { Sekunde = sekunde, Art = art, Quelle = Kampfmoment.VonHandQuelle };
+
+        // Ein Beginn ohne Ende endet mit der erkannten Runde, in der er liegt; vom Rest davor
+        // bleibt nur, was lang genug ist.
+        var runden = Rundenmarken.Zusammenfuehren([Hand(300, Momentart.Rundenbeginn)], erkannt, 1000);
+        Assert.Equal(new[] { (100.0, 300.0, "DUST", ""), (300.0, 400.0, "DUST", "Sieg"), (500.0, 900.0, "NUKE", "") },
+            runden.Select(r => (r.Anfang, r.Ende, r.Karte, r.Ausgang)));
+        Assert.Equal(2, Rundenmarken.Zusammenfuehren([Hand(150, Momentart.Rundenbeginn)], erkannt, 1000).Count);
+        Assert.True(runden[1].VonHand);
+        Assert.Equal(new[] { 1, 2, 3 }, runden.Select(r => r.Nummer));
+        // Ein Ende nahe am Anfang ohne Beginn und ohne erkannte Runde davor gibt keine Runde.
+        Assert.Empty(Rundenmarken.Handrunden([Hand(120, Momentart.Rundenende)], [], 1000));
+        // Weiter weg beginnt sie mit der Aufnahme.
+        Assert.Equal((0.0, 400.0), Rundenmarken.Handrunden([Hand(400, Momentart.Rundenende)], [], 1000)
+            .Select(r => (r.Anfang, r.Ende)).Single());
     }
 }

@@ -240,7 +240,7 @@ public static partial class Highlightschnitt
         try { File.Delete(ziel); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }
 
-    /// <summary>«…_kd», dahinter wahlweise «_kennung», « (n)» und «_short».</summary>
-    [GeneratedRegex(@"_kd(?:_[a-z0-9]+)?(?: \(\d+\))?(?<short>_short)?$", RegexOptions.IgnoreCase)]
+    /// <summary>«…_kd», dahinter wahlweise «_kennung», « (n)» und «_short»; ein blosses «_short» ist die Short-Marke, keine Kennung.</summary>
+    [GeneratedRegex(@"_kd(?:_[a-z0-9]+)??(?: \(\d+\))?(?<short>_short)?$", RegexOptions.IgnoreCase)]
     private static partial Regex Kdmuster();
 }
