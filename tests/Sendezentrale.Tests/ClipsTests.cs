@@ -226,4 +226,149 @@ public class ClipsTests
             Assert.Contains("5", ereignisse.Last().Was);
         }
     }
+
+    // ---- Regeln und Fehlerwege ------------------------------------------------
+
+    [Fact]
+    public async Task Clipordner_nimmt_nur_fertige_Wiederholungen_auf()
+    {
+        var ordner = Testumgebung.NeuerOrdner();
+        var liste = Path.Combine(ordner, "clips.json");
+        File.WriteAllText(liste, "[{ kaputt");
+        var ablage = new Clipablage(liste);
+        Assert.Empty(ablage.Alle);
+
+        var aufnahmen = Directory.CreateDirectory(Path.Combine(ordner, "Aufnahmen")).FullName;
+        string Datei(string name, int bytes = 3, bool alt = true)
+        {
+            var pfad = Path.Combine(aufnahmen, name);
+            File.WriteAllBytes(pfad, new byte[bytes]);
+            if (alt) File.SetLastWriteTime(pfad, DateTime.Now.AddMinutes(-5));
+            return pfad;
+        }
+        var fertig = Datei("Replay 2026-01-05 20-11-03.mkv");
+        Datei("Replay 2026-01-05 20-12-00.mkv", alt: false);      // OBS schreibt noch
+        Datei("Replay 2026-01-05 20-13-00.mkv", bytes: 0);        // leer
+        Datei("Replay 2026-01-05 20-14-00.txt");
+        Datei("Replay 2026-01-05 20-15-00_kd.mp4");
+        Datei("Replay 2026-01-05 20-16-00_short.mp4");
+        Datei("2026-01-05 20-00-00.mkv");                         // die Aufnahme selbst
+
+        Assert.Equal(1, ablage.OrdnerDurchsuchen(aufnahmen, "termin-1", "Testspiel"));
+        Assert.Equal(0, ablage.OrdnerDurchsuchen(aufnahmen, "termin-1", "Testspiel"));
+        Assert.Equal(0, ablage.OrdnerDurchsuchen(Path.Combine(ordner, "fehlt"), "", ""));
+        var clip = Assert.Single(new Clipablage(liste).Alle);
+        Assert.Equal((fertig, "termin-1", "Testspiel", new DateTime(2026, 1, 5, 20, 11, 3)),
+            (clip.Datei, clip.TerminKennung, clip.Spiel, clip.Gesichert));
+
+        // Verschieben: ein schon belegter Name bekommt eine Nummer; was schon dort liegt, bleibt.
+        var clipordner = Directory.CreateDirectory(Path.Combine(ordner, "Clips")).FullName;
+        File.WriteAllText(Path.Combine(clipordner, Path.GetFileName(fertig)), "älter");
+        var neu = await Clipverschiebung.VerschiebenAsync(fertig, clipordner);
+        Assert.Equal(Path.Combine(clipordner, "Replay 2026-01-05 20-11-03 (2).mkv"), neu);
+        Assert.True(Clipverschiebung.Bleibt(neu, clipordner + Path.DirectorySeparatorChar));
+        Assert.True(Clipverschiebung.Bleibt(neu, " "));
+        Assert.True(Clipverschiebung.Bleibt(fertig, clipordner));   // nicht mehr da
+    }
+
+    [Fact]
+    public async Task Shortschnitt_Fehlerwege_und_Titel()
+    {
+        var ordner = Testumgebung.NeuerOrdner();
+        // ffmpeg im Ordner oder in dessen bin; ein falscher Pfad fällt auf den Suchpfad zurück.
+        var bin = Directory.CreateDirectory(Path.Combine(ordner, "werkzeug", "bin")).FullName;
+        File.WriteAllText(Path.Combine(bin, "ffmpeg"), "");
+        Assert.Equal(Path.Combine(bin, "ffmpeg"), Shortschnitt.Finden(Path.Combine(ordner, "werkzeug")));
+        Assert.Equal(Testfilm.Ffmpeg, Shortschnitt.Finden("\"" + Testfilm.Ffmpeg + "\""));
+        Assert.Equal(Testfilm.Ffmpeg, Shortschnitt.Finden(Path.Combine(ordner, "fehlt")));
+
+        // Ohne Quelle kein Short, und keine Datei bleibt zurück.
+        var ziel = Path.Combine(ordner, "weg_short.mp4");
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Shortschnitt.SchneidenAsync(Testfilm.Ffmpeg, Path.Combine(ordner, "weg.mp4"), ziel, 60, CancellationToken.None));
+        Assert.False(File.Exists(ziel));
+
+        // Der Titel: höchstens 100 Zeichen samt #Shorts; ohne Titel der des Termins, sonst das Datum.
+        var lang = Shortschnitt.Titel(new Clip { Titel = new string('x', 120) }, null);
+        Assert.Equal(100, lang.Length);
+        Assert.EndsWith("x… #Shorts", lang);
+        Assert.Equal("Finale #Shorts", Shortschnitt.Titel(new Clip(), new Streams.Streamtermin { Titel = " Finale " }));
+        Assert.Contains("2026", Shortschnitt.Titel(new Clip { Gesichert = new DateTime(2026, 1, 5) }, null));
+    }
+
+    [Fact]
+    public void Obsprotokoll_mit_eigener_Aufnahmekodierung_und_ohne_Lauf()
+    {
+        var text = """
+            21:00:00.000: ==== Recording Start ===============================================
+            21:00:00.010: [x264 encoder: 'simple_video_recording'] preset: veryfast
+            21:00:00.010: [x264 encoder: 'simple_video_recording'] settings:
+            21:00:00.010: 	rate_control: CRF
+            21:00:00.010: 	bitrate:      0
+            21:00:00.010: 	buffer size:  0
+            21:00:00.010: 	crf:          18
+            21:00:00.010: 	width:        2560
+            21:00:00.010: 	height:       1440
+            21:00:00.020: [FFmpeg aac encoder: 'simple_aac_recording'] bitrate: 320, channels: 2
+            21:00:00.030: [jim-hevc-nvenc: 'advanced_video_stream'] settings:
+            21:00:00.030: 	rate_control: CQP
+            21:00:00.030: 	cqp:          23
+            21:00:00.040: Output 'simple_stream': Number of lagged frames due to rendering lag/stalls: 3 (0.2%)
+            """;
+        var bericht = Obsbericht.Deuten(text);
+        Assert.Equal(new Kodiererlauf(new Bildformat(2560, 1440), Videocodec.H264, "CRF", 0, 18, "x264"), bericht.Aufnahme);
+        Assert.Equal((Videocodec.Hevc, "CQP", 23, default(Bildformat)), (bericht.Stream!.Codec, bericht.Stream.Ratensteuerung,
+            bericht.Stream.Cqp, bericht.Stream.Groesse));
+        Assert.Equal((0, 320, false), (bericht.StreamTonbitrate, bericht.AufnahmeTonbitrate, bericht.Leistungsproblem));
+
+        // Ein Protokoll ohne Lauf sagt nichts, und ein Ordner ohne solches gibt keines.
+        var leer = Obsbericht.Deuten("10:00:00.000: OBS 31.0.0\n10:00:01.000: ==== Shutting down ==================================================");
+        Assert.Equal(((Bildformat?)null, (Kodiererlauf?)null, (Kodiererlauf?)null, 0), (leer.Leinwand, leer.Stream, leer.Aufnahme, leer.Fps));
+        var ordner = Testumgebung.NeuerOrdner();
+        File.WriteAllText(Path.Combine(ordner, "2026-01-05 10-00-00.txt"), "10:00:00.000: OBS 31.0.0");
+        Assert.Null(Obsbericht.NeuestesMitLauf(12, ordner));
+        Assert.Null(Obsbericht.NeuestesMitLauf(12, Path.Combine(ordner, "fehlt")));
+    }
+
+    [Fact]
+    public async Task Eventsub_verbindet_neu_ohne_neue_Abos_und_nach_einem_Fehlstart()
+    {
+        await using var dienst = new Eventsubdienst();
+        var (verbindung, ereignisse, sitzungen, zustaende) = Verbinden(dienst.Adresse);
+        await using (verbindung)
+        {
+            verbindung.Starten();
+            // Der erste Versuch wird nicht begrüsst: getrennt, nach einer Pause neu.
+            var erster = await dienst.AnnehmenAsync();
+            await Eventsubdienst.SendenAsync(erster, Eventsubdienst.Mitteilung("m-0", "channel.raid", "{}"));
+            var zweiter = await dienst.AnnehmenAsync();
+            Assert.Single(zustaende);
+            await Eventsubdienst.SendenAsync(zweiter, Eventsubdienst.Willkommen("sitzung-1"));
+            await WartenBis(() => zustaende.Count == 2);
+
+            // Die Aufforderung, neu zu verbinden: die Abos ziehen mit der Sitzung um.
+            await Eventsubdienst.SendenAsync(zweiter, $$$"""
+                {"metadata":{"message_id":"r-1","message_type":"session_reconnect","message_timestamp":"2026-01-05T20:02:00Z"},
+                 "payload":{"session":{"id":"sitzung-1","status":"reconnecting","reconnect_url":"{{{dienst.Adresse}}}?neu"} } }
+                """);
+            var dritter = await dienst.AnnehmenAsync();
+            await Eventsubdienst.SendenAsync(dritter, Eventsubdienst.Willkommen("sitzung-1"));
+            await Eventsubdienst.SendenAsync(dritter, Eventsubdienst.Mitteilung("m-1", "channel.ad_break.begin",
+                """{"duration_seconds":90,"started_at":"2026-01-05T20:03:00Z","is_automatic":true}"""));
+            await Eventsubdienst.SendenAsync(dritter, """
+                {"metadata":{"message_id":"v-1","message_type":"revocation","message_timestamp":"2026-01-05T20:04:00Z"},
+                 "payload":{"subscription":{"id":"abo-2","type":"channel.cheer","status":"authorization_revoked","version":"1"}}}
+                """);
+            await WartenBis(() => zustaende.Count == 3);
+
+            var werbung = Assert.Single(ereignisse);
+            Assert.Equal((Ereignisart.Werbung, 90, new DateTimeOffset(2026, 1, 5, 20, 3, 0, TimeSpan.Zero)),
+                (werbung.Art, werbung.WerbungSekunden, werbung.Zeit));
+            Assert.Equal(new[] { "sitzung-1" }, sitzungen);
+            Assert.Contains("channel.cheer", zustaende.Last());
+            // Die alte Verbindung wird geschlossen.
+            var rest = await zweiter.ReceiveAsync(new byte[100], CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(WebSocketMessageType.Close, rest.MessageType);
+        }
+    }
 }
