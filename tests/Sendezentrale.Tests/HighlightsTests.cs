@@ -393,6 +393,28 @@ public class HighlightsTests
     public void Ranglistenleser_liest_Wertungsworte(string wort, string? status) => Assert.Equal(status, Ranglistenleser.StatusAus(wort));
 
     [Fact]
+    public void Ranglistenzeile_trennt_Platz_Startnummer_Name_und_Wertung()
+    {
+        // Platz und Name in einem Wort, Startnummern, eine Teamspalte mit Wiederholungen,
+        // Abstände und ein ausgeschriebenes «Did not finish».
+        var woerter = Zeile(10, (10, "Pos"), (60, "#"), (120, "Fahrer"), (400, "Team"), (600, "Runden"), (700, "Abstand"))
+            .Concat(Zeile(40, (10, "1.Erik Beispiel"), (400, "Rot Racing"), (600, "24"), (700, "Leader")))
+            .Concat(Zeile(70, (10, "P2"), (60, "#12"), (120, "Max Muster"), (400, "Rot Racing"), (600, "24"), (700, "+4.512")))
+            .Concat(Zeile(100, (10, "3rd"), (60, "#7"), (120, "Anna Fremd"), (400, "Blau GT"), (600, "23"), (700, "+1 Lap")))
+            .Concat(Zeile(130, (10, "4"), (60, "#9"), (120, "Tina Wechsel"), (400, "Blau GT"), (600, "10"), (700, "Did not finish")))
+            .ToList();
+
+        var zeilen = Ranglistenleser.Deuten(woerter, 900);
+
+        Assert.Equal(new[]
+        {
+            (1, "Erik Beispiel", "ziel", ""), (2, "Max Muster", "ziel", "12"),
+            (3, "Anna Fremd", "ziel", "7"), (4, "Tina Wechsel", "dnf", "9"),
+        }, zeilen.Select(z => (z.Platz, z.Name, z.Status, z.Startnummer)));
+        Assert.All(zeilen, z => Assert.True(z.PlatzGelesen));
+    }
+
+    [Fact]
     public void Rangliste_ohne_lesbare_Plaetze_wird_an_den_Namen_ausgerichtet()
     {
         // Ohne Platzspalte; im zweiten Bild fehlt eine Zeile, im dritten steht «DNF» dabei.
