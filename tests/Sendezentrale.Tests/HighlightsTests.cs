@@ -186,7 +186,7 @@ public class HighlightsTests
     }
 
     [Fact]
-    public async Task Filmabtastung_schneidet_Bilder_und_eine_Runde_aus_dem_Film()
+    public async Task Filmabtastung_schneidet_Bilder_und_KD_Videos_aus_dem_Film()
     {
         var ordner = Testumgebung.NeuerOrdner();
         var film = Testfilm.Machen(ordner);
@@ -213,13 +213,13 @@ public class HighlightsTests
         Assert.Equal(1.5, await Filmabtastung.DauerAsync(Testfilm.Ffmpeg, runde), 1);
         List<Kampfmoment> momente = [new() { Sekunde = 0.5, Art = Momentart.Kill }, new() { Sekunde = 2.5, Art = Momentart.Tod }];
         var gemeldet = new List<(int, int)>();
-        var short_ = await Highlightschnitt.BauenAsync(Testfilm.Ffmpeg, film, momente, new Highlightplan { SekundenVor = 1, SekundenNach = 0 },
+        var kurz = await Highlightschnitt.BauenAsync(Testfilm.Ffmpeg, film, momente, new Highlightplan { SekundenVor = 1, SekundenNach = 0 },
             true, Path.Combine(ordner, "arbeit"), Highlightschnitt.Zieldatei(film, true, "", videoordner), (n, alle) => gemeldet.Add((n, alle)),
             CancellationToken.None, zaehler: new Videozaehler { Posten = Videozaehler.KdPosten, Marken = momente });
-        Assert.Equal(Path.Combine(ordner, "aufnahme_kd_short.mp4"), short_);
-        Assert.Equal((2.0, (1080, 1920)), await Filmabtastung.KopfAsync(Testfilm.Ffmpeg, short_));
+        Assert.Equal(Path.Combine(ordner, "aufnahme_kd_short.mp4"), kurz);
+        Assert.Equal((2.0, (1080, 1920)), await Filmabtastung.KopfAsync(Testfilm.Ffmpeg, kurz));
         Assert.Equal(new[] { (1, 2), (2, 2) }, gemeldet);
-        Assert.True(Highlightschnitt.IstKdShort(short_));
+        Assert.True(Highlightschnitt.IstKdShort(kurz));
     }
 
     [Fact]
