@@ -75,7 +75,7 @@ public static class Designwerkstattfenster {
         async System.Threading.Tasks.Task<string> RahmenMalenAsync(string spielname, string anmutung, string akzent) {
             // The frame is always requested full-surface ("voll") at 16:9. Uebernehmen later
             // inserts it with the same "voll" presets, so these two places must stay in step.
-            var entwuerfe = await Designwerkstatt.RahmenVariantenAsync(schluessel_, bildmodell_, spielname, anmutung, akzent, rahmenordner_, "voll", "16:9", varianten: varianten_);
+            var entwuerfe = await Designwerkstatt.RahmenVariantenAsync(schluessel_, bildmodell_, spielname, anmutung, akzent, rahmenordner_, "voll", "16:9", null, null, varianten_);
             foreach (var e in entwuerfe) melden_(Sprache.T("KI-Rahmen gemalt: {0}", System.IO.Path.GetFileName(e)));
             var (ausschnitt, weissweg) = Rahmenmalfenster.Vorgabe("voll");
             return Rahmenwahlfenster.Zeigen(besitzer_, entwuerfe, new Rahmenbild.Bearbeitung(ausschnitt, akzent, 0, weissweg, 0), "Welcher Entwurf?");

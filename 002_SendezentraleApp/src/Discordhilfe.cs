@@ -47,11 +47,11 @@ public sealed class Discordhilfe : Window
     /// dem Text der Probe.</summary>
     private static readonly (Discordzweck Zweck, string Titel, string Probe)[] Zwecke =
     {
-        (Discordzweck.Meldungen, "Meldungen",
+        (Discordzweck.Meldung, "Meldungen",
             "Hier erscheinen neue, verschobene und abgesagte Termine, neue Events und Pausen."),
-        (Discordzweck.JetztLive, "Jetzt live",
+        (Discordzweck.Live, "Jetzt live",
             "Hier erscheint «🔴 Jetzt live», sobald der Stream startet."),
-        (Discordzweck.Ergebnisse, "Ergebnisse",
+        (Discordzweck.Ergebnis, "Ergebnisse",
             "Hier erscheinen Rennergebnis, Tabelle und Team-Rangliste, sobald du ein Ergebnis bestätigst."),
         (Discordzweck.Wochenplan, "Wochenplan-Bild",
             "Hier erscheint jede Woche das Bild der kommenden Woche."),
@@ -483,7 +483,7 @@ public sealed class Discordhilfe : Window
                 z.Titel,
                 z.Probe,
                 () => Discordkanalwahl.Feld(satz, z.Zweck).Kanal,
-                () => Discordkanalwahl.Feld(satz, z.Zweck).Webhook,
+                () => Discordkanalwahl.Feld(satz, z.Zweck).Geschuetzt,
                 (kanal, webhook) => Discordkanalwahl.Setzen(satz, z.Zweck, kanal, webhook),
                 MitVorgabe: true,
                 BewusstFeld: null)).ToList()));
@@ -588,9 +588,9 @@ public sealed class Discordhilfe : Window
     /// <summary>Der allgemeine Kanal einer Art.</summary>
     private string AllgemeinKanal(Discordzweck zweck) => zweck switch
     {
-        Discordzweck.Meldungen => _einstellungen.DiscordKanalMeldung,
-        Discordzweck.JetztLive => _einstellungen.DiscordKanalLive,
-        Discordzweck.Ergebnisse => _einstellungen.DiscordKanalErgebnis,
+        Discordzweck.Meldung => _einstellungen.DiscordKanalMeldung,
+        Discordzweck.Live => _einstellungen.DiscordKanalLive,
+        Discordzweck.Ergebnis => _einstellungen.DiscordKanalErgebnis,
         _ => _einstellungen.DiscordKanalWochenplan,
     };
 
@@ -598,9 +598,9 @@ public sealed class Discordhilfe : Window
     /// abgewählt wird.</summary>
     private static string? AllgemeinFeld(Discordzweck zweck) => zweck switch
     {
-        Discordzweck.Meldungen => nameof(Einstellungen.DiscordMeldungWebhookGeschuetzt),
-        Discordzweck.JetztLive => nameof(Einstellungen.DiscordLiveWebhookGeschuetzt),
-        Discordzweck.Ergebnisse => nameof(Einstellungen.DiscordErgebnisWebhookGeschuetzt),
+        Discordzweck.Meldung => nameof(Einstellungen.DiscordMeldungWebhookGeschuetzt),
+        Discordzweck.Live => nameof(Einstellungen.DiscordLiveWebhookGeschuetzt),
+        Discordzweck.Ergebnis => nameof(Einstellungen.DiscordErgebnisWebhookGeschuetzt),
         _ => nameof(Einstellungen.DiscordWebhookGeschuetzt),
     };
 
@@ -610,15 +610,15 @@ public sealed class Discordhilfe : Window
         // AllgemeinFeld. A new kind must be added to all three.
         switch (zweck)
         {
-            case Discordzweck.Meldungen:
+            case Discordzweck.Meldung:
                 _einstellungen.DiscordKanalMeldung = kanal;
                 _einstellungen.DiscordMeldungWebhookGeschuetzt = webhook;
                 break;
-            case Discordzweck.JetztLive:
+            case Discordzweck.Live:
                 _einstellungen.DiscordKanalLive = kanal;
                 _einstellungen.DiscordLiveWebhookGeschuetzt = webhook;
                 break;
-            case Discordzweck.Ergebnisse:
+            case Discordzweck.Ergebnis:
                 _einstellungen.DiscordKanalErgebnis = kanal;
                 _einstellungen.DiscordErgebnisWebhookGeschuetzt = webhook;
                 break;
@@ -834,7 +834,7 @@ public sealed class Discordhilfe : Window
         if (ziele.Length == 0) { Melden(Sprache.T("«{0}»: Erst einen Kanal wählen.", Sprache.T(ziel.Titel)), warnung: true); return; }
         // The send outcome comes back as a result with a message rather than an exception, and is
         // shown in the status line.
-        var ergebnis = await Externeziele.DiscordSendenAsync(ziele, Sprache.Z("✅ Die Sendezentrale ist mit diesem Kanal verbunden.") + " " + Sprache.Z(ziel.Probe));
+        var ergebnis = await Externeziele.DiscordSendenAsync(ziele, Sprache.Z("✅ Die Sendezentrale ist mit diesem Kanal verbunden.") + " " + Sprache.Z(ziel.Probe), null);
         Melden(ergebnis.Gut ? Sprache.T("Probe in «{0}» gesendet.", Sprache.T(ziel.Titel)) : ergebnis.Meldung, warnung: !ergebnis.Gut);
     }
 

@@ -57,7 +57,7 @@ public static class Einspielfenster
 
         // The order of this array sets the order of the checkboxes, because the dictionary is
         // filled in this order and the panel is built from its values.
-        foreach (var teil in new[] { Teile.Einstellungen, Teile.Stimmungen, Teile.Overlays, Teile.Medien, Teile.Schluesselbund })
+        foreach (var teil in new[] { Teile.Einstellungen, Teile.Termine, Teile.Overlays, Teile.Listen, Teile.Rahmen, Teile.Beispiele })
         {
             var haken2 = new CheckBox
             {
@@ -153,8 +153,8 @@ public static class Einspielfenster
             // The selection is checked again here, because the button state only follows checkbox
             // and selection events.
             Teile was = haken.Where(h => h.Value.IsChecked == true && h.Value.IsEnabled)
-                .Aggregate(Teile.Keine, (f, h) => f | h.Key);
-            if (was == Teile.Keine) return;
+                .Aggregate(Teile.Nichts, (f, h) => f | h.Key);
+            if (was == Teile.Nichts) return;
             // Only the parts that will actually be restored are listed in the confirmation
             // message, one per bulleted line.
             var aufPlatz = string.Join("\n  · ", haken.Where(h => was.HasFlag(h.Key)).Select(h => Sprache.T(Wiederherstellung.Text(h.Key))));

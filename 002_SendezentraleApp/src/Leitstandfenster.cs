@@ -453,11 +453,11 @@ public sealed class Leitstandfenster : Window
         {
             Ereignisart.Bits => ("♥", _akzent),
             Ereignisart.Abo or Ereignisart.Geschenkabo => ("★", Gruen),
-            Ereignisart.Ueberschreitung => ("⚑", Gelb),
+            Ereignisart.HypeTrain => ("⚑", Gelb),
             Ereignisart.Raid => ("◆", _akzent),
-            Ereignisart.Eingehend => ("●", _akzent),
-            Ereignisart.Spende => ("▲", Gelb),
-            Ereignisart.Spende2 => ("■", Rot),
+            Ereignisart.Follower => ("●", _akzent),
+            Ereignisart.Kanalpunkte => ("▲", Gelb),
+            Ereignisart.Werbung => ("■", Rot),
             _ => ("·", _leise),
         };
         var zeile = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = _text };

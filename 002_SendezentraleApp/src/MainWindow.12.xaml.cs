@@ -292,7 +292,7 @@ public partial class MainWindow : Window
     {
         // Defaults are used when there is no game, no knowledge for it or the lookup throws.
         var posten = Videozaehler.KdPosten;
-        var weise = Zaehlweise.JeSpieler;
+        var weise = Zaehlweise.Runde;
         if (spiel.Trim().Length > 0)
             try
             {

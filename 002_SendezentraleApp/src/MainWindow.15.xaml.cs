@@ -529,13 +529,13 @@ namespace Sendezentrale.App
         /// </summary>
         private void EreignisEmpfangen(Twitchereignis ev)
         {
-            if (ev.Art == Ereignisart.Werbepause)
+            if (ev.Art == Ereignisart.Werbung)
             {
                 // The end of the ad break is the event time plus its length. An event at 20:00:00
                 // with 90 seconds ends at 20:01:30.
                 _werbungLaeuftBis = ev.Zeit.AddSeconds(ev.WerbungSekunden);
             }
-            if (ev.Art == Ereignisart.Hypetrain)
+            if (ev.Art == Ereignisart.HypeTrain)
             {
                 // Hype progress is always stored, but it is announced only when the level changes
                 // or when progress appears or disappears. A zero level counts as "none before".
@@ -549,7 +549,7 @@ namespace Sendezentrale.App
             }
             // This range relies on the enum placing every follower-to-raid kind between Folgen and
             // Raid.
-            if (ev.Art is >= Ereignisart.Folgen and <= Ereignisart.Raid)
+            if (ev.Art is >= Ereignisart.Follower and <= Ereignisart.Raid)
             {
                 RegieMelden(ev.Wer + " " + ev.Was);
                 // A new follower or raid makes the channel numbers stale, so the next tick fetches
@@ -626,10 +626,10 @@ namespace Sendezentrale.App
             }
             DateTimeOffset jetzt = DateTimeOffset.Now;
             // Both sample messages use the same display time as real ones.
-            _leitstand.Melden(new Twitchereignis(Ereignisart.Folgen, Sprache.T("Probe"), Sprache.T("folgt dir jetzt"), jetzt), _einstellungen.MeldungSekunden);
+            _leitstand.Melden(new Twitchereignis(Ereignisart.Follower, Sprache.T("Probe"), Sprache.T("folgt dir jetzt"), jetzt), _einstellungen.MeldungSekunden);
             _leitstand.Melden(new Twitchereignis(Ereignisart.Raid, Sprache.T("Probe"), Sprache.T("raidet mit 12 Zuschauern"), jetzt), _einstellungen.MeldungSekunden);
             // Der Ton dazu, wie bei einer echten Meldung.
-            MeldungstonSpielen(Ereignisart.Folgen);
+            MeldungstonSpielen(Ereignisart.Follower);
             MeldungstonSpielen(Ereignisart.Raid);
         }
 

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", async t =>
     {
         var frist = await t.WerbungVerschiebenAsync(default);
-        return $"um {_einstellungen.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist:HH:mm}";
+        return $"um {Twitchdienst.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist:HH:mm}";
     });
 
     private Task WerbungStartenAsync() => LeitstandHandlungAsync("Werbung",
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
             Zeile(symGrid, "Symbole", symReihe);
             var bewegung = AuswahlEintragen(Likeabo.Bewegungen, a.Bewegung,
                 v => a.Bewegung = v, "Wie sich die flachen Symbole bewegen — die 3D-Symbole haben ihre eigene Bewegung");
-            var haut = AuswahlEintragen(Likeabo.Haut.Select(h => (h.Wert, h.Anzeige)).ToArray(),
+            var haut = AuswahlEintragen(Likeabo.Haut.Select(h => (h.Item1, h.Item2)).ToArray(),
                 a.Haut, v => a.Haut = v, "Hautton der Knet-Hand");
             // Start empty so ZeilenZeigen, captured by the Symbolstil handler, has arrays to work
             // with before the rows exist.
@@ -398,9 +398,9 @@ public partial class MainWindow : Window
             // do not change the running display.
             jetzt.Click += (_, _) => _ = ElementZeigenAsync(new SzenenbefehlAnfrage
             {
-                Typ = "likeabo", Seite = d.ZielPro(),
+                Typ = "likeabo", Seite = Overlaydesign.Dateikennung(d.Name),
                 Like = KopieVon(el) ?? new Likeangaben(),
-                Dauer = el.Dauer,
+                Dauer = a.Sekunden,
             });
             Zeile(dauer, string.Empty, jetzt);
 

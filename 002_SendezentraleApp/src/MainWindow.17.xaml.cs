@@ -140,7 +140,7 @@ public partial class MainWindow : Window
         var result = _lizenz.Uebernehmen(dialog.FileName);
         // On failure the previous licence stays in force when it was valid; the message text
         // reflects that through _lizenz.Gueltig.
-        if (result == Licensing.LicenseResult.Ok)
+        if (result == Licensing.LicenseResult.Valid)
         {
             Melden(Sendezentrale.Sprachen.Sprache.T("Lizenz übernommen — {0}", Sendezentrale.Sprachen.Sprache.T(_lizenz.Standtext)));
             RegieMelden(Sendezentrale.Sprachen.Sprache.T("Lizenz eingelesen: {0}", Sendezentrale.Sprachen.Sprache.T(_lizenz.Standtext)));

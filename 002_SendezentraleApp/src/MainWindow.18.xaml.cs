@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        if (wahl.Oben == Aufnahmewahl.Loeschen)
+        if (wahl.Oben == Aufnahmewahl.ObenLoeschen)
         {
             var liste = string.Join("\n", oben.Select(a => "• youtu.be/" + a.VideoId + " — " + a.Titel));
             if (MessageBox.Show(this, Sprache.T("Diese Videos bei YouTube ENDGÜLTIG löschen?\n\n{0}", liste),
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
             {
                 // Declining the confirmation downgrades the choice to keep. The deletion loop
                 // further down then never runs for these videos.
-                wahl = wahl with { Oben = Aufnahmewahl.Behalten };
+                wahl = wahl with { Oben = Aufnahmewahl.ObenLassen };
             }
         }
         RegieMelden(Sprache.T("=== NEU ANSETZEN «{0}»: {1:dd.MM. HH:mm} → {2:dd.MM. HH:mm} ===", termin.Titel, termin.Beginn, wahl.Beginn));
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             ziel.Kennung(termin, string.Empty);
         }
 
-        if (wahl.Offen == Aufnahmewahl.Verwerfen && offen.Count > 0)
+        if (wahl.Offen == Aufnahmewahl.NichtHochladen && offen.Count > 0)
         {
             var aktuell = _uploadAktuell;
             // If the upload currently running belongs to the discarded recordings, it is cancelled
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
             _ = UploadWeiterAsync();
         }
 
-        if (wahl.Oben == Aufnahmewahl.Loeschen)
+        if (wahl.Oben == Aufnahmewahl.ObenLoeschen)
         {
             foreach (var auftrag in oben)
             {

@@ -46,11 +46,9 @@ namespace Sendezentrale.App
             _fensterwacheLaeuft = true;
             try
             {
-                // Window matching runs off the UI thread; with an empty game, each element's own
-                // window title is matched instead.
-                var fenster = await Task.Run(() => d.Elemente.Where(Bildquellen.ZeigtFenster)
-                    .Select(e => (e, kennung: e.Quelle.Trim(),
-                        fenster: Programmfenster.PassendZuSpiel(string.IsNullOrWhiteSpace(spiel) ? e.Fenstertitel : spiel, e.Fensterpasse))).ToList(), ct);
+                // Window matching runs off the UI thread; without a game no window is matched.
+                var fenster = await Task.Run(() => Bildquellen.FensterVomTermin(d, spiel)
+                    .Select(b => (e: b.Quelle, kennung: b.Quelle.Quelle.Trim(), fenster: b.Fenster)).ToList(), ct);
                 foreach (var bindung in fenster)
                 {
                     if (bindung.fenster is null)

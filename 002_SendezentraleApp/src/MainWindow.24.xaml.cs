@@ -162,7 +162,7 @@ public partial class MainWindow : Window
             // Neben dem Bild der Text dazu — je Kanal im eigenen Ordner.
             var orte = Externeziele.Ablegen(ergebnis, _einstellungen);
             var ordner = Externeziele.Ordner(_einstellungen);
-            File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "X"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Auf))
+            File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "X"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Quer))
                 + ".txt"), Externeziele.TextX(woche, termine, auftritt, Planung.Events, Planung.Pausen, Planung.Serien));
             File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "Instagram"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Quer))
                 + ".txt"), Externeziele.TextInstagram(woche, termine, auftritt, Planung.Events, Planung.Pausen, Planung.Serien));

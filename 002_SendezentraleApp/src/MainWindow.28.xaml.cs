@@ -500,7 +500,7 @@ public partial class MainWindow : Window
         try
         {
             StilListe.ItemsSource = Stilverwaltung.Uebersicht(stile,
-                _datenbank.Streams(), bildsprachen: AlleBildsprachen);
+                _datenbank.Streams(), sprachen: AlleBildsprachen);
             // Keeps the previous index within range, e.g. index 7 with 5 styles selects 4. An
             // empty list selects nothing.
             StilListe.SelectedIndex = stile.Count == 0 ? -1 : Math.Clamp(aus, 0, stile.Count - 1);
@@ -650,7 +650,7 @@ public partial class MainWindow : Window
         }
         // Without a Tag the standard image style is used, so the field is never left empty.
         gewaehlt.Bildstil = (StilFeldBildsprache.SelectedItem as ComboBoxItem)?.Tag as string
-            ?? Bildsprachen.Standard;
+            ?? Bildstile.Poster;
         // Choosing an image style saves at once, unlike typing.
         StilFeld_Fertig(sender, e);
     }

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     async Task<string> ThumbnailErzeugenAsync(Streamtermin t)
     {
         var schluessel = Settings.EinstellungenSpeicher.Lesen(_einstellungen.KiSchluesselGeschuetzt);
-        if (_einstellungen.KiAnbieter != Kianbieter.Ohne || schluessel.Length == 0)
+        if (_einstellungen.KiAnbieter != Kianbieter.Gemini || schluessel.Length == 0)
             throw new InvalidOperationException(Kiwahl.Fehlt(Kiaufgabe.Start));
         var kidienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Start);
         if (kidienst is not null)
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
                         TextTrimming = TextTrimming.CharacterEllipsis,
                         ToolTip = gruppe is null
                             ? "Verschiebt alle Pegel um denselben Betrag — die Mischung zwischen den Quellen bleibt."
-                            : gruppe == Einrichtung.Tonpegelzeilen.Tongruppe.Vereinsfremd
+                            : gruppe == Einrichtung.Tonpegelzeilen.Tongruppe.Alt
                                 ? "Quellen, die kein Design, keine Einstellung und kein Stil mehr nennt und die beim letzten «Aus OBS holen» nicht im Mixer standen. Klick klappt auf oder zu."
                                 : "Klick klappt auf oder zu. Der Regler verschiebt alle Quellen dieser Gruppe um denselben Betrag.",
                         Cursor = gruppe is null ? null : Cursors.Hand };
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
 
         FrameworkElement weitere;
         // The group of no longer known sources gets a remove button instead of a mute switch.
-        if (gruppe == Einrichtung.Tonpegelzeilen.Tongruppe.Vereinsfremd)
+        if (gruppe == Einrichtung.Tonpegelzeilen.Tongruppe.Alt)
         {
             var entfernen = new Button { Content = "Entfernen", Margin = new Thickness(14, 0, 0, 0),
                                          Padding = new Thickness(10, 2, 10, 2), ToolTip = "Nimmt diese Zeilen aus der Liste. In OBS ändert sich nichts." };

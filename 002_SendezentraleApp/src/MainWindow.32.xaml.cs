@@ -111,23 +111,23 @@ public partial class MainWindow : System.Windows.Window
         if (termin is null && ende is not null
             && Aufnahmezeit.Ermitteln(ende) is { } zeit
             && File.GetLastWriteTime(ende) - zeit >= TimeSpan.FromMinutes(10)
-            && Sendeplan.ZurAufnahme(_datenbank.Streams(), zeit, aufnahmezeitGehoertNamen: 30, gestartetToleranzMinuten: 4) is { GestartetAm: not null } andereSendung)
+            && Sendeplan.ZurAufnahme(_datenbank.Streams(), zeit, 30, 4) is { GestartetAm: not null } andereSendung)
         {
             termin = andereSendung;
             RegieMelden(Sprache.T("Aufnahme ohne Vormerkung — gehört zur gestarteten Sendung «{0}» (Aufnahmezeit), wird dafür hochgeladen.", andereSendung.Titel));
         }
 
         switch (Sendeablaufregeln.NachDerAufnahme(
-            sendung: termin is not null, _einstellungen.UploadNachStream, youtubeLiefMit,
+            markiert: termin is not null, _einstellungen.UploadNachStream, youtubeLiefMit,
             aufnahmeZusaetzlich: termin?.AufnahmeZusaetzlich == true))
         {
-            case Aufnahmeziel.NichtHochladen:
+            case Aufnahmeziel.OhneSendung:
                 RegieMelden(Sprache.T("Aufnahme ohne Sendung — nicht hochgeladen, liegt in «04 Danach» → Aufnahmen."));
                 break;
             case Aufnahmeziel.UploadAus:
                 RegieMelden(Sprache.T("Upload nach dem Stream ist in den Einstellungen aus."));
                 break;
-            case Aufnahmeziel.AufnahmeBleibtLokal:
+            case Aufnahmeziel.Lokal:
                 RegieMelden(Sprache.T("Aufnahme bleibt lokal: YouTube war live, die Live-Aufzeichnung ist das Video (am Termin «Aufnahme zusätzlich hochladen» ändert das). Von Hand: «04 Danach» → Aufnahmen."));
                 break;
             default:
@@ -187,7 +187,7 @@ public partial class MainWindow : System.Windows.Window
             var mkv = string.Equals(Path.GetExtension(ziel), ".mkv", StringComparison.OrdinalIgnoreCase);
             var stand = wache.Messen(groesse, frei, mkv, DateTime.Now);
             if (stand == Regie.Dateistand.Fertig) return ziel;             // stabil und lesbar
-            if (stand == Regie.Dateistand.Verschwunden) return null;       // mehr als 60 s nicht mehr gewachsen, aber nicht lesbar
+            if (stand == Regie.Dateistand.Aufgeben) return null;       // mehr als 60 s nicht mehr gewachsen, aber nicht lesbar
         }
     }
 

@@ -39,11 +39,10 @@ public partial class MainWindow
         string version = typeof(MainWindow).Assembly.GetName().Version?.ToString(3) ?? "";
         Webverteilung.Mitglied mitglied = new(mitgliedkennung, name, Webverteilung.Farbe(mitgliedkennung, seite.Farbe),
                                               kanal, version);
-        List<Aenderung> hoch = [new Aenderung(Webverteilung.Dateipfad(mitgliedkennung),
+        List<Aenderung> hoch = [Aenderung.Schreiben(ordner, Webverteilung.Dateipfad(mitgliedkennung),
                                               Webverteilung.Mitgliedsdatei(gefiltert, mitglied),
                                               Sprache.T("eigener Plan")),
-                                .. bilder.Where(geändert => gebraucht.Contains(geändert.Pfad))
-                                         .Select(geändert => geändert with { Inhalt = File.ReadAllBytes(geändert.Ablageort) })];
+                                .. bilder.Where(geändert => gebraucht.Contains(geändert.Pfad))];
         string geschrieben = Clanveroeffentlichung.Veroeffentlichen(ablage, hoch, Bildunterlagen, null);
         return geschrieben;
     }

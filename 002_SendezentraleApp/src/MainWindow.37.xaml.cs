@@ -136,7 +136,7 @@ public partial class MainWindow : Window
             List<string> meldungen =
             [
                 Sprache.T("Zurückgeholt: {0}", string.Join(", ",
-                    new[] { Teile.Einstellungen, Teile.Planung, Teile.Overlay, Teile.Uebersetzungen, Teile.Vorbilder }
+                    new[] { Teile.Einstellungen, Teile.Termine, Teile.Overlays, Teile.Listen, Teile.Rahmen, Teile.Beispiele }
                         .Where(t => ergebnis.Zurueckgeholt.HasFlag(t)).Select(t => Sprache.T(Betrieb.Wiederherstellung.Text(t))))),
                 string.Empty,
                 Sprache.T("Der Stand von vorher liegt in: {0}", ergebnis.SicherungVorher ?? "—"),

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
                 // The filter runs against the snapshot taken before the loop, so every target sees
                 // the same entries.
                 var eigene = termine.Where(passt).ToList();
-                var ergebnis = await Task.Run(() => Streamplan.AbgleichenMitAsync(_einstellungen, eigene, ziel, fortschritt));
+                var ergebnis = await Task.Run(() => Zeitplanabgleich.AusfuehrenAsync(eigene, jetzt, ziel, t => { _datenbank.StreamSpeichern(t); return Task.CompletedTask; }, fortschritt));
                 meldungen.Add(ergebnis.Text);
                 fehler += ergebnis.Fehler.Count;
 
@@ -214,7 +214,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    bool entfernt = await Task.Run(() => alt.LoeschenAsync(alteSendung));
+                    bool entfernt = await Task.Run(() => alt.LoeschenAsync(alteSendung, default));
                     RegieMelden(entfernt ? "YouTube: Sendung von «{0}» entfernt — der Termin läuft jetzt auf «{1}».".T(alterKanal.Anzeige, neuerKanal?.Anzeige) : "YouTube: Die Sendung auf «{0}» ist schon eine Aufzeichnung und bleibt stehen.".T(alterKanal.Anzeige));
                 }
                 catch (Exception ex) { RegieMelden("YouTube: Sendung auf «{0}» nicht entfernt — {1}".T(alterKanal.Anzeige, ex.Message)); }
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
             try
             {
                 // `false` means the platform kept the entry because it already became a recording.
-                bool geloescht = await Task.Run(() => ziel.LoeschenAsync(ziel.Kennung(termin)));
+                bool geloescht = await Task.Run(() => ziel.LoeschenAsync(ziel.Kennung(termin), default));
                 Melden(geloescht ? "Gelöscht, auch bei {0}.".T(ziel.Name) : "Gelöscht — bei {0} bleibt der Eintrag, er ist schon eine Aufzeichnung.".T(ziel.Name));
             }
             catch (Exception ex) { Fehler("Hier gelöscht, aber bei {0} nicht".T(ziel.Name), ex); }

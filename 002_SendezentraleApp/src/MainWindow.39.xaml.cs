@@ -220,16 +220,16 @@ public partial class MainWindow : Window
 
         switch (entscheid)
         {
-            case Profilentscheid.SchonAktiv:
+            case Profilentscheid.Nichts:
                 RegieMelden(Sprache.T("OBS-Profil «{0}» für «{1}» ist schon aktiv.", aktiv, konto.Anzeige));
                 QualitaetImProfilPruefen(aktiv);
                 return;
-            case Profilentscheid.Fehlt:
+            case Profilentscheid.FehltInObs:
                 throw new InvalidOperationException(Sprache.T("Das OBS-Profil «{0}» des Kanals «{1}» gibt es in OBS nicht (aktiv: «{2}»). Ohne es ginge der Stream mit dem falschen Schlüssel raus — ⚙ Kanäle → «OBS-Profil beim START» prüfen.",
                     ziel, konto.Anzeige, aktiv));
-            case Profilentscheid.StreamLaeuft:
-            case Profilentscheid.AufnahmeLaeuft:
-                throw new InvalidOperationException(Sprache.T(entscheid == Profilentscheid.StreamLaeuft
+            case Profilentscheid.SendetSchon:
+            case Profilentscheid.NimmtAuf:
+                throw new InvalidOperationException(Sprache.T(entscheid == Profilentscheid.SendetSchon
                     ? "OBS sendet schon — das Profil lässt sich so nicht auf «{0}» (Kanal «{1}») umstellen. Erst in OBS stoppen, dann START."
                     : "OBS nimmt schon auf — das Profil lässt sich so nicht auf «{0}» (Kanal «{1}») umstellen. Erst in OBS stoppen, dann START.",
                     name, konto.Anzeige));

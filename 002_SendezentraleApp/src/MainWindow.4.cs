@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             {
                 // Every alert sound setting must have a matching entry in Meldungstoene.Arten, or
                 // First throws.
-                var art = Meldungstoene.Arten.First(a => a.Kennung == punkt.Kennung);
+                var art = Meldungstoene.Arten.First(a => Meldungstoene.Kennung(a) == punkt.Kennung);
                 var aktuell = wert?.ToString() ?? string.Empty;
                 var vorgaben = Meldungstoene.Optionen(_einstellungen, aktuell, null).Select(o => o with { Anzeige = Sprache.T(o.Anzeige) }).ToList();
                 var reihe = new DockPanel { HorizontalAlignment = HorizontalAlignment.Left };

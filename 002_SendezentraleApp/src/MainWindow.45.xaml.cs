@@ -53,8 +53,8 @@ public partial class MainWindow : Window
         art = s.Value.Item1.Bildwahl.Length > 0 ? s.Value.Item1.Bildwahl
             : s.Value.Item2.Strecke.Trim().Length > 0 ? "strecke" : Planung.Regeln.Bildwahl;
 
-        get = () => s.Value.Item1.Folgebild;
-        set = pfad => s.Value.Item1.Folgebild = pfad;
+        get = () => s.Value.Item1.Bild;
+        set = pfad => s.Value.Item1.Bild = pfad;
         serie = () => s.Value.Item1.Rezept.Trim().Length > 0
             ? JimengClient.BildErzeugenNachRezeptAsync(s.Value.Item1.Rezept)
             : Task.FromResult(s.Value.Item2.Strecke.Trim());
@@ -261,12 +261,12 @@ public partial class MainWindow : Window
         IZeitplanziel[] ziele = [Twitch, YouTubeFuerTermin(termin), Discord];
         // Only targets holding an entry for this appointment are asked; a target not signed in is
         // skipped without a message.
-        foreach (IZeitplanziel ziel in ziele.Where(z => z.HatEintrag(termin)))
+        foreach (IZeitplanziel ziel in ziele.Where(z => z.Kennung(termin).Length > 0))
         {
             if (!ziel.Angemeldet) continue;
             try
             {
-                await Task.Run(() => ziel.EntfernenAsync(termin));
+                await Task.Run(() => ziel.LoeschenAsync(ziel.Kennung(termin), default));
             }
             catch (Exception ex)
             {

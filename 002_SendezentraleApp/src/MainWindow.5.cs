@@ -229,7 +229,7 @@ public partial class MainWindow
             if (!aufnahmen.Any(a => string.Equals(a.Datei, einzel, StringComparison.OrdinalIgnoreCase)))
             {
                 var info = new FileInfo(einzel);
-                aufnahmen.Add(new Aufnahme(einzel, YouTube.Aufnahmezeit.AusDateiname(einzel) ?? info.LastWriteTime, info.Length));
+                aufnahmen.Add(new Aufnahme(einzel, Aufnahmezeit.AusDateiname(einzel) ?? info.LastWriteTime, info.Length));
             }
         }
         if (_erkGestellt)

@@ -230,7 +230,7 @@ public partial class MainWindow
             PlanungSpeichern();
         };
         bild.SelectionChanged += (_, _) => { Planung.Regeln.Bildwahl = bild.Wert; PlanungSpeichern(); };
-        automatik.Click += (_, _) => { _einstellungen.PlanAutomatik = automatik.IsChecked == true; _einstellungen.SpeichernGeplant(); };
+        automatik.Click += (_, _) => { _einstellungen.PlanAutomatik = automatik.IsChecked == true; EinstellungenStillSichern(); };
 
         WrapPanel oben = new WrapPanel();
         foreach (UIElement element in new UIElement[]
@@ -267,7 +267,7 @@ public partial class MainWindow
         bildTag.SelectionChanged += (_, _) =>
         {
             if (int.TryParse(bildTag.Wert, CultureInfo.InvariantCulture, out int t)) { _einstellungen.WochenplanBildTag = (DayOfWeek)t; }
-            _einstellungen.SpeichernGeplant();
+            EinstellungenStillSichern();
         };
         oben.Children.Add(new TextBlock { Text = "Bild", Foreground = Pinsel("MutedBrush"), VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 6) });
         oben.Children.Add(bildTag);

@@ -40,8 +40,8 @@ public partial class MainWindow
 
 		StackPanel a = QualitaetAufnahmeSpalte;
 		a.Children.Add(Spaltenkopf("Aufnahme"));
-		Feld(a, "Format", w => w.Format, (w, v) => w.Format = v, () => Qualitaetsplan.Formate.Select(f => f.Titel),
-			v => Qualitaetsplan.Formate.FirstOrDefault(f => f.Titel == v).Kennung ?? v, null,
+		Feld(a, "Format", w => w.Format, (w, v) => w.Format = v, () => Qualitaetsplan.Formate.Select(f => f.Bedeutung),
+			v => Qualitaetsplan.Formate.FirstOrDefault(f => f.Bedeutung == v).Wert ?? v, null,
 			"Hybrid-MP4 übersteht einen Absturz und geht ohne Umwandeln zu YouTube");
 		Abschnitt(a, "BILD");
 		Feld(a, "Grösse", w => w.Aufnahme.Groesse, (w, v) => w.Aufnahme.Groesse = v, Groessenwerte, Groessentext,

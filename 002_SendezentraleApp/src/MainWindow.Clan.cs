@@ -229,7 +229,7 @@ public partial class MainWindow
         // its date, e.g. "24.05.".
         var events = Planung.Events.Where(e => e.Ende > System.DateTime.Now)
             .Select(e => (Box: new CheckBox { Margin = new Thickness(0, 1, 0, 1), Foreground = Pinsel("TextBrush"),
-                Content = string.Concat("Event: ", e.Titel.Length > 0 ? e.Titel : e.Datum.ToString("dd.MM.")) }, e.Kennung))
+                Content = string.Concat("Event: ", e.Titel.Length > 0 ? e.Titel : e.Beginn?.ToString("dd.MM.")) }, e.Kennung))
             .ToList();
         var kennwort = new PasswordBox { Width = 220 };
         var kennwortZwei = new PasswordBox { Width = 220, Margin = new Thickness(8, 0, 0, 0) };

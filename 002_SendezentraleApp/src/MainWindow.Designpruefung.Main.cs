@@ -113,7 +113,7 @@ public partial class MainWindow
         // Each design's dash state is stored on its own, so one failure does not stop the others.
         foreach (var d in _overlays) try
         {
-            if (Overlay.Designpruefung.DashstandUebernehmen(d, DashlayoutLesen)) OverlayDesignSpeichern(d);
+            if (Overlay.Designpruefung.DashstandUebernehmen(d, DashlayoutLesen, false)) OverlayDesignSpeichern(d);
         }
         catch (Exception ex) { Melden(Sprache.T("SimDash-Stand nicht gemerkt: {0}", ex.Message)); }
         Overlay.Overlayablage.Programmfassung = Eigene;

@@ -82,7 +82,7 @@ partial class MainWindow
             {
                 ergebnisse.Add(new Designergebnis(design.Name, string.Empty, new[]
                 {
-                    new Designbefund(Befundstufe.Hinweis, "Prüfung",
+                    new Designbefund(Befundstufe.Pruefen, "Prüfung",
                         Sprache.T("Liess sich nicht prüfen: {0}", ex.Message), Befundaktion.Keine,
                         null, null, Befundkorrektur.Keine, null, null)
                 }));
@@ -153,7 +153,7 @@ partial class MainWindow
         // design whose collection still has to be built. BrauchtErstellen null also counts as one.
         var mögliche = _designpruefung
             .Sum(r => r.Befunde.Count(
-                b => b.Behebbar && b.Korrektur != Befundkorrektur.Gerätewert) + (r.BrauchtErstellen != false ? 1 : 0));
+                b => b.Behebbar && b.Korrektur != Befundkorrektur.NeuErstellen) + (r.BrauchtErstellen != false ? 1 : 0));
         StartDesignAlleErstellen.Content = Sprache.T("Automatisch beheben ({0})", mögliche);
         StartDesignAlleErstellen.Visibility = mögliche > 0 ? Visibility.Visible : Visibility.Collapsed;
 
@@ -193,8 +193,8 @@ partial class MainWindow
             {
                 Foreground = (System.Windows.Media.Brush)FindResource(befund.Stufe switch
                 {
-                    Befundstufe.Fehler => "AlertBrush",
-                    Befundstufe.Hinweis => "WarnBrush",
+                    Befundstufe.NichtKompatibel => "AlertBrush",
+                    Befundstufe.Pruefen => "WarnBrush",
                     _ => "MutedBrush"
                 })
             });
@@ -209,7 +209,7 @@ partial class MainWindow
             // rebuild covers the whole collection. "Zum Element" needs a named element.
             Button? sammlung = befund.Aktion switch
             {
-                Befundaktion.ErstellenKorrigiert when !sammlungSchon =>
+                Befundaktion.NeuErstellen when !sammlungSchon =>
                     new Button { Content = "Neu erstellen", ToolTip = Sprache.T("Baut «{0}» in OBS neu — wie «Erstellen» im Design", r.Sammlung) },
                 Befundaktion.ZumElement when befund.Element != null =>
                     new Button { Content = "Zum Element", ToolTip = "Öffnet das Design bei diesem Element" },
@@ -217,13 +217,13 @@ partial class MainWindow
             };
             // Device value findings get no "Beheben" button here; they are handled by building the
             // collection instead.
-            var behebbar = befund.Behebbar && befund.Korrektur != Befundkorrektur.Gerätewert
+            var behebbar = befund.Behebbar && befund.Korrektur != Befundkorrektur.NeuErstellen
                 ? new Button { Content = "Beheben",
                     ToolTip = befund.Korrektur switch
                     {
-                        Befundkorrektur.AusSzene =>
+                        Befundkorrektur.AusSzeneNehmen =>
                             "Nimmt es aus dieser Szene — es bleibt im Design",
-                        Befundkorrektur.SzeneAus =>
+                        Befundkorrektur.Ausschalten =>
                             "Schaltet es aus — es bleibt im Design",
                         _ => Sprache.T("Setzt das Gerät «{0}»", befund.Wert)
                     } }
@@ -243,7 +243,7 @@ partial class MainWindow
                 behebbar.Click += async (_, _) => await DesignpruefungBehebenAsync([(r, befund)]);
             if (sammlung != null)
             {
-                if (befund.Aktion == Befundaktion.ErstellenKorrigiert)
+                if (befund.Aktion == Befundaktion.NeuErstellen)
                 {
                     sammlungSchon = true;
                     sammlung.Click += async (_, _) => await DesignpruefungErstellenAsync([r], false);
@@ -300,7 +300,7 @@ partial class MainWindow
         var behoben = 0;
         var anderswo = false;
         // Groups by design so each changed design is cleaned up and saved once, not per finding.
-        foreach (var gruppe in welche.Where(x => x.Befund.Korrektur != Befundkorrektur.Gerätewert).GroupBy(x => x.Design.Design))
+        foreach (var gruppe in welche.Where(x => x.Befund.Korrektur != Befundkorrektur.NeuErstellen).GroupBy(x => x.Design.Design))
         {
             var d = _overlays.FirstOrDefault(o => o.Name == gruppe.Key);
             if (d == null) continue;
@@ -311,7 +311,7 @@ partial class MainWindow
                     behoben++;
                     // A global device fix changes the settings, not the design, so it marks the
                     // settings for saving instead of the design.
-                    if (b.Korrektur == Befundkorrektur.GlobalesGerät) anderswo = true;
+                    if (b.Korrektur == Befundkorrektur.KameraGeraet) anderswo = true;
                     else treffer = true;
                 }
             if (treffer)
@@ -327,7 +327,7 @@ partial class MainWindow
         // Device values are set by building the collection; one build per design even with several
         // such findings.
         var nochZuSchaffen = welche
-            .Where(x => x.Befund.Korrektur == Befundkorrektur.Gerätewert)
+            .Where(x => x.Befund.Korrektur == Befundkorrektur.NeuErstellen)
             .Select(x => x.Design).DistinctBy(r => r.Design).ToList();
         // Building takes over the refresh of the check, so the check only reruns here when nothing
         // is built.

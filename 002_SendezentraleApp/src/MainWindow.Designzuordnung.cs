@@ -115,7 +115,7 @@ public partial class MainWindow
             if (_obs is { Verbunden: true } obsNachsehen)
             {
                 var s = await obsNachsehen.SzenensammlungenAsync();
-                inObs = s.Sammlungen;
+                inObs = s.Item2;
                 erreichbar = true;
             }
         }
@@ -136,8 +136,8 @@ public partial class MainWindow
         // The check runs again first so the list of missing collections matches the current OBS
         // state.
         await DesignSammlungenPruefenAsync();
-        // Results of kind AndersGewaehlt are left out of creating.
-        var fehlend = _sammlungsbefunde.Where(b => b.Offen && b.Lage != Sendezentrale.Einrichtung.Sammlungspflicht.Lage.AndersGewaehlt).ToList();
+        // Shared collections (Doppelt) are left out of creating: one design would empty the other.
+        var fehlend = _sammlungsbefunde.Where(b => b.Offen && b.Lage != Sendezentrale.Einrichtung.Sammlungspflicht.Lage.Doppelt).ToList();
         if (fehlend.Count == 0) { Melden("Jedes Design hat seine Szenensammlung in OBS — es fehlt keine."); return; }
         if (MessageBox.Show(this, Sprache.T("Für {0} Design(s) fehlt die Szenensammlung in OBS:\n\n• {1}\n\nSie werden angelegt und vollständig gebaut. OBS wechselt dabei die Szenenwelt.\n\nJetzt anlegen?", fehlend.Count,
                 string.Join("\n• ", fehlend.Select(b => b.Design.Name + " → " + b.Sammlung))),

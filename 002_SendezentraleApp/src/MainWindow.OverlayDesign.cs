@@ -68,7 +68,7 @@ public partial class MainWindow
         // reported but not retried.
         if (_einstellungen.StandardAbgeloest || !_stand.DarfSpeichern)
             return;
-        string alt = Overlayvorlagen.Grund().Name, ersatz = Beispieldesigns.Alle.First(a => a.Kennung == "vollbild").Name;
+        string alt = Overlayvorlagen.Grund().Name, ersatz = Beispieldesigns.Alle.First(a => a.Layout == "vollbild").Name;
         // Ersatz ohne Anlegen? Dann bleibt «Standard» eben stehen.
         if (_overlays.FirstOrDefault(o => string.Equals(o.Name, ersatz, StringComparison.OrdinalIgnoreCase)) is null)
             return;

@@ -19,14 +19,13 @@ public partial class MainWindow
 {
     private static async Task<Tonvorlage> TonvorlageLesenAsync(ObsVerbindung obs, string quelle, CancellationToken ct)
     {
-        static JsonElement? Wert(Dictionary<string, JsonElement> a, string feld)
-            => a.TryGetValue(feld, out var v) ? v : null;
+        static JsonElement? Wert(JsonElement a, string feld) => a.TryGetProperty(feld, out var v) ? v : null;
 
-        var versatz = Wert(await obs.AnfordernAsync("GetInputAudioSyncOffset", new { inputName = quelle }, ct), "inputAudioSyncOffset");
-        var mithoeren = Wert(await obs.AnfordernAsync("GetInputAudioMonitorType", new { inputName = quelle }, ct), "monitorType");
-        var balance = Wert(await obs.AnfordernAsync("GetInputAudioBalance", new { inputName = quelle }, ct), "inputAudioBalance");
-        var lautstaerke = Wert(await obs.AnfordernAsync("GetInputVolume", new { inputName = quelle }, ct), "inputVolumeDb");
-        var stumm = Wert(await obs.AnfordernAsync("GetInputMute", new { inputName = quelle }, ct), "inputMuted");
+        var versatz = Wert(await obs.AnfragenAsync("GetInputAudioSyncOffset", new { inputName = quelle }, ct), "inputAudioSyncOffset");
+        var mithoeren = Wert(await obs.AnfragenAsync("GetInputAudioMonitorType", new { inputName = quelle }, ct), "monitorType");
+        var balance = Wert(await obs.AnfragenAsync("GetInputAudioBalance", new { inputName = quelle }, ct), "inputAudioBalance");
+        var lautstaerke = Wert(await obs.AnfragenAsync("GetInputVolume", new { inputName = quelle }, ct), "inputVolumeDb");
+        var stumm = Wert(await obs.AnfragenAsync("GetInputMute", new { inputName = quelle }, ct), "inputMuted");
         return new Tonvorlage(
             versatz is { ValueKind: JsonValueKind.Number } v && v.TryGetInt64(out var ms) ? ms : null,
             mithoeren is { ValueKind: JsonValueKind.String } m ? m.GetString() : null,
@@ -42,39 +41,39 @@ public partial class MainWindow
         var teile = new List<string>();
         if (ton.VersatzMs is { } ms && ms != 0)
         {
-            await obs.AnfordernAsync("SetInputAudioSyncOffset", new { inputName = quelle, inputAudioSyncOffset = ms }, ct);
+            await obs.AnfragenAsync("SetInputAudioSyncOffset", new { inputName = quelle, inputAudioSyncOffset = ms }, ct);
             teile.Add(Sprache.T("Versatz {0} ms", ms));
         }
         // Only a non-empty monitor type other than none is applied; the message treats any type
         // other than monitor-only as monitor and output.
         if (ton.Mithoeren is { Length: > 0 } mh && mh != "OBS_MONITORING_TYPE_NONE")
         {
-            await obs.AnfordernAsync("SetInputAudioMonitorType", new { inputName = quelle, monitorType = mh }, ct);
+            await obs.AnfragenAsync("SetInputAudioMonitorType", new { inputName = quelle, monitorType = mh }, ct);
             teile.Add(mh == "OBS_MONITORING_TYPE_MONITOR_ONLY"
                 ? Sprache.T("nur mithören") : Sprache.T("mithören und ausgeben"));
         }
         // 0.5 is the centre; a balance within 0.001 of it counts as default and is not sent.
         if (ton.Balance is { } bal && Math.Abs(bal - 0.5) > 0.001)
         {
-            await obs.AnfordernAsync("SetInputAudioBalance", new { inputName = quelle, inputAudioBalance = Math.Clamp(bal, 0, 1) }, ct);
+            await obs.AnfragenAsync("SetInputAudioBalance", new { inputName = quelle, inputAudioBalance = Math.Clamp(bal, 0, 1) }, ct);
             teile.Add($"Balance {bal:0.00}");
         }
         // A level set for this input in the settings takes precedence, so the template's volume
         // and mute are then left alone.
-        var pegelAufrufen = !_einstellungen.Tonpegel.Any(t => Sendezentrale.Settings.Tonpegel.NamensVergleich(t.Eingang, quelle));
+        var pegelAufrufen = !_einstellungen.Tonpegel.Any(t => Tonweg.Gleich(t.Quelle, quelle));
         if (pegelAufrufen)
         {
             // Volume within 0.01 dB of 0 counts as default; the value sent is limited to -100
             // through 26 dB.
             if (ton.LautstaerkeDb is { } db && Math.Abs(db) > 0.01)
             {
-                await obs.AnfordernAsync("SetInputVolume", new { inputName = quelle, inputVolumeDb = Math.Clamp(db, -100, 26) }, ct);
+                await obs.AnfragenAsync("SetInputVolume", new { inputName = quelle, inputVolumeDb = Math.Clamp(db, -100, 26) }, ct);
                 teile.Add($"{db:0.0} dB");
             }
             // Mute is only ever switched on here, never off.
             if (ton.Stumm == true)
             {
-                await obs.AnfordernAsync("SetInputMute", new { inputName = quelle, inputMuted = true }, ct);
+                await obs.AnfragenAsync("SetInputMute", new { inputName = quelle, inputMuted = true }, ct);
                 teile.Add(Sprache.T("stumm"));
             }
         }

@@ -21,7 +21,7 @@ public partial class MainWindow
         ElementTeilPlatz.Children.Clear();
         // Nothing is shown for a full-surface layer, and for no element at all; the panel has
         // already been cleared above, so it stays empty.
-        if (el is not null && (!el.IstEbene || d.Ebenen.FirstOrDefault(e => el.Nummer == e.ID) is not { Vollflaechig: true }))
+        if (el is not null && (!el.IstEbene || d.Ebenen.FirstOrDefault(e => e.Kennung == el.EbenenKennung) is not { Vollflaechig: true }))
         {
             var typ = el.Typ;
             // Foreign and countdown elements get no placement row, so the cleared panel stays
@@ -75,11 +75,12 @@ public partial class MainWindow
                     lösen.Click += (_, _) => {
                         if (inZone)
                         {
-                            Layoutrechner.Lösen(d, el);
+                            // Out of the zone it stays where it is now and lies free.
+                            if (rechteckStart is { } jetzt) Layoutrechner.FreiLegen(el, l, jetzt); else Layoutrechner.Loesen(el, l);
                         }
                         else
                         {
-                            Layoutrechner.AusLayout(d, el);
+                            Layoutrechner.Loesen(el, l);
                         }
                         DesignaendernMitKorrektur(Sprache.T("Platz geändert"), l.Name);
                     };
@@ -96,7 +97,15 @@ public partial class MainWindow
                         ToolTip = "Frei ins Layout legen, wo es jetzt liegt (Strg beim Loslassen = in eine Zone einrasten)"
                     };
                     frei.Click += (_, _) => {
-                        Layoutrechner.AusLayout(d, el);
+                        // Free where its tile lies on the stage now; a hidden element has no tile to measure.
+                        if (BuehneBausteine?.Children.OfType<Border>().FirstOrDefault(b => b.Tag is string s && ReferenceEquals(BuehnenElement(d, s), el)) is not { } kachel
+                            || double.IsNaN(Canvas.GetLeft(kachel)) || double.IsNaN(Canvas.GetTop(kachel)))
+                        {
+                            Melden(Sprache.T("«{0}» ist auf der Bühne nicht zu sehen — erst in eine Szene nehmen, die es zeigt.", el.Anzeigename));
+                            return;
+                        }
+                        var (breite, hoehe) = Kachelmass(kachel);
+                        Layoutrechner.FreiLegen(el, l, new Rechteck(Canvas.GetLeft(kachel) / BuehneX, Canvas.GetTop(kachel) / BuehneY, breite / BuehneX, hoehe / BuehneY));
                         DesignaendernMitKorrektur(Sprache.T("Platz geändert"), l.Name);
                     };
                     DockPanel.SetDock(frei, Dock.Right);
@@ -117,7 +126,7 @@ public partial class MainWindow
                         ToolTip = Sprache.T("Über die ganze Leinwand legen — frei im Layout, «Einpassen» gilt weiter")
                     };
                     vollflaechig.Click += (_, _) => {
-                        Layoutrechner.VollflaechigLegen(d, el);
+                        Layoutrechner.FreiLegen(el, l, Rechteck.Voll);
                         DesignaendernMitKorrektur(Sprache.T("Bild geändert"), l.Name);
                     };
                     DockPanel.SetDock(vollflaechig, Dock.Right);
@@ -143,7 +152,7 @@ public partial class MainWindow
                     }
                     // First, not FirstOrDefault: this throws if the remembered value is not one of
                     // the listed kinds.
-                    art.SelectedItem = art.Items.Cast<ComboBoxItem>().First(i => Equals(i.Tag, Einpassart.GemerkterWert()));
+                    art.SelectedItem = art.Items.Cast<ComboBoxItem>().First(i => Equals(i.Tag, Einpassart.GemerkterWert(d, el)));
                     var ausschnitt = new ComboBox { Width = 96, Margin = new Thickness(6, 0, 0, 0), ToolTip = "Beim Füllen: welcher Teil des Bildes stehen bleibt" };
                     foreach (var (wert, name) in Einpassart.Ausschnitte)
                     {
@@ -166,18 +175,18 @@ public partial class MainWindow
                     // The crop choice only shows when it can take effect, and changing the fit
                     // kind re-checks this through AusschnittBedienbarMachen.
                     ausschnitt.Visibility = AusschnittBedienbar(d, el) ? Visibility.Visible : Visibility.Collapsed;
-                    ausschnitt.SelectionChanged += (_, _) => { if (!_optionenStumm) { Einpassart.AusschnittMerken((string?)(ausschnitt.SelectedItem as ComboBoxItem)?.Tag); } };
+                    ausschnitt.SelectionChanged += (_, _) => { if (!_optionenStumm) { Einpassart.AusschnittMerken(el, (string?)(ausschnitt.SelectedItem as ComboBoxItem)?.Tag); OverlayDesignSpeichern(d); } };
                     if (zoom is not null)
                     {
                         // Text that does not parse as an integer is dropped without notice and the
                         // old zoom stays.
-                        zoom.LostFocus += (_, _) => { if (int.TryParse(zoom.Text, out var z)) { Einpassart.ZoomMerken(z); } };
+                        zoom.LostFocus += (_, _) => { if (int.TryParse(zoom.Text, out var z)) { Einpassart.ZoomMerken(el, z); OverlayDesignSpeichern(d); } };
                         // Enter stores the value and then clears focus, so the LostFocus handler
                         // may run and store the same value a second time.
-                        zoom.KeyDown += (_, k) => { if (k.Key == Key.Return) { if (int.TryParse(zoom.Text, out var z)) { Einpassart.ZoomMerken(z); } Keyboard.ClearFocus(); } };
+                        zoom.KeyDown += (_, k) => { if (k.Key == Key.Return) { if (int.TryParse(zoom.Text, out var z)) { Einpassart.ZoomMerken(el, z); OverlayDesignSpeichern(d); } Keyboard.ClearFocus(); } };
                     }
 
-                    art.SelectionChanged += (_, _) => { if (!_optionenStumm) { Einpassart.Merken((string?)(art.SelectedItem as ComboBoxItem)?.Tag); AusschnittBedienbarMachen(); } };
+                    art.SelectionChanged += (_, _) => { if (!_optionenStumm) { Einpassart.Merken(d, el, (string?)(art.SelectedItem as ComboBoxItem)?.Tag); OverlayDesignSpeichern(d); AusschnittBedienbarMachen(); } };
 
                     var ausschnittzeile = new DockPanel();
                     // Docked items stack from the right in the order they are added, so the order

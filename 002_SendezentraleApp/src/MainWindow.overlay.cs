@@ -423,7 +423,7 @@ public partial class MainWindow
             return BuehnenElemente(d).Any(e => PasstZuKennung(e, kennung));
 
         // Ohne Szene: die gültige Szene der Rolle, die zum Bühnenmodus passt.
-        var rolle = Overlay.Szenenrollen.Alle.FirstOrDefault(r => Overlay.Szenenrollen.Modus(r.rolle) == _buehnenModus).rolle;
+        var rolle = Overlay.Szenenrollen.Alle.FirstOrDefault(r => Overlay.Szenenrollen.Modus(r.Rolle) == _buehnenModus).Rolle;
         if (rolle is not null)
         {
             var szene = Overlay.Szenenliste.Gueltige(d.Szenen, rolle);

@@ -71,7 +71,7 @@ public partial class MainWindow
             ("SFTP-Kennwort", Kennwortfeld(seite.KennwortGeschuetzt, v => Clan.Seite.KennwortGeschuetzt = v)),
             ("Zielordner", Feld(seite.Zielordner, 220, v => Clan.Seite.Zielordner = v)),
             ("Was hingeht", Klein(seite.NurAuswahl
-                ? Sprache.T("Auswahl: {0}", string.Join(", ", seite.Spiele.Concat(Planung.Serien.Where(s => Clan.Seite.Serien.Contains(s.Id)).Select(x => x.Name)).DefaultIfEmpty("—")))
+                ? Sprache.T("Auswahl: {0}", string.Join(", ", seite.Spiele.Concat(Planung.Serien.Where(s => Clan.Seite.Serien.Contains(s.Kennung)).Select(x => x.Name)).DefaultIfEmpty("—")))
                 : Sprache.T("der ganze Plan"), "TextBrush"))));
         seitenInhalt.Children.Add(seiteAn);
         var seitenzeile = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };

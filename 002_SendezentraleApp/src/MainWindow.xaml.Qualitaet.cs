@@ -185,7 +185,7 @@ public partial class MainWindow
 
     private static string Vorgabetext(string wert)
     {
-        var bezeichner = Qualitaetsplan.Vorgaben.FirstOrDefault(v => v.Wert.Equals(wert, StringComparison.OrdinalIgnoreCase)).Bezeichner;
+        var bezeichner = Qualitaetsplan.Vorgaben.FirstOrDefault(v => v.Wert.Equals(wert, StringComparison.OrdinalIgnoreCase)).Bedeutung;
         return bezeichner is null ? wert : Sprache.T(bezeichner);
     }
 

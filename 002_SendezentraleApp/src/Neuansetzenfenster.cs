@@ -233,8 +233,8 @@ namespace Sendezentrale.App
                 }
                 // A missing combo box yields null, and a missing checkbox counts as false.
                 ergebnis = new Wahl(beginn,
-                    offenWahl is null ? null : offenWahl.SelectedIndex == 1 ? Aufnahmewahl.Hochladen : Aufnahmewahl.Verwerfen,
-                    obenWahl is null ? null : obenWahl.SelectedIndex == 1 ? Aufnahmewahl.Löschen : Aufnahmewahl.Behalten,
+                    offenWahl is null ? null : offenWahl.SelectedIndex == 1 ? Aufnahmewahl.Hochladen : Aufnahmewahl.NichtHochladen,
+                    obenWahl is null ? null : obenWahl.SelectedIndex == 1 ? Aufnahmewahl.ObenLoeschen : Aufnahmewahl.ObenLassen,
                     automatik?.IsChecked == true);
                 // The result is only stored on valid input, so a closed or cancelled window always
                 // returns null.

@@ -105,14 +105,14 @@ public partial class MainWindow
             {
                 foreach (StackPanel teil in zeiten.Children.OfType<StackPanel>()) teil.Children.Clear();
                 zeiten.Children.Clear();
-                zeiten.Visibility = jetzt == Sozialkanaele.Nacheinander || jetzt == Sozialkanaele.ImTakt
+                zeiten.Visibility = jetzt == Sozialkanaele.Nacheinander || jetzt == Sozialkanaele.Takt
                     ? Visibility.Visible : Visibility.Collapsed;
                 if (jetzt == Sozialkanaele.Nacheinander)
                     zeiten.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 8, 0), Children =
                     {
                         sek, new TextBlock { Text = "  " + Sprache.T("Sekunden je Kanal"), Foreground = (Brush)FindResource("MutedBrush"), VerticalAlignment = VerticalAlignment.Center }
                     } });
-                else if (jetzt == Sozialkanaele.ImTakt)
+                else if (jetzt == Sozialkanaele.Takt)
                 {
                     zeiten.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 8, 0), Children =
                     {
@@ -331,7 +331,7 @@ public partial class MainWindow
         var woher = new List<string>();
         foreach ((Spielquelle quelle, string name) in new[] {
             (Spielquelle.Steam, "Steam"), (Spielquelle.Epic, "Epic"), (Spielquelle.Gog, "GOG"),
-            (Spielquelle.BattleNet, "Battle.net"), (Spielquelle.Windows, "Windows") })
+            (Spielquelle.Battlenet, "Battle.net"), (Spielquelle.Windows, "Windows") })
         {
             // Only stores with at least one game are named. Example: 12 Steam and 3 GOG out of 15
             // games gives "15 Spiele (12 Steam, 3 GOG)".
@@ -467,7 +467,7 @@ public partial class MainWindow
             if (!await Entscheidung(Sprache.T("Den Knopf «{0}» entfernen?", k.Name),
                 Sprache.T("Ein mittendrin laufender Stream bricht nicht ab."),
                 Sprache.T("Entfernen"))) return;
-            Planungsdaten.SpontanKnopfEntfernen(k.Id);
+            Planung.Spontanknoepfe.RemoveAll(s => s.Id == k.Id);
             SpontanSpeichern();
             Melden(Sprache.T("«{0}» entfernt.", k.Name));
         });

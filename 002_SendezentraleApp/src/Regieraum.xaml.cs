@@ -50,9 +50,9 @@ namespace Sendezentrale.App
 
         private static readonly (Zaehlweise Weise, string Text)[] ErkZaehlweisen =
         {
-            (Zaehlweise.AbRunde, "ab Beginn der Runde / des Rennens"),
-            (Zaehlweise.AbAufnahme, "ab Beginn der Aufnahme"),
-            (Zaehlweise.AbVideo, "ab Beginn des Videos"),
+            (Zaehlweise.Runde, "ab Beginn der Runde / des Rennens"),
+            (Zaehlweise.Aufnahme, "ab Beginn der Aufnahme"),
+            (Zaehlweise.Video, "ab Beginn des Videos"),
         };
 
         private static readonly HttpClient SimdashHttp = new() { Timeout = TimeSpan.FromSeconds(2) };

@@ -280,7 +280,7 @@ public static partial class Siegerbildfenster
                     return;
                 // Only a 9:16 image can become a Short. The first written story image wins.
                 var story = ausgabe.FirstOrDefault(e => e.Pfad != null
-                    && e.Vorlage.Format == Wochenplanformat.Storyformat)?.Pfad;
+                    && e.Vorlage.Format == Wochenplanformat.Story)?.Pfad;
                 if (story == null)
                 {
                     f.Hinweis.Text = Sprache.T("Für den Short fehlt ein Bild im Story-Format — " +

@@ -78,7 +78,7 @@ public static partial class Siegerbildfenster
                 };
                 var format = new TextBlock
                 {
-                    Text = v.Format == Wochenplanformat.Storyformat ? "9:16 · 1080×1920" : "16:9 · 1920×1080",
+                    Text = v.Format == Wochenplanformat.Story ? "9:16 · 1080×1920" : "16:9 · 1920×1080",
                     Foreground = f.Leise, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0),
                 };
                 zeile.Children.Add(f.Reihe(haken, format));

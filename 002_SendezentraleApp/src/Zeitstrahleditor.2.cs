@@ -313,5 +313,5 @@ public sealed partial class Zeitstrahleditor
 
     /// <summary>Die Marken im Video, ohne die Rundenmarken.</summary>
     int EinzelZahl() =>
-        _liste.Count(m => m.ImVideo && m.Art is not (Momentart.Rundenstart or Momentart.Rundenende));
+        _liste.Count(m => m.ImVideo && m.Art is not (Momentart.Rundenbeginn or Momentart.Rundenende));
 }

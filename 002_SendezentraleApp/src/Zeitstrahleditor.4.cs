@@ -154,7 +154,7 @@ namespace Sendezentrale.App
                     Knopf($"+ {name}", Sprache.T("Setzt eine Marke «{0}» an der Zeigerstellung", name), 4);
                 // Each button keeps its own kind's Kennung for its click.
                 string kennung = art.Kennung;
-                knopf.Click += (_, _) => MarkeSetzen(Momentart.Aktion, kennung);
+                knopf.Click += (_, _) => MarkeSetzen(Momentart.Ereignis, kennung);
                 knoepfe.Add(knopf);
             }
             // Without a recording these buttons start out disabled.
@@ -277,7 +277,7 @@ namespace Sendezentrale.App
             string hex = Ereignisart.FarbeVon(m, _arten, _grund);
             // When a kill or death mark has exactly the default colour checked here, the theme
             // brush is used instead of a cached one.
-            if (m.Art == Momentart.Abschuss && string.Equals(hex, "#8B7CF6", StringComparison.OrdinalIgnoreCase)) return _akzent;
+            if (m.Art == Momentart.Kill && string.Equals(hex, "#8B7CF6", StringComparison.OrdinalIgnoreCase)) return _akzent;
             if (m.Art == Momentart.Tod && string.Equals(hex, "#E87676", StringComparison.OrdinalIgnoreCase)) return _rot;
             // Each hex text gets a brush once; later marks with the same text reuse it.
             if (!_pinsel.TryGetValue(hex, out var pinsel))

@@ -47,7 +47,7 @@ public sealed partial class Zeitstrahleditor
         {
             // Single shorts skip Beginn and Ende marks. They are numbered from 1 in time order.
             var einzeln = _liste
-                .Where(m => m.ImVideo && m.Art is not (Momentart.Ende or Momentart.Beginn))
+                .Where(m => m.ImVideo && m.Art is not (Momentart.Rundenende or Momentart.Rundenbeginn))
                 .OrderBy(m => m.Sekunde)
                 .ToList();
             for (int i = 0; i < einzeln.Count; i++)
@@ -214,7 +214,7 @@ public sealed partial class Zeitstrahleditor
         {
             // Taken marks and Beginn get tall strokes from the top. The rest get short strokes at
             // the bottom edge.
-            bool hoch = moment.Genommen || moment.Art == Momentart.Beginn;
+            bool hoch = moment.Genommen || moment.Art == Momentart.Rundenbeginn;
             var strich = new Rectangle
             {
                 Width = ReferenceEquals(moment, _gewaehlt) ? 3 : 2,
@@ -501,10 +501,10 @@ public sealed partial class Zeitstrahleditor
                 }
                 break;
             case Key.B:
-                MarkeSetzen(Momentart.Beginn, "");
+                MarkeSetzen(Momentart.Rundenbeginn, "");
                 return true;
             case Key.E:
-                MarkeSetzen(Momentart.Ende, "");
+                MarkeSetzen(Momentart.Rundenende, "");
                 return true;
             case Key.Delete:
                 if (_gewaehlt is { } gewaehlt)

@@ -321,7 +321,7 @@ public sealed partial class Zeitstrahleditor
 		};
 		// Scene markers get a default clip from 3 s before to 6 s after, clamped to the video.
 		// Example: at 1.5 s in a 60 s video this is 0.0–7.5.
-		if (art == Momentart.Szene)
+		if (art == Momentart.Rundenende)
 		{
 			marke.Von = Math.Max(0, sekunde - 3);
 			marke.Bis = Math.Min(_dauer, sekunde + 6);

@@ -19,6 +19,17 @@ public sealed class Aenderung
     public string Grund { get; init; } = string.Empty;
 
     /// <summary>
+    /// Schreibt eine Datei der Veröffentlichung unter <paramref name="ordner"/> ab (der Webpfad
+    /// <paramref name="pfad"/> mit «/») und gibt sie als neue Änderung zum Hochladen zurück.
+    /// </summary>
+    public static Aenderung Schreiben(string ordner, string pfad, string inhalt, string grund)
+    {
+        string voll = Path.Combine(ordner, pfad.Replace('/', Path.DirectorySeparatorChar));
+        Streams.Streamplan.Schreiben(inhalt, voll);
+        return new Aenderung { Pfad = pfad, Voll = voll, Groesse = new FileInfo(voll).Length, Art = Aenderungsart.Neu, Grund = grund };
+    }
+
+    /// <summary>
     /// Every value other than Neu and Geaendert, including unknown ones, shows as "gleich".
     /// </summary>
     public string ArtText => Art switch

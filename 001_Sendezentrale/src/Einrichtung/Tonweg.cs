@@ -224,7 +224,7 @@ public static class Tonweg
         pegel.Stumm || (stummzuschalten is { } s && Gleich(pegel.Quelle, s));
 
     /// <summary>Namensvergleich von OBS: ohne Groß-/Kleinschreibung, Leerraum abgestreift.</summary>
-    private static bool Gleich(string a, string b) =>
+    public static bool Gleich(string a, string b) =>
         a.Trim().Length > 0 && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Ein globales Audiogerät und ob es gerade stumm geschaltet ist.</summary>

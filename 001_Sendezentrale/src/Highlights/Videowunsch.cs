@@ -29,6 +29,11 @@ public sealed record Videowunsch(string Kennung, string Name, Momentart? NurArt,
     public static Videowunsch Short(int nummer, int anzahl) =>
         new($"s{nummer}", $"Short {nummer} von {anzahl}", null, string.Empty, nummer, anzahl);
 
+    /// <summary>Ein Einzel-Short aus einer Marke (Rennmodus): ihre Nummer in Zeitfolge und die
+    /// Einzelheit der Szene im Namen.</summary>
+    public static Videowunsch Einzeln(Kampfmoment m, int nummer, IEnumerable<Ereignisart> arten) =>
+        new($"einzeln{nummer}", $"{nummer} · {Rennmodus.Einzelheit(m, arten)}", null);
+
     /// <summary>Der Name in der Anzeigensprache; ein Rundenzusatz nach „ · " bleibt, wie er ist.</summary>
     public string Anzeige
     {

@@ -82,6 +82,25 @@ public static class Einpassart
         return (s, Math.Max(0, umrissBreite * s - feldBreite) / s, Math.Max(0, umrissHoehe * s - feldHoehe) / s);
     }
 
+    /// <summary>Die Einpassart, die für das Element gilt — <see cref="Fuellen"/> oder <see cref="Ganz"/>, auch ohne eigene Einstellung.</summary>
+    public static string GemerkterWert(Overlaydesign d, Designelement el) => FuelltFeld(d, el) ? Fuellen : Ganz;
+
+    /// <summary>Merkt die Einpassart am Element; beim Spiel füllt der Hintergrund mit.</summary>
+    public static void Merken(Overlaydesign d, Designelement el, string? art)
+    {
+        // Only the two listed kinds are stored; anything else leaves the element as it is.
+        if (art is not (Ganz or Fuellen)) return;
+        el.Einpassen = art;
+        if (el.Typ == "spiel") d.Hintergrund.SpielFuellen = art == Fuellen;
+    }
+
+    /// <summary>Merkt den Zoom am Element, begrenzt auf <see cref="ZoomMindestens"/> bis <see cref="ZoomHoechstens"/>.</summary>
+    public static void ZoomMerken(Designelement el, int zoom) => el.Zoom = Math.Clamp(zoom, ZoomMindestens, ZoomHoechstens);
+
+    /// <summary>Merkt die Ausschnittlage am Element; die Mitte steht als leerer Text.</summary>
+    public static void AusschnittMerken(Designelement el, string? lage) =>
+        el.Ausschnittlage = lage is null || lage == Mitte ? string.Empty : lage;
+
     public static string Text(Overlaydesign d, Designelement el)
     {
         // Zooming crops even in whole mode, so the crop anchor is shown whenever either applies.

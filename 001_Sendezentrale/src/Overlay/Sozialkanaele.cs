@@ -95,6 +95,8 @@ public static class Sozialkanaele
     /// Nachziehen, which is ordinal, so a change in name case alone still counts as a change.
     /// </summary>
     public static string Schluessel(Sozialeintrag e) => e.Plattform.Trim().ToLowerInvariant() + ":" + e.Name.Trim();
+    /// <summary>Gehört der Kanal zur vollen Reihe? Nur ein Kanal mit Namen wird angeboten und gezeigt.</summary>
+    public static bool Pflicht(Sozialeintrag e) => e.Name.Trim().Length > 0;
     public static List<Sozialeintrag> Vorschlaege(Einstellungen e)
     {
         var liste = new List<Sozialeintrag>();

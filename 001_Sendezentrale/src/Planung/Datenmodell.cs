@@ -225,6 +225,9 @@ public sealed class Serie
     public string Bildwahl { get; set; } = "";
     public string Bild { get; set; } = string.Empty;
 
+    /// <summary>Das Rezept, nach dem das Bild der Serie gemalt wird (<c>strecke</c>); leer = das Bild der Strecke.</summary>
+    public string Rezept { get; set; } = string.Empty;
+
     /// <summary>Punktevorlage, nach der diese Serie gewertet wird; leer = nicht gewertet.</summary>
     public string Punktevorlage { get; set; } = string.Empty;
 

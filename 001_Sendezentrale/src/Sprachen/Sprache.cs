@@ -228,3 +228,11 @@ public static class Sprache
 		}
 	}
 }
+
+/// <summary><c>"…".T()</c>: <see cref="Sprache.T(string)"/> am Text selbst.</summary>
+public static class Sprachtext
+{
+	public static string T(this string deutsch) => Sprache.T(deutsch);
+
+	public static string T(this string deutsch, params object?[] werte) => Sprache.T(deutsch, werte);
+}

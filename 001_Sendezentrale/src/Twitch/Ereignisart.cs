@@ -16,5 +16,7 @@ public enum Ereignisart
     Kanalpunkte,
     HypeTrain,
     Werbung,
+    /// <summary>Eine Meldung der Regie selbst im Leitstand, kein Ereignis von Twitch.</summary>
+    Regie,
     Sonstiges,
 }

@@ -17,6 +17,8 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
 {
     public const string Anmeldeadresse = "https://id.twitch.tv/oauth2";
     public const string Api = "https://api.twitch.tv/helix";
+    /// <summary>Um so viele Sekunden schiebt Twitch die nächste Werbepause je Aufschub hinaus (fünf Minuten).</summary>
+    public const int WerbungVerschiebenSekunden = 300;
 
     /// <summary>Die Zeitzone, in der die Termine bei Twitch stehen.</summary>
     public const string Zeitzone = Segmentwunsch.Zeitzone;
