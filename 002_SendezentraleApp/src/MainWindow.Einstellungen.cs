@@ -522,7 +522,7 @@ public partial class MainWindow
                 var vorgeben = new Button { Content = "Als Vorgabe", IsEnabled = !ist, Margin = new Thickness(0, 0, 6, 0), ToolTip = "Termine, Uploads und Shorts ohne eigene Kanalwahl gehen auf diesen Kanal" };
                 vorgeben.Click += (_, _) =>
                 {
-                    _einstellungen.YouTubeVorgabe = konto.Kennung;
+                    _einstellungen.YouTubeVorgabe = konto.Id;
                     YouTubeKonto(konto).VorgabeBeiYouTube();
                     // Save first, then redraw, so that the "Als Vorgabe" button is disabled on the
                     // new default.
