@@ -225,7 +225,7 @@ public sealed class Serie
     public string Bildwahl { get; set; } = "";
     public string Bild { get; set; } = string.Empty;
 
-    /// <summary>Das Rezept, nach dem das Bild der Serie gemalt wird (<c>strecke</c>); leer = das Bild der Strecke.</summary>
+    /// <summary>Das Rezept, nach dem das Bild der Serie gemalt wird (Bildwahl <c>strecke</c>); leer = ohne Rezept.</summary>
     public string Rezept { get; set; } = string.Empty;
 
     /// <summary>Punktevorlage, nach der diese Serie gewertet wird; leer = nicht gewertet.</summary>
