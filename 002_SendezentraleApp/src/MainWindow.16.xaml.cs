@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", async t =>
     {
         var frist = await t.WerbungVerschiebenAsync(default);
-        return $"um {_einstellungen.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist.NaechsteWerbung?.ToLocalTime():HH:mm}";
+        return $"um {Twitchdienst.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist.NaechsteWerbung?.ToLocalTime():HH:mm}";
     });
 
     private Task WerbungStartenAsync() => LeitstandHandlungAsync("Werbung",
@@ -410,9 +410,9 @@ public partial class MainWindow : Window
             // do not change the running display.
             jetzt.Click += (_, _) => _ = ElementZeigenAsync(new SzenenbefehlAnfrage
             {
-                Typ = "likeabo", Seite = d.ZielPro(),
+                Typ = "likeabo", Seite = Overlaydesign.Dateikennung(d.Name),
                 Like = KopieVon(el) ?? new Likeangaben(),
-                Dauer = el.Dauer,
+                Dauer = a.Sekunden,
             });
             Zeile(dauer, string.Empty, jetzt);
 
