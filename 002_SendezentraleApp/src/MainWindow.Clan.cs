@@ -296,15 +296,13 @@ public partial class MainWindow
                 // profile, not an older saved state.
                 ClanSpeichern();
                 // Das Paket nimmt die Seite, die Discord-Server UND die Zugänge — die verschlüsselt mit dem Paket-Kennwort.
-                var geheimeSammlung = Clandiskord.Auslesen(Clan.Discord);
-                var zugangHolen = Clanpaket.Zugang(_datenbank, geheimeSammlung);
-                var inhaltPaket = Clanpaket.Herausschneiden(_datenbank, seite.IsChecked == true, discord.IsChecked == true,
-                    zugangHolen, geheim.IsChecked == true, design.SelectedItem is ComboBoxItem dieses ? dieses.Tag as Overlaydesign : null,
-                    stile.IsChecked == true, kalender.IsChecked == true, serien.Where(s => s.Box.IsChecked == true).Select(s => s.Kennung),
-                    events.Where(v => v.Box.IsChecked == true).Select(v => v.Kennung));
+                var auswahl = new Clanpaket.Auswahl(seite.IsChecked == true, discord.IsChecked == true, geheim.IsChecked == true, kalender.IsChecked == true,
+                    serien.Where(s => s.Box.IsChecked == true).Select(s => s.Kennung).ToList(), events.Where(v => v.Box.IsChecked == true).Select(v => v.Kennung).ToList());
+                var gewaehlt = design.SelectedItem is ComboBoxItem { Tag: Overlaydesign dieses } ? dieses : null;
+                var inhaltPaket = Clanpaket.Herausschneiden(_einstellungen, Planung, auswahl, pin);
                 // An empty line list means no box produced any content, so no file is written and
                 // the dialog stays open for another choice.
-                if (inhaltPaket.Zeilen().Count == 0)
+                if (inhaltPaket.Zeilen().Count == 0 && gewaehlt is null && stile.IsChecked != true)
                 {
                     stand.Text = Sprache.T("Nichts gewählt — mindestens eine Kleinigkeit muss mit.");
                     return;
@@ -320,7 +318,22 @@ public partial class MainWindow
                     return;
                 }
                 stand.Text = Sprache.T("Schreibe …");
-                var datei = Clanpaket.Schreiben(speiche.FileName, inhaltPaket, pin, Betreiberstil);
+                // Design and styles go in as their own packages, packed into a temporary folder first.
+                var zwischenordner = Path.Combine(Path.GetTempPath(), "sendezentrale-clanpaket", Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(zwischenordner);
+                string datei;
+                try
+                {
+                    string? designDatei = gewaehlt is null ? null : Path.Combine(zwischenordner, "design.szdesign");
+                    string? stilDatei = stile.IsChecked == true ? Path.Combine(zwischenordner, "stile.szstile") : null;
+                    if (designDatei is not null) Designpaket.Packen(gewaehlt!, Overlayserver.Rahmenordner, designDatei);
+                    if (stilDatei is not null) Stilpaket.Packen(stilDatei, AlleStile, AlleBildsprachen, _einstellungen.StreamingOrdner.Trim(), _einstellungen.Musikordner);
+                    datei = Clanpaket.Schreiben(speiche.FileName, _einstellungen, Planung, auswahl, pin, designDatei, stilDatei);
+                }
+                finally
+                {
+                    Directory.Delete(zwischenordner, true);
+                }
                 Mitteilungen.Fenster(fenster, Sprache.T("Clan-Paket"),
                     Sprache.T("Geschrieben: {0}\n\nDas Kennwort kennen nur du und die, die es bekommen.\n"
                         + "Eingespielt wird das Paket links über «Einspielen …» — als Admin des Clans.",

@@ -355,7 +355,7 @@ public partial class MainWindow
         // Szenenzahl, Bildquellen und Discord in einer Zeile.
         Designhintergrund hg = d.Hintergrund;
         List<string> hgTeile = new() { Sprache.T("{0} Szenen", Szenenauskunft.Namen(d).Count) };
-        IReadOnlyList<Designbildquelle> quellen = Bildquellen.Alle(d);
+        IReadOnlyList<Designelement> quellen = Bildquellen.Alle(d);
         hgTeile.Add(quellen.Count == 0
             ? hg.Spielquelle.Trim().Length == 0 ? Sprache.T("⚠ keine Bildquelle")
                 : hg.Spielfenster.Trim().Length > 0 ? Sprache.T("Spiel") : Sprache.T("Spiel ohne Fenster")

@@ -151,7 +151,7 @@ public partial class MainWindow
             try
             {
                 Melden(Sprache.T("Szenensammlung «{0}» für «{1}» …", b.Sammlung, b.Design.Name));
-                await SammlungAufbauenAsync(b.Design, b.Sammlung, neu: false, stumm: true);
+                await SammlungAufbauenAsync(b.Design, b.Sammlung, dazu: false, speichern: false);
             }
             catch (Exception ex) { RegieMelden("«" + b.Design.Name + "»: " + ex.Message); }
         }
