@@ -181,15 +181,15 @@ public sealed class Discordhilfe : Window
                 Anleitungsbausteine.Schrittinhalt(schritte[i], (text, warnung) => Melden(text, warnung))));
             UIElement? feld = schritte[i].Anhang switch
             {
-                Schrittanhang.DateiIcon => DateiZeigen("Icon zeigen", Icondatei, "App-Icon"),
-                Schrittanhang.DateiBanner => DateiZeigen("Banner zeigen", Bannerdatei, "Banner"),
-                Schrittanhang.VerifizierungsBild => Verifizierungsbild(),
-                Schrittanhang.BotAnwendungsId => Anwendung(),
-                Schrittanhang.BotToken => TokenFeld(),
-                Schrittanhang.BotEinladen => Einladen(),
-                Schrittanhang.BotServerId => Server(),
-                Schrittanhang.BotPruefen => Pruefen(),
-                Schrittanhang.BotKanaele => Kanaele(),
+                Schrittanhang.DiscordIcon => DateiZeigen("Icon zeigen", Icondatei, "App-Icon"),
+                Schrittanhang.DiscordBanner => DateiZeigen("Banner zeigen", Bannerdatei, "Banner"),
+                Schrittanhang.DiscordVerifizierung => Verifizierungsbild(),
+                Schrittanhang.DiscordAnwendung => Anwendung(),
+                Schrittanhang.DiscordToken => TokenFeld(),
+                Schrittanhang.DiscordEinladen => Einladen(),
+                Schrittanhang.DiscordServer => Server(),
+                Schrittanhang.DiscordPruefen => Pruefen(),
+                Schrittanhang.DiscordKanaele => Kanaele(),
                 _ => null,
             };
             if (feld != null) _inhalt.Children.Add(feld);
@@ -360,7 +360,7 @@ public sealed class Discordhilfe : Window
             // Fields are copied into the settings first, so a value that was typed but not yet
             // left still counts for the check.
             if (_einstellungen.DiscordAnwendungsId.Trim().Length == 0)
-            { Melden(Sprache.T("Erst die Anwendungs-ID einfügen (Schritt {0}).", Nr(Schrittanhang.BotAnwendungsId)), warnung: true); return; }
+            { Melden(Sprache.T("Erst die Anwendungs-ID einfügen (Schritt {0}).", Nr(Schrittanhang.DiscordAnwendung)), warnung: true); return; }
             Anleitungsbausteine.Oeffnen(Sendezentrale.Betrieb.Discordserver.Einladung(_einstellungen.DiscordAnwendungsId), (t, w) => Melden(t, w));
             Melden("Im Browser: Server wählen, «Weiter», «Autorisieren». Danach hier weiter mit der Server-ID.");
         };
@@ -389,9 +389,9 @@ public sealed class Discordhilfe : Window
             // Only the stored token is checked, because the box itself stays empty once a token is
             // saved.
             if (_einstellungen.DiscordBotTokenGeschuetzt.Length == 0)
-            { Melden(Sprache.T("Erst das Bot-Token einfügen (Schritt {0}).", Nr(Schrittanhang.BotToken)), warnung: true); return; }
+            { Melden(Sprache.T("Erst das Bot-Token einfügen (Schritt {0}).", Nr(Schrittanhang.DiscordToken)), warnung: true); return; }
             if (_einstellungen.DiscordServerId.Trim().Length == 0)
-            { Melden(Sprache.T("Erst die Server-ID einfügen (Schritt {0}).", Nr(Schrittanhang.BotServerId)), warnung: true); return; }
+            { Melden(Sprache.T("Erst die Server-ID einfügen (Schritt {0}).", Nr(Schrittanhang.DiscordServer)), warnung: true); return; }
             // The button is off while the check runs, to prevent checks running side by side.
             // finally turns it back on after a failure too.
             knopf.IsEnabled = false;

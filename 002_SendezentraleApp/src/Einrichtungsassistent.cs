@@ -265,8 +265,8 @@ public sealed class Einrichtungsassistent : Window
         {
             (Sendeziel.Twitch, "Zu Twitch senden. Die Sendezentrale pflegt Titel und Zeitplan."),
             (Sendeziel.YouTube, "Zu YouTube senden. Termine erscheinen als geplante Sendung, die Aufnahme lässt sich hochladen."),
-            (Sendeziel.Beides, "Zu beiden gleichzeitig — braucht in OBS einen Zweitausgang (z. B. obs-multi-rtmp)."),
-            (Sendeziel.NurZeigen, "Gar nicht senden, nur aufnehmen. Eine vollwertige Antwort — für Aufzeichnungen, Übungsläufe oder den Anfang.")
+            (Sendeziel.Beide, "Zu beiden gleichzeitig — braucht in OBS einen Zweitausgang (z. B. obs-multi-rtmp)."),
+            (Sendeziel.NurAufnehmen, "Gar nicht senden, nur aufnehmen. Eine vollwertige Antwort — für Aufzeichnungen, Übungsläufe oder den Anfang.")
         };
         foreach (var (ziel, was) in wahlen)
         {
@@ -297,7 +297,7 @@ public sealed class Einrichtungsassistent : Window
         stapel.Children.Add(new TextBlock { Text = was, Style = (Style)Application.Current.FindResource("Klein"), TextWrapping = TextWrapping.Wrap, MaxWidth = 560, Margin = new Thickness(0, 2, 0, 0) });
         // For record-only there is no account to log in to, so no login mark is shown regardless
         // of what Angemeldet reports.
-        if (Assistentenplan.Angemeldet(ziel, _einstellungen) && ziel != Sendeziel.NurZeigen)
+        if (Assistentenplan.Angemeldet(ziel, _einstellungen) && ziel != Sendeziel.NurAufnehmen)
             stapel.Children.Add(new TextBlock { Text = "bereits angemeldet", Style = (Style)Application.Current.FindResource("Klein"), Foreground = (System.Windows.Media.Brush)Application.Current.FindResource("AccentBrush"), Margin = new Thickness(0, 2, 0, 0) });
         return stapel;
     }
@@ -349,7 +349,7 @@ public sealed class Einrichtungsassistent : Window
         }
 
         var spiele = Quellenrollen.MitRolle(_quellen, Quellenrolle.Spiel).Count;
-        var programme = Quellenrollen.MitRolle(_quellen, Quellenrolle.Programm).Count;
+        var programme = Quellenrollen.MitRolle(_quellen, Quellenrolle.Programmton).Count;
         if (spiele > 0 || programme > 0)
             Satz(T("Ausserdem gefunden: {0}× Spiel, {1}× Ton eines Programms. Die gehören zum jeweiligen Spiel und stehen deshalb beim Design, nicht hier.", spiele, programme));
     }

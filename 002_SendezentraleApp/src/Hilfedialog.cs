@@ -94,9 +94,9 @@ public sealed class Hilfedialog : Window
             // Only the two known attachments map to a screenshot. Any other value adds nothing.
             FrameworkElement? anhang = thema.Schritte[n].Anhang switch
             {
-                Einrichtung.Schrittanhang.GeminiProfilmenue
+                Einrichtung.Schrittanhang.MyaiProfilmenue
                     => Bild("marke\\myai\\myai_1_profilmenue.png", 280),
-                Einrichtung.Schrittanhang.GeminiSchluessel
+                Einrichtung.Schrittanhang.MyaiApiKeys
                     => Bild("marke\\myai\\myai_2_api_keys.png", 560),
                 _ => null,
             };

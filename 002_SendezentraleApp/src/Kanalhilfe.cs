@@ -157,7 +157,7 @@ public sealed class Kanalhilfe : Window
                 Anleitungsbausteine.Schrittinhalt(schritte[i], (text, warnung) => Melden(text, warnung))));
             switch (schritte[i].Anhang)
             {
-                case Schrittanhang.Eingabefelder:
+                case Schrittanhang.Felder:
                     _inhalt.Children.Add(Felder(youtube));
                     break;
                 case Schrittanhang.Anmeldung:
@@ -297,7 +297,7 @@ public sealed class Kanalhilfe : Window
             // FindIndex returns -1 if no step has input fields, so the step number in the message
             // would then be 0; otherwise it is the 1-based step number, for example index 2 gives
             // "Schritt 3".
-            var felderSchritt = Kanalanleitung.Schritte(_plattform).ToList().FindIndex(s => s.Anhang == Schrittanhang.Eingabefelder) + 1;
+            var felderSchritt = Kanalanleitung.Schritte(_plattform).ToList().FindIndex(s => s.Anhang == Schrittanhang.Felder) + 1;
             var fehlt = youtube
                 ? (_einstellungen.YouTubeClientId.Trim().Length == 0
                     ? Sprache.T("Erst die Client-ID einfügen (Schritt {0}).", felderSchritt)

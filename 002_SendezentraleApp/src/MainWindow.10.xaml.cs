@@ -16,7 +16,7 @@ public partial class MainWindow
 	private Kiweg ErkWeg =>
 		ErkWegTotal.IsChecked == true ? Kiweg.Total
 		: ErkWegGefuehrt.IsChecked == true ? Kiweg.Gefuehrt
-		: Kiweg.Aus;
+		: Kiweg.Manuell;
 
 	private void ErkWeg_Checked(object sender, RoutedEventArgs e)
 	{
@@ -24,7 +24,7 @@ public partial class MainWindow
 		// built.
 		if (ErkKiKasten == null) return;
 		var weg = ErkWeg;
-		ErkKiKasten.Visibility = weg == Kiweg.Aus ? Visibility.Collapsed : Visibility.Visible;
+		ErkKiKasten.Visibility = weg == Kiweg.Manuell ? Visibility.Collapsed : Visibility.Visible;
 		ErkStelleKnopf.Visibility = weg == Kiweg.Gefuehrt ? Visibility.Visible : Visibility.Collapsed;
 		ErkStellenLeerenKnopf.Visibility = weg == Kiweg.Gefuehrt ? Visibility.Visible : Visibility.Collapsed;
 		ErkAbstandText.Visibility = ErkAbstandWahl.Visibility =
@@ -165,7 +165,7 @@ public partial class MainWindow
 		{
 			// «KI geführt» braucht die Bilder aus dem von uns gezogenen Bereich, «KI total» das ganze Bild.
 			var weg = ErkWeg;
-			if (weg == Kiweg.Aus)
+			if (weg == Kiweg.Manuell)
 				return;
 			if (_erkAufnahme.Length == 0 || _erkDauer <= 0)
 			{
@@ -297,7 +297,7 @@ public partial class MainWindow
 		catch (Exception e) { Fehler(Sprache.T("Erkennung"), e); return; }
 		var kosten = stand.Kosten switch
 		{
-			Kikosten.Pauschale => Sprache.T("im Abo"),
+			Kikosten.Abo => Sprache.T("im Abo"),
 			Kikosten.Lokal => Sprache.T("lokal, kostenlos"),
 			_ when plan.KostenUsd is { } u => stand.Kostenlos
 				? Sprache.T("kostenlos")
@@ -384,8 +384,8 @@ public partial class MainWindow
 			fund.Sekunde, 12.0) != null)
 			return false;
 		var art = stand.Weg == Kiweg.Total
-			? Beispielquelle.KuenstlicheIntelligenzTotal
-			: Beispielquelle.KuenstlicheIntelligenzGefuehrt;
+			? Beispielquelle.KiTotal
+			: Beispielquelle.KiGefuehrt;
 		if (await ErkBeispielBauenAsync(ffmpeg, wissen, ereignis, stand.Aufnahme, fund.Sekunde,
 			fund.Bereich, art, false) is not { } b)
 			return false;

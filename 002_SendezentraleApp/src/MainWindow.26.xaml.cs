@@ -218,10 +218,10 @@ namespace Sendezentrale.App
             var auftrag = Einrichtung.Sammlungsplan.Auftrag(gewuenscht, _sammlungAktiv, _sammlungen, false);
             switch (auftrag.Schritt)
             {
-                case Einrichtung.Sammlungsschritt.KeineVerknuepft:
+                case Einrichtung.Sammlungsschritt.Unverknuepft:
                     SammlungHinweisZeigen("⚠ Keine Szenensammlung verknüpft", auftrag.Grund);
                     break;
-                case Einrichtung.Sammlungsschritt.Bleiben:
+                case Einrichtung.Sammlungsschritt.Nichts:
                     SammlungHinweisZeigen(Sprachen.Sprache.T("✓ «{0}» ist offen", auftrag.Sammlung),
                         "Beim Vorbereiten eines Termins ist nichts zu tun.");
                     break;
@@ -229,7 +229,7 @@ namespace Sendezentrale.App
                     SammlungHinweisZeigen("→ «" + auftrag.Sammlung + "»",
                         Sprachen.Sprache.T("Beim Vorbereiten eines Termins wird zu «{0}» gewechselt.", auftrag.Sammlung));
                     break;
-                case Einrichtung.Sammlungsschritt.FehltInObs:
+                case Einrichtung.Sammlungsschritt.Anlegen:
                     SammlungHinweisZeigen(Sprachen.Sprache.T("⚠ «{0}» fehlt in OBS", auftrag.Sammlung), auftrag.Grund);
                     break;
                 default:

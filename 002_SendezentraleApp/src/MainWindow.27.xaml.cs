@@ -31,7 +31,7 @@ public partial class MainWindow : Window
             bool streamtlaueft = zeit.Aktiv || (await _obs.AufnahmeStandAsync(ct)).Aktiv;
             var auftrag = Sammlungsplan.Auftrag(design.Szenensammlung, aktiv, vorhanden, streamtlaueft);
 
-            if (auftrag.Schritt == Sammlungsschritt.Wechselt)
+            if (auftrag.Schritt == Sammlungsschritt.Wechseln)
             {
                 RegieMelden(Sprache.T("Szenensammlung: wechsle zu «{0}».", auftrag.Sammlung));
                 await _obs.SammlungWechselnAsync(auftrag.Sammlung, ct);
@@ -50,10 +50,10 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (auftrag.Schritt == Sammlungsschritt.Fehlt)
+            if (auftrag.Schritt == Sammlungsschritt.Anlegen)
                 RegieMelden(Sprache.T("Szenensammlung «{0}» gibt es in OBS nicht — es bleibt bei «{1}». Anlegen lässt sie sich in «01 Design».",
                     auftrag.Sammlung, aktiv));
-            else if (auftrag.Schritt == Sammlungsschritt.Belegt)
+            else if (auftrag.Schritt == Sammlungsschritt.Gesperrt)
                 RegieMelden(auftrag.Grund);
         }
         catch (Exception ex)

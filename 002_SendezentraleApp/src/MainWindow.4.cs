@@ -26,7 +26,7 @@ public partial class MainWindow : Window
 
         switch (punkt.Art)
         {
-            case Feldart.JaNein:
+            case Feldart.Schalter:
             {
                 // «Mit Windows starten» steht nicht in der Datei, sondern in der
                 //  Windows-Registrierung — der Schalter zeigt also den wahren Stand.
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                 return schalter;
             }
 
-            case Feldart.Geheimnis:
+            case Feldart.Kennwort:
             {
                 // Das Kennwortfeld zeigt nie, was gespeichert ist; vor dem Ablegen
                 //  wird der Inhalt geschützt.
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
                 return auswahl;
             }
 
-            case Feldart.EreignisTon:
+            case Feldart.Ton:
             {
                 // Every alert sound setting must have a matching entry in Meldungstoene.Arten, or
                 // First throws.
@@ -140,7 +140,7 @@ public partial class MainWindow : Window
                 return reihe;
             }
 
-            case Feldart.Ersetzung:
+            case Feldart.Auswahlfrei:
             {
                 var kästchen = new ComboBox
                 {
@@ -161,8 +161,8 @@ public partial class MainWindow : Window
                 return kästchen;
             }
 
-            case Feldart.Bilddatei:
-            case Feldart.BilddateiOderOrdner:
+            case Feldart.Datei:
+            case Feldart.Ordner:
             {
                 var entler = new DockPanel();
                 if (punkt.Kennung == nameof(Einstellungen.MeldungTonOrdner))
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
             {
                 // Whole numbers and durations get a narrow box 100 units wide; all other text
                 // fields stretch across the available width.
-                var schmal = punkt.Art is Feldart.GanzeZahl or Feldart.Dauer;
+                var schmal = punkt.Art is Feldart.Zahl or Feldart.Dauer;
                 var eingabe = new TextBox
                 {
                     Text = Feldanzeige(punkt),
@@ -457,7 +457,7 @@ public partial class MainWindow : Window
         {
             punkt = knopfpunkt;
             // For BilddateiOderOrdner even the single button opens the folder dialog.
-            ordnerAuch = knopfpunkt.Art == Feldart.BilddateiOderOrdner;
+            ordnerAuch = knopfpunkt.Art == Feldart.Ordner;
         }
         else if (sender is Button { Tag: Ordnersuche suche })
         {

@@ -164,7 +164,7 @@ public partial class MainWindow
         bool killOderTod = Erkennungsmodell.IstKillOderTod(ereignis);
         string fuerWas = Sprache.T("«{0}» aus «{1}» entfernen?", Sprache.T(ereignis.Name), _erkWissen.Spiel)
             + (beispiele.Count > 0 ? "\n\n" + Sprache.T("Seine {0} Beispiele gehen mit, samt Bildern.", beispiele.Count) : string.Empty)
-            + (ereignis.Rolle is not Ereignisrolle.Keine ? "\n\n" + Sprache.T("«Runden suchen» kennt es danach nicht mehr.") : string.Empty)
+            + (ereignis.Rolle is not Ereignisrolle.Moment ? "\n\n" + Sprache.T("«Runden suchen» kennt es danach nicht mehr.") : string.Empty)
             + (killOderTod ? "\n\n" + Sprache.T("Auf der Seite «Analyse» fehlen dann Knopf, Taste und Zusammenstellung dafür; gesetzte Marken bleiben.") : string.Empty);
         if (WMB.Show(this, fuerWas, Sprache.T("Erkennung"), WMessageBoxButton.YesNo, WMessageBoxImage.Question) != WMessageBoxResult.Yes)
         {

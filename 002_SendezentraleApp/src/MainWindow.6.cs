@@ -92,7 +92,7 @@ public partial class MainWindow
     public void ErkennungPruefstandStellen(Kiweg weg, string ereignis,
         string sammelStand = "", string kiStand = "", IEnumerable<Kistelle>? stellen = null)
     {
-        (weg == Kiweg.Strecke ? ErkWegTotal : weg == Kiweg.Loop ? ErkWegGefuehrt : ErkWegManuell).IsChecked = true;
+        (weg == Kiweg.Total ? ErkWegTotal : weg == Kiweg.Gefuehrt ? ErkWegGefuehrt : ErkWegManuell).IsChecked = true;
         // Selects nothing when no event has this identifier.
         ErkEreignisListe.SelectedItem = _erkEreignisse.FirstOrDefault(z => z.Kennung == ereignis);
         // A null list keeps the current spots; an empty one clears them.

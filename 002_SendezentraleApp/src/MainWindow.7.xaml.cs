@@ -563,13 +563,13 @@ public partial class MainWindow : Window
             Text = punkt.Titel, FontSize = 13, FontWeight = FontWeights.SemiBold,
             Foreground = (Brush)FindResource("TextBrush"),
         });
-        if (punkt.Gewicht == Gewicht.Pflicht && !punkt.Gefuellt(_einstellungen))
+        if (punkt.Gewicht == Gewicht.Noetig && !punkt.Gefuellt(_einstellungen))
             kopf.Children.Add(new TextBlock
             {
                 Text = "  " + Sprache.T("fehlt"), FontSize = 11,
                 Foreground = (Brush)FindResource("WarnBrush"), VerticalAlignment = VerticalAlignment.Center,
             });
-        else if (punkt.Gewicht == Gewicht.Optional && !punkt.Gefuellt(_einstellungen))
+        else if (punkt.Gewicht == Gewicht.WennGenutzt && !punkt.Gefuellt(_einstellungen))
             kopf.Children.Add(new TextBlock
             {
                 Text = "  " + Sprache.T("nur bei Bedarf"), FontSize = 11,

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         foreach (Sendezentrale.Einrichtung.Quellenrolle rolle in new[]
         {
             Sendezentrale.Einrichtung.Quellenrolle.Kamera, Sendezentrale.Einrichtung.Quellenrolle.Mikrofon, Sendezentrale.Einrichtung.Quellenrolle.Desktopton,
-            Sendezentrale.Einrichtung.Quellenrolle.Bild, Sendezentrale.Einrichtung.Quellenrolle.Sonstige,
+            Sendezentrale.Einrichtung.Quellenrolle.Medien, Sendezentrale.Einrichtung.Quellenrolle.Browser,
         })
         {
             // The indexer assumes Uebersicht returns an entry for each of these roles, even an

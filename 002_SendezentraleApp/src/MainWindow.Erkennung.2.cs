@@ -393,7 +393,7 @@ public partial class MainWindow
         {
             ErkSammelStand.Text = Sprache.T("Nimmt «{0}» bei {1} …", Sprache.T(ereignis.Name), Kampfmoment.Zeitstempel(sekunde));
             var beispiel = await ErkBeispielBauenAsync(ffmpeg, _erkWissen, ereignis, _erkAufnahme, sekunde, _erkBereich,
-                Beispielquelle.Hand, true);
+                Beispielquelle.Manuell, true);
             if (beispiel is null)
             {
                 ErkSammelStand.Text = "An dieser Stelle kam kein Bild.";
@@ -444,7 +444,7 @@ public partial class MainWindow
         // The file name includes the event, the source, the wall-clock time to the second and the
         // whole second of the film. Two captures of the same event within one clock second would
         // share a name.
-        var basis = $"{ereignis.Kennung}-{(quelle == Beispielquelle.Hand ? "hand" : "ki")}-{zeit}-{(int)sekunde}";
+        var basis = $"{ereignis.Kennung}-{(quelle == Beispielquelle.Manuell ? "hand" : "ki")}-{zeit}-{(int)sekunde}";
 
         // With an area, the cut-out is kept next to the example. Without one, the whole frame goes
         // to a single scratch file that each capture overwrites, and the example records no
@@ -542,7 +542,7 @@ public partial class MainWindow
 
         var herkunft = b.Quelle switch
         {
-            Beispielquelle.Hand => Sprache.T("von Hand"),
+            Beispielquelle.Manuell => Sprache.T("von Hand"),
             Beispielquelle.KiGefuehrt => Sprache.T("KI geführt"),
             Beispielquelle.KiTotal => Sprache.T("KI total"),
             Beispielquelle.Eingespielt => Sprache.T("eingespielt"),

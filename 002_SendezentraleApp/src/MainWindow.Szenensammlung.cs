@@ -135,7 +135,7 @@ public partial class MainWindow
             // Templates are read before the switch, while OBS still shows the previous collection.
             // After clearing or creating a collection these inputs no longer exist to be read
             // from.
-            foreach (var schritt in plan.Schritte.Where(s => plan.Vorlagen.Contains(s.Herkunft, StringComparer.OrdinalIgnoreCase) && s.Art == Bauart.Eingang))
+            foreach (var schritt in plan.Schritte.Where(s => plan.Vorlagen.Contains(s.Herkunft, StringComparer.OrdinalIgnoreCase) && s.Art == Bauart.Abschauen))
                 if (!vorlagen.ContainsKey(schritt.Herkunft))
                 {
                     JsonElement? lage = null;
@@ -227,7 +227,7 @@ public partial class MainWindow
                 {
                     switch (schritt.Art)
                     {
-                        case Bauart.Eingang:
+                        case Bauart.Abschauen:
                             if (!vorlagen.TryGetValue(schritt.Herkunft, out var vorlage)) break;
                             // The set tracks sources already created in this build. Add returns
                             // true only on the first occurrence, and that flag decides whether
@@ -304,7 +304,7 @@ public partial class MainWindow
 
                             break;
 
-                        case Bauart.EingangAnlegen:
+                        case Bauart.Geraet:
                             await obs.EingangAnlegenAsync(schritt.Szene, schritt.Quelle, schritt.Herkunft, null, bau.Token);
                             _einstellungen.Tongeraete.TryGetValue(schritt.Quelle, out var tongerät);
                             // The step's Herkunft holds the input kind here, so "dshow_input"
@@ -345,7 +345,7 @@ public partial class MainWindow
                             gebaut++;
                             break;
 
-                        case Bauart.Browserquelle:
+                        case Bauart.Overlay:
                             // The overlay server is started on demand; if it cannot be started the
                             // browser source is skipped rather than created with no address.
                             if (_overlayServer is null && !OverlayServerSicherstellen())
@@ -360,7 +360,7 @@ public partial class MainWindow
                             gebaut++;
                             break;
 
-                        case Bauart.Spielbild:
+                        case Bauart.Spiel:
                             // Ein eigenes Bildelement geht vor, sonst das Spiel-Element der Szene.
                             var bildEl = Bildquellen.ZurQuelle(design, schritt.Quelle);
                             // An image element tied to this source wins; without one, the scene's
@@ -413,7 +413,7 @@ public partial class MainWindow
                             gebaut++;
                             break;
 
-                        case Bauart.Tonquelle:
+                        case Bauart.Programmton:
                             // An empty or blank window setting falls back to the fixed window
                             // string.
                             await obs.ProgrammtonQuelleSetzenAsync(schritt.Szene, schritt.Quelle, design.Hintergrund.Discordfenster.Trim().Length > 0 ? design.Hintergrund.Discordfenster : "Discord:Chrome_WidgetWin_1:Discord.exe", bau.Token);
@@ -428,7 +428,7 @@ public partial class MainWindow
                             gebaut++;
                             break;
 
-                        case Bauart.Videoquelle:
+                        case Bauart.Video:
                             var video = Videoelemente.ZurQuelle(design, schritt.Quelle);
                             if (video is null) break;
                             // A missing file is reported and the step skipped, so no video source
@@ -445,7 +445,7 @@ public partial class MainWindow
                             gebaut++;
                             break;
 
-                        case Bauart.Bildquelle:
+                        case Bauart.Bild:
                             await obs.BildQuelleSetzenAsync(schritt.Szene, schritt.Quelle, string.Empty, bau.Token);
                             // Die Bildquelle nur einmal in die Szene legen.
                             if (!await obs.QuelleLiegtInAsync(schritt.Szene, schritt.Quelle, bau.Token))
@@ -543,7 +543,7 @@ public partial class MainWindow
             var overlayname = design.Hintergrund.OverlayquelleWirksam;
             foreach (var schritt in plan.Schritte)
             {
-                var aus = schritt.Art == Bauart.Browserquelle
+                var aus = schritt.Art == Bauart.Overlay
                     || string.Equals(schritt.Quelle, overlayname, StringComparison.OrdinalIgnoreCase);
                 // Every planned source is set explicitly: the overlay and browser sources are
                 // locked, all others unlocked. A failure here is ignored since the lock only

@@ -152,7 +152,7 @@ public partial class MainWindow
         var vorgabe = Sendequalitaet.VorgabeFuer(weg, l.Groesse, fps, l.Codec);
         // The percentage compares with the middle of the recommended range; Math.Max(1, …) avoids
         // dividing by zero. Example: 4500 kbit/s against a middle of 6000 gives 75 %.
-        return Sendequalitaet.Bewerten(l.Bitrate, vorgabe) == Guete.NichtAusreichend
+        return Sendequalitaet.Bewerten(l.Bitrate, vorgabe) == Guete.ZuWenig
             ? Sprache.T("⚠ Zuletzt {0} — {1} % der Empfehlung", satz, (int)Math.Round(100.0 * l.Bitrate / Math.Max(1, vorgabe.Mitte)))
             : Sprache.T("✓ Zuletzt {0}", satz);
     }
@@ -222,7 +222,7 @@ public partial class MainWindow
             if (ausgang.Ratensteuerung.Equals("CQP", StringComparison.OrdinalIgnoreCase))
                 return (true, Sprache.T("Aufnahme mit CQP {0}", ausgang.Cqp));
             var vorgabe = Sendequalitaet.VorgabeFuer(Sendeweg.Aufnahme, ausgang.Groesse, stand.Fps, ausgang.Codec);
-            return Sendequalitaet.Bewerten(ausgang.Bitrate, vorgabe) == Guete.NichtAusreichend
+            return Sendequalitaet.Bewerten(ausgang.Bitrate, vorgabe) == Guete.ZuWenig
                 ? (false, Sprache.T("Aufnahme nur {0} statt {1} kbit/s", ausgang.Bitrate, vorgabe.Bis))
                 : (true, Sprache.T("Aufnahme {0} kbit/s bei {1}", ausgang.Bitrate, ausgang.Groesse));
         }

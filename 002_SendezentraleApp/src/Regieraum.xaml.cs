@@ -380,7 +380,7 @@ namespace Sendezentrale.App
             /// text.
             /// </summary>
             public string ZaehlerTip => ZaehlerMoeglich
-                ? Stand.Ereignis.Rolle == Ereignisrolle.JeRunde
+                ? Stand.Ereignis.Rolle == Ereignisrolle.Rundenausgang
                     ? Sprache.T(
                         "Je Runde: jede Runde, die mit «{0}» endet, zählt eins weiter — ab Beginn der Aufnahme bzw. im Video, im Video etwa «{1}». Name unter «Bearbeiten …».",
                         Sprache.T(Stand.Ereignis.Ausgangsname),

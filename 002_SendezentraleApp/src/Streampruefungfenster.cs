@@ -251,9 +251,9 @@ public sealed class Streampruefungfenster : Window
     /// </summary>
     private static Brush Farbpinsel(Ampel farbe) => farbe switch
     {
-        Ampel.Alarm => Pinsel("AlertBrush"),
-        Ampel.Warn => Pinsel("WarnBrush"),
-        Ampel.Ok => Gruen,
+        Ampel.Rot => Pinsel("AlertBrush"),
+        Ampel.Gelb => Pinsel("WarnBrush"),
+        Ampel.Gruen => Gruen,
         _ => Pinsel("MutedBrush")
     };
 
@@ -263,7 +263,7 @@ public sealed class Streampruefungfenster : Window
     private static Brush Stufenpinsel(Befundstufe s) => s switch
     {
         Befundstufe.Warnung => Pinsel("WarnBrush"),
-        Befundstufe.Alarm => Pinsel("AlertBrush"),
+        Befundstufe.Fehler => Pinsel("AlertBrush"),
         _ => Pinsel("MutedBrush")
     };
 

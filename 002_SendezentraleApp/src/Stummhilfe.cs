@@ -83,9 +83,9 @@ public sealed class Stummhilfe : Window
             // step without a known attachment adds nothing.
             UIElement? anhang = schritt.Anhang switch
             {
-                Schrittanhang.DiscordAnwendungZeigen => Anwendung(),
-                Schrittanhang.DiscordSecretZeigen => SecretFeld(),
-                Schrittanhang.DiscordVerbinden => Verbinden(),
+                Schrittanhang.StummAnwendung => Anwendung(),
+                Schrittanhang.StummSecret => SecretFeld(),
+                Schrittanhang.StummVerbinden => Verbinden(),
                 _ => null
             };
             if (anhang is not null)
@@ -233,12 +233,12 @@ public sealed class Stummhilfe : Window
             FelderUebernehmen();
             if (_einstellungen.DiscordAnwendungsId.Trim().Length == 0)
             {
-                Melden(Sprachen.Sprache.T("Erst die Anwendungs-ID eintragen (Schritt {0}).", Nr(Schrittanhang.DiscordAnwendungZeigen)), warnung: true);
+                Melden(Sprachen.Sprache.T("Erst die Anwendungs-ID eintragen (Schritt {0}).", Nr(Schrittanhang.StummAnwendung)), warnung: true);
                 return;
             }
             if (_einstellungen.DiscordClientSecretGeschuetzt.Length == 0)
             {
-                Melden(Sprachen.Sprache.T("Erst das Client-Secret einfügen (Schritt {0}).", Nr(Schrittanhang.DiscordSecretZeigen)), warnung: true);
+                Melden(Sprachen.Sprache.T("Erst das Client-Secret einfügen (Schritt {0}).", Nr(Schrittanhang.StummSecret)), warnung: true);
                 return;
             }
             // The button stays disabled while connecting, which blocks a second parallel connect.

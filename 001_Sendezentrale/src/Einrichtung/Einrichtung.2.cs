@@ -42,18 +42,6 @@ public enum Bauart
     Video,
     TeamCoach,
     Geraet,
-    /// <summary>Ein Eingang nach dem Vorbild der jetzigen Sammlung.</summary>
-    Eingang = Abschauen,
-    /// <summary>Ein Eingang, neu angelegt mit dem Gerät.</summary>
-    EingangAnlegen = Geraet,
-    /// <summary>Die Browserquelle des Overlays.</summary>
-    Browserquelle = Overlay,
-    /// <summary>Das Bild des Spiels.</summary>
-    Spielbild = Spiel,
-    /// <summary>Der Ton eines Programms.</summary>
-    Tonquelle = Programmton,
-    Videoquelle = Video,
-    Bildquelle = Bild,
 }
 
 /// <summary>
@@ -74,18 +62,6 @@ public enum Feldart
     Auswahlfrei,
     Szene,
     Ton,
-    /// <summary>Ein Schalter, ja oder nein.</summary>
-    JaNein = Schalter,
-    /// <summary>Ein geheimer Wert, nie angezeigt.</summary>
-    Geheimnis = Kennwort,
-    GanzeZahl = Zahl,
-    Bilddatei = Datei,
-    /// <summary>Ein Ordner, gewählt über die Ordnersuche.</summary>
-    BilddateiOderOrdner = Ordner,
-    /// <summary>Der Ton einer Meldung, mit Vorspielen.</summary>
-    EreignisTon = Ton,
-    /// <summary>Eine Auswahl, die auch eigenen Text nimmt.</summary>
-    Ersetzung = Auswahlfrei,
 }
 
 public enum Gebietszustand
@@ -108,8 +84,6 @@ public enum Gewicht
     Starkempfohlen,
     WennGenutzt,
     Freiwillig,
-    Pflicht = Noetig,
-    Optional = WennGenutzt,
 }
 
 public enum Guete
@@ -120,7 +94,6 @@ public enum Guete
     ZuWenig,
     Passt,
     Verschwendet,
-    NichtAusreichend = ZuWenig,
 }
 
 public static class Programmtonvorrang
@@ -148,9 +121,6 @@ public enum Quellenrolle
     Spiel,
     Browser,
     Medien,
-    Programm = Programmton,
-    Bild = Medien,
-    Sonstige = Browser,
 }
 
 /// <summary>
@@ -193,14 +163,6 @@ public enum Sammlungsschritt
     Anlegen,
     Unverknuepft,
     Gesperrt,
-    KeineVerknuepft = Unverknuepft,
-    Bleiben = Nichts,
-    Wechselt = Wechseln,
-    /// <summary>Die Sammlung gibt es in OBS nicht.</summary>
-    Fehlt = Anlegen,
-    FehltInObs = Anlegen,
-    /// <summary>Während einer Sendung wird nicht gewechselt.</summary>
-    Belegt = Gesperrt,
 }
 
 public enum Schrittanhang
@@ -229,21 +191,6 @@ public enum Schrittanhang
     MyaiApiKeys,
     /// <summary>Die Anmeldung, mit den Feldern davor.</summary>
     AnmeldungMitFelder,
-    Eingabefelder = Felder,
-    BotAnwendungsId = DiscordAnwendung,
-    BotToken = DiscordToken,
-    BotEinladen = DiscordEinladen,
-    BotServerId = DiscordServer,
-    BotPruefen = DiscordPruefen,
-    BotKanaele = DiscordKanaele,
-    DateiIcon = DiscordIcon,
-    DateiBanner = DiscordBanner,
-    VerifizierungsBild = DiscordVerifizierung,
-    DiscordAnwendungZeigen = StummAnwendung,
-    DiscordSecretZeigen = StummSecret,
-    DiscordVerbinden = StummVerbinden,
-    GeminiProfilmenue = MyaiProfilmenue,
-    GeminiSchluessel = MyaiApiKeys,
 }
 
 public enum Sendeziel
@@ -256,8 +203,6 @@ public enum Sendeziel
     YouTube,
     Beide,
     NurAufnehmen,
-    Beides = Beide,
-    NurZeigen = NurAufnehmen,
 }
 
 public enum Videocodec

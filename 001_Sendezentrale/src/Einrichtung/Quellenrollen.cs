@@ -76,8 +76,8 @@ public static class Quellenrollen
         // The sources are read once into a list, because they are filtered again for each role.
         var liste = quellen.ToList();
         // Every role except Unbekannt appears, even with an empty list, so a lookup never misses a
-        // key. Names that share a value (Bild and Medien) give one key.
-        return Enum.GetValues<Quellenrolle>().Distinct()
+        // key.
+        return Enum.GetValues<Quellenrolle>()
             .Where(r => r != Quellenrolle.Unbekannt)
             .ToDictionary(r => r, r => MitRolle(liste, r));
     }

@@ -8,9 +8,6 @@ public enum Ereignisrolle
     Moment,
     Rundengrenze,
     Rundenausgang,
-    // Dieselben Rollen unter den Namen, mit denen andere Teile sie rufen.
-    Keine = Moment,
-    JeRunde = Rundenausgang,
 }
 
 public enum Erkennungsstand
@@ -25,13 +22,6 @@ public enum Erkennungsstand
     Nachweis,
     Fehlt,
     Aufnehmen,
-    // Dieselben Stände unter den Namen, die die Auswertung vergibt (zu wenig, nutzbar, bereit, Werkmuster).
-    Unbekannt = ZuWenig,
-    Angelernt = Nutzbar,
-    Eingeimpft = Bereit,
-    Verstanden = Werkmuster,
-    Kandidat = Nutzbar,
-    Aktiv = Bereit,
 }
 
 public interface IKianfrage
@@ -71,10 +61,6 @@ public enum Kikosten
     Abo,
     Lokal,
     Unbekannt,
-    // Nach Preisliste gerechnet heißt auch frei bzw. kostenlos im Gratistarif; die Pauschale ist das Abo.
-    Frei = Preisliste,
-    Kostenlos = Preisliste,
-    Pauschale = Abo,
 }
 
 public enum Kilaufende
@@ -94,10 +80,6 @@ public enum Kiweg
     Manuell,
     Gefuehrt,
     Total,
-    // Dieselben Wege unter den Namen, mit denen andere Teile sie rufen.
-    Aus = Manuell,
-    Loop = Gefuehrt,
-    Strecke = Total,
 }
 
 /// <summary>Die Seite, auf der ein Name steht.</summary>
@@ -106,11 +88,6 @@ public enum Namensseite
     Egal,
     Links,
     Rechts,
-    // Ohne Seite heißt auch keine bzw. beliebig; beim Kill steht der Gegner rechts (eigener Name links), beim Tod der eigene Name.
-    Keine = Egal,
-    Beliebig = Egal,
-    Gegner = Links,
-    Eigene = Rechts,
 }
 
 public enum Rundenseite

@@ -214,7 +214,7 @@ public sealed class Erkennungsereignis
 
     /// <summary>Ob das Ereignis als Moment an einer Namensseite hängt.</summary>
     [System.Text.Json.Serialization.JsonIgnore]
-    public bool Feed => Rolle == Ereignisrolle.Moment && Namensseite != Namensseite.Keine;
+    public bool Feed => Rolle == Ereignisrolle.Moment && Namensseite != Namensseite.Egal;
 
     /// <summary>Die Schlüsselworte ohne Leer- und Doppeleinträge.</summary>
     [System.Text.Json.Serialization.JsonIgnore]

@@ -68,12 +68,12 @@ public static class Erkennungsmodell
         // of confirmed examples outranks a ready template, and a ready template outranks a hit
         // rate of at least 80 with only three examples.
         var stand = bild.Quote is { } q && q >= 80 && bestaetigt.Count >= ziel
-            ? Erkennungsstand.Eingeimpft
+            ? Erkennungsstand.Bereit
             : vorschlag is not null && vorschlag.Bereit
-                ? Erkennungsstand.Verstanden
+                ? Erkennungsstand.Werkmuster
                 : bild.Quote is { } q2 && q2 >= 80 && bestaetigt.Count >= 3
-                    ? Erkennungsstand.Angelernt
-                    : Erkennungsstand.Unbekannt;
+                    ? Erkennungsstand.Nutzbar
+                    : Erkennungsstand.ZuWenig;
         // The single zone prefers the box around confirmed examples; the template zone is only the
         // fallback when no confirmed example has a valid zone.
         var bereich = Bereich(bestaetigt.Select(b => b.Bereich))
@@ -111,7 +111,7 @@ public static class Erkennungsmodell
 
     /// <summary>Wie viele Ereignisse verstanden oder eingeimpft sind, von allen.</summary>
     public static (int Fertig, int Gesamt) Bereitschaft(IReadOnlyList<Ereignisstand> staende) =>
-        (staende.Count(s => s.Stand is Erkennungsstand.Verstanden or Erkennungsstand.Eingeimpft), staende.Count);
+        (staende.Count(s => s.Stand is Erkennungsstand.Werkmuster or Erkennungsstand.Bereit), staende.Count);
 
     /// <summary>
     /// Die Woerter fuer Rundenbeginn, Rundenende, Sieg, Niederlage und

@@ -64,7 +64,7 @@ public sealed class Kilauf
     {
         // The price is looked up only when the cost mode is Frei; in any other mode it stays null
         // and no cost is added.
-        var preis = stand.Kosten == Kikosten.Frei ? Kipreise.Fuer(stand.Modell) : null;
+        var preis = stand.Kosten == Kikosten.Preisliste ? Kipreise.Fuer(stand.Modell) : null;
         var kennungen = ereignisse.Select(e => e.Ereignis.Kennung).ToList();
 
         try
@@ -314,7 +314,7 @@ public sealed record Kiwunsch
     public string Modell { get; init; } = "gemini-3.5-flash-lite";
     public string Anbieter { get; init; } = "gemini";
     public string Anbietername { get; init; } = "Gemini";
-    public Kikosten Kosten { get; init; } = Kikosten.Frei;
+    public Kikosten Kosten { get; init; } = Kikosten.Preisliste;
     public bool Kostenlos { get; init; } = true;
     /// <summary>
     /// Conversion rate used to show USD costs in CHF.

@@ -28,7 +28,7 @@ public sealed record Kiplan(Kiwunsch Wunsch, int Anfragen, int Bilder,
 
     /// <summary>Kostenlos nur, solange der Tarif es verspricht — nicht jeder
     /// Schlüssel ist Gratistarif.</summary>
-    public decimal? KostenUsd => Wunsch.Kosten == Kikosten.Kostenlos
+    public decimal? KostenUsd => Wunsch.Kosten == Kikosten.Preisliste
         ? Preis == null ? (decimal?)null : Wunsch.Kostenlos ? 0
             : Math.Round(Eingabetoken * Preis.Eingabe / 1_000_000m
                        + Ausgabetoken * Preis.Ausgabe / 1_000_000m, 4)
@@ -74,8 +74,8 @@ public sealed record Kiplan(Kiwunsch Wunsch, int Anfragen, int Bilder,
         var (breite, hoehe) = Sendegroesse(w.Videobreite, w.Videohoehe);
         var anweisung = Texttoken.Schaetzen(w.Anweisung);
         // 256 matches Texttoken.AntwortHoechstens; the other tier budgets 8000 answer tokens.
-        var antwort = w.Kosten == Kikosten.Kostenlos ? 256 : 8000;
-        var preis = w.Kosten == Kikosten.Kostenlos ? Kipreise.Fuer(w.Modell) : null;
+        var antwort = w.Kosten == Kikosten.Preisliste ? 256 : 8000;
+        var preis = w.Kosten == Kikosten.Preisliste ? Kipreise.Fuer(w.Modell) : null;
 
         if (w.Weg == Kiweg.Total)
         {

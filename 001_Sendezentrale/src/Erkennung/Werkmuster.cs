@@ -149,7 +149,7 @@ public static class Werkmusterablage
                                 : [],
                         })],
                 Quote = stand.Treffer.Quote is double quote ? Math.Round(quote, 1) : null,
-                Bereit = stand.Stand is Erkennungsstand.Kandidat or Erkennungsstand.Aktiv,
+                Bereit = stand.Stand is Erkennungsstand.Nutzbar or Erkennungsstand.Bereit,
             });
         }
         return muster;
@@ -250,8 +250,8 @@ public static class Werkmusterablage
                     Seite = we.Seite,
                     Farbe = we.Farbe.Length > 0 ? we.Farbe : Ereignisart.Farben[0].Farbe,
                     MitNamen = we.MitNamen,
-                    Namensseite = we.Namensseite ?? (we.Rolle != Ereignisrolle.Moment ? Namensseite.Beliebig
-                        : we.Kennung == "kill" ? Namensseite.Gegner : we.Kennung == "tod" ? Namensseite.Eigene : Namensseite.Beliebig),
+                    Namensseite = we.Namensseite ?? (we.Rolle != Ereignisrolle.Moment ? Namensseite.Egal
+                        : we.Kennung == "kill" ? Namensseite.Links : we.Kennung == "tod" ? Namensseite.Rechts : Namensseite.Egal),
                     ImZaehler = we.ImZaehler ?? (we.Rolle == Ereignisrolle.Moment && we.Kennung is "kill" or "tod"),
                     Anzeige = we.Anzeige.Contains(Platzhalter, StringComparison.Ordinal) ? "" : we.Anzeige,
                     Wert = we.Wert.GetValueOrDefault(),

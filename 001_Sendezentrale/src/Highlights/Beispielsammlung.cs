@@ -298,7 +298,7 @@ public sealed class Beispielsammlung
     /// <summary>
     /// Ob ein gemerktes Beispiel aus der alten Erkennung stammt – ohne Bereich.
     /// </summary>
-    public static bool IstAlt(Beispiel b) => b.Quelle == Beispielquelle.Erkennung && b.Bereich is null;
+    public static bool IstAlt(Beispiel b) => b.Quelle == Beispielquelle.Frueher && b.Bereich is null;
 
     /// <summary>
     /// Die gemerkten Beispiele der alten Erkennung.
@@ -431,7 +431,7 @@ public sealed class Beispielsammlung
             beispiel.Ereignis = Erkennung.Ereigniskennung.Von(beispiel.Art);
         // A round image added through this path counts as entered by hand, so IstAlt never picks
         // it up as an old detection example.
-        if (beispiel.Quelle == Beispielquelle.Erkennung)
+        if (beispiel.Quelle == Beispielquelle.Frueher)
             beispiel.Quelle = Beispielquelle.Manuell;
         wissen.Beispiele.Add(beispiel);
         return true;

@@ -38,12 +38,6 @@ public enum Momentart
     Ereignis,
     Rundenende,
     Rundenbeginn,
-    // Dieselben Arten unter den Namen, mit denen andere Teile sie rufen: die Rundengrenzen und
-    // der Name links (Kill) oder rechts (Tod) im Feed.
-    Neustart = Rundenende,
-    Start = Rundenbeginn,
-    Links = Kill,
-    Rechts = Tod,
 }
 
 public enum Beispielart
@@ -70,9 +64,4 @@ public enum Beispielquelle
     KiGefuehrt,
     KiTotal,
     Eingespielt,
-    // Dieselben Quellen unter den Namen, mit denen andere Teile sie rufen (alte Erkennung = früher).
-    Erkennung = Frueher,
-    Hand = Manuell,
-    KuenstlicheIntelligenzGefuehrt = KiGefuehrt,
-    KuenstlicheIntelligenzTotal = KiTotal,
 }

@@ -34,7 +34,7 @@ public sealed class Kampfmoment
     public bool KeinDoppel { get; set; }
 
     [JsonIgnore]
-    public bool Rundengrenze => Art is Momentart.Neustart or Momentart.Start;
+    public bool Rundengrenze => Art is Momentart.Rundenende or Momentart.Rundenbeginn;
 
     [JsonIgnore]
     public bool ImVideo => Genommen && Art is not Momentart.Rundenbeginn;

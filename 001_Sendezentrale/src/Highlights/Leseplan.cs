@@ -167,11 +167,11 @@ public sealed class Leseplan
         var fund = Feeddeutung.Deuten(zeile, spielername, Felder.Where(f => !f.NachDemNamen && ImBereich(f)).Select(f => f.Art).ToList(), imFeed && Namensfeed);
         // Fields not searched after the name are tried first; a name hit is only possible inside
         // the feed and when the plan has a name feed.
-        if (fund is not null && (fund.Art == Momentart.Links || fund.Art == Momentart.Rechts))
+        if (fund is not null && (fund.Art == Momentart.Kill || fund.Art == Momentart.Tod))
         {
             // Ein Namensmoment: die Kennung kommt aus dem Plan. Ist dort keine gesetzt,
             // zaehlt der Fund nicht.
-            string k = fund.Art == Momentart.Links ? Links : Rechts;
+            string k = fund.Art == Momentart.Kill ? Links : Rechts;
             // A name hit on a side with no identifier is dropped and the late fields get a chance
             // instead.
             if (k.Length == 0)

@@ -11,13 +11,4 @@ public enum Ampel
     Gruen,
     Gelb,
     Rot,
-
-    /// <summary>Name der Prüfungsanzeige für <see cref="Gruen"/>.</summary>
-    Ok = Gruen,
-
-    /// <summary>Name der Prüfungsanzeige für <see cref="Gelb"/>.</summary>
-    Warn = Gelb,
-
-    /// <summary>Name der Prüfungsanzeige für <see cref="Rot"/>.</summary>
-    Alarm = Rot,
 }

@@ -11,7 +11,4 @@ public enum Befundstufe
 
     /// <summary>Eine Abweichung.</summary>
     Fehler,
-
-    /// <summary>Name der Prüfungsanzeige für <see cref="Fehler"/>.</summary>
-    Alarm = Fehler,
 }
