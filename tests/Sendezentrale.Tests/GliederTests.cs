@@ -1,0 +1,255 @@
+using System.Text;
+using Sendezentrale.Attrappen;
+using Sendezentrale.Betrieb;
+using Sendezentrale.Highlights;
+using Sendezentrale.Overlay;
+using Sendezentrale.Regie;
+using Sendezentrale.Settings;
+
+namespace Sendezentrale.Tests;
+
+/// <summary>Die Glieder, die das Programm an den Typen der Bibliothek aufruft: Einpassen, Layoutplatz,
+/// Einzel-Shorts, Veröffentlichung, Sozial-Zeile und der Stand der Aufnahme.</summary>
+public class GliederTests
+{
+    // ─── Einpassen, Zoom und Ausschnitt (MainWindow.Platz) ───
+
+    [Fact]
+    public void Einpassen_Zoom_und_Ausschnitt_stehen_im_gespeicherten_Design()
+    {
+        var spiel = new Designelement { Typ = Elementtypen.Spiel };
+        var kamera = new Designelement { Typ = Elementtypen.Kamera };
+        var video = new Designelement { Typ = Elementtypen.Video };
+        var d = new Overlaydesign { Name = "Einpassen", Elemente = [spiel, kamera, video] };
+        d.Hintergrund.SpielFuellen = true;
+
+        // Ohne eigene Einstellung füllen Spiel und Kamera, ein Video zeigt sich ganz.
+        Assert.Equal([Einpassart.Fuellen, Einpassart.Fuellen, Einpassart.Ganz], d.Elemente.Select(e => Einpassart.GemerkterWert(d, e)));
+
+        // Wie die Auswahlfelder am Element: Einpassart, Zoom und Ausschnitt.
+        Einpassart.Merken(d, spiel, Einpassart.Ganz);
+        Einpassart.ZoomMerken(kamera, 250);
+        Einpassart.AusschnittMerken(kamera, Einpassart.Oben);
+        Einpassart.Merken(d, video, Einpassart.Fuellen);
+        var ablage = new Overlayablage(Testumgebung.NeuerOrdner());
+        ablage.Speichern(d);
+
+        var gelesen = Assert.Single(ablage.Laden());
+        var (s, k, v) = (gelesen.Elemente[0], gelesen.Elemente[1], gelesen.Elemente[2]);
+        Assert.Equal((Einpassart.Ganz, false), (Einpassart.GemerkterWert(gelesen, s), gelesen.Hintergrund.SpielFuellen));
+        Assert.Equal(Einpassart.Fuellen, Einpassart.GemerkterWert(gelesen, v));
+        Assert.Equal((250, "oben"), (Einpassart.Zoom(k), k.Ausschnittlage));
+        Assert.Equal("füllt, Zoom 250 %, Ausschnitt oben", Einpassart.Text(gelesen, k));
+    }
+
+    [Fact]
+    public void Einpassen_merkt_nur_gueltige_Werte()
+    {
+        var d = new Overlaydesign { Name = "Regeln" };
+        var kamera = new Designelement { Typ = Elementtypen.Kamera, Einpassen = Einpassart.Ganz, Ausschnittlage = Einpassart.Links };
+
+        // Eine fremde oder fehlende Wahl lässt die Einpassart stehen.
+        Einpassart.Merken(d, kamera, null);
+        Einpassart.Merken(d, kamera, "quer");
+        Assert.Equal(Einpassart.Ganz, kamera.Einpassen);
+        // Der Zoom bleibt zwischen 100 und 400 %.
+        Einpassart.ZoomMerken(kamera, 50);
+        Assert.Equal(Einpassart.ZoomMindestens, kamera.Zoom);
+        Einpassart.ZoomMerken(kamera, 900);
+        Assert.Equal(Einpassart.ZoomHoechstens, kamera.Zoom);
+        // Die Mitte steht als leerer Text, wie ohne Wahl.
+        Einpassart.AusschnittMerken(kamera, Einpassart.Mitte);
+        Assert.Equal(string.Empty, kamera.Ausschnittlage);
+        Einpassart.AusschnittMerken(kamera, Einpassart.Rechts);
+        Einpassart.AusschnittMerken(kamera, null);
+        Assert.Equal(string.Empty, kamera.Ausschnittlage);
+    }
+
+    // ─── Layoutrechner: Platz, Ziehen, Vorlage ───
+
+    /// <summary>Ein Design mit dem Layout «Spiel + Spalte» für seine Live-Szene: Spiel, Kamera und Chat.</summary>
+    private static (Overlaydesign D, Designlayout L, string Szene, Designelement Spiel, Designelement Kamera, Designelement Chat) Spaltendesign()
+    {
+        var l = Layoutvorlagen.Neu(Layoutvorlagen.Spalte);
+        var szene = new Designszene { Name = "Live", Rolle = "live", Layout = l.Kennung };
+        Designelement Element(string typ) => new() { Typ = typ, Szenen = [szene.Kennung] };
+        var (spiel, kamera, chat) = (Element(Elementtypen.Spiel), Element(Elementtypen.Kamera), Element(Elementtypen.Chat));
+        var d = new Overlaydesign { Name = "Spalte", Szenen = [szene], Elemente = [spiel, kamera, chat], Layouts = [l] };
+        Layoutrechner.Vorschlagen(d, l);
+        return (d, l, szene.Kennung, spiel, kamera, chat);
+    }
+
+    [Fact]
+    public void Layoutplatz_loesen_frei_legen_und_Vollbild()
+    {
+        var (d, l, szene, spiel, kamera, chat) = Spaltendesign();
+        // Das Spiel rastet in «Spiel» ein, die Kamera in die Spalte; der Chat liegt nach seiner Lage.
+        Assert.Equal(("Spiel", "Spalte"), (Layoutrechner.Platz(spiel, l)!.Zone, Layoutrechner.Platz(kamera, l)!.Zone));
+        Assert.Null(Layoutrechner.Platz(chat, l));
+        Layoutrechner.SpielzoneNachziehen(d);
+        Assert.Equal((0, 0, 75, 75), (d.Spielzone!.X, d.Spielzone.Y, d.Spielzone.Breite, d.Spielzone.Hoehe));
+
+        // Mit Strg unten in die Spalte gezogen: der Chat kommt unter die Kamera, die Spalte teilt sich.
+        Assert.True(Layoutrechner.EinrastenBei(d, chat, l, "Spalte", 90, 90, szene));
+        Assert.Equal(new Rechteck(75, 0, 25, 50), Layoutrechner.RechteckVon(d, kamera, szene));
+        Assert.Equal(new Rechteck(75, 50, 25, 50), Layoutrechner.RechteckVon(d, chat, szene));
+
+        // «Lösen»: die Kamera bleibt, wo sie ist, liegt nun frei; der Chat hat die Spalte für sich.
+        var jetzt = Layoutrechner.RechteckVon(d, kamera, szene)!.Value;
+        Layoutrechner.FreiLegen(kamera, l, jetzt);
+        Assert.True(Layoutrechner.Platz(kamera, l)!.IstFrei);
+        Assert.Equal(jetzt, Layoutrechner.RechteckVon(d, kamera, szene));
+        Assert.Equal(new Rechteck(75, 0, 25, 100), Layoutrechner.RechteckVon(d, chat, szene));
+        // «Aus dem Layout»: sie folgt wieder ihrer Lage.
+        Layoutrechner.Loesen(kamera, l);
+        Assert.Null(Layoutrechner.Platz(kamera, l));
+        Assert.Null(Layoutrechner.RechteckVon(d, kamera, szene));
+
+        // «Vollbild» für das Spiel: frei über die ganze Leinwand, die Spielzone fällt weg.
+        Layoutrechner.FreiLegen(spiel, l, Rechteck.Voll);
+        Layoutrechner.SpielzoneNachziehen(d);
+        Assert.Equal(Rechteck.Voll, Layoutrechner.RechteckVon(d, spiel, szene));
+        Assert.Null(d.Spielzone);
+        // Ein Rechteck über den Rand wird auf die Leinwand geholt, mit zwei Prozent Mindestgrösse.
+        Layoutrechner.FreiLegen(chat, l, new Rechteck(95, -10, 30, 0));
+        Assert.Equal(new Rechteck(70, 0, 30, 2), Layoutrechner.RechteckVon(d, chat, szene));
+    }
+
+    [Fact]
+    public void Layoutlinien_halten_den_Mindestanteil_und_die_Reihe_beim_Einrasten()
+    {
+        var (d, l, szene, _, kamera, chat) = Spaltendesign();
+        Layoutrechner.EinrastenBei(d, chat, l, "Spalte", 90, 90, szene);
+
+        // Oben in die Spalte gezogen: der Chat kommt vor die Kamera; am selben Ort ändert sich nichts.
+        Assert.NotNull(Layoutrechner.Einfuegestrich(d, chat, l, "Spalte", 90, 5, szene));
+        Assert.True(Layoutrechner.EinrastenBei(d, chat, l, "Spalte", 90, 5, szene));
+        Assert.Equal(new Rechteck(75, 0, 25, 50), Layoutrechner.RechteckVon(d, chat, szene));
+        Assert.False(Layoutrechner.EinrastenBei(d, chat, l, "Spalte", 90, 5, szene));
+
+        // Die Linie zwischen Spiel und Spalte bleibt mindestens 8 % vom Rand.
+        var senkrecht = Layoutrechner.Linien(l).Single(x => x.Senkrecht);
+        Layoutrechner.LinieSetzen(senkrecht, 99);
+        Assert.Equal(100 - Layoutrechner.Mindestanteil, l.Baum.Anteil);
+        Layoutrechner.SpielzoneNachziehen(d);
+        Assert.Equal(92, d.Spielzone!.Breite, 6);
+        // Die Grenze zwischen Chat und Kamera ebenso; sie bleibt im Layout stehen.
+        var grenze = Assert.Single(Layoutrechner.Teillinien(d, l, szene));
+        Layoutrechner.TeillinieSetzen(d, l, grenze, 1, szene);
+        Assert.Equal([Layoutrechner.Mindestanteil], l.Teilungen["Spalte"]);
+        Assert.Equal(new Rechteck(92, 8, 8, 92), Layoutrechner.RechteckVon(d, kamera, szene));
+    }
+
+    [Fact]
+    public void Layoutvorlage_wechseln_loest_was_keine_Zone_mehr_hat()
+    {
+        var (d, l, szene, spiel, kamera, _) = Spaltendesign();
+        var alt = new Designlayout { Name = "Weg" };
+        kamera.Plaetze![alt.Kennung] = new Elementplatz { Zone = "Spiel" };
+        var pause = new Designszene { Name = "Pause", Layout = alt.Kennung };
+        d.Szenen.Add(pause);
+
+        // «Bühne unten» hat keine Spalte: die Kamera wird gelöst und neu vorgeschlagen.
+        Layoutrechner.VorlageAnwenden(d, l, Layoutvorlagen.Neu(Layoutvorlagen.Buehne));
+        Assert.Equal((Layoutvorlagen.Buehne, "Spiel", "Band links"),
+            (l.Vorlage, Layoutrechner.Platz(spiel, l)!.Zone, Layoutrechner.Platz(kamera, l)!.Zone));
+        Assert.Equal(Layoutrechner.Zonenflaeche(l, "Spiel"), Layoutrechner.RechteckVon(d, spiel, szene));
+
+        // Plätze und Szenenverweise auf ein Layout, das es nicht gibt, räumt Sicherstellen weg — einmal.
+        Assert.True(Layoutrechner.Sicherstellen(d));
+        Assert.Equal((string.Empty, false), (pause.Layout, kamera.Plaetze.ContainsKey(alt.Kennung)));
+        Assert.False(Layoutrechner.Sicherstellen(d));
+    }
+
+    // ─── Einzel-Shorts im Rennmodus (Zeitstrahleditor) ───
+
+    [Fact]
+    public void Einzelshorts_tragen_Nummer_und_Einzelheit_der_Marke()
+    {
+        var arten = new List<Ereignisart> { new() { Kennung = "ueberholen", Name = "Überholen" } };
+        var marken = new List<Kampfmoment>
+        {
+            new() { Sekunde = 125, Art = Momentart.Ereignis, Ereignis = "ueberholen" },
+            new() { Sekunde = 40, Art = Momentart.Ereignis, Ereignis = "kontakt", Quelle = Lmuzwischenfaelle.Quellzeichen + "Rennen · Kontakt mit Wagen 7 (512)" },
+            new() { Sekunde = 10, Art = Momentart.Rundenbeginn },
+        };
+
+        // Wie das Programm: ohne Rundenmarken, in Zeitfolge, von 1 an gezählt.
+        var einzeln = marken.Where(m => m.ImVideo && m.Art is not (Momentart.Rundenende or Momentart.Rundenbeginn)).OrderBy(m => m.Sekunde).ToList();
+        var auftraege = einzeln.Select((m, i) => new Bauauftrag(Videowunsch.Einzeln(m, i + 1, arten), true, [m])).ToList();
+
+        Assert.Equal([("einzeln1", "1 · Kontakt mit Wagen 7"), ("einzeln2", "2 · Überholen 2:05")],
+            auftraege.Select(a => (a.Wunsch.Kennung, a.Wunsch.Name)));
+        Assert.Equal("1 · Kontakt mit Wagen 7 (Short)", auftraege[0].Titel);
+        // Der Wunsch filtert nichts weg: die eine Marke ist sein Inhalt; jeder Short bekommt seine eigene Datei.
+        Assert.Equal([einzeln[1]], auftraege[1].Wunsch.Auswaehlen(auftraege[1].Momente));
+        Assert.Equal(Path.Combine("kd", "rennen_kd_einzeln2_short.mp4"), Highlightschnitt.Zieldatei("rennen.mp4", true, auftraege[1].Wunsch.Kennung, "kd"));
+    }
+
+    // ─── Veröffentlichung: eine Datei zum Hochladen (MainWindow.35) ───
+
+    [Fact]
+    public void Aenderung_Schreiben_legt_die_Datei_zum_Hochladen_ab()
+    {
+        var ordner = Testumgebung.NeuerOrdner();
+        var kennung = Webverteilung.Mitgliedkennung("Max Müller");
+        var mitglied = new Webverteilung.Mitglied(kennung, "Max Müller", Webverteilung.Farbe(kennung, null), "https://www.twitch.tv/max", "1.2.3");
+        var inhalt = Webverteilung.Mitgliedsdatei("{\"termine\":[]}", mitglied);
+
+        var datei = Aenderung.Schreiben(ordner, Webverteilung.Dateipfad(kennung), inhalt, "eigener Plan");
+
+        var voll = Path.Combine(ordner, "plan", "max-mueller.json");
+        Assert.Equal(("plan/max-mueller.json", voll, Aenderungsart.Neu, "eigener Plan"), (datei.Pfad, datei.Voll, datei.Art, datei.Grund));
+        Assert.Equal(inhalt, File.ReadAllText(voll));
+        // Die Grösse zählt Bytes (UTF-8 ohne BOM), nicht Zeichen.
+        Assert.Equal(Encoding.UTF8.GetByteCount(inhalt), datei.Groesse);
+        // Ein zweites Mal überschreibt die Datei.
+        Assert.Equal(2, Aenderung.Schreiben(ordner, "plan/max-mueller.json", "{}", "eigener Plan").Groesse);
+        Assert.Equal("{}", File.ReadAllText(voll));
+    }
+
+    // ─── Sozial-Zeile: die volle Reihe (Overlaydesign-Seite) ───
+
+    [Fact]
+    public void Sozialauswahl_aller_Kanaele_mit_Namen_ist_die_volle_Reihe()
+    {
+        var e = new Einstellungen
+        {
+            Sozialkanaele =
+            [
+                new() { Plattform = "twitch", Name = "kai" },
+                new() { Plattform = "web", Name = "  " },
+                new() { Plattform = "youtube", Name = "@kai" },
+            ],
+        };
+        // Angeboten werden nur Kanäle mit Namen; alle angekreuzt ist so viel wie keine Auswahl.
+        var alle = e.Sozialkanaele.Where(k => k.Name.Trim().Length > 0).Select(Sozialkanaele.Schluessel).ToList();
+        Assert.Equal(2, e.Sozialkanaele.Count(Sozialkanaele.Pflicht));
+        Assert.Equal(alle.Count, e.Sozialkanaele.Count(Sozialkanaele.Pflicht));
+
+        // Ohne Auswahl zeigt die Zeile genau die Pflichtkanäle.
+        var d = new Overlaydesign { Name = "Sozial", Elemente = [new Designelement { Typ = Elementtypen.Sozial }] };
+        Assert.True(Sozialkanaele.Nachziehen(d, e));
+        Assert.Equal(e.Sozialkanaele.Where(Sozialkanaele.Pflicht).Select(Sozialkanaele.Schluessel), d.Sozial.Select(Sozialkanaele.Schluessel));
+    }
+
+    // ─── Aufnahme angehalten (ObsVerbindung, Obsampel) ───
+
+    [Fact]
+    public async Task Angehaltene_Aufnahme_meldet_sich_als_angehalten()
+    {
+        await using var obs = new Obsattrappe("geheim", ["Start"]);
+        await using var verbindung = new ObsVerbindung(obs.Adresse, "geheim");
+        await verbindung.VerbindenAsync();
+        Assert.True(await verbindung.BereitAsync(TimeSpan.FromSeconds(10)));
+
+        await verbindung.AufnahmeStartenAsync();
+        Assert.False((await verbindung.AufnahmeStandAsync()).Pausiert);
+        await verbindung.AnfragenAsync("PauseRecord");
+        var stand = await verbindung.AufnahmeStandAsync();
+        Assert.True(stand is { Aktiv: true, Pausiert: true });
+        Assert.Equal(Ampel.Gelb, Obsampel.Aufnahme(stand, true).Farbe);
+        await verbindung.AnfragenAsync("ResumeRecord");
+        Assert.False((await verbindung.AufnahmeStandAsync()).Pausiert);
+    }
+}
