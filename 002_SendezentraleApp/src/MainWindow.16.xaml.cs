@@ -70,11 +70,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>«Verschieben» — die laufende Werbepause einen Takt nach hinten.</summary>
-    private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", async t =>
-    {
-        var frist = await t.WerbungVerschiebenAsync(default);
-        return $"um {Twitchdienst.WerbungVerschiebenSekunden} Sek. verschoben, nächste um {frist.NaechsteWerbung?.ToLocalTime():HH:mm}";
-    });
+    private Task WerbungVerschiebenAsync() => LeitstandHandlungAsync("Werbung", WerbungVerschiebenAsync);
 
     private Task WerbungStartenAsync() => LeitstandHandlungAsync("Werbung",
         t => t.WerbungStartenAsync(60, default));

@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             var ordner = Externeziele.Ordner(_einstellungen);
             File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "X"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Quer))
                 + ".txt"), Externeziele.TextX(woche, termine, auftritt, Planung.Events, Planung.Pausen, Planung.Serien));
-            File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "Instagram"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Quer))
+            File.WriteAllText(Path.Combine(Externeziele.Zielordner(_einstellungen, "Instagram"), Path.GetFileNameWithoutExtension(Wochenplanbild.Dateiname(woche, Wochenplanformat.Beitrag))
                 + ".txt"), Externeziele.TextInstagram(woche, termine, auftritt, Planung.Events, Planung.Pausen, Planung.Serien));
             RegieMelden(Sprache.T("Wochenplan-Bild {0}: {1} Dateien in {2}", Wochenplanbild.Wochenname(woche), orte.Count, ordner));
 

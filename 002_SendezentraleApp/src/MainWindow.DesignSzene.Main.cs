@@ -7,8 +7,9 @@ namespace Sendezentrale.App;
 
 public partial class MainWindow
 {
-    private Sendezentrale.Overlay.Designszene? SzeneGewaehlt => DesignSzenenListe?.SelectedItem as Sendezentrale.Overlay.Designszene;
-    private Sendezentrale.Overlay.Designelement? ElementGewaehlt => ElementListe?.SelectedItem as Sendezentrale.Overlay.Designelement;
+    // The lists hold rows whose Tag carries the scene or element.
+    private Sendezentrale.Overlay.Designszene? SzeneGewaehlt => SzeneAusAuswahl();
+    private Sendezentrale.Overlay.Designelement? ElementGewaehlt => ElementAusAuswahl();
 
     /// <summary>Die Szene, mit der gearbeitet wird — die der Bühne, solange sie noch zum Design gehört.</summary>
     private Sendezentrale.Overlay.Designszene? Arbeitsszene(Sendezentrale.Overlay.Overlaydesign d) =>

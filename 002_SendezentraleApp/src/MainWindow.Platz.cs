@@ -226,10 +226,13 @@ public partial class MainWindow
         {
             return;
         }
-        Layoutrechner.SpielzoneNachziehen(d);
+        var el = ElementAusAuswahl();
+        // Only a moved game element moves the game zone.
+        if (el is { Typ: "spiel" })
+            Layoutrechner.SpielzoneNachziehen(d);
         OverlayDesignSpeichern(d);
         BuehneZeigen();
-        ElementPlatzZeigen(d, ElementAusAuswahl());
+        ElementPlatzZeigen(d, el);
         Melden(Sprache.T("{0} — Layout «{1}».", was, layout));
     }
 

@@ -202,7 +202,7 @@ public partial class MainWindow
 		{
 			_musikProbe = new System.Windows.Media.MediaPlayer();
 
-			_musikProbe.MediaEnded += (_, _) => MusikProbeAnhalten();
+			_musikProbe.MediaEnded += MusikProbe_Beendet;
 		}
 
 		_musikProbe.Open(new Uri(pfad));

@@ -31,7 +31,7 @@ public static partial class Siegerbildfenster
                 return null;
             }
             // Only the templates that are switched on; the Aus list holds the switched-off ones.
-            var vorlagen = Siegerbildablage.Alle(wahl).Where(wahl.Aktiv).ToList();
+            var vorlagen = Siegerbildablage.Alle(wahl, datenordner).Where(wahl.Aktiv).ToList();
             if (vorlagen.Count == 0)
             {
                 this.f.Hinweis.Text = Sprache.T("Keine Vorlage eingeschaltet.");

@@ -19,7 +19,7 @@ public static partial class Siegerbildfenster
         {
             // Drawn from scratch every time, so copies and removals show at once.
             vorlagenliste.Children.Clear();
-            foreach (Siegerbildvorlage v in Siegerbildablage.Alle(wahl))
+            foreach (Siegerbildvorlage v in Siegerbildablage.Alle(wahl, datenordner))
             {
                 var zeile = new DockPanel { Margin = new Thickness(0, 2, 0, 2), LastChildFill = true };
                 var aktionen = new StackPanel { Orientation = Orientation.Horizontal };
