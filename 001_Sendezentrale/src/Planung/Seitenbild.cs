@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -62,45 +61,6 @@ public static class Seitenbild
         if (!Uri.TryCreate((adresse ?? string.Empty).Trim(), UriKind.Absolute, out Uri? seite))
             return "Die Adresse ist unvollständig.";
 
-        string? edge = EdgeFinden();
-        if (edge is null)
-            return "Microsoft Edge wurde nicht gefunden.";
-
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ziel))!);
-        string arbeit = Path.Combine(Path.GetTempPath(), "Sendezentrale", "edge-seitenbild");
-        Directory.CreateDirectory(arbeit);
-        // Only a file written by this run may count as success, so the old image goes first.
-        try { File.Delete(ziel); } catch { }
-
-        using var p = new Process
-        {
-            StartInfo = new ProcessStartInfo(edge, Argumente(seite.AbsoluteUri, breite, hoehe, Path.GetFullPath(ziel), arbeit))
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-            },
-        };
-
-        try
-        {
-            p.Start();
-            using var zeit = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
-            zeit.CancelAfter(TimeSpan.FromSeconds(40));
-            await p.WaitForExitAsync(zeit.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            // Edge starts helper processes of its own, so the whole tree goes.
-            try { p.Kill(entireProcessTree: true); } catch { }
-            return abbruch.IsCancellationRequested ? "Abgebrochen." : "Edge hat nach 40 Sekunden kein Bild geliefert.";
-        }
-        catch (Exception ex)
-        {
-            return "Edge liess sich nicht starten: " + ex.Message;
-        }
-
-        return File.Exists(ziel) && new FileInfo(ziel).Length > 0
-            ? null
-            : "Edge hat kein Bild geliefert.";
+        return await Wochenplanbild.AblichtenAsync(seite, "edge-seitenbild", breite, hoehe, ziel, abbruch);
     }
 }

@@ -368,22 +368,32 @@ public static class Wochenplanbild
         if (!File.Exists(htmlDatei))
             return "Die Seite fehlt.";
 
+        return await AblichtenAsync(new Uri(Path.GetFullPath(htmlDatei)), "edge-wochenplan", breite, hoehe, ziel, abbruch);
+    }
+
+    /// <summary>
+    /// Der Lauf von Edge für eine Seite unter <paramref name="seite"/>; das Profil liegt im Ordner
+    /// <paramref name="profil"/> unter dem Temp-Ordner. Gibt <c>null</c> bei Erfolg, sonst den
+    /// Fehlertext.
+    /// </summary>
+    internal static async Task<string?> AblichtenAsync(
+        Uri seite, string profil, int breite, int hoehe, string ziel, CancellationToken abbruch)
+    {
         string? edge = Seitenbild.EdgeFinden();
         if (edge is null)
             return "Microsoft Edge wurde nicht gefunden.";
 
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ziel))!);
-        string arbeit = Path.Combine(Path.GetTempPath(), "Sendezentrale", "edge-wochenplan");
+        string arbeit = Path.Combine(Path.GetTempPath(), "Sendezentrale", profil);
         Directory.CreateDirectory(arbeit);
         // Any old image is deleted first, so only a file written by this run can count as success.
         // An error while deleting is ignored; the size check at the end covers that case.
         try { File.Delete(ziel); } catch { }
 
-        string adresse = new Uri(Path.GetFullPath(htmlDatei)).AbsoluteUri;
         using var p = new Process
         {
             StartInfo = new ProcessStartInfo(edge,
-                Seitenbild.Argumente(adresse, breite, hoehe, Path.GetFullPath(ziel), arbeit))
+                Seitenbild.Argumente(seite.AbsoluteUri, breite, hoehe, Path.GetFullPath(ziel), arbeit))
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
