@@ -6,6 +6,7 @@ using Sendezentrale.Planung;
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Streams;
+using Sendezentrale.YouTube;
 
 namespace Sendezentrale.Twitch;
 
@@ -82,7 +83,7 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
             throw new InvalidOperationException(Sprache.T("Keine Twitch-Client-ID eingetragen (⚙ Kanäle)."));
 
         using var antwort = await _http.PostAsync($"{Anmeldeadresse}/device",
-            Formular(("client_id", ClientId), ("scopes", Rechte)), abbruch);
+            YouTubedienst.Formular(("client_id", ClientId), ("scopes", Rechte)), abbruch);
         var inhalt = await antwort.Content.ReadAsStringAsync(abbruch);
         if (!antwort.IsSuccessStatusCode)
             throw new InvalidOperationException(Sprache.T("Twitch antwortet {0}: {1}", (int)antwort.StatusCode, Fehlertext(inhalt)));
@@ -104,7 +105,7 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
             await Task.Delay(pause, abbruch);
 
             using var antwort = await _http.PostAsync($"{Anmeldeadresse}/token",
-                Formular(("client_id", ClientId), ("scopes", Rechte), ("device_code", code.DeviceCode),
+                YouTubedienst.Formular(("client_id", ClientId), ("scopes", Rechte), ("device_code", code.DeviceCode),
                     ("grant_type", "urn:ietf:params:oauth:grant-type:device_code")), abbruch);
             var inhalt = await antwort.Content.ReadAsStringAsync(abbruch);
 
@@ -635,7 +636,7 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
     {
         var gesendet = Stand.TwitchErneuerungGeschuetzt;
         using var antwort = await _http.PostAsync($"{Anmeldeadresse}/token",
-            Formular(("client_id", ClientId), ("grant_type", "refresh_token"), ("refresh_token", Erneuerung)), abbruch);
+            YouTubedienst.Formular(("client_id", ClientId), ("grant_type", "refresh_token"), ("refresh_token", Erneuerung)), abbruch);
         var inhalt = await antwort.Content.ReadAsStringAsync(abbruch);
 
         if (!antwort.IsSuccessStatusCode)
@@ -660,9 +661,6 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
     }
 
     #region Lesen aus den Aufrufen
-
-    private static FormUrlEncodedContent Formular(params (string Feld, string Wert)[] felder)
-        => new(felder.Select(f => new KeyValuePair<string, string>(f.Feld, f.Wert)));
 
     private static string Text(JsonElement element, string feld)
         => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(feld, out var wert) && wert.ValueKind == JsonValueKind.String

@@ -713,7 +713,7 @@ public sealed class YouTubedienst : IGeraeteanmeldung, IZeitplanziel
 
     #region Lesen aus den Aufrufen
 
-    private static FormUrlEncodedContent Formular(params (string Feld, string Wert)[] felder)
+    internal static FormUrlEncodedContent Formular(params (string Feld, string Wert)[] felder)
         => new(felder.Select(f => new KeyValuePair<string, string>(f.Feld, f.Wert)));
 
     private static string Text(JsonElement element, string feld)
