@@ -14,8 +14,7 @@ public static class Zuerich
     public static string Tag(DayOfWeek tag) => Tage[(int)tag];
 
     /// <summary>Der Montag, 00:00, der Woche des Zeitpunkts.</summary>
-    public static DateTime Montag(DateTime zeitpunkt) =>
-        zeitpunkt.Date.AddDays(-(((int)zeitpunkt.DayOfWeek + 6) % 7));
+    public static DateTime Montag(DateTime zeitpunkt) => Planungslauf.Wochenbeginn(zeitpunkt);
 
     /// <summary>Ein Zeitpunkt als Zürcher Ortszeit.</summary>
     public static DateTime Ortszeit(DateTimeOffset zeitpunkt) => TimeZoneInfo.ConvertTime(zeitpunkt, Zone).DateTime;
