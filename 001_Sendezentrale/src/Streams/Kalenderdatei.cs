@@ -396,7 +396,7 @@ public static class Kalenderdatei
     private static string Mitwort(string wort, string wert)
         => wert.StartsWith(wort, StringComparison.OrdinalIgnoreCase) ? wert : wort + " " + wert;
 
-    private static string Link(string link)
+    internal static string Link(string link)
     {
         var weg = (link ?? string.Empty).Trim();
         // Only absolute http or https links without whitespace are kept. Anything else yields an

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Sendezentrale.Planung;
 using Sendezentrale.Sprachen;
 
@@ -147,9 +146,9 @@ public static class Streamplan
                 {
                     ["datei"] = b.Pfad, ["text"] = b.Bild.Text.Trim(), ["quelle"] = b.Bild.Quelle.Trim(),
                 }));
-                o["links"] = Liste(e.Links.Where(l => Link(l.Adresse).Length > 0).Select(l => new JsonObject
+                o["links"] = Liste(e.Links.Where(l => Kalenderdatei.Link(l.Adresse).Length > 0).Select(l => new JsonObject
                 {
-                    ["text"] = l.Text.Trim(), ["adresse"] = Link(l.Adresse),
+                    ["text"] = l.Text.Trim(), ["adresse"] = Kalenderdatei.Link(l.Adresse),
                 }));
                 return o;
             }));
@@ -216,7 +215,7 @@ public static class Streamplan
             ["beginn"] = Zeit(t.Beginn),
             ["ende"] = Zeit(t.Ende),
             ["abgesagt"] = t.Abgesagt,
-            ["link"] = Link(t.Link),
+            ["link"] = Kalenderdatei.Link(t.Link),
         };
         if (t.HatBild) o["bild"] = Bildpfad(t);
         if (SerieUndLauf(t, planung) is { } z)
@@ -247,7 +246,7 @@ public static class Streamplan
             ["ort"] = e.Ort.Trim(),
             ["halle"] = e.Halle.Trim(),
             ["stand"] = e.Stand.Trim(),
-            ["link"] = Link(e.Link),
+            ["link"] = Kalenderdatei.Link(e.Link),
             ["beginn"] = Zeit(Beginn(e)),
             ["ende"] = Zeit(Ende(e)),
             ["ganztags"] = e.Fenster.All(f => f.Ganztags),
@@ -280,7 +279,7 @@ public static class Streamplan
             ["ablauf"] = s.Ablauf.Trim(),
             ["reglement"] = s.Reglement.Trim(),
             ["beschreibung"] = s.Beschreibung.Trim(),
-            ["link"] = Link(s.Link),
+            ["link"] = Kalenderdatei.Link(s.Link),
             ["abgeschlossen"] = s.Abgeschlossen,
             ["abo"] = Kalenderdatei.SerienDateiname(s),
             ["laeufe"] = Liste(s.Laeufe.OrderBy(l => l.Nr).ThenBy(l => l.Beginn).Select(l => new JsonObject
@@ -321,11 +320,4 @@ public static class Streamplan
         DateTime.SpecifyKind(zeit, DateTimeKind.Local).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
 
     private static string Tag(DateTime tag) => tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-
-    /// <summary>Nur absolute http(s)-Adressen ohne Leerraum gehen hinaus, sonst leer.</summary>
-    private static string Link(string? link)
-    {
-        var weg = (link ?? string.Empty).Trim();
-        return Regex.IsMatch(weg, "^https?://", RegexOptions.IgnoreCase) && !weg.Any(char.IsWhiteSpace) ? weg : string.Empty;
-    }
 }
