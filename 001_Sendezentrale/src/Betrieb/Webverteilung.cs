@@ -227,14 +227,7 @@ public static class Webverteilung
         void Zeile(string inhalt) => sb.Append(Kalenderdatei.Falten(inhalt)).Append("\r\n");
         static string Utc(DateTimeOffset z) => z.UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
 
-        Zeile("BEGIN:VCALENDAR");
-        Zeile("VERSION:2.0");
-        Zeile("PRODID:-//Sendezentrale//Stream-Kalender//DE");
-        Zeile("CALSCALE:GREGORIAN");
-        Zeile("METHOD:PUBLISH");
-        Zeile("X-WR-CALNAME:" + Kalenderdatei.Maskieren(name.Trim().Length > 0 ? name.Trim() : "Streams"));
-        Zeile("REFRESH-INTERVAL;VALUE=DURATION:PT1H");
-        Zeile("X-PUBLISHED-TTL:PT1H");
+        Kalenderdatei.Kopf(Zeile, name.Trim().Length > 0 ? name.Trim() : "Streams");
         foreach (var (liste, endung) in new[] { ("termine", "@sendezentrale"), ("events", "-event@sendezentrale") })
         {
             if (plan[liste] is not JsonArray eintraege) continue;
@@ -246,19 +239,10 @@ public static class Webverteilung
                 var abgesagt = e["abgesagt"] is JsonValue a && a.TryGetValue(out bool ja) && ja;
                 var wer = Text(e["wer"]?["name"]);
                 var titel = (wer.Length > 0 ? wer + ": " : string.Empty) + Text(e["titel"]);
-                Zeile("BEGIN:VEVENT");
-                Zeile("UID:" + Text(e["kennung"]) + (Text(e["wer"]?["kennung"]) is { Length: > 0 } k ? "-" + k : string.Empty) + endung);
-                Zeile("DTSTAMP:" + Utc(jetzt));
-                Zeile("DTSTART:" + Utc(beginn));
-                Zeile("DTEND:" + Utc(ende < beginn ? beginn : ende));
-                Zeile("SUMMARY:" + Kalenderdatei.Maskieren(abgesagt ? "Abgesagt: " + titel : titel));
-                if (Text(e["spiel"]) is { Length: > 0 } spiel) Zeile("CATEGORIES:" + Kalenderdatei.Maskieren(spiel));
-                if (Text(e["ort"]) is { Length: > 0 } ort) Zeile("LOCATION:" + Kalenderdatei.Maskieren(ort));
-                if (Text(e["link"]) is { Length: > 0 } link) Zeile("URL:" + link);
-                Zeile("STATUS:" + (abgesagt ? "CANCELLED" : "CONFIRMED"));
-                Zeile("SEQUENCE:" + (abgesagt ? "1" : "0"));
-                Zeile("TRANSP:TRANSPARENT");
-                Zeile("END:VEVENT");
+                Kalenderdatei.Eintrag(Zeile, new Kalenderdatei.Kalendereintrag(
+                    Text(e["kennung"]) + (Text(e["wer"]?["kennung"]) is { Length: > 0 } k ? "-" + k : string.Empty) + endung,
+                    Utc(jetzt), Utc(beginn), Utc(ende < beginn ? beginn : ende), titel, string.Empty,
+                    Text(e["spiel"]), Text(e["ort"]), Text(e["link"]), abgesagt));
             }
         }
         Zeile("END:VCALENDAR");

@@ -164,7 +164,7 @@ public static class Kalenderdatei
     }
 
     /// <summary>Der Kopf der Kalenderdatei mit ihrem Namen und stündlicher Aktualisierung.</summary>
-    private static void Kopf(Action<string> zeile, string name)
+    internal static void Kopf(Action<string> zeile, string name)
     {
         zeile("BEGIN:VCALENDAR");
         zeile("VERSION:2.0");
@@ -179,7 +179,7 @@ public static class Kalenderdatei
     }
 
     /// <summary>Ein VEVENT; ein abgesagter Eintrag bleibt mit STATUS:CANCELLED stehen.</summary>
-    private static void Eintrag(Action<string> zeile, Kalendereintrag e)
+    internal static void Eintrag(Action<string> zeile, Kalendereintrag e)
     {
         zeile("BEGIN:VEVENT");
         zeile("UID:" + e.Uid);
@@ -410,7 +410,7 @@ public static class Kalenderdatei
     private static DateTime Fensterende(Zeitfenster f) => f.Ende < f.Beginn ? f.Beginn : f.Ende;
 
     /// <summary>Ein Eintrag: was der Hörer geboten bekommt und wann.</summary>
-    private sealed record Kalendereintrag(
+    internal sealed record Kalendereintrag(
         string Uid,
         string Stempel,
         string Beginn,
