@@ -1,7 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Sendezentrale.Planung;
 using Sendezentrale.Settings;
@@ -169,7 +168,7 @@ public static class Clanpaket
             inhalt.Salz = Convert.ToBase64String(salz);
             var schluessel = Schluessel(kennwort, salz);
             foreach (var (name, wert) in geheim)
-                inhalt.Geheim[name] = Verschluesseln(wert, schluessel);
+                inhalt.Geheim[name] = EinstellungenSpeicher.Verschluesseln(wert, schluessel);
         }
         return inhalt;
     }
@@ -300,7 +299,7 @@ public static class Clanpaket
         {
             var schluessel = Schluessel(kennwort ?? string.Empty, Convert.FromBase64String(inhalt.Salz));
             foreach (var (name, wert) in inhalt.Geheim)
-                klar[name] = Entschluesseln(wert, schluessel);
+                klar[name] = EinstellungenSpeicher.Entschluesseln(wert, schluessel);
             return klar;
         }
         catch (Exception e) when (e is CryptographicException or FormatException or ArgumentException)
@@ -312,27 +311,6 @@ public static class Clanpaket
 
     private static byte[] Schluessel(string kennwort, byte[] salz) =>
         Rfc2898DeriveBytes.Pbkdf2(kennwort, salz, Runden, HashAlgorithmName.SHA256, 32);
-
-    /// <summary>nonce (12) | tag (16) | Geheimtext, als Base64 — wie die geschützten Felder der Einstellungen.</summary>
-    private static string Verschluesseln(string klartext, byte[] schluessel)
-    {
-        var klar = Encoding.UTF8.GetBytes(klartext);
-        var paket = new byte[28 + klar.Length];
-        RandomNumberGenerator.Fill(paket.AsSpan(0, 12));
-        using var aes = new AesGcm(schluessel, 16);
-        aes.Encrypt(paket.AsSpan(0, 12), klar, paket.AsSpan(28), paket.AsSpan(12, 16));
-        return Convert.ToBase64String(paket);
-    }
-
-    private static string Entschluesseln(string geschuetzt, byte[] schluessel)
-    {
-        var paket = Convert.FromBase64String(geschuetzt);
-        if (paket.Length < 28) throw new CryptographicException();
-        var klar = new byte[paket.Length - 28];
-        using var aes = new AesGcm(schluessel, 16);
-        aes.Decrypt(paket.AsSpan(0, 12), paket.AsSpan(28), paket.AsSpan(12, 16), klar);
-        return Encoding.UTF8.GetString(klar);
-    }
 
     /// <summary>Der Name eines Zugangs, wie ihn die Vorschau zeigt.</summary>
     private static string Geheimname(string name) => name switch

@@ -32,14 +32,31 @@ public static class EinstellungenSpeicher
     public static string Schuetzen(string klartext)
     {
         if (string.IsNullOrEmpty(klartext)) return string.Empty;
+        return Verschluesseln(klartext, Schluessel(anlegen: true)!);
+    }
+
+    /// <summary>Verschlüsselt mit dem Schlüssel (AES-GCM), als Base64.</summary>
+    internal static string Verschluesseln(string klartext, byte[] schluessel)
+    {
         var klar = Encoding.UTF8.GetBytes(klartext);
         // nonce (12) | tag (16) | ciphertext
         var paket = new byte[12 + 16 + klar.Length];
         var nonce = paket.AsSpan(0, 12);
         RandomNumberGenerator.Fill(nonce);
-        using var aes = new AesGcm(Schluessel(anlegen: true), 16);
+        using var aes = new AesGcm(schluessel, 16);
         aes.Encrypt(nonce, klar, paket.AsSpan(28), paket.AsSpan(12, 16));
         return Convert.ToBase64String(paket);
+    }
+
+    /// <summary>Entschlüsselt, was <see cref="Verschluesseln"/> mit demselben Schlüssel ergab; sonst wirft es.</summary>
+    internal static string Entschluesseln(string geschuetzt, byte[] schluessel)
+    {
+        var paket = Convert.FromBase64String(geschuetzt);
+        if (paket.Length < 28) throw new CryptographicException();
+        var klar = new byte[paket.Length - 28];
+        using var aes = new AesGcm(schluessel, 16);
+        aes.Decrypt(paket.AsSpan(0, 12), paket.AsSpan(28), paket.AsSpan(12, 16), klar);
+        return Encoding.UTF8.GetString(klar);
     }
 
     /// <summary>
@@ -51,13 +68,8 @@ public static class EinstellungenSpeicher
         if (string.IsNullOrEmpty(geschuetzt)) return string.Empty;
         try
         {
-            var paket = Convert.FromBase64String(geschuetzt);
             var schluessel = Schluessel(anlegen: false);
-            if (paket.Length < 28 || schluessel is null) return string.Empty;
-            var klar = new byte[paket.Length - 28];
-            using var aes = new AesGcm(schluessel, 16);
-            aes.Decrypt(paket.AsSpan(0, 12), paket.AsSpan(28), paket.AsSpan(12, 16), klar);
-            return Encoding.UTF8.GetString(klar);
+            return schluessel is null ? string.Empty : Entschluesseln(geschuetzt, schluessel);
         }
         catch (Exception e) when (e is FormatException or CryptographicException or IOException or UnauthorizedAccessException)
         {
