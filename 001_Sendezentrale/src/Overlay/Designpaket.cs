@@ -152,7 +152,7 @@ public static class Designpaket
         return new Exportbericht(hinweise, dateien, bytes);
     }
 
-    private static void Schreiben(ZipArchive archiv, string name, string inhalt)
+    internal static void Schreiben(ZipArchive archiv, string name, string inhalt)
     {
         // The writer is disposed before the entry stream (reverse order of the using
         // declarations), so its buffered text is flushed into the entry before the entry closes.

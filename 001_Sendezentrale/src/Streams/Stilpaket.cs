@@ -119,19 +119,12 @@ public static class Stilpaket
                 // Im Paket zeigt das Feld auf seinen Eintrag.
                 setzen(s, eintrag);
             }
-            Schreiben(archiv, Paketdatei, JsonSerializer.Serialize(new Designpaket.Paketangaben(1, DateTime.Now)));
-            Schreiben(archiv, Stildatei, JsonSerializer.Serialize(inhalt, Format));
+            Designpaket.Schreiben(archiv, Paketdatei, JsonSerializer.Serialize(new Designpaket.Paketangaben(1, DateTime.Now)));
+            Designpaket.Schreiben(archiv, Stildatei, JsonSerializer.Serialize(inhalt, Format));
         }
         if (File.Exists(zieldatei)) File.Delete(zieldatei);
         File.Move(tmp, zieldatei);
         return new Designpaket.Exportbericht(hinweise, dateien, bytes);
-    }
-
-    private static void Schreiben(ZipArchive archiv, string name, string text)
-    {
-        using var s = archiv.CreateEntry(name, CompressionLevel.Optimal).Open();
-        using var w = new StreamWriter(s);
-        w.Write(text);
     }
 
     /// <summary>
