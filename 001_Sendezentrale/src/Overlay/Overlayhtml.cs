@@ -36,7 +36,7 @@ public static class Overlayhtml
         var akzent = Farbe(d.Akzent, "#E5231F");
         var grund = Farbe(d.Grundfarbe, "#1B1D22");
         var schrift = Farbe(d.Schrift, "#FFFFFF");
-        var flaeche = Rgba(grund, double.IsFinite(d.Deckkraft) ? Math.Clamp(d.Deckkraft, 0, 1) : 0.92);
+        var flaeche = Planung.Wochenplanbild.Rgba(grund, double.IsFinite(d.Deckkraft) ? Math.Clamp(d.Deckkraft, 0, 1) : 0.92);
         var schriftart = (d.Schriftart.Trim().Length > 0 ? "'" + d.Schriftart.Trim().Replace("'", string.Empty) + "'," : string.Empty)
             + (Anmutungen.Schrift(d.Anmutung) is { Length: > 0 } eigen ? eigen + "," : string.Empty) + "'Segoe UI',sans-serif";
 
@@ -492,12 +492,5 @@ anwenden();holen();setInterval(holen,1000);
     {
         var f = (farbe ?? string.Empty).Trim();
         return f.Length == 7 && f[0] == '#' && f.Skip(1).All(Uri.IsHexDigit) ? f : vorgabe;
-    }
-
-    /// <summary>„#RRGGBB“ mit Deckkraft als rgba(…).</summary>
-    private static string Rgba(string farbe, double deckkraft)
-    {
-        var n = Convert.ToInt32(farbe[1..], 16);
-        return string.Create(CultureInfo.InvariantCulture, $"rgba({n >> 16 & 255},{n >> 8 & 255},{n & 255},{deckkraft:0.##})");
     }
 }

@@ -450,7 +450,7 @@ public static class Wochenplanbild
     }
 
     /// <summary>Der Akzent mit Deckkraft – rgba() verlangt den Punkt als Dezimaltrenner.</summary>
-    private static string Rgba(string hex, double deckkraft)
+    internal static string Rgba(string hex, double deckkraft)
     {
         // Expects the normalised "#RRGGBB" form that Farbe returns; anything shorter would throw
         // here.
