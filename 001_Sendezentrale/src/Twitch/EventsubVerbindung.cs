@@ -2,6 +2,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Sendezentrale.Sprachen;
+using static Sendezentrale.YouTube.Chatseite;
 
 namespace Sendezentrale.Twitch;
 
@@ -208,7 +209,4 @@ public sealed class EventsubVerbindung : IAsyncDisposable
             _gesehen.Remove(_gesehenReihe.Dequeue());
         return true;
     }
-
-    private static string Text(JsonElement e, string name)
-        => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var w) && w.ValueKind == JsonValueKind.String ? w.GetString() ?? string.Empty : string.Empty;
 }

@@ -7,6 +7,7 @@ using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Streams;
 using Sendezentrale.YouTube;
+using static Sendezentrale.YouTube.Chatseite;
 
 namespace Sendezentrale.Twitch;
 
@@ -661,10 +662,6 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
     }
 
     #region Lesen aus den Aufrufen
-
-    private static string Text(JsonElement element, string feld)
-        => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(feld, out var wert) && wert.ValueKind == JsonValueKind.String
-            ? wert.GetString() ?? string.Empty : string.Empty;
 
     /// <summary>Eine Zahl — Twitch schickt manche als Text.</summary>
     private static int? Zahl(JsonElement element, string feld)

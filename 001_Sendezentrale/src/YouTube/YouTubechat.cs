@@ -315,7 +315,7 @@ public sealed record Chatseite(
     /// This returns "" for non-objects, missing properties and non-string values, so callers never
     /// need to check kinds.
     /// </summary>
-    private static string Text(JsonElement e, string name) =>
+    internal static string Text(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out JsonElement wert) && wert.ValueKind == JsonValueKind.String
             ? wert.GetString() ?? "" : "";
 
