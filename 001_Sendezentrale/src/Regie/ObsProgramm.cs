@@ -31,31 +31,23 @@ public static class ObsProgramm
     /// <summary>Läuft ein OBS?</summary>
     public static bool Laeuft()
     {
-        try
+        var laeuft = false;
+        foreach (var prozess in Prozesse())
         {
-            var prozesse = Process.GetProcessesByName(Prozessname);
-            var laeuft = false;
-            foreach (var prozess in prozesse)
+            using (prozess)
             {
-                using (prozess)
+                try
                 {
-                    try
-                    {
-                        laeuft |= !prozess.HasExited;
-                    }
-                    catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
-                    {
-                        // HasExited may be denied for a process of another user; it is there.
-                        laeuft = true;
-                    }
+                    laeuft |= !prozess.HasExited;
+                }
+                catch (Exception ex) when (ex is InvalidOperationException or Win32Exception)
+                {
+                    // HasExited may be denied for a process of another user; it is there.
+                    laeuft = true;
                 }
             }
-            return laeuft;
         }
-        catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or PlatformNotSupportedException)
-        {
-            return false;
-        }
+        return laeuft;
     }
 
     /// <summary>Fährt ein laufendes OBS gerade herunter (laut seinem Protokoll)?</summary>
