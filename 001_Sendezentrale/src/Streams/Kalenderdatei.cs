@@ -164,7 +164,7 @@ public static class Kalenderdatei
     }
 
     /// <summary>Der Kopf der Kalenderdatei mit ihrem Namen und stündlicher Aktualisierung.</summary>
-    private static void Kopf(Action<string> zeile, string name)
+    internal static void Kopf(Action<string> zeile, string name)
     {
         zeile("BEGIN:VCALENDAR");
         zeile("VERSION:2.0");
@@ -179,7 +179,7 @@ public static class Kalenderdatei
     }
 
     /// <summary>Ein VEVENT; ein abgesagter Eintrag bleibt mit STATUS:CANCELLED stehen.</summary>
-    private static void Eintrag(Action<string> zeile, Kalendereintrag e)
+    internal static void Eintrag(Action<string> zeile, Kalendereintrag e)
     {
         zeile("BEGIN:VEVENT");
         zeile("UID:" + e.Uid);
@@ -396,7 +396,7 @@ public static class Kalenderdatei
     private static string Mitwort(string wort, string wert)
         => wert.StartsWith(wort, StringComparison.OrdinalIgnoreCase) ? wert : wort + " " + wert;
 
-    private static string Link(string link)
+    internal static string Link(string link)
     {
         var weg = (link ?? string.Empty).Trim();
         // Only absolute http or https links without whitespace are kept. Anything else yields an
@@ -410,7 +410,7 @@ public static class Kalenderdatei
     private static DateTime Fensterende(Zeitfenster f) => f.Ende < f.Beginn ? f.Beginn : f.Ende;
 
     /// <summary>Ein Eintrag: was der Hörer geboten bekommt und wann.</summary>
-    private sealed record Kalendereintrag(
+    internal sealed record Kalendereintrag(
         string Uid,
         string Stempel,
         string Beginn,
