@@ -402,14 +402,7 @@ public partial class MainWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Left,
                 ToolTip = "Blendet den Hinweis im Stream sofort ein — wie /regie/likeabo vom Stream Deck",
             };
-            // The request carries a copy of the settings, so edits made while the overlay is shown
-            // do not change the running display.
-            jetzt.Click += (_, _) => _ = ElementZeigenAsync(new SzenenbefehlAnfrage
-            {
-                Typ = "likeabo", Seite = Overlaydesign.Dateikennung(d.Name),
-                Like = KopieVon(el) ?? new Likeangaben(),
-                Dauer = a.Sekunden,
-            });
+            jetzt.Click += (_, _) => LikeAboJetzt();
             Zeile(dauer, string.Empty, jetzt);
 
             ElementTeilLike.Children.Add(f);
@@ -512,14 +505,6 @@ public partial class MainWindow : Window
         // Zeile appends the label and the field as the last two children of the grid.
         return [g.Children[g.Children.Count - 2], g.Children[g.Children.Count - 1]];
     }
-
-    /// <summary>Eine Kopie der Like-Angaben des Elements, damit ein laufender Hinweis von späteren
-    /// Änderungen unberührt bleibt.</summary>
-    private static Likeangaben? KopieVon(Designelement el) => el.Like?.Kopie();
-
-    /// <summary>Blendet ein Element sofort ein — auf demselben Weg wie der Befehl /regie/&lt;typ&gt;
-    /// vom Stream Deck.</summary>
-    private Task ElementZeigenAsync(SzenenbefehlAnfrage anfrage) => FernbefehlAsync(anfrage.Typ);
 
     #endregion
 
