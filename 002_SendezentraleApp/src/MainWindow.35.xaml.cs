@@ -49,18 +49,10 @@ public partial class MainWindow
         // Die Dateien eines Plans für diese Seite: Termine, Code zum Einbinden und Kalender.
         List<Aenderung> Bildunterlagen(string plan) =>
         [
-            Schreiben("streams.json", plan, Sprache.T("Stream-Termine")),
-            Schreiben("streams-einbetten.js", Streameinbettung.BauenAusDaten(plan, seite.Adresse), Sprache.T("Termine zum Einbinden")),
-            Schreiben("streams.ics", Webverteilung.Kalender(plan, seite.Name, DateTimeOffset.Now), Sprache.T("Kalender zum Abonnieren")),
+            Aenderung.Schreiben(ordner, "streams.json", plan, Sprache.T("Stream-Termine")),
+            Aenderung.Schreiben(ordner, "streams-einbetten.js", Streameinbettung.BauenAusDaten(plan, seite.Adresse), Sprache.T("Termine zum Einbinden")),
+            Aenderung.Schreiben(ordner, "streams.ics", Webverteilung.Kalender(plan, seite.Name, DateTimeOffset.Now), Sprache.T("Kalender zum Abonnieren")),
         ];
-
-        // Legt eine Datei im Arbeitsordner der Seite ab; der Pfad auf der Seite bleibt mit «/».
-        Aenderung Schreiben(string pfad, string inhalt, string grund)
-        {
-            string voll = Path.Combine(ordner, pfad.Replace('/', Path.DirectorySeparatorChar));
-            Streamplan.Schreiben(inhalt, voll);
-            return new Aenderung { Pfad = pfad, Voll = voll, Groesse = new FileInfo(voll).Length, Art = Aenderungsart.Neu, Grund = grund };
-        }
     }
 
     /// <summary>Der Plan auf die weiteren Webseiten und die Clan-Seite — jede eingeschaltete mit Zugang
