@@ -387,6 +387,14 @@ public partial class MainWindow
         {
             return false;
         }
+        ElementGelegt(d, el);
+        return true;
+    }
+
+    /// <summary>Ein Element liegt neu im Layout: die Spielzone folgt dem Spiel-Element, das Design wird gesichert,
+    /// die Bühne neu gezeichnet, und ist das Element gewählt, zeigt sein Platz den neuen Stand.</summary>
+    void ElementGelegt(Overlay.Overlaydesign d, Designelement el)
+    {
         // The game zone of the design follows the game element.
         if (el.Typ == "spiel")
             Layoutrechner.SpielzoneNachziehen(d);
@@ -394,7 +402,6 @@ public partial class MainWindow
         BuehneZeigen();
         if (ReferenceEquals(ElementAusAuswahl(), el))
             ElementPlatzZeigen(d, el);
-        return true;
     }
 
     /// <summary>Zieht die gegriffene Trennlinie des Layouts mit; übernommen wird sie beim Loslassen.</summary>
@@ -477,12 +484,7 @@ public partial class MainWindow
         // The element keeps its place; only its size follows the handle.
         var (b, h) = Kachelmass(zug.Kachel);
         Layoutrechner.FreiLegen(el, l, zug.Vorher with { Breite = b / BuehneX, Hoehe = h / BuehneY });
-        if (el.Typ == "spiel")
-            Layoutrechner.SpielzoneNachziehen(d);
-        OverlayDesignSpeichern(d);
-        BuehneZeigen();
-        if (ReferenceEquals(ElementAusAuswahl(), el))
-            ElementPlatzZeigen(d, el);
+        ElementGelegt(d, el);
         return true;
     }
 
