@@ -21,6 +21,13 @@ public static class Rahmenmalfenster
             _ => (null, 60),
         };
 
+    /// <summary>Vorschau-Bearbeitung: die Rand-Vorgabe zum Modus, eingefärbt mit dem Akzent des Designs.</summary>
+    internal static Rahmenbild.Bearbeitung Vorschau(string modus, string akzent)
+    {
+        var (raster, staerke) = Vorgabe(modus);
+        return new Rahmenbild.Bearbeitung(raster, akzent, 0, staerke, 0, 0);
+    }
+
     /// <summary>
     /// Modus is the mode that was actually painted, not necessarily the one currently selected in
     /// the combo box.
@@ -87,14 +94,6 @@ public static class Rahmenmalfenster
         // Only set after painting succeeds, so the result carries the mode of the drafts being
         // shown.
         string gemalt = string.Empty; // welcher Modus wirklich gemalt wurde
-        var kacheln = new List<Border>();
-
-        // Vorschau-Bearbeitung: die Rand-Vorgabe zum Modus, eingefärbt mit dem Akzent des Designs
-        Rahmenbild.Bearbeitung Vorschau(string m)
-        {
-            var (raster, staerke) = Vorgabe(m);
-            return new Rahmenbild.Bearbeitung(raster, design.Akzent, 0, staerke, 0, 0);
-        }
 
         entwerfen.Click += async (_, _) =>
         {
@@ -110,7 +109,6 @@ public static class Rahmenmalfenster
             uebernehmen.IsEnabled = false;
             wahl = null;
             entwuerfe.Children.Clear();
-            kacheln.Clear();
             // An element always uses the "baustein" mode. Without a tagged selection, "voll" is
             // used.
             var modusWert = baustein != null ? "baustein"
@@ -136,40 +134,11 @@ public static class Rahmenmalfenster
                 foreach (var d in dateien) melden(Sprachen.Sprache.T("KI-Rahmen gemalt: {0}", Path.GetFileName(d)));
                 // The preview edit is built once for all drafts of this run, from the mode that
                 // was painted.
-                var vorschau = Vorschau(modusWert);
-                foreach (var datei in dateien)
+                Kacheln(besitzer, dateien, Vorschau(modusWert, design.Akzent), entwuerfe, datei =>
                 {
-                    var kachel = new Border
-                    {
-                        Width = 220, Margin = new Thickness(0, 0, 10, 10), Padding = new Thickness(5),
-                        CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(2),
-                        BorderBrush = (Brush)besitzer.FindResource("LineBrush"),
-                        Background = (Brush)besitzer.FindResource("TileBrush"), Cursor = Cursors.Hand,
-                    };
-                    kachel.Child = new Border
-                    {
-                        Height = 124, Background = Rahmenwahlfenster.Streifen(), CornerRadius = new CornerRadius(6),
-                        Child = new Image { Source = Bildvorschau.Laden(datei, vorschau, 440), Stretch = Stretch.Uniform },
-                    };
-                    kachel.MouseLeftButtonUp += (_, _) =>
-                    {
-                        wahl = datei;
-                        foreach (var k in kacheln)
-                            k.BorderBrush = (Brush)besitzer.FindResource(
-                                ReferenceEquals(k, kachel) ? "AccentBrush" : "LineBrush");
-                        uebernehmen.IsEnabled = true;
-                    };
-                    kacheln.Add(kachel);
-                    entwuerfe.Children.Add(kachel);
-                }
-                // A single draft is selected straight away, so it can be accepted without
-                // clicking.
-                if (dateien.Count == 1)
-                {
-                    wahl = dateien[0];
-                    kacheln[0].BorderBrush = (Brush)besitzer.FindResource("AccentBrush");
+                    wahl = datei;
                     uebernehmen.IsEnabled = true;
-                }
+                });
                 stand.Text = dateien.Count == 1
                     ? "Fertig — so sähe der Rahmen im Stream aus. «Übernehmen» legt ihn ins Design."
                     : Sprachen.Sprache.T("{0} Entwürfe — einen anklicken, dann «Übernehmen». Die anderen bleiben im Rahmen-Ordner.", dateien.Count);
@@ -222,5 +191,43 @@ public static class Rahmenmalfenster
         return fenster.ShowDialog() != true || wahl == null
             ? null
             : new Ergebnis(wahl, gemalt);
+    }
+
+    /// <summary>Die gemalten Entwürfe als Kacheln in <paramref name="entwuerfe"/>: ein Klick wählt einen
+    /// und gibt ihn an <paramref name="gewaehlt"/>; ein einzelner Entwurf ist gleich gewählt.</summary>
+    internal static void Kacheln(Window besitzer, IReadOnlyList<string> dateien, Rahmenbild.Bearbeitung vorschau,
+        WrapPanel entwuerfe, Action<string> gewaehlt)
+    {
+        var kacheln = new List<Border>();
+        void Waehlen(Border kachel, string datei)
+        {
+            // Only the chosen tile gets the accent border; all others are reset, so exactly one
+            // is marked.
+            foreach (var k in kacheln)
+                k.BorderBrush = (Brush)besitzer.FindResource(
+                    ReferenceEquals(k, kachel) ? "AccentBrush" : "LineBrush");
+            gewaehlt(datei);
+        }
+        foreach (var datei in dateien)
+        {
+            var kachel = new Border
+            {
+                Width = 220, Margin = new Thickness(0, 0, 10, 10), Padding = new Thickness(5),
+                CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(2),
+                BorderBrush = (Brush)besitzer.FindResource("LineBrush"),
+                Background = (Brush)besitzer.FindResource("TileBrush"), Cursor = Cursors.Hand,
+            };
+            kachel.Child = new Border
+            {
+                Height = 124, Background = Rahmenwahlfenster.Streifen(), CornerRadius = new CornerRadius(6),
+                Child = new Image { Source = Bildvorschau.Laden(datei, vorschau, 440), Stretch = Stretch.Uniform },
+            };
+            kachel.MouseLeftButtonUp += (_, _) => Waehlen(kachel, datei);
+            kacheln.Add(kachel);
+            entwuerfe.Children.Add(kachel);
+        }
+        // A single draft is selected straight away, so it can be accepted without clicking.
+        if (dateien.Count == 1)
+            Waehlen(kacheln[0], dateien[0]);
     }
 }
