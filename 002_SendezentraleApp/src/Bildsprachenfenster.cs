@@ -99,11 +99,7 @@ public static class Bildsprachenfenster
         links.Children.Add(auswahl);
 
         var fehler = new TextBlock { Foreground = (Brush)besitzer.FindResource("WarnBrush"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
-        var ok = new Button { Content = Sprache.T("Übernehmen"), IsDefault = true, MinWidth = 100, Style = (Style)besitzer.FindResource("Hauptknopf") };
-        var abbruch = new Button { Content = Sprache.T("Abbrechen"), IsCancel = true, MinWidth = 90, Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 0, 6) };
-        var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
-        knoepfe.Children.Add(ok);
-        knoepfe.Children.Add(abbruch);
+        var (knoepfe, ok) = Dialogzeige.Knopfleiste(besitzer, Sprache.T("Übernehmen"), 100, new Thickness(0, 14, 0, 0));
 
         var mitte = new DockPanel { Height = 320 };
         DockPanel.SetDock(links, Dock.Left);
@@ -120,17 +116,7 @@ public static class Bildsprachenfenster
         inhalt.Children.Add(fehler);
         inhalt.Children.Add(knoepfe);
 
-        var fenster = new Window
-        {
-            Title = Sprache.T("Bildsprachen"),
-            Owner = besitzer,
-            Content = inhalt,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-            Background = (Brush)besitzer.FindResource("BgBrush"),
-        };
+        var fenster = Dialogzeige.Rahmen(besitzer, Sprache.T("Bildsprachen"), inhalt);
         ok.Click += (_, _) =>
         {
             // Every style needs a name and a recipe, or the picture would be made from nothing.

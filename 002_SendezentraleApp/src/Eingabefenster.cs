@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
-using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.App;
 
@@ -38,30 +36,6 @@ public static class Eingabefenster
                 Style = (Style)besitzer.FindResource("Klein"), Margin = new Thickness(0, 0, 0, 12),
             });
         }
-        var ok = new Button { Content = titel, IsDefault = true, MinWidth = 90, Style = (Style)besitzer.FindResource("Hauptknopf") };
-        var weg = new Button { Content = Sprache.T("Abbrechen"), IsCancel = true, MinWidth = 90, Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 0, 6) };
-        var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        knoepfe.Children.Add(ok);
-        knoepfe.Children.Add(weg);
-        inhalt.Children.Add(knoepfe);
-
-        var fenster = new Window
-        {
-            Title = titel,
-            Owner = besitzer,
-            Content = inhalt,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-            Background = (Brush)besitzer.FindResource("BgBrush"),
-        };
-        ok.Click += (_, _) => fenster.DialogResult = true;
-        fenster.Loaded += (_, _) =>
-        {
-            feld.Focus();
-            feld.SelectAll();
-        };
-        return Dialogzeige.Zeigen(fenster) == true ? feld.Text : null;
+        return Abfragefenster.Zeigen(besitzer, titel, inhalt, feld, titel);
     }
 }

@@ -97,29 +97,15 @@ public static class Farbwaehler
             palette.Children.Add(feld);
         }
 
-        var ok = new Button { Content = Sprache.T("Übernehmen"), IsDefault = true, MinWidth = 100, Style = (Style)besitzer.FindResource("Hauptknopf") };
-        var weg = new Button { Content = Sprache.T("Abbrechen"), IsCancel = true, MinWidth = 90, Padding = new Thickness(14, 5, 14, 5), Margin = new Thickness(0, 0, 0, 6) };
-        var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
-        knoepfe.Children.Add(ok);
-        knoepfe.Children.Add(weg);
+        var (knoepfe, ok) = Dialogzeige.Knopfleiste(besitzer, Sprache.T("Übernehmen"), 100, new Thickness(0, 16, 0, 0));
 
         var inhalt = new StackPanel { Margin = new Thickness(18) };
         inhalt.Children.Add(oben);
         inhalt.Children.Add(palette);
         inhalt.Children.Add(knoepfe);
 
-        var fenster = new Window
-        {
-            Title = Sprache.T("Farbe wählen"),
-            Owner = besitzer,
-            Content = inhalt,
-            Foreground = text,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-            Background = (Brush)besitzer.FindResource("BgBrush"),
-        };
+        var fenster = Dialogzeige.Rahmen(besitzer, Sprache.T("Farbe wählen"), inhalt);
+        fenster.Foreground = text;
         ok.Click += (_, _) => fenster.DialogResult = true;
         // The opening colour is only shown, not reported: nothing has changed yet.
         Setzen(r, g, b, melden: false);
