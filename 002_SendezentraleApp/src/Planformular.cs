@@ -51,19 +51,10 @@ internal sealed class Planformular
         Knoepfe = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0) };
         Inhalt = new StackPanel { Margin = new Thickness(16), MinWidth = breite };
         // The window stays hidden until Zeigen shows it.
-        Fenster = new Window
-        {
-            Title = titel,
-            Owner = besitzer,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            ShowInTaskbar = false,
-            Background = (Brush)besitzer.FindResource("BgBrush"),
-            // Ein zu großes Formular sprengt sonst den Monitor und verbirgt die
-            // Knopfreihe unten.
-            MaxHeight = SystemParameters.WorkArea.Height - 40,
-        };
+        Fenster = Dialogzeige.Rahmen(besitzer, titel, null);
+        // Ein zu großes Formular sprengt sonst den Monitor und verbirgt die
+        // Knopfreihe unten.
+        Fenster.MaxHeight = SystemParameters.WorkArea.Height - 40;
     }
 
     /// <summary>Beschriftung links, Feld rechts, je Zeile.</summary>
