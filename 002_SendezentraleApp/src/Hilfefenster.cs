@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Sendezentrale.Hilfe;
 using Sendezentrale.Sprachen;
@@ -59,8 +58,8 @@ public sealed class Hilfefenster : Window
         Title = Sprache.T("Sendezentrale — Hilfe");
         Width = 980; Height = 720; MinWidth = 640; MinHeight = 420;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = Pinsel("BgBrush");
-        Foreground = Pinsel("TextBrush");
+        Background = Anleitungsbausteine.Pinsel("BgBrush");
+        Foreground = Anleitungsbausteine.Pinsel("TextBrush");
 
         _blaetter = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _seite };
         _stand.Style = (Style)FindResource("Klein");
@@ -164,7 +163,7 @@ public sealed class Hilfefenster : Window
                 _seite.Children.Add(new TextBlock { Text = "•  " + punkt, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12, 0, 0, 3) });
             foreach (var video in a.Videos)
             {
-                var link = new Hyperlink(new Run($"▶ {video.Titel} ({video.Dauer})")) { Foreground = Pinsel("AccentBrush") };
+                var link = new Hyperlink(new Run($"▶ {video.Titel} ({video.Dauer})")) { Foreground = Anleitungsbausteine.Pinsel("AccentBrush") };
                 link.Click += (_, _) => Oeffnen(video.Adresse);
                 _seite.Children.Add(new TextBlock(link) { Margin = new Thickness(0, 4, 0, 4), ToolTip = Sprache.T("Erklärvideo öffnen") });
             }
@@ -206,6 +205,4 @@ public sealed class Hilfefenster : Window
         try { Process.Start(new ProcessStartInfo(adresse) { UseShellExecute = true }); }
         catch (Exception ex) { _stand.Text = Sprache.T("Öffnen ging nicht: {0}", ex.Message); }
     }
-
-    private static Brush Pinsel(string name) => (Brush)Application.Current.FindResource(name);
 }
