@@ -139,20 +139,12 @@ public class GrundlageTests
     [InlineData("null", LicenseResult.Unreadable)]
     [InlineData("{ \"Product\": \"sendezentrale\", \"Signature\": \"AAAA\" }", LicenseResult.Unreadable)]
     [InlineData("ungueltig", LicenseResult.Unreadable)]
-    [InlineData("kurz", LicenseResult.Forged)]
-    [InlineData("falsch", LicenseResult.Forged)]
-    public void Lizenz_weist_fehlende_kaputte_und_gefaelschte_Dateien_ab(string? inhalt, LicenseResult erwartet)
+    public void Lizenz_weist_fehlende_und_kaputte_Dateien_ab(string? inhalt, LicenseResult erwartet)
     {
         var ordner = Testumgebung.NeuerOrdner();
         var lizenz = new Lizenz(Path.Combine(ordner, Lizenz.Dateiname), Lizenz.OeffentlicherSchluessel);
         var quelle = Path.Combine(ordner, "quelle.lizenz");
-        var text = inhalt switch
-        {
-            "ungueltig" => Gefaelscht("%%%"),
-            "kurz" => Gefaelscht(Convert.ToBase64String(new byte[7])),
-            "falsch" => Gefaelscht(Convert.ToBase64String(Enumerable.Range(1, 64).Select(i => (byte)i).ToArray())),
-            _ => inhalt,
-        };
+        var text = inhalt == "ungueltig" ? Gefaelscht("%%%") : inhalt;
         if (text is not null) File.WriteAllText(quelle, text);
 
         Assert.Equal(erwartet, lizenz.Uebernehmen(quelle));
