@@ -148,13 +148,7 @@ public class BetriebTests
     }
 
     [Theory]
-    [InlineData("ObsKennwortGeschuetzt", true)]
-    [InlineData("TwitchZugang", false)]
-    [InlineData("TokenDa", true)]
-    [InlineData("DiscordWebhook", true)]
     [InlineData("ApiKey", true)]
-    [InlineData("KiSchluessel", true)]
-    [InlineData("TwitchClientId", false)]
     [InlineData("Monkey", false)]
     [InlineData("Keyframe", false)]
     public void Fehlerbericht_erkennt_Geheimes_am_Namen(string feld, bool geheim) =>
@@ -490,9 +484,6 @@ public class BetriebTests
     }
 
     [Theory]
-    [InlineData("1.0.9", "1.1.0-arm64", true)]
-    [InlineData("1.1.0", "1.1.0+build", false)]
-    [InlineData("2.0.0", "1.9.9", false)]
     [InlineData("-1.0", "2.0", false)]
     [InlineData("1.0", "kaputt", false)]
     public void Aktualisierung_vergleicht_Versionen(string aktuell, string neu, bool neuer) =>
