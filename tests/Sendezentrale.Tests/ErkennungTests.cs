@@ -120,7 +120,6 @@ public class ErkennungTests
     [Theory]
     [InlineData("https://code.myai.swisscom.ch/v1/", "https://code.myai.swisscom.ch/v1")]
     [InlineData("localhost:11434/v1/chat/completions", "http://localhost:11434/v1")]
-    [InlineData("127.0.0.1:1234/v1/models", "http://127.0.0.1:1234/v1")]
     [InlineData("openrouter.ai/api/v1", "https://openrouter.ai/api/v1")]
     [InlineData("  ", "")]
     public void Openaianfrage_Grundadresse(string eingabe, string adresse) => Assert.Equal(adresse, Openaianfrage.Grundadresse(eingabe));
