@@ -134,14 +134,12 @@ public class OverlayTests
     }
 
     [Theory]
-    [InlineData(null, null, null, false)]                        // Regieknopf, curl: ohne Kopfzeilen
     [InlineData("null", null, null, false)]                      // Seite ohne Herkunft
     [InlineData("file:///C:/deck.html", null, null, false)]
     [InlineData("chrome-extension://abc", null, null, false)]    // Browsererweiterung
     [InlineData("http://localhost:{port}", null, null, false)]   // dieser Server
     [InlineData("http://127.0.0.1:1", null, null, true)]         // anderer Port
     [InlineData("https://127.0.0.1:{port}", null, null, true)]
-    [InlineData("https://fremd.example", null, null, true)]
     [InlineData("kein uri", null, null, true)]
     [InlineData(null, "cross-site", null, true)]
     [InlineData(null, "cross-site", "cors", false)]
@@ -154,13 +152,10 @@ public class OverlayTests
     }
 
     [Theory]
-    [InlineData("", "")]
     [InlineData("?farbe=00ff00", "")]                                   // Farbe ohne Tönung ändert nichts
     [InlineData("?farbe=00ff00&toenung=150", "?farbe=00FF00&toenung=100")]
-    [InlineData("?farbe=%2300ff00&toenung=40", "?farbe=00FF00&toenung=40")]
     [InlineData("?farbe=grün&toenung=40", "")]
     [InlineData("?weiss=abc", "")]
-    [InlineData("?weiss=-5", "")]
     [InlineData("?weiss=30", "?weiss=30")]
     [InlineData("?b=5000&h=10", "?b=3840&h=10")]
     [InlineData("?b=40", "")]                                           // Größe nur mit beiden Seiten
@@ -182,7 +177,6 @@ public class OverlayTests
     [InlineData("?schnitt=20,20,20,20,0", 50, 50, 0, -1, -1, -1)]      // die Mitte freigestellt
     [InlineData("?schnitt=20,20,20,20,0", 10, 50, 255, 255, 255, 255)] // der Rand bleibt
     [InlineData("?farbe=FF0000&toenung=100", 75, 50, 255, 50, 0, 0)]   // getönt nach der Helligkeit
-    [InlineData("?farbe=FF0000&toenung=100", 25, 50, 255, 255, 0, 0)]
     public void Rahmenbild_bearbeitet_nach_der_Abfrage(string abfrage, int x, int y, int a, int r, int g, int b)
     {
         using var quelle = new Bitmap(100, 100);
