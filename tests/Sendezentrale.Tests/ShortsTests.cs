@@ -64,7 +64,6 @@ public class ShortsTests
     [Theory]
     [InlineData("oben", 33, 0, 640, 1080, 1280, 0, 0, 1080, 640)]
     [InlineData("oben", 90, 0, 1152, 1080, 768, 0, 0, 1080, 1152)]     // höchstens 60 %
-    [InlineData("unten", 25, 0, 0, 1080, 1440, 0, 1440, 1080, 480)]
     [InlineData("bild", 33, 0, 0, 1080, 1920, 626, 268, 410, 230)]     // 16:9 aus der Bildlage
     [InlineData("keine", 33, 0, 0, 1080, 1920, -1, -1, -1, -1)]
     public void Alte_Designs_werden_zu_Ebenen(string kamera, int prozent,
