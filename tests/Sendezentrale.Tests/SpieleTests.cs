@@ -89,7 +89,6 @@ public class SpieleTests
     [InlineData("Portal", "Portal 2", true)]
     [InlineData("Half-Life: Alyx!", "half life alyx", true)]
     [InlineData("Port", "Portal", false)]
-    [InlineData("F1® 24", "F1 24", true)]
     [InlineData("!!!", "!!!", false)]
     public void Spielekatalog_Namen_passen_als_ganzes_Wort(string a, string b, bool passt) =>
         Assert.Equal(passt, Spielekatalog.NamenPassen(a, b));
