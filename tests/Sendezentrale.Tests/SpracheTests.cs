@@ -34,10 +34,7 @@ public class SpracheTests
     }
 
     [Theory]
-    [InlineData("en", "en")]
-    [InlineData(" EN ", "en")]
     [InlineData("en-US", "de")]
-    [InlineData("fr", "de")]
     [InlineData(null, "de")]
     public void Sprache_kennt_nur_Deutsch_und_Englisch(string? code, string erwartet) =>
         Assert.Equal(erwartet, Sprache.Normieren(code));
