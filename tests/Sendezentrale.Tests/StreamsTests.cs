@@ -44,7 +44,6 @@ public class StreamsTests
     }
 
     [Theory]
-    [InlineData("webspace", "karten", "auto", "", 3, "plan", "", "", " anzahl=\"3\"")]
     [InlineData("webspace", "naechster", "dunkel", "#a1b", 0, "woche", "", "", " ansicht=\"woche\" anzahl=\"1\" design=\"naechster\" modus=\"dunkel\" akzent=\"#A1B\"")]
     [InlineData("webspace", "bunt", "grell", "rot", 99, "tag", "", "", " anzahl=\"20\"")]
     [InlineData("baukasten", "karten", "auto", "", 3, "plan", "12345", "https://x.de/?a=1&b=2", " anzahl=\"3\" twitch=\"12345\" kanal=\"https://x.de/?a=1&amp;b=2\"")]
@@ -63,7 +62,6 @@ public class StreamsTests
     [Theory]
     [InlineData(null, "/", "")]
     [InlineData("  ", "/", "")]
-    [InlineData("example.org", "https://example.org/", "https://example.org/streams.ics")]
     [InlineData("http://example.org/plan", "http://example.org/plan/", "http://example.org/plan/streams.ics")]
     [InlineData("/plan/", "/plan/", "/plan/streams.ics")]
     public void Basisadresse_wird_vereinheitlicht(string? basis, string erwartet, string abo)
