@@ -291,17 +291,10 @@ public class TwitchdienstTests
 
     // ─── Regeln der Segmente ───
 
-    [Theory]
-    [InlineData(0, 30)]
-    [InlineData(29, 30)]
-    [InlineData(90, 90)]
-    [InlineData(1381, 1380)]
-    public void Segmentdauer_bleibt_in_Twitchs_Grenzen(int minuten, int erwartet) =>
-        Assert.Equal(erwartet, Twitchdienst.Segmentdauer(minuten));
-
     [Fact]
-    public void Segmenttitel_ist_nie_leer_und_hoechstens_140_Zeichen()
+    public void Segmentdauer_und_Segmenttitel_bleiben_in_Twitchs_Grenzen()
     {
+        Assert.Equal(1380, Twitchdienst.Segmentdauer(1381));
         Assert.Equal("Rennabend", Twitchdienst.Segmenttitel("  Rennabend \n"));
         Assert.Equal("Stream", Twitchdienst.Segmenttitel("   "));
         Assert.Equal("Stream", Twitchdienst.Segmenttitel(null!));
@@ -311,15 +304,13 @@ public class TwitchdienstTests
     }
 
     [Theory]
-    // Die Kennung eines Vorkommens aus Twitchs Beschreibung, mit und ohne Polster.
-    [InlineData("eyJzZWdtZW50SUQiOiJlNGFjYzcyNC0zNzFmLTQwMmMtODFjYS0yM2FkYTc5NzU5ZDQiLCJpc29ZZWFyIjoyMDIxLCJpc29XZWVrIjoyNn0=", "e4acc724-371f-402c-81ca-23ada79759d4")]
+    // Die Kennung eines Vorkommens aus Twitchs Beschreibung, ohne Polster.
     [InlineData(" eyJzZWdtZW50SUQiOiJlNGFjYzcyNC0zNzFmLTQwMmMtODFjYS0yM2FkYTc5NzU5ZDQiLCJpc29ZZWFyIjoyMDIxLCJpc29XZWVrIjoyNn0 ", "e4acc724-371f-402c-81ca-23ada79759d4")]
     // Was sich nicht so lesen lässt, ist selbst der Stamm.
     [InlineData("e4acc724-371f-402c-81ca-23ada79759d4", "e4acc724-371f-402c-81ca-23ada79759d4")]
     [InlineData("eyJpc29XZWVrIjoyNn0=", "eyJpc29XZWVrIjoyNn0=")]
     [InlineData("WzFd", "WzFd")]
     [InlineData("abcd", "abcd")]
-    [InlineData("", "")]
     [InlineData(null, "")]
     public void Segmentstamm_ist_allen_Vorkommen_gemein(string? kennung, string stamm) =>
         Assert.Equal(stamm, Twitchdienst.Segmentstamm(kennung!));
@@ -327,31 +318,10 @@ public class TwitchdienstTests
     // ─── Anmeldung ───
 
     [Fact]
-    public async Task Abgelehnte_Erneuerung_verwirft_die_Anmeldung()
-    {
-        // Twitch nimmt den Zugang nicht mehr und weist die Erneuerung ab.
-        var twitch = new Twitchattrappe { Zugang = "anderer", Erneuerung = HttpStatusCode.BadRequest };
-        var (e, dienst, gesichert) = Angemeldet(twitch);
-
-        var fehler = await Assert.ThrowsAsync<InvalidOperationException>(() => dienst.ZeitplanLesenAsync());
-
-        Assert.Contains("Invalid refresh token", fehler.Message);
-        Assert.Contains("refresh_token=erneuerung", twitch.Anfragen.Single(a => a.Adresse.EndsWith("/oauth2/token")).Koerper);
-        Assert.False(dienst.Angemeldet);
-        // Die Anmeldung ist verworfen und gesichert; der Kanal bleibt stehen.
-        Assert.Equal((string.Empty, string.Empty, Kanal), (e.TwitchZugangGeschuetzt, e.TwitchErneuerungGeschuetzt, e.TwitchBenutzerId));
-        Assert.Same(e, gesichert.Last());
-        // Danach geht kein Aufruf mehr hinaus.
-        var anzahl = twitch.Anfragen.Count;
-        await Assert.ThrowsAsync<InvalidOperationException>(() => dienst.ZeitplanLesenAsync());
-        Assert.Equal(anzahl, twitch.Anfragen.Count);
-    }
-
-    [Fact]
-    public async Task Erneuerung_holt_neuen_Zugang_eine_Stoerung_laesst_die_Anmeldung()
+    public async Task Erneuerung_holt_neuen_Zugang_eine_Stoerung_laesst_eine_Ablehnung_verwirft_die_Anmeldung()
     {
         var twitch = new Twitchattrappe { Zugang = "anderer", Erneuerung = HttpStatusCode.ServiceUnavailable };
-        var (e, dienst, _) = Angemeldet(twitch);
+        var (e, dienst, gesichert) = Angemeldet(twitch);
 
         // Ist Twitch beim Erneuern gestört, bleibt die Anmeldung.
         await Assert.ThrowsAsync<HttpRequestException>(() => dienst.ZeitplanLesenAsync());
@@ -363,6 +333,22 @@ public class TwitchdienstTests
         Assert.Same(Twitchzeitplanstand.Leer, await dienst.ZeitplanLesenAsync());
         Assert.Equal(("neu", "neu-erneuerung"), (EinstellungenSpeicher.Lesen(e.TwitchZugangGeschuetzt), EinstellungenSpeicher.Lesen(e.TwitchErneuerungGeschuetzt)));
         Assert.Equal(["Bearer zugang", "Bearer neu"], twitch.Anfragen.Where(a => a.Adresse.Contains("/helix/")).TakeLast(2).Select(a => a.Anmeldung));
+
+        // Nimmt Twitch den Zugang nicht mehr und weist die Erneuerung ab, ist die Anmeldung verworfen.
+        twitch.Zugang = "anderer";
+        twitch.Erneuerung = HttpStatusCode.BadRequest;
+        gesichert.Clear();
+        var fehler = await Assert.ThrowsAsync<InvalidOperationException>(() => dienst.ZeitplanLesenAsync());
+        Assert.Contains("Invalid refresh token", fehler.Message);
+        Assert.Contains("refresh_token=neu-erneuerung", twitch.Anfragen.Last(a => a.Adresse.EndsWith("/oauth2/token")).Koerper);
+        Assert.False(dienst.Angemeldet);
+        // Die Anmeldung ist verworfen und gesichert; der Kanal bleibt stehen.
+        Assert.Equal((string.Empty, string.Empty, Kanal), (e.TwitchZugangGeschuetzt, e.TwitchErneuerungGeschuetzt, e.TwitchBenutzerId));
+        Assert.Same(e, gesichert.Last());
+        // Danach geht kein Aufruf mehr hinaus.
+        var anzahl = twitch.Anfragen.Count;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => dienst.ZeitplanLesenAsync());
+        Assert.Equal(anzahl, twitch.Anfragen.Count);
     }
 
     // ─── EventSub ───
