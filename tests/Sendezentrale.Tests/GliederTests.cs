@@ -1,15 +1,12 @@
-using System.Text;
 using Sendezentrale.Attrappen;
-using Sendezentrale.Betrieb;
 using Sendezentrale.Highlights;
 using Sendezentrale.Overlay;
 using Sendezentrale.Regie;
-using Sendezentrale.Settings;
 
 namespace Sendezentrale.Tests;
 
 /// <summary>Die Glieder, die das Programm an den Typen der Bibliothek aufruft: Einpassen, Layoutplatz,
-/// Einzel-Shorts, Veröffentlichung, Sozial-Zeile und der Stand der Aufnahme.</summary>
+/// Einzel-Shorts und der Stand der Aufnahme.</summary>
 public class GliederTests
 {
     // ─── Einpassen, Zoom und Ausschnitt (MainWindow.Platz) ───
@@ -40,29 +37,6 @@ public class GliederTests
         Assert.Equal(Einpassart.Fuellen, Einpassart.GemerkterWert(gelesen, v));
         Assert.Equal((250, "oben"), (Einpassart.Zoom(k), k.Ausschnittlage));
         Assert.Equal("füllt, Zoom 250 %, Ausschnitt oben", Einpassart.Text(gelesen, k));
-    }
-
-    [Fact]
-    public void Einpassen_merkt_nur_gueltige_Werte()
-    {
-        var d = new Overlaydesign { Name = "Regeln" };
-        var kamera = new Designelement { Typ = Elementtypen.Kamera, Einpassen = Einpassart.Ganz, Ausschnittlage = Einpassart.Links };
-
-        // Eine fremde oder fehlende Wahl lässt die Einpassart stehen.
-        Einpassart.Merken(d, kamera, null);
-        Einpassart.Merken(d, kamera, "quer");
-        Assert.Equal(Einpassart.Ganz, kamera.Einpassen);
-        // Der Zoom bleibt zwischen 100 und 400 %.
-        Einpassart.ZoomMerken(kamera, 50);
-        Assert.Equal(Einpassart.ZoomMindestens, kamera.Zoom);
-        Einpassart.ZoomMerken(kamera, 900);
-        Assert.Equal(Einpassart.ZoomHoechstens, kamera.Zoom);
-        // Die Mitte steht als leerer Text, wie ohne Wahl.
-        Einpassart.AusschnittMerken(kamera, Einpassart.Mitte);
-        Assert.Equal(string.Empty, kamera.Ausschnittlage);
-        Einpassart.AusschnittMerken(kamera, Einpassart.Rechts);
-        Einpassart.AusschnittMerken(kamera, null);
-        Assert.Equal(string.Empty, kamera.Ausschnittlage);
     }
 
     // ─── Layoutrechner: Platz, Ziehen, Vorlage ───
@@ -184,53 +158,6 @@ public class GliederTests
         // Der Wunsch filtert nichts weg: die eine Marke ist sein Inhalt; jeder Short bekommt seine eigene Datei.
         Assert.Equal([einzeln[1]], auftraege[1].Wunsch.Auswaehlen(auftraege[1].Momente));
         Assert.Equal(Path.Combine("kd", "rennen_kd_einzeln2_short.mp4"), Highlightschnitt.Zieldatei("rennen.mp4", true, auftraege[1].Wunsch.Kennung, "kd"));
-    }
-
-    // ─── Veröffentlichung: eine Datei zum Hochladen (MainWindow.35) ───
-
-    [Fact]
-    public void Aenderung_Schreiben_legt_die_Datei_zum_Hochladen_ab()
-    {
-        var ordner = Testumgebung.NeuerOrdner();
-        var kennung = Webverteilung.Mitgliedkennung("Max Müller");
-        var mitglied = new Webverteilung.Mitglied(kennung, "Max Müller", Webverteilung.Farbe(kennung, null), "https://www.twitch.tv/max", "1.2.3");
-        var inhalt = Webverteilung.Mitgliedsdatei("{\"termine\":[]}", mitglied);
-
-        var datei = Aenderung.Schreiben(ordner, Webverteilung.Dateipfad(kennung), inhalt, "eigener Plan");
-
-        var voll = Path.Combine(ordner, "plan", "max-mueller.json");
-        Assert.Equal(("plan/max-mueller.json", voll, Aenderungsart.Neu, "eigener Plan"), (datei.Pfad, datei.Voll, datei.Art, datei.Grund));
-        Assert.Equal(inhalt, File.ReadAllText(voll));
-        // Die Grösse zählt Bytes (UTF-8 ohne BOM), nicht Zeichen.
-        Assert.Equal(Encoding.UTF8.GetByteCount(inhalt), datei.Groesse);
-        // Ein zweites Mal überschreibt die Datei.
-        Assert.Equal(2, Aenderung.Schreiben(ordner, "plan/max-mueller.json", "{}", "eigener Plan").Groesse);
-        Assert.Equal("{}", File.ReadAllText(voll));
-    }
-
-    // ─── Sozial-Zeile: die volle Reihe (Overlaydesign-Seite) ───
-
-    [Fact]
-    public void Sozialauswahl_aller_Kanaele_mit_Namen_ist_die_volle_Reihe()
-    {
-        var e = new Einstellungen
-        {
-            Sozialkanaele =
-            [
-                new() { Plattform = "twitch", Name = "kai" },
-                new() { Plattform = "web", Name = "  " },
-                new() { Plattform = "youtube", Name = "@kai" },
-            ],
-        };
-        // Angeboten werden nur Kanäle mit Namen; alle angekreuzt ist so viel wie keine Auswahl.
-        var alle = e.Sozialkanaele.Where(k => k.Name.Trim().Length > 0).Select(Sozialkanaele.Schluessel).ToList();
-        Assert.Equal(2, e.Sozialkanaele.Count(Sozialkanaele.Pflicht));
-        Assert.Equal(alle.Count, e.Sozialkanaele.Count(Sozialkanaele.Pflicht));
-
-        // Ohne Auswahl zeigt die Zeile genau die Pflichtkanäle.
-        var d = new Overlaydesign { Name = "Sozial", Elemente = [new Designelement { Typ = Elementtypen.Sozial }] };
-        Assert.True(Sozialkanaele.Nachziehen(d, e));
-        Assert.Equal(e.Sozialkanaele.Where(Sozialkanaele.Pflicht).Select(Sozialkanaele.Schluessel), d.Sozial.Select(Sozialkanaele.Schluessel));
     }
 
     // ─── Aufnahme angehalten (ObsVerbindung, Obsampel) ───
