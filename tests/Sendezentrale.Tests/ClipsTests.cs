@@ -128,16 +128,6 @@ public class ClipsTests
         Assert.Equal("jim_hevc_nvenc", Obsbericht.KodiererFuer(kodierer, Videocodec.Hevc));
     }
 
-    /// <summary>Ein freier Port auf 127.0.0.1.</summary>
-    private static int FreierPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     /// <summary>Ein Websocket-Gegenüber wie der EventSub-Dienst, auf 127.0.0.1.</summary>
     private sealed class Eventsubdienst : IAsyncDisposable
     {
@@ -146,7 +136,7 @@ public class ClipsTests
 
         public Eventsubdienst()
         {
-            var port = FreierPort();
+            var port = Testumgebung.FreierPort();
             _horcher.Prefixes.Add($"http://127.0.0.1:{port}/");
             _horcher.Start();
             Adresse = $"ws://127.0.0.1:{port}/ws";

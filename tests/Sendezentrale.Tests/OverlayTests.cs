@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Sendezentrale.Overlay;
@@ -11,15 +10,6 @@ namespace Sendezentrale.Tests;
 /// <summary>Overlayserver, Designprüfung und Beispieldesigns.</summary>
 public class OverlayTests
 {
-    private static int FreierPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static HttpClient Klient() => new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(20) };
 
     /// <summary>Ein weißes PNG dieser Größe.</summary>
@@ -55,7 +45,7 @@ public class OverlayTests
         File.WriteAllBytes(Path.Combine(Overlayserver.Rahmenordner, datei), WeissesPng(40, 30));
         var (ablage, design) = DesignMitRahmen("Testshow Abend", datei);
         var befehle = new List<string>();
-        var port = FreierPort();
+        var port = Testumgebung.FreierPort();
         await using var server = new Overlayserver(port, name => ablage.Finden(name)!,
             () => new Overlaydaten("Großer Abend", "Testspiel", null, string.Empty, string.Empty, DateTime.Now))
         {
@@ -99,7 +89,7 @@ public class OverlayTests
     public async Task Overlayserver_weist_Fremdes_Fehlendes_und_Unbekanntes_ab()
     {
         var (ablage, _) = DesignMitRahmen("Abweisung", "gibt-es-nicht.png");
-        var port = FreierPort();
+        var port = Testumgebung.FreierPort();
         await using var server = new Overlayserver(port, name => ablage.Finden(name)!,
             () => new Overlaydaten(string.Empty, string.Empty, null, string.Empty, string.Empty, DateTime.Now));
         server.Starten();
@@ -206,7 +196,7 @@ public class OverlayTests
         var kaputt = Path.Combine(Overlayserver.Rahmenordner, "kaputt-" + Guid.NewGuid().ToString("N")[..6] + ".png");
         File.WriteAllBytes(kaputt, [1, 2, 3, 4, 5]);
         var fehler = new List<string>();
-        await using var server = new Overlayserver(FreierPort(), _ => null!,
+        await using var server = new Overlayserver(Testumgebung.FreierPort(), _ => null!,
             () => new Overlaydaten(string.Empty, string.Empty, null, string.Empty, string.Empty, DateTime.Now));
         server.Fehler += m => { lock (fehler) fehler.Add(m); };
         server.Starten();

@@ -10,15 +10,6 @@ namespace Sendezentrale.Tests;
 /// <summary>Die Leitung zu OBS, gegen die OBS-Attrappe.</summary>
 public class RegieTests
 {
-    private static int FreierPort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task ObsVerbindung_schaltet_Szene_und_startet_und_stoppt_den_Stream()
     {
@@ -93,7 +84,7 @@ public class RegieTests
     public async Task ObsVerbindung_wartet_nicht_endlos_auf_eine_Antwort()
     {
         // Ein OBS, das die Anmeldung annimmt, Anfragen aber nie beantwortet — und bei «GetVersion» die Leitung schliesst.
-        var port = FreierPort();
+        var port = Testumgebung.FreierPort();
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using Sendezentrale.Overlay;
 
 namespace Sendezentrale.Tests;
@@ -30,10 +29,7 @@ public class RegieknopfTests
     public async Task Regieknopf_sendet_pause_an_die_Fernbedienung()
     {
         var exe = Regieknopf();
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var port = Testumgebung.FreierPort();
         var empfangen = new List<string>();
         await using var server = new Overlayserver(port, _ => null!,
             () => new Overlaydaten(string.Empty, string.Empty, null, string.Empty, string.Empty, DateTime.Now))

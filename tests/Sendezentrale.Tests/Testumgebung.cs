@@ -17,6 +17,16 @@ internal static class Testumgebung
         Environment.SetEnvironmentVariable(Ablage.Umgebungsvariable, ordner);
     }
 
+    /// <summary>Ein freier Port auf 127.0.0.1.</summary>
+    internal static int FreierPort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     /// <summary>Ein frischer, leerer Ordner für einen Test.</summary>
     internal static string NeuerOrdner()
     {
