@@ -1,5 +1,6 @@
 using Sendezentrale.Regie;
 using Sendezentrale.Settings;
+using Sendezentrale.Shorts;
 using Sendezentrale.Sprachen;
 using Sendezentrale.Storage;
 using Sendezentrale.Streams;
@@ -397,6 +398,8 @@ namespace Sendezentrale.App
             {
                 KdNachlesenAsync(marken);
             };
+            // «Gestalten …» of a short opens its text window; «Videos bauen» lays the saved texts on.
+            _kdEditor.TexteGewuenscht += KdShortGestalten;
             KdEditorPlatz.Content = _kdEditor.Ansicht;
             KdRundenMitsuchenHaken.IsChecked = _einstellungen.KdRundenMitsuchen;
             // The counters are copied into the editor once here; from then on the event below
@@ -419,6 +422,44 @@ namespace Sendezentrale.App
             KdAufnahmeListe.ItemsSource = _kdAufnahmen;
             KdClipListe.ItemsSource = _kdClipzeilen;
             KdClipsLaden();
+        }
+
+        /// <summary>
+        /// The text window of one short of the recording: design by the game, stills and preview
+        /// from the recording, texts saved under <see cref="KdShortschluessel"/>.
+        /// </summary>
+        private void KdShortGestalten(Sendezentrale.Highlights.Bauauftrag auftrag)
+        {
+            var aufnahme = _kdEditor!.Aufnahme!;
+            var spiel = KdTermin(aufnahme)?.Spiel.Trim() ?? string.Empty;
+            var ffmpeg = Shortschnitt.Finden(_einstellungen.FfmpegPfad);
+            var teile = auftrag.Stuecke!.SelectMany(e => e.Teile()).ToList();
+            // Without ffmpeg the windows show no pictures; they check Ffmpeg for null themselves.
+            var umfeld = new Shortumfeld(ffmpeg!,
+                () => Sendezentrale.Highlights.Filmabtastung.EinzelbildAsync(ffmpeg!, aufnahme, teile[0].Anfang,
+                    Path.Combine(KdArbeitsordner, "standbild.png")),
+                Shortdesign.KameraVorgabe, KdShortwerte(),
+                Sendezentrale.Spiele.Spielevorrat.Namen, Planung.Serien.Select(s => s.Name).ToList(), KdArbeitsordner);
+            Shorttextfenster.Zeigen(this, auftrag.Titel, Shortdesignablage.Standard,
+                KdShortschluessel(aufnahme, auftrag), teile, aufnahme, kennung => KdShortdesign(spiel, kennung), umfeld);
+        }
+
+        /// <summary>The key of a short's texts: the recording's name and the short's number, e.g. "abend-s2".</summary>
+        private static string KdShortschluessel(string aufnahme, Sendezentrale.Highlights.Bauauftrag auftrag)
+        {
+            return Path.GetFileNameWithoutExtension(aufnahme) + "-" + auftrag.Wunsch.Kennung;
+        }
+
+        /// <summary>The chosen design, or with an empty key the one the game is assigned.</summary>
+        private static Shortdesign KdShortdesign(string spiel, string kennung)
+        {
+            return Shortdesignablage.Fuer(Shortdesignablage.Standard.Laden(), spiel, string.Empty, kennung)!;
+        }
+
+        /// <summary>The values put into a short's texts: the channel.</summary>
+        private Shortwerte KdShortwerte()
+        {
+            return new Shortwerte { ["kanal"] = Auftritt.Aus(_einstellungen).Kanal };
         }
 
         /// <summary>

@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Sendezentrale.Overlay;
 using Sendezentrale.Regie;
+using Sendezentrale.Shorts;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MsgBox = System.Windows.MessageBox;
 using WpfKey = System.Windows.Input.Key;
@@ -207,6 +208,20 @@ public partial class MainWindow : Window
                             arten, auftrag.Stuecke,
                             zaehler.Fuer(auftrag.Hochkant, wahl.ZaehlerQuer, wahl.ZaehlerShort)),
                         abbruch);
+                // A short whose texts were saved in its text window gets them laid on, with the
+                // design's end card; without saved texts it stays the plain cut.
+                if (datei.Length > 0 && Shortdesignablage.Standard.TexteLaden(KdShortschluessel(aufnahme, auftrag)) is { } texte)
+                {
+                    var gestaltung = new Shortgestaltung
+                    {
+                        Design = texte.Eigenes ?? KdShortdesign(spiel, texte.Design),
+                        Kamera = Shortdesign.KameraVorgabe, Texte = texte.Texte, Werte = KdShortwerte()
+                    };
+                    var gelegt = Path.Combine(arbeitsordner, "gelegt.mp4");
+                    if (await Shortebenenbau.LegenAsync(ffmpeg, datei, await Filmabtastung.DauerAsync(ffmpeg, datei, abbruch),
+                            gestaltung, arbeitsordner, gelegt, null, abbruch))
+                        File.Move(gelegt, datei, true);
+                }
                 // Ein Video, das nicht zustande kommt, verdirbt die anderen nicht.
                 erledigt = angefangen + auftrag.Momente.Count;
                 KdFortschrittZeigen(erledigt, schnipselGesamt, false, Sprachen.Sprache.T("Schnipsel"));
