@@ -16,7 +16,7 @@ public class PlanungTests
     private static readonly Auftritt Kanal = new("https://www.twitch.tv/testkanal", "https://example.org", string.Empty, []);
 
     /// <summary>Legt die Edge-Attrappe (stubs/edge, Chromium) vor den Suchpfad.</summary>
-    private static void EdgeBereitstellen()
+    internal static void EdgeBereitstellen()
     {
         var ordner = new DirectoryInfo(AppContext.BaseDirectory);
         while (ordner is not null && !File.Exists(Path.Combine(ordner.FullName, "Sendezentrale.sln")))

@@ -1,3 +1,4 @@
+using Sendezentrale.Highlights;
 using Sendezentrale.Shorts;
 
 namespace Sendezentrale.Tests;
@@ -59,6 +60,52 @@ public class ShortsTests
         Assert.Equal(d.Kennung, album.Design);
         Assert.Equal(texte.Select(t => (t.Art, t.Text, t.Von, t.Bis, t.Groesse, t.Auto)),
             album.Texte.Select(t => (t.Art, t.Text, t.Von, t.Bis, t.Groesse, t.Auto)));
+    }
+
+    [Fact]
+    public async Task Short_mit_gespeicherten_Texten_bekommt_sie_und_die_Endkarte()
+    {
+        PlanungTests.EdgeBereitstellen();
+        var ordner = Testumgebung.NeuerOrdner();
+        var film = Testfilm.Machen(ordner);
+        var arbeit = Path.Combine(ordner, "arbeit");
+        // Der Short, wie «Videos bauen» ihn schneidet: eine Marke, eine Sekunde.
+        var schnitt = await Highlightschnitt.BauenAsync(Testfilm.Ffmpeg, film, [new Kampfmoment { Sekunde = 1.5, Art = Momentart.Kill }],
+            new Highlightplan { SekundenVor = 1, SekundenNach = 0 }, true, arbeit, Path.Combine(ordner, "short.mp4"), null, CancellationToken.None);
+        // Im Textfenster gespeichert, unter dem Schlüssel dieses Shorts.
+        var ablage = NeueAblage(ordner);
+        ablage.TexteSpeichern("aufnahme-s1", new Shorttexte
+        {
+            Design = "nur-spiel",
+            Texte = [new() { Art = "schlagzeile", Text = "Volltreffer", Von = 0.1, Bis = 0.9, X = 50, Y = 50, Groesse = 2 }],
+        });
+
+        var texte = ablage.TexteLaden("aufnahme-s1")!;
+        var g = new Shortgestaltung
+        {
+            Design = texte.Eigenes ?? Shortdesignablage.Fuer(ablage.Laden(), "", "", texte.Design)!,
+            Kamera = Shortdesign.KameraVorgabe, Texte = texte.Texte,
+        };
+        var laenge = await Filmabtastung.DauerAsync(Testfilm.Ffmpeg, schnitt);
+        var gelegt = Path.Combine(arbeit, "gelegt.mp4");
+        Assert.True(await Shortebenenbau.LegenAsync(Testfilm.Ffmpeg, schnitt, laenge, g, arbeit, gelegt));
+
+        // Länger um die Endkarte, und der Text steht im Bild.
+        Assert.Equal((laenge + 2.5, (1080, 1920)), await Filmabtastung.KopfAsync(Testfilm.Ffmpeg, gelegt));
+        var ohne = await Filmabtastung.EinzelbildAsync(Testfilm.Ffmpeg, schnitt, 0.5, Path.Combine(ordner, "ohne.png"));
+        var mit = await Filmabtastung.EinzelbildAsync(Testfilm.Ffmpeg, gelegt, 0.5, Path.Combine(ordner, "mit.png"));
+        using (var a = new System.Drawing.Bitmap(ohne))
+        using (var b = new System.Drawing.Bitmap(mit))
+        {
+            var anders = 0;
+            for (var x = 0; x < a.Width; x += 4)
+                for (var y = 0; y < a.Height; y += 4)
+                {
+                    var (p, q) = (a.GetPixel(x, y), b.GetPixel(x, y));
+                    if (Math.Abs(p.R - q.R) + Math.Abs(p.G - q.G) + Math.Abs(p.B - q.B) > 120) anders++;
+                }
+            Assert.True(anders > 500, $"Nur {anders} Punkte anders.");
+        }
     }
 
     [Theory]
