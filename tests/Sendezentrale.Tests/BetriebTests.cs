@@ -10,7 +10,7 @@ using Sendezentrale.Streams;
 
 namespace Sendezentrale.Tests;
 
-/// <summary>Sicherung, Fehlerbericht, Discord, Clan-Seite, Aktualisierung und Einzähler.</summary>
+/// <summary>Sicherung, Fehlerbericht, Discord, Clan-Seite, Aktualisierung, Einzähler und Autostart.</summary>
 public class BetriebTests
 {
     /// <summary>Eine Gegenstelle im Prozess: merkt sich jede Anfrage samt Körper und antwortet nach <c>antwort</c>.</summary>
@@ -504,5 +504,15 @@ public class BetriebTests
         var alt = Einzaehler.EigeneLage(2500, 100, "mittel");
         Assert.Equal(alt, Einzaehler.AufFlaeche(alt, 1920, 0, 1920, 1080));
         Assert.Equal(new Einzaehler.Platz(830, 410, 260), Einzaehler.AufFlaeche(alt, 0, 0, 1920, 1080));
+    }
+
+    // ─── Autostart ───
+
+    [Fact]
+    public void Autostart_nimmt_das_eingerichtete_Programm_und_keinen_Bauordner()
+    {
+        // Mit Schrägstrichen, damit der Dateiname auch hier unter Linux abgetrennt wird.
+        Assert.True(Autostart.DarfEintragen("C:/Program Files/Sendezentrale/Sendezentrale.exe"));
+        Assert.False(Autostart.DarfEintragen("C:/Projekte/002_SendezentraleApp/bin/Release/net10.0-windows10.0.19041.0/Sendezentrale.exe"));
     }
 }
