@@ -32,7 +32,6 @@ public sealed class Obsattrappe : IAsyncDisposable
     private readonly Task _annahme;
     private readonly object _sperre = new();
     private readonly List<Sitzung> _sitzungen = new();
-    private readonly List<string> _anfragen = new();
 
     // Der Stand: je Sammlung ihre Szenen (oberste zuerst) und die Programmszene.
     private readonly Dictionary<string, List<string>> _sammlungen = new();
@@ -72,45 +71,11 @@ public sealed class Obsattrappe : IAsyncDisposable
     /// <summary>Die Adresse für ObsVerbindung.</summary>
     public string Adresse => $"ws://127.0.0.1:{Port}";
 
-    /// <summary>Die Programmszene der aktuellen Sammlung.</summary>
-    public string Programmszene { get { lock (_sperre) return _programmszenen[_sammlung]; } }
-
     /// <summary>Die Szenen der aktuellen Sammlung, oberste zuerst.</summary>
     public IReadOnlyList<string> Szenen { get { lock (_sperre) return _sammlungen[_sammlung].ToList(); } }
 
     /// <summary>Die aktuelle Szenensammlung.</summary>
     public string Sammlung { get { lock (_sperre) return _sammlung; } }
-
-    /// <summary>Ob gesendet wird.</summary>
-    public bool Sendet { get { lock (_sperre) return _stream.IsRunning; } }
-
-    /// <summary>Ob aufgenommen wird (auch angehalten).</summary>
-    public bool NimmtAuf { get { lock (_sperre) return _aufnahme.IsRunning || _pausiert; } }
-
-    /// <summary>Die Anfragen in der Reihenfolge ihres Eingangs (requestType).</summary>
-    public IReadOnlyList<string> Anfragen { get { lock (_sperre) return _anfragen.ToList(); } }
-
-    /// <summary>Wie viele Clients angemeldet sind.</summary>
-    public int Angemeldet { get { lock (_sperre) return _sitzungen.Count(s => s.Angemeldet); } }
-
-    /// <summary>Eine weitere Szenensammlung mit ihren Szenen anlegen (wie von Hand in OBS).</summary>
-    public void SammlungAnlegen(string name, params string[] szenen)
-    {
-        lock (_sperre)
-        {
-            var liste = szenen.Length > 0 ? szenen.ToList() : ["Szene"];
-            _sammlungen[name] = liste;
-            _programmszenen[name] = liste[0];
-        }
-    }
-
-    /// <summary>Ein weiteres Profil anlegen.</summary>
-    public void ProfilAnlegen(string name)
-    {
-        lock (_sperre)
-            if (!_profile.Contains(name))
-                _profile.Add(name);
-    }
 
     private async Task AnnehmenAsync()
     {
@@ -307,10 +272,7 @@ public sealed class Obsattrappe : IAsyncDisposable
         string? kommentar = null;
         JsonObject? antwort = null;
         lock (_sperre)
-        {
-            _anfragen.Add(typ);
             (code, kommentar, antwort) = Ausfuehren(typ, daten, ereignisse);
-        }
         // Events first, as OBS fires them while it handles the request; then the answer.
         foreach (var (art, gruppe, ereignisdaten) in ereignisse)
             await MeldenAsync(art, gruppe, ereignisdaten, abbruch);

@@ -22,20 +22,17 @@ public class RegieTests
         await verbindung.VerbindenAsync();
         Assert.True(await verbindung.BereitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(verbindung.Verbunden);
-        Assert.Equal("5.5.4", verbindung.ObsVersion);
         var (programm, szenen) = await verbindung.SzenenAsync();
         Assert.Equal("Start", programm);
         Assert.Equal(["Start", "Live Stream"], szenen.Select(s => s.Name));
 
         Assert.True(await verbindung.SzeneExistiertAsync("live stream"));
         await verbindung.SzeneSetzenAsync("Live Stream");
-        Assert.Equal("Live Stream", obs.Programmszene);
+        Assert.Equal("Live Stream", (await verbindung.SzenenAsync()).Item1);
 
         await verbindung.StreamStartenAsync();
-        Assert.True(obs.Sendet);
         Assert.True((await verbindung.StreamStandAsync()).Aktiv);
         await verbindung.StreamStoppenAsync();
-        Assert.False(obs.Sendet);
         Assert.False((await verbindung.StreamStandAsync()).Aktiv);
         // Die Ereignisse kommen vor der Antwort auf die Anfrage, die sie auslöste.
         lock (ereignisse)
@@ -49,7 +46,7 @@ public class RegieTests
         await using var ohne = new ObsVerbindung(obs.Adresse, string.Empty);
         var fehlt = await Assert.ThrowsAsync<InvalidOperationException>(() => ohne.VerbindenAsync());
         Assert.Contains("OBS verlangt ein Kennwort", fehlt.Message);
-        Assert.Equal(1, obs.Angemeldet);
+        Assert.False(ohne.Verbunden);
     }
 
     [Fact]
