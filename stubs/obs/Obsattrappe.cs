@@ -2,11 +2,16 @@
 // Sie öffnet auf 127.0.0.1 und einem freien Port einen Websocket und spricht so viel von
 // obs-websocket 5.x, wie ObsVerbindung braucht: Hello (op 0, mit oder ohne Anmeldung), Identify
 // (op 1) / Identified (op 2), Reidentify (op 3), Request (op 6) / RequestResponse (op 7) und
-// Ereignisse (op 5). Sie führt einen echten Stand — Szenensammlungen mit ihren Szenen,
-// Programmszene, Profile, Stream und Aufnahme — und antwortet aus ihm. Ein falsches Kennwort
-// schliesst sie mit 4009, eine andere Protokollfassung mit 4010, wie OBS. Nur die Grundbibliothek.
+// Ereignisse (op 5). Sie führt einen echten Stand — Szenensammlungen mit ihren Szenen, Eingängen
+// (Art, Einstellungen, Ton, Filter), Szenenelementen und Szenenübergängen; Programmszene, Profile,
+// Ausgänge (Stream, Aufnahme, Wiederholungspuffer, virtuelle Kamera, weitere), Video und
+// Aufnahmeordner — und antwortet aus ihm, mit den Fehlercodes von OBS für Unbekanntes. Ein falsches
+// Kennwort schliesst sie mit 4009, eine andere Protokollfassung mit 4010, wie OBS. Nur die
+// Grundbibliothek und System.Drawing (für Bildschirmfotos).
 
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -21,7 +26,27 @@ namespace Sendezentrale.Attrappen;
 public sealed class Obsattrappe : IAsyncDisposable
 {
     /// <summary>Ereignisgruppen (EventSubscription) der Ereignisse, die die Attrappe meldet.</summary>
-    private const int Einstellungsereignisse = 1 << 1, Szenenereignisse = 1 << 2, Ausgabeereignisse = 1 << 6;
+    private const int Einstellungsereignisse = 1 << 1, Szenenereignisse = 1 << 2, Eingangsereignisse = 1 << 3,
+        Ausgabeereignisse = 1 << 6, Elementereignisse = 1 << 7;
+
+    /// <summary>Eingangsarten ohne Ton: die Tonanfragen lehnt OBS für sie mit 604 ab.</summary>
+    private static readonly string[] OhneTon = ["image_source", "monitor_capture", "color_source_v3", "text_gdiplus_v3"];
+
+    /// <summary>Tonanfragen ohne «Get»/«Set»: ihr Feld am Eingang und das Ereignis, wenn es sich ändert.</summary>
+    private static readonly Dictionary<string, (string Feld, string? Ereignis)> Tonfelder = new()
+    {
+        ["InputMute"] = ("inputMuted", "InputMuteStateChanged"),
+        ["InputVolume"] = ("inputVolumeDb", "InputVolumeChanged"),
+        ["InputAudioBalance"] = ("inputAudioBalance", null),
+        ["InputAudioSyncOffset"] = ("inputAudioSyncOffset", null),
+        ["InputAudioMonitorType"] = ("monitorType", null),
+        ["InputAudioTracks"] = ("inputAudioTracks", null),
+    };
+
+    /// <summary>Die Übergänge, die OBS von sich aus hat.</summary>
+    private static readonly (string Name, string Art)[] Uebergaenge = [("Schnitt", "cut_transition"), ("Überblende", "fade_transition")];
+
+    private const string Puffer = "Replay Buffer", Kamera = "virtualcam_output";
 
     /// <summary>Wie OBS ohne Angabe des Clients: alle ausser den hochfrequenten.</summary>
     private const int Grundabo = (1 << 11) - 1;
@@ -33,24 +58,36 @@ public sealed class Obsattrappe : IAsyncDisposable
     private readonly object _sperre = new();
     private readonly List<Sitzung> _sitzungen = new();
 
-    // Der Stand: je Sammlung ihre Szenen (oberste zuerst) und die Programmszene.
+    // Der Stand: je Sammlung ihre Szenen (oberste zuerst) und die Programmszene, ihre Eingänge, je
+    // Szene die Elemente (unterstes zuerst) und der eigene Übergang einer Szene.
     private readonly Dictionary<string, List<string>> _sammlungen = new();
     private readonly Dictionary<string, string> _programmszenen = new();
+    private readonly Dictionary<string, Dictionary<string, JsonObject>> _eingaenge = new();
+    private readonly Dictionary<string, Dictionary<string, List<JsonObject>>> _elemente = new();
+    private readonly Dictionary<string, Dictionary<string, JsonObject>> _uebergaenge = new();
     private readonly List<string> _profile = ["Unbenannt"];
     private string _sammlung;
     private string _profil = "Unbenannt";
     private readonly Stopwatch _stream = new();
     private readonly Stopwatch _aufnahme = new();
+    private readonly Dictionary<string, (string Art, Stopwatch Uhr)> _ausgaenge;
+    private readonly JsonObject _video = new()
+    {
+        ["fpsNumerator"] = 60, ["fpsDenominator"] = 1,
+        ["baseWidth"] = 1920, ["baseHeight"] = 1080, ["outputWidth"] = 1920, ["outputHeight"] = 1080,
+    };
+    private string _aufnahmeordner = Path.GetTempPath();
     private bool _pausiert;
-    private int _aufnahmen;
+    private int _aufnahmen, _clips, _elementkennung;
     private int _beendet;
 
     /// <summary>
     /// Startet die Attrappe. Mit <paramref name="kennwort"/> verlangt sie die Anmeldung wie OBS
     /// mit eingeschalteter Authentifizierung; <paramref name="szenen"/> sind die Szenen der ersten
-    /// Sammlung «Unbenannt», oberste zuerst (ohne Angabe nur «Szene»).
+    /// Sammlung «Unbenannt», oberste zuerst (ohne Angabe nur «Szene»); <paramref name="ausgaenge"/>
+    /// sind weitere Ausgänge, wie sie ein Plugin (etwa obs-multi-rtmp) anlegt.
     /// </summary>
-    public Obsattrappe(string? kennwort = null, IEnumerable<string>? szenen = null)
+    public Obsattrappe(string? kennwort = null, IEnumerable<string>? szenen = null, IEnumerable<string>? ausgaenge = null)
     {
         _kennwort = string.IsNullOrEmpty(kennwort) ? null : kennwort;
         _sammlung = "Unbenannt";
@@ -59,6 +96,15 @@ public sealed class Obsattrappe : IAsyncDisposable
             liste.Add("Szene");
         _sammlungen[_sammlung] = liste;
         _programmszenen[_sammlung] = liste[0];
+        _ausgaenge = new()
+        {
+            ["simple_stream"] = ("rtmp_output", _stream),
+            ["simple_file_output"] = ("ffmpeg_muxer", _aufnahme),
+            [Puffer] = ("replay_buffer", new Stopwatch()),
+            [Kamera] = ("virtualcam_output", new Stopwatch()),
+        };
+        foreach (var name in ausgaenge ?? [])
+            _ausgaenge[name] = ("rtmp_output", new Stopwatch());
         _lauscher = new TcpListener(IPAddress.Loopback, 0);
         _lauscher.Start();
         Port = ((IPEndPoint)_lauscher.LocalEndpoint).Port;
@@ -295,9 +341,87 @@ public sealed class Obsattrappe : IAsyncDisposable
         List<(string Art, int Gruppe, JsonObject? Daten)> ereignisse)
     {
         var szenen = _sammlungen[_sammlung];
+        var eingaenge = Bestand(_eingaenge);
+        var elemente = Bestand(_elemente);
+        var uebergaenge = Bestand(_uebergaenge);
         string? Feld(string name) => daten[name]?.GetValueKind() == JsonValueKind.String ? daten[name]!.GetValue<string>() : null;
         (int, string?, JsonObject?) Fehlt(string name) => (300, $"Your request is missing the `{name}` field.", null);
         (int, string?, JsonObject?) Ok(JsonObject? antwort = null) => (100, null, antwort);
+        // A named source that is missing from the request (300) or from the state (600).
+        (int, string?, JsonObject?) Unbekannt(string feld) => Feld(feld) is { } name
+            ? (600, $"No source was found by the name of `{name}`.", null)
+            : Fehlt(feld);
+        List<JsonObject> Elemente(string szene) => elemente.TryGetValue(szene, out var liste) ? liste : elemente[szene] = new();
+
+        // A new scene item goes on top, like in OBS.
+        JsonObject Hineinlegen(string szene, string quelle)
+        {
+            var liste = Elemente(szene);
+            liste.Add(new JsonObject
+            {
+                ["sceneItemId"] = ++_elementkennung,
+                ["sourceName"] = quelle,
+                ["sceneItemEnabled"] = daten["sceneItemEnabled"]?.GetValue<bool>() ?? true,
+                ["sceneItemLocked"] = false,
+                ["sceneItemTransform"] = new JsonObject
+                {
+                    ["positionX"] = 0.0, ["positionY"] = 0.0, ["rotation"] = 0.0, ["scaleX"] = 1.0, ["scaleY"] = 1.0,
+                    ["alignment"] = 5, ["boundsType"] = "OBS_BOUNDS_NONE", ["boundsAlignment"] = 0,
+                    ["boundsWidth"] = 0.0, ["boundsHeight"] = 0.0, ["cropToBounds"] = false,
+                    ["cropLeft"] = 0, ["cropTop"] = 0, ["cropRight"] = 0, ["cropBottom"] = 0,
+                },
+            });
+            ereignisse.Add(("SceneItemCreated", Elementereignisse, new JsonObject
+            {
+                ["sceneName"] = szene, ["sourceName"] = quelle, ["sceneItemId"] = _elementkennung, ["sceneItemIndex"] = liste.Count - 1,
+            }));
+            return new JsonObject { ["sceneItemId"] = _elementkennung };
+        }
+
+        void Herausnehmen(Func<JsonObject, bool> welche)
+        {
+            foreach (var (szene, liste) in elemente)
+                foreach (var element in liste.Where(welche).ToList())
+                {
+                    liste.Remove(element);
+                    ereignisse.Add(("SceneItemRemoved", Elementereignisse, new JsonObject
+                    {
+                        ["sceneName"] = szene, ["sourceName"] = element["sourceName"]!.DeepClone(), ["sceneItemId"] = element["sceneItemId"]!.DeepClone(),
+                    }));
+                }
+        }
+
+        // The transform with the size of its source: a scene is as large as the canvas, an input
+        // as large as its settings say (otherwise 0, like a source without video).
+        JsonObject Lage(JsonObject element)
+        {
+            var lage = (JsonObject)element["sceneItemTransform"]!.DeepClone();
+            var (breite, hoehe) = eingaenge.TryGetValue((string)element["sourceName"]!, out var eingang)
+                ? (Zahl(eingang["inputSettings"]!["width"]), Zahl(eingang["inputSettings"]!["height"]))
+                : (Zahl(_video["baseWidth"]), Zahl(_video["baseHeight"]));
+            lage["sourceWidth"] = breite;
+            lage["sourceHeight"] = hoehe;
+            lage["width"] = breite * Zahl(lage["scaleX"]);
+            lage["height"] = hoehe * Zahl(lage["scaleY"]);
+            return lage;
+        }
+
+        // Settings: with overlay (the default) added to the old ones, otherwise in their place.
+        void Einstellen(JsonObject ziel, string feld, JsonObject neu)
+        {
+            if (daten["overlay"]?.GetValue<bool>() == false)
+                ziel[feld] = new JsonObject();
+            foreach (var (schluessel, wert) in neu)
+                ziel[feld]![schluessel] = wert?.DeepClone();
+        }
+
+        // Only the fields the object already has, as OBS reads only the ones it knows.
+        void Uebernehmen(JsonObject ziel, JsonObject? neu)
+        {
+            foreach (var (schluessel, wert) in neu ?? new JsonObject())
+                if (ziel.ContainsKey(schluessel))
+                    ziel[schluessel] = wert?.DeepClone();
+        }
 
         switch (typ)
         {
@@ -348,7 +472,7 @@ public sealed class Obsattrappe : IAsyncDisposable
             {
                 if (Feld("sceneName") is not { } name)
                     return Fehlt("sceneName");
-                if (szenen.Contains(name))
+                if (szenen.Contains(name) || eingaenge.ContainsKey(name))
                     return (601, $"A source already exists by that scene name.", null);
                 szenen.Insert(0, name);
                 ereignisse.Add(("SceneCreated", Szenenereignisse, new JsonObject { ["sceneName"] = name, ["isGroup"] = false }));
@@ -365,6 +489,9 @@ public sealed class Obsattrappe : IAsyncDisposable
                 if (szenen.Count == 1)
                     return (703, "The last scene cannot be removed.", null);
                 szenen.Remove(name);
+                elemente.Remove(name);
+                uebergaenge.Remove(name);
+                Herausnehmen(e => (string?)e["sourceName"] == name);
                 ereignisse.Add(("SceneRemoved", Szenenereignisse, new JsonObject { ["sceneName"] = name, ["isGroup"] = false }));
                 if (_programmszenen[_sammlung] == name)
                 {
@@ -375,18 +502,7 @@ public sealed class Obsattrappe : IAsyncDisposable
             }
 
             case "GetStreamStatus":
-                return Ok(new JsonObject
-                {
-                    ["outputActive"] = _stream.IsRunning,
-                    ["outputReconnecting"] = false,
-                    ["outputTimecode"] = Zeitcode(_stream.Elapsed),
-                    ["outputDuration"] = (long)_stream.Elapsed.TotalMilliseconds,
-                    ["outputCongestion"] = 0.0,
-                    // A nominal 6000 kbit/s at 60 frames per second.
-                    ["outputBytes"] = (long)(_stream.Elapsed.TotalSeconds * 750_000),
-                    ["outputSkippedFrames"] = 0,
-                    ["outputTotalFrames"] = (int)(_stream.Elapsed.TotalSeconds * 60),
-                });
+                return Ok(Ausgangsstand(_stream));
 
             case "StartStream":
                 if (_stream.IsRunning)
@@ -510,6 +626,372 @@ public sealed class Obsattrappe : IAsyncDisposable
                 return Ok();
             }
 
+            case "GetSceneItemList":
+            {
+                if (Feld("sceneName") is not { } szene || !szenen.Contains(szene))
+                    return Unbekannt("sceneName");
+                return Ok(new JsonObject
+                {
+                    // Bottom item first, with sceneItemIndex 0, as OBS lists them.
+                    ["sceneItems"] = new JsonArray(Elemente(szene).Select((element, index) =>
+                    {
+                        var eintrag = (JsonObject)element.DeepClone();
+                        eintrag["sceneItemIndex"] = index;
+                        eintrag["sceneItemTransform"] = Lage(element);
+                        eintrag["inputKind"] = eingaenge.TryGetValue((string)element["sourceName"]!, out var eingang) ? eingang["inputKind"]!.DeepClone() : null;
+                        eintrag["sourceType"] = eingang is null ? "OBS_SOURCE_TYPE_SCENE" : "OBS_SOURCE_TYPE_INPUT";
+                        return (JsonNode?)eintrag;
+                    }).ToArray()),
+                });
+            }
+
+            case "CreateSceneItem":
+            {
+                if (Feld("sceneName") is not { } szene || !szenen.Contains(szene))
+                    return Unbekannt("sceneName");
+                if (Feld("sourceName") is not { } quelle || !szenen.Contains(quelle) && !eingaenge.ContainsKey(quelle))
+                    return Unbekannt("sourceName");
+                return Ok(Hineinlegen(szene, quelle));
+            }
+
+            case "GetSceneItemTransform" or "SetSceneItemTransform" or "SetSceneItemEnabled" or "SetSceneItemLocked"
+                or "SetSceneItemIndex" or "RemoveSceneItem":
+            {
+                if (Feld("sceneName") is not { } szene || !szenen.Contains(szene))
+                    return Unbekannt("sceneName");
+                var liste = Elemente(szene);
+                var kennung = daten["sceneItemId"]?.GetValue<int>();
+                if (liste.FirstOrDefault(e => (int)e["sceneItemId"]! == kennung) is not { } element)
+                    return (600, "No scene items were found in the specified scene by that ID.", null);
+                switch (typ)
+                {
+                    case "GetSceneItemTransform":
+                        return Ok(new JsonObject { ["sceneItemTransform"] = Lage(element) });
+                    case "SetSceneItemTransform":
+                        Uebernehmen((JsonObject)element["sceneItemTransform"]!, daten["sceneItemTransform"] as JsonObject);
+                        return Ok();
+                    case "RemoveSceneItem":
+                        Herausnehmen(e => e == element);
+                        return Ok();
+                    case "SetSceneItemIndex":
+                        if (daten["sceneItemIndex"]?.GetValue<int>() is not { } index)
+                            return Fehlt("sceneItemIndex");
+                        liste.Remove(element);
+                        liste.Insert(Math.Clamp(index, 0, liste.Count), element);
+                        ereignisse.Add(("SceneItemListReindexed", Elementereignisse, new JsonObject
+                        {
+                            ["sceneName"] = szene,
+                            ["sceneItems"] = new JsonArray(liste.Select((e, i) => (JsonNode?)new JsonObject
+                            {
+                                ["sceneItemId"] = e["sceneItemId"]!.DeepClone(),
+                                ["sceneItemIndex"] = i,
+                            }).ToArray()),
+                        }));
+                        return Ok();
+                }
+                var feld = typ == "SetSceneItemEnabled" ? "sceneItemEnabled" : "sceneItemLocked";
+                if (daten[feld]?.DeepClone() is not { } wert)
+                    return Fehlt(feld);
+                element[feld] = wert;
+                if (typ == "SetSceneItemEnabled")
+                    ereignisse.Add(("SceneItemEnableStateChanged", Elementereignisse, new JsonObject
+                    {
+                        ["sceneName"] = szene, ["sceneItemId"] = kennung, ["sceneItemEnabled"] = wert.DeepClone(),
+                    }));
+                return Ok();
+            }
+
+            case "GetInputList":
+                return Ok(new JsonObject
+                {
+                    ["inputs"] = new JsonArray(eingaenge.Select(e => (JsonNode?)new JsonObject
+                    {
+                        ["inputName"] = e.Key,
+                        ["inputKind"] = e.Value["inputKind"]!.DeepClone(),
+                    }).ToArray()),
+                });
+
+            case "CreateInput":
+            {
+                if (Feld("sceneName") is not { } szene || !szenen.Contains(szene))
+                    return Unbekannt("sceneName");
+                if (Feld("inputName") is not { } name)
+                    return Fehlt("inputName");
+                if (Feld("inputKind") is not { } art)
+                    return Fehlt("inputKind");
+                if (eingaenge.ContainsKey(name) || szenen.Contains(name))
+                    return (601, "A source already exists by that input name.", null);
+                var einstellungen = daten["inputSettings"]?.DeepClone() as JsonObject ?? new JsonObject();
+                eingaenge[name] = new JsonObject
+                {
+                    ["inputKind"] = art,
+                    ["inputSettings"] = einstellungen,
+                    ["inputMuted"] = false,
+                    ["inputVolumeDb"] = 0.0,
+                    ["inputAudioBalance"] = 0.5,
+                    ["inputAudioSyncOffset"] = 0,
+                    ["monitorType"] = "OBS_MONITORING_TYPE_NONE",
+                    ["inputAudioTracks"] = new JsonObject(Enumerable.Range(1, 6).Select(s => KeyValuePair.Create(s.ToString(), (JsonNode?)true))),
+                    ["filters"] = new JsonArray(),
+                };
+                ereignisse.Add(("InputCreated", Eingangsereignisse, new JsonObject
+                {
+                    ["inputName"] = name, ["inputKind"] = art, ["inputSettings"] = einstellungen.DeepClone(),
+                }));
+                return Ok(Hineinlegen(szene, name));
+            }
+
+            case "RemoveInput":
+            {
+                if (Feld("inputName") is not { } name || !eingaenge.Remove(name))
+                    return Unbekannt("inputName");
+                Herausnehmen(e => (string?)e["sourceName"] == name);
+                ereignisse.Add(("InputRemoved", Eingangsereignisse, new JsonObject { ["inputName"] = name }));
+                return Ok();
+            }
+
+            case "SetInputName":
+            {
+                if (Feld("inputName") is not { } name || !eingaenge.TryGetValue(name, out var eingang))
+                    return Unbekannt("inputName");
+                if (Feld("newInputName") is not { } neu)
+                    return Fehlt("newInputName");
+                if (eingaenge.ContainsKey(neu) || szenen.Contains(neu))
+                    return (601, "A source already exists by that new input name.", null);
+                eingaenge.Remove(name);
+                eingaenge[neu] = eingang;
+                foreach (var element in elemente.Values.SelectMany(l => l).Where(e => (string?)e["sourceName"] == name))
+                    element["sourceName"] = neu;
+                return Ok();
+            }
+
+            case "GetInputSettings":
+            case "SetInputSettings":
+            {
+                if (!eingaenge.TryGetValue(Feld("inputName") ?? "", out var eingang))
+                    return Unbekannt("inputName");
+                if (typ == "GetInputSettings")
+                    return Ok(new JsonObject
+                    {
+                        ["inputSettings"] = eingang["inputSettings"]!.DeepClone(),
+                        ["inputKind"] = eingang["inputKind"]!.DeepClone(),
+                    });
+                if (daten["inputSettings"] is not JsonObject einstellungen)
+                    return Fehlt("inputSettings");
+                Einstellen(eingang, "inputSettings", einstellungen);
+                return Ok();
+            }
+
+            case var _ when typ.Length > 3 && typ[..3] is "Get" or "Set" && Tonfelder.TryGetValue(typ[3..], out var ton):
+            {
+                if (!eingaenge.TryGetValue(Feld("inputName") ?? "", out var eingang))
+                    return Unbekannt("inputName");
+                if (OhneTon.Contains((string)eingang["inputKind"]!))
+                    return (604, "The specified input does not support audio.", null);
+                if (typ[0] == 'S')
+                {
+                    if (daten[ton.Feld] is not { } wert)
+                        return Fehlt(ton.Feld);
+                    // Tracks not named in the request stay as they are.
+                    if (wert is JsonObject spuren)
+                        Einstellen(eingang, ton.Feld, spuren);
+                    else
+                        eingang[ton.Feld] = wert.DeepClone();
+                }
+                var stand = new JsonObject { [ton.Feld] = eingang[ton.Feld]!.DeepClone() };
+                if (ton.Feld == "inputVolumeDb")
+                    stand["inputVolumeMul"] = Math.Pow(10, Zahl(eingang[ton.Feld]) / 20);
+                if (typ[0] == 'G')
+                    return Ok(stand);
+                if (ton.Ereignis is not null)
+                {
+                    stand["inputName"] = Feld("inputName");
+                    ereignisse.Add((ton.Ereignis, Eingangsereignisse, stand));
+                }
+                return Ok();
+            }
+
+            case "GetSpecialInputs":
+                // No global audio devices (desktop audio, mic/aux) are set up here.
+                return Ok(new JsonObject
+                {
+                    ["desktop1"] = null, ["desktop2"] = null, ["mic1"] = null, ["mic2"] = null, ["mic3"] = null, ["mic4"] = null,
+                });
+
+            case "GetInputPropertiesListPropertyItems":
+            case "PressInputPropertiesButton":
+                if (!eingaenge.ContainsKey(Feld("inputName") ?? ""))
+                    return Unbekannt("inputName");
+                // This machine has no devices to list, and a button changes nothing in the state.
+                return Ok(typ == "PressInputPropertiesButton" ? null : new JsonObject { ["propertyItems"] = new JsonArray() });
+
+            case "GetSourceFilterList" or "CreateSourceFilter" or "RemoveSourceFilter" or "SetSourceFilterSettings" or "SetSourceFilterEnabled":
+            {
+                if (!eingaenge.TryGetValue(Feld("sourceName") ?? "", out var eingang))
+                    return Unbekannt("sourceName");
+                var filter = eingang["filters"]!.AsArray();
+                if (typ == "GetSourceFilterList")
+                    return Ok(new JsonObject
+                    {
+                        ["filters"] = new JsonArray(filter.Select((f, index) =>
+                        {
+                            var eintrag = f!.DeepClone();
+                            eintrag["filterIndex"] = index;
+                            return eintrag;
+                        }).ToArray()),
+                    });
+                if (Feld("filterName") is not { } name)
+                    return Fehlt("filterName");
+                var vorhanden = filter.FirstOrDefault(f => (string?)f!["filterName"] == name);
+                if (typ == "CreateSourceFilter")
+                {
+                    if (vorhanden is not null)
+                        return (601, "A filter already exists by that name.", null);
+                    if (Feld("filterKind") is not { } art)
+                        return Fehlt("filterKind");
+                    filter.Add(new JsonObject
+                    {
+                        ["filterName"] = name,
+                        ["filterKind"] = art,
+                        ["filterSettings"] = daten["filterSettings"]?.DeepClone() ?? new JsonObject(),
+                        ["filterEnabled"] = true,
+                    });
+                    return Ok();
+                }
+                if (vorhanden is null)
+                    return (600, $"No filter was found in the source `{Feld("sourceName")}` with the name `{name}`.", null);
+                if (typ == "RemoveSourceFilter")
+                    filter.Remove(vorhanden);
+                else if (typ == "SetSourceFilterSettings" && daten["filterSettings"] is JsonObject einstellungen)
+                    Einstellen(vorhanden.AsObject(), "filterSettings", einstellungen);
+                else if (daten["filterEnabled"]?.DeepClone() is { } an)
+                    vorhanden["filterEnabled"] = an;
+                else
+                    return Fehlt(typ == "SetSourceFilterSettings" ? "filterSettings" : "filterEnabled");
+                return Ok();
+            }
+
+            case "GetSourceScreenshot":
+            {
+                if (Feld("sourceName") is not { } quelle || !szenen.Contains(quelle) && !eingaenge.ContainsKey(quelle))
+                    return Unbekannt("sourceName");
+                var format = Feld("imageFormat") switch
+                {
+                    "png" => ImageFormat.Png,
+                    "jpg" or "jpeg" => ImageFormat.Jpeg,
+                    "bmp" => ImageFormat.Bmp,
+                    _ => null,
+                };
+                if (format is null)
+                    return (400, "Your specified image format is invalid or not supported by this system.", null);
+                // A plain picture of the requested size (without one, of the canvas).
+                using var bild = new Bitmap(daten["imageWidth"]?.GetValue<int>() ?? (int)Zahl(_video["baseWidth"]),
+                    daten["imageHeight"]?.GetValue<int>() ?? (int)Zahl(_video["baseHeight"]));
+                using var strom = new MemoryStream();
+                bild.Save(strom, format);
+                return Ok(new JsonObject { ["imageData"] = $"data:image/{Feld("imageFormat")};base64,{Convert.ToBase64String(strom.ToArray())}" });
+            }
+
+            case "GetSceneTransitionList":
+                return Ok(new JsonObject
+                {
+                    ["currentSceneTransitionName"] = Uebergaenge[1].Name,
+                    ["currentSceneTransitionKind"] = Uebergaenge[1].Art,
+                    ["transitions"] = new JsonArray(Uebergaenge.Select(u => (JsonNode?)new JsonObject
+                    {
+                        ["transitionName"] = u.Name,
+                        ["transitionKind"] = u.Art,
+                        ["transitionFixed"] = u.Art == "cut_transition",
+                        ["transitionConfigurable"] = false,
+                    }).ToArray()),
+                });
+
+            case "SetSceneSceneTransitionOverride":
+            {
+                if (Feld("sceneName") is not { } szene || !szenen.Contains(szene))
+                    return Unbekannt("sceneName");
+                // Without a transition name the scene loses its own transition.
+                if (Feld("transitionName") is not { } name)
+                    uebergaenge.Remove(szene);
+                else if (Uebergaenge.All(u => u.Name != name))
+                    return (600, $"No scene transition was found by the name of `{name}`.", null);
+                else
+                    uebergaenge[szene] = new JsonObject { ["transitionName"] = name, ["transitionDuration"] = daten["transitionDuration"]?.DeepClone() };
+                return Ok();
+            }
+
+            case "GetOutputList":
+                return Ok(new JsonObject
+                {
+                    ["outputs"] = new JsonArray(_ausgaenge.Select(a => (JsonNode?)new JsonObject
+                    {
+                        ["outputName"] = a.Key,
+                        ["outputKind"] = a.Value.Art,
+                        ["outputWidth"] = _video["outputWidth"]!.DeepClone(),
+                        ["outputHeight"] = _video["outputHeight"]!.DeepClone(),
+                        ["outputActive"] = a.Value.Uhr.IsRunning,
+                    }).ToArray()),
+                });
+
+            case "GetOutputStatus":
+            case "StartOutput":
+            case "StopOutput":
+            {
+                if (!_ausgaenge.TryGetValue(Feld("outputName") ?? "", out var ausgang))
+                    return Feld("outputName") is { } name ? (600, $"No output was found by the name of `{name}`.", null) : Fehlt("outputName");
+                if (typ == "StartOutput")
+                {
+                    if (ausgang.Uhr.IsRunning)
+                        return (500, "The output is already running.", null);
+                    ausgang.Uhr.Restart();
+                }
+                if (typ == "StopOutput")
+                {
+                    if (!ausgang.Uhr.IsRunning)
+                        return (501, "The output is not running.", null);
+                    ausgang.Uhr.Reset();
+                }
+                return Ok(typ == "GetOutputStatus" ? Ausgangsstand(ausgang.Uhr) : null);
+            }
+
+            case "GetReplayBufferStatus" or "StartReplayBuffer" or "StopReplayBuffer" or "GetVirtualCamStatus" or "StopVirtualCam":
+            {
+                // The replay buffer and the virtual camera are outputs like the others.
+                var (code, kommentar, antwort) = Ausfuehren(typ.Replace("ReplayBuffer", "Output").Replace("VirtualCam", "Output"),
+                    new JsonObject { ["outputName"] = typ.Contains("ReplayBuffer") ? Puffer : Kamera }, ereignisse);
+                return (code, kommentar, antwort is null ? null : new JsonObject { ["outputActive"] = antwort["outputActive"]!.DeepClone() });
+            }
+
+            case "SaveReplayBuffer":
+                if (!_ausgaenge[Puffer].Uhr.IsRunning)
+                    return (501, "The replay buffer is not active.", null);
+                ereignisse.Add(("ReplayBufferSaved", Ausgabeereignisse, new JsonObject
+                {
+                    ["savedReplayPath"] = Path.Combine(_aufnahmeordner, $"obsattrappe-clip-{++_clips}.mkv"),
+                }));
+                return Ok();
+
+            case "CreateRecordChapter":
+                return _aufnahme.IsRunning || _pausiert ? Ok() : (501, "The record output is not running.", null);
+
+            case "GetRecordDirectory":
+                return Ok(new JsonObject { ["recordDirectory"] = _aufnahmeordner });
+
+            case "SetRecordDirectory":
+                if (Feld("recordDirectory") is not { } ordner)
+                    return Fehlt("recordDirectory");
+                _aufnahmeordner = ordner;
+                return Ok();
+
+            case "GetVideoSettings":
+                return Ok((JsonObject)_video.DeepClone());
+
+            case "SetVideoSettings":
+                if (_pausiert || _ausgaenge.Values.Any(a => a.Uhr.IsRunning))
+                    return (500, "Video settings cannot be changed while an output is active.", null);
+                Uebernehmen(_video, daten);
+                return Ok();
+
             case "":
                 return (203, "Your request is missing a `requestType`.", null);
 
@@ -517,6 +999,27 @@ public sealed class Obsattrappe : IAsyncDisposable
                 return (204, "Your request type is not valid.", null);
         }
     }
+
+    /// <summary>Der Stand eines Ausgangs, wie GetStreamStatus und GetOutputStatus ihn melden.</summary>
+    private static JsonObject Ausgangsstand(Stopwatch uhr) => new()
+    {
+        ["outputActive"] = uhr.IsRunning,
+        ["outputReconnecting"] = false,
+        ["outputTimecode"] = Zeitcode(uhr.Elapsed),
+        ["outputDuration"] = (long)uhr.Elapsed.TotalMilliseconds,
+        ["outputCongestion"] = 0.0,
+        // A nominal 6000 kbit/s at 60 frames per second.
+        ["outputBytes"] = (long)(uhr.Elapsed.TotalSeconds * 750_000),
+        ["outputSkippedFrames"] = 0,
+        ["outputTotalFrames"] = (int)(uhr.Elapsed.TotalSeconds * 60),
+    };
+
+    /// <summary>Was die aktuelle Sammlung in <paramref name="je"/> führt; beim ersten Mal leer angelegt.</summary>
+    private T Bestand<T>(Dictionary<string, T> je) where T : new() =>
+        je.TryGetValue(_sammlung, out var bestand) ? bestand : je[_sammlung] = new T();
+
+    /// <summary>Eine Zahl aus dem Stand oder der Anfrage; 0, wenn dort keine steht.</summary>
+    private static double Zahl(JsonNode? wert) => wert?.GetValueKind() == JsonValueKind.Number ? wert.Deserialize<double>() : 0;
 
     private static (string, int, JsonObject?) Ausgabe(string art, bool aktiv, string zustand, string? datei = null)
     {
@@ -526,7 +1029,7 @@ public sealed class Obsattrappe : IAsyncDisposable
         return (art, Ausgabeereignisse, daten);
     }
 
-    private string Aufnahmedatei() => Path.Combine(Path.GetTempPath(), $"obsattrappe-aufnahme-{_aufnahmen}.mkv");
+    private string Aufnahmedatei() => Path.Combine(_aufnahmeordner, $"obsattrappe-aufnahme-{_aufnahmen}.mkv");
 
     /// <summary>«HH:MM:SS.mmm» wie obs-websocket.</summary>
     private static string Zeitcode(TimeSpan t) =>

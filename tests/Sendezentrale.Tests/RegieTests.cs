@@ -78,6 +78,91 @@ public class RegieTests
     }
 
     [Fact]
+    public async Task ObsVerbindung_legt_Quellen_an_listet_und_verschiebt_sie()
+    {
+        await using var obs = new Obsattrappe(szenen: ["Live", "Pause"]);
+        await using var verbindung = new ObsVerbindung(obs.Adresse, string.Empty);
+        await verbindung.VerbindenAsync();
+
+        await verbindung.BrowserQuelleSetzenAsync("Live", "Overlay", "about:blank", 1920, 1080);
+        await verbindung.BildQuelleAnlegenAsync("Live", "Logo", "logo.png");
+        // Gibt es den Eingang schon, kommt er nur in die Szene, in der er fehlt.
+        await verbindung.EingangAnlegenAsync("Pause", "Logo", "image_source", null);
+        await verbindung.EingangAnlegenAsync("Pause", "Logo", "image_source", null);
+        Assert.Equal([("Overlay", "browser_source"), ("Logo", "image_source")], await verbindung.EingaengeAsync());
+        Assert.Equal(["Logo", "Overlay"], (await verbindung.QuellenAsync("Live")).Select(q => q.Name));
+        Assert.Equal(["Logo"], (await verbindung.QuellenAsync("Pause")).Select(q => q.Name));
+
+        await verbindung.QuelleReihenfolgeAsync("Live", "Overlay", 1);
+        Assert.Equal(["Overlay", "Logo"], (await verbindung.QuellenAsync("Live")).Select(q => q.Name));
+        await verbindung.QuelleInRechteckAsync("Live", "Logo", 100, 50, 320, 180);
+        var lage = (await verbindung.QuellenlageAsync("Live", "Logo"))!.Value;
+        Assert.Equal((100, 50, 320), (lage.GetProperty("positionX").GetDouble(), lage.GetProperty("positionY").GetDouble(), lage.GetProperty("boundsWidth").GetDouble()));
+    }
+
+    [Fact]
+    public async Task ObsVerbindung_schaltet_eine_Quelle_stumm_und_liest_es_zurueck()
+    {
+        await using var obs = new Obsattrappe(szenen: ["Live"]);
+        await using var verbindung = new ObsVerbindung(obs.Adresse, string.Empty);
+        await verbindung.VerbindenAsync();
+        await verbindung.EingangAnlegenAsync("Live", "Mikrofon", "wasapi_input_capture", null);
+        await verbindung.BildQuelleAnlegenAsync("Live", "Logo", "logo.png");
+
+        Assert.False(await verbindung.IstStummAsync("Mikrofon"));
+        await verbindung.StummAsync("Mikrofon", true);
+        Assert.True(await verbindung.IstStummAsync("Mikrofon"));
+        // Ein Bild hat keinen Ton und fehlt darum unter den Tonquellen.
+        Assert.Equal([new Tonquelle("Mikrofon", true, 0)], await verbindung.TonquellenAsync());
+    }
+
+    [Fact]
+    public async Task ObsVerbindung_sichert_einen_Clip_aus_dem_Wiederholungspuffer()
+    {
+        await using var obs = new Obsattrappe();
+        await using var verbindung = new ObsVerbindung(obs.Adresse, string.Empty);
+        var gesichert = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        verbindung.Ereignis += (art, daten) =>
+        {
+            if (art == "ReplayBufferSaved")
+                gesichert.TrySetResult(daten.GetProperty("savedReplayPath").GetString()!);
+        };
+        await verbindung.VerbindenAsync();
+        var ordner = Testumgebung.NeuerOrdner();
+        await verbindung.AufnahmeordnerSetzenAsync(ordner);
+
+        // Ohne laufenden Puffer gibt es keinen Clip.
+        Assert.False(await verbindung.WiederholungspufferAktivAsync());
+        Assert.Equal(501, (await Assert.ThrowsAsync<ObsFehler>(() => verbindung.ClipSichernAsync())).Code);
+        await verbindung.WiederholungspufferStartenAsync();
+        Assert.True(await verbindung.WiederholungspufferAktivAsync());
+        await verbindung.ClipSichernAsync();
+        Assert.Equal(ordner, Path.GetDirectoryName(await gesichert.Task.WaitAsync(TimeSpan.FromSeconds(10))));
+        // Stoppen ist auch beim zweiten Mal kein Fehler.
+        await verbindung.WiederholungspufferStoppenAsync();
+        await verbindung.WiederholungspufferStoppenAsync();
+        Assert.False(await verbindung.WiederholungspufferAktivAsync());
+    }
+
+    [Fact]
+    public async Task ObsVerbindung_startet_und_stoppt_den_zweiten_Ausgang()
+    {
+        await using var obs = new Obsattrappe(ausgaenge: ["YouTube"]);
+        await using var verbindung = new ObsVerbindung(obs.Adresse, string.Empty);
+        await verbindung.VerbindenAsync();
+
+        var zweit = Assert.Single(await verbindung.AusgaengeAsync(), ObsVerbindung.IstZweitausgang);
+        Assert.Equal(new Ausgang("YouTube", "rtmp_output", false), zweit);
+        await verbindung.AusgangStartenAsync(zweit.Name);
+        Assert.True(await verbindung.AusgangAktivAsync(zweit.Name));
+        Assert.True((await verbindung.AusgangStandAsync(zweit.Name)).Aktiv);
+        await verbindung.AusgangStoppenAsync(zweit.Name);
+        Assert.False(await verbindung.AusgangAktivAsync(zweit.Name));
+        // Ein unbekannter Ausgang läuft nicht.
+        Assert.False(await verbindung.AusgangAktivAsync("Gibt es nicht"));
+    }
+
+    [Fact]
     public async Task ObsVerbindung_wartet_nicht_endlos_auf_eine_Antwort()
     {
         // Ein OBS, das die Anmeldung annimmt, Anfragen aber nie beantwortet — und bei «GetVersion» die Leitung schliesst.
