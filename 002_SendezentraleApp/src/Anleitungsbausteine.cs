@@ -59,7 +59,7 @@ public static class Anleitungsbausteine
 
         foreach (Anleitungsteil teil in schritt.Teile)
         {
-            if (teil.Art == Teilart.Kopierfeld)
+            if (teil.Art == Teilart.Kopieren)
             {
                 // The panel is created lazily on the first field of a run, so a step with no copy
                 // fields adds no empty WrapPanel to the body.
@@ -96,7 +96,7 @@ public static class Anleitungsbausteine
                         absatz.Inlines.Add(link);
                         break;
                     }
-                // Every part kind other than Kopierfeld and Link lands here, and its text is shown
+                // Every part kind other than Kopieren and Link lands here, and its text is shown
                 // as is, without translation.
                 default:   // Normaltext
                     absatz.Inlines.Add(new Run(teil.Text));

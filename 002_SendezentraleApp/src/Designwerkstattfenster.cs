@@ -57,7 +57,7 @@ public static class Designwerkstattfenster {
         bildWaehlen.Click += (_, __) => { var v = new Microsoft.Win32.OpenFileDialog { Title = Sprache.T("Ein Bild aus dem Spiel (Screenshot oder Keyart)"), Filter = Sprache.T("Bilder (*.png;*.jpg;*.webp)|*.png;*.jpg;*.jpeg;*.webp|Alle Dateien|*.*"), InitialDirectory = Dateiordner.Start("spielbild", Dateiordner.OrdnerVon(bildpfad.Text)) }; if (v.ShowDialog(fenster) == true) { bildpfad.Text = v.FileName; Dateiordner.Merken("spielbild", v.FileName); } };
         var dazuRahmen = rahmenHaken = new System.Windows.Controls.CheckBox { Content = "dazu eine Umrandung malen lassen", Foreground = tb, Margin = new System.Windows.Thickness(0, 4, 0, 0), IsChecked = true, ToolTip = "Die Umrandung kostet eine zweite KI-Anfrage und dauert länger." };
         // The frame-only mode is disabled as well, and both tooltips explain why.
-        if (!kannEntwerfen) { dazuRahmen.IsChecked = false; dazuRahmen.IsEnabled = false; nurRahmen.IsEnabled = false; var e = Kiwahl.Fehlt(Kiaufgabe.Erkennung); nurRahmen.ToolTip = e; dazuRahmen.ToolTip = e; }
+        if (!kannEntwerfen) { dazuRahmen.IsChecked = false; dazuRahmen.IsEnabled = false; nurRahmen.IsEnabled = false; var e = Kiwahl.Fehlt(Kiaufgabe.Bilderzeugung); nurRahmen.ToolTip = e; dazuRahmen.ToolTip = e; }
         var stand = new System.Windows.Controls.TextBlock { Foreground = leise, TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 6, 0, 6) };
         var felder = new System.Windows.Controls.StackPanel { Visibility = System.Windows.Visibility.Collapsed };
         var proben = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 4, 0, 8) };

@@ -161,9 +161,6 @@ public sealed class Kanalhilfe : Window
                     _inhalt.Children.Add(Felder(youtube));
                     break;
                 case Schrittanhang.Anmeldung:
-                // AnmeldungMitFelder shows the sign-in button here just like Anmeldung; no
-                // separate input fields are added for it.
-                case Schrittanhang.AnmeldungMitFelder:
                     _inhalt.Children.Add(Anmeldung(youtube));
                     break;
                 case Schrittanhang.Trennen:

@@ -264,7 +264,7 @@ public static class Kiuebersichtfenster
         if (!schluessel)
         {
             zeileSchluessel.Children.Add(new Hinterlegtzeichen(false));
-            zeileSchluessel.Children.Add(new TextBlock { Text = Kiwahl.Fehlt(Kiaufgabe.Bestaetigung), Foreground = warn, TextWrapping = TextWrapping.Wrap });
+            zeileSchluessel.Children.Add(new TextBlock { Text = Kiwahl.Fehlt(Kiaufgabe.Bildanalyse), Foreground = warn, TextWrapping = TextWrapping.Wrap });
             zeile(openAi ? "Schlüssel" : "Gemini-Schlüssel", zeileSchluessel);
         }
         else if (openAi)

@@ -142,7 +142,7 @@ public partial class MainWindow
 		var wissen = _erkWissen;
 		var laufdatei = ErkLaufdatei(wissen);
 
-		var dienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Analyse);
+		var dienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bildanalyse);
 		// A resume takes all settings from the saved run file, not from the current controls, so
 		// the recording, spots and interval stay those of the paused run.
 		var stand = fortsetzen ? Kilaufstand.Laden(laufdatei) : null;
@@ -201,7 +201,7 @@ public partial class MainWindow
 			stand.Anbieter = dienst.Kennung;
 			stand.Modell = dienst.Analysemodell;
 		}
-		stand.Kosten = dienst?.Kosten ?? Kikosten.Unbekannt;
+		stand.Kosten = dienst?.Kosten ?? Kikosten.Preisliste;
 		var anbietername = dienst?.Name ?? Kiwahl.Name(_einstellungen, Kiwahl.Primaer(_einstellungen));
 
 		var spiel = wissen.Spiel;
@@ -242,7 +242,7 @@ public partial class MainWindow
 			Modell = stand.Modell,
 			Anbieter = stand.Anbieter,
 			Anbietername = anbietername,
-			Kosten = stand.Kosten ?? Kikosten.Unbekannt,
+			Kosten = stand.Kosten ?? Kikosten.Preisliste,
 			Kostenlos = stand.Kostenlos,
 			ChfJeUsd = _einstellungen.KiKurs,
 			Anweisung = anweisung,
@@ -258,7 +258,7 @@ public partial class MainWindow
 			return;
 		}
 
-		var ersatzhinweis = dienst is { } col ? Kiwahl.Ersatzhinweis(_einstellungen, col, Kiaufgabe.Analyse) : string.Empty;
+		var ersatzhinweis = dienst is { } col ? Kiwahl.Ersatzhinweis(_einstellungen, col, Kiaufgabe.Bildanalyse) : string.Empty;
 		var bestaetigt = Kiuebersichtfenster.Zeigen(this, spiel, plan,
 			[.. gewuenscht.Select(s => Sprache.T(s.Ereignis.Name))],
 			ich,
@@ -277,7 +277,7 @@ public partial class MainWindow
 		// Confirming without any service only shows which service is missing; nothing is sent.
 		if (bestaetigt && dienst == null)
 		{
-			ErkKiStand.Text = Kiwahl.Fehlt(Kiaufgabe.Analyse);
+			ErkKiStand.Text = Kiwahl.Fehlt(Kiaufgabe.Bildanalyse);
 			return;
 		}
 		if (!bestaetigt)

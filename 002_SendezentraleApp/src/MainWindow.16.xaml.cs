@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         was = Sprache.T(was);
         RegieMelden($"{wer}: {was}");
         // The bar shows the message for at least 8 seconds, even if MeldungSekunden is set lower.
-        _leitstand?.Melden(new Twitchereignis(Ereignisart.Regie, wer, was, DateTimeOffset.Now),
+        _leitstand?.Melden(new Twitchereignis(Ereignisart.Sonstiges, wer, was, DateTimeOffset.Now),
             Math.Max(_einstellungen.MeldungSekunden, 8));
     }
 

@@ -130,13 +130,13 @@ public partial class MainWindow
     /// <summary>Der Schlüssel der KI für Bilder — fehlt sie, eine Meldung und null.</summary>
     private string? BildKiSchluesselOderMeldung()
     {
-        var k = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bildlesung);
+        var k = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bilderzeugung);
         if (k is null)
         {
-            Melden(Kiwahl.Fehlt(Kiaufgabe.Bildlesung));
+            Melden(Kiwahl.Fehlt(Kiaufgabe.Bilderzeugung));
             return null;
         }
-        var ersatz = KiErsatzZusatz(k, Kiaufgabe.Bildlesung);
+        var ersatz = KiErsatzZusatz(k, Kiaufgabe.Bilderzeugung);
         // The hint is announced only when a substitute service is in use.
         if (ersatz.Length > 0)
         {

@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             : null;
         // With no AI choice for drawing frames an empty key is passed and the window still opens;
         // this action does not first report a missing key.
-        var schluessel = Kiwahl.Fuer(_einstellungen, Kiaufgabe.RahmenZeichnen)?.Schluessel ?? string.Empty;
+        var schluessel = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bilderzeugung)?.Schluessel ?? string.Empty;
         var ergebnis = Rahmenausbildfenster.Zeigen(this, overlay, schluessel,
             _einstellungen.StartbildModell, Overlayserver.Ablageordner, _einstellungen.KiVarianten,
             baustein, RegieMelden);

@@ -26,12 +26,12 @@ public partial class MainWindow : Window
     {
         var schluessel = Settings.EinstellungenSpeicher.Lesen(_einstellungen.KiSchluesselGeschuetzt);
         if (_einstellungen.KiAnbieter != Kianbieter.Gemini || schluessel.Length == 0)
-            throw new InvalidOperationException(Kiwahl.Fehlt(Kiaufgabe.Start));
-        var kidienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Start);
+            throw new InvalidOperationException(Kiwahl.Fehlt(Kiaufgabe.Bilderzeugung));
+        var kidienst = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bilderzeugung);
         if (kidienst is not null)
         {
             // A non-empty suffix is only reported when the service has one to add.
-            var ersatz = KiErsatzZusatz(kidienst, Kiaufgabe.Start);
+            var ersatz = KiErsatzZusatz(kidienst, Kiaufgabe.Bilderzeugung);
             if (ersatz is { Length: > 0 })
                 RegieMelden(Sprache.T("Thumbnail: gemalt von {0}", kidienst.Name) + ersatz);
         }

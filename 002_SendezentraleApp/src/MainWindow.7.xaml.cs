@@ -515,8 +515,8 @@ public partial class MainWindow : Window
         // The extra-websites box always follows the visibility of the website box.
         WeitereWebseitenKasten.Visibility = WebseiteKasten.Visibility;
         if (_gebiet == Sachgebiet.Webseite) WeitereWebseitenZeigen();
-        ClanKasten.Visibility = _gebiet == Sachgebiet.ClanPortale ? Visibility.Visible : Visibility.Collapsed;
-        if (_gebiet == Sachgebiet.ClanPortale) ClanZeigen();
+        ClanKasten.Visibility = _gebiet == Sachgebiet.Clan ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.Clan) ClanZeigen();
         BetriebKasten.Visibility = _gebiet == Sachgebiet.Betrieb ? Visibility.Visible : Visibility.Collapsed;
         EinzaehlerKasten.Visibility = _gebiet == Sachgebiet.Einzaehler ? Visibility.Visible : Visibility.Collapsed;
         if (_gebiet == Sachgebiet.Einzaehler) EinzaehlerStandZeigen();
@@ -530,24 +530,24 @@ public partial class MainWindow : Window
             SicherungAnzeigen();
             StreamdeckStandZeigen();
         }
-        QuellenKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
-        QualitaetKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
-        TonKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
-        if (_gebiet == Sachgebiet.Quellen) TonpegelZeigen();
-        KamerasKasten.Visibility = _gebiet == Sachgebiet.Quellen ? Visibility.Visible : Visibility.Collapsed;
+        QuellenKasten.Visibility = _gebiet == Sachgebiet.BildUndTon ? Visibility.Visible : Visibility.Collapsed;
+        QualitaetKasten.Visibility = _gebiet == Sachgebiet.BildUndTon ? Visibility.Visible : Visibility.Collapsed;
+        TonKasten.Visibility = _gebiet == Sachgebiet.BildUndTon ? Visibility.Visible : Visibility.Collapsed;
+        if (_gebiet == Sachgebiet.BildUndTon) TonpegelZeigen();
+        KamerasKasten.Visibility = _gebiet == Sachgebiet.BildUndTon ? Visibility.Visible : Visibility.Collapsed;
         SozialKasten.Visibility = _gebiet == Sachgebiet.Kanaele ? Visibility.Visible : Visibility.Collapsed;
         if (_gebiet == Sachgebiet.Kanaele) SozialkanaeleZeigen();
-        if (_gebiet == Sachgebiet.Quellen) KamerasZeigen();
-        if (_gebiet == Sachgebiet.Quellen) QualitaetZeigen();
+        if (_gebiet == Sachgebiet.BildUndTon) KamerasZeigen();
+        if (_gebiet == Sachgebiet.BildUndTon) QualitaetZeigen();
         // Source status is only shown once sources have been read from the streaming software.
-        if (_gebiet == Sachgebiet.Quellen && _obsQuellen.Count > 0) QuellenstandZeigen();
+        if (_gebiet == Sachgebiet.BildUndTon && _obsQuellen.Count > 0) QuellenstandZeigen();
 
         foreach (var punkt in Konfigurationsplan.Gebiet(_gebiet))
         {
             // Im Baukasten fehlen die Felder, die nur im Webspace gelten.
             if (_gebiet == Sachgebiet.Webseite && Baukasten && NurWebspace.Contains(punkt.Kennung)) continue;
             // Die Portalfelder stehen im eigenen Kasten.
-            if (punkt.Gebiet == Sachgebiet.ClanPortale) continue;
+            if (punkt.Gebiet == Sachgebiet.Clan) continue;
             Felderliste.Children.Add(Feldkachel(punkt));
         }
     }

@@ -286,9 +286,9 @@ public partial class MainWindow
         {
             var text = s.Stand switch
             {
-                Erkennungsstand.Nachweis => ErkGruen,
-                Erkennungsstand.Fehlt => (Brush)FindResource("AccentBrush"),
-                Erkennungsstand.Aufnehmen => (Brush)FindResource("TextBrush"),
+                Erkennungsstand.Bereit => ErkGruen,
+                Erkennungsstand.ZuWenig => (Brush)FindResource("AccentBrush"),
+                Erkennungsstand.Nutzbar => (Brush)FindResource("TextBrush"),
                 _ => (Brush)FindResource("MutedBrush"),
             };
             _erkEreignisse.Add(new ErkEreignisZeile(s, text));

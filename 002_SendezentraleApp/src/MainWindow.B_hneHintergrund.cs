@@ -80,13 +80,13 @@ public partial class MainWindow
         }
         // Without a configured AI for the design workshop there is only a message. The start-image
         // key may be empty, so a missing start-image AI does not block the workshop.
-        var ki = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Designwerkstatt);
+        var ki = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Text);
         if (ki is null)
         {
-            Melden(Kiwahl.Fehlt(Kiaufgabe.Designwerkstatt));
+            Melden(Kiwahl.Fehlt(Kiaufgabe.Text));
             return;
         }
-        string startbildSchluessel = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Startbildhandlung)?.Schluessel ?? string.Empty;
+        string startbildSchluessel = Kiwahl.Fuer(_einstellungen, Kiaufgabe.Bilderzeugung)?.Schluessel ?? string.Empty;
         // The form fields are written into the design first, so the workshop sees any edits not
         // saved yet.
         OverlayAusFeldern(design);
@@ -100,7 +100,7 @@ public partial class MainWindow
             RegieMelden,
             _einstellungen.KiVarianten,
             ki,
-            Kiwahl.Ersatzhinweis(_einstellungen, ki, Kiaufgabe.Designwerkstatt));
+            Kiwahl.Ersatzhinweis(_einstellungen, ki, Kiaufgabe.Text));
         // Null means the workshop was closed without a result, and the design is then left as it
         // was.
         if (ganz is null)

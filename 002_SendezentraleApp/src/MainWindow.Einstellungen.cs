@@ -290,7 +290,7 @@ public partial class MainWindow
 
         // Die abhängigen Anzeigen nachziehen.
         EinstellungenAnzeigen();
-        if (_gebiet == Sachgebiet.Technik)
+        if (_gebiet == Sachgebiet.BildUndTon)
         {
             KamerasZeigen();
             TonpegelZeigen();

@@ -60,7 +60,7 @@ public class ErkennungTests
             Antwortgeber.Fehler(HttpStatusCode.TooManyRequests, "Rate limit reached for requests per day (RPD): limit 2"));
         var e = new Einstellungen { KiPrimaer = "openai", OpenAiAdresse = "127.0.0.1:9/v1/", OpenAiModell = "sehmodell" };
         Assert.True(Kiwahl.SchluesselSetzen(e, "verschluesselt"));
-        var dienst = Kiwahl.Fuer(e, Kiaufgabe.Analyse, s => s == "verschluesselt" ? "sk-test" : string.Empty, netz)!;
+        var dienst = Kiwahl.Fuer(e, Kiaufgabe.Bildanalyse, s => s == "verschluesselt" ? "sk-test" : string.Empty, netz)!;
         Assert.Equal(("openai", "sehmodell", Kikosten.Lokal), (dienst.Kennung, dienst.Analysemodell, dienst.Kosten));
 
         var stand = new Kilaufstand
@@ -123,6 +123,22 @@ public class ErkennungTests
     [InlineData("openrouter.ai/api/v1", "https://openrouter.ai/api/v1")]
     [InlineData("  ", "")]
     public void Openaianfrage_Grundadresse(string eingabe, string adresse) => Assert.Equal(adresse, Openaianfrage.Grundadresse(eingabe));
+
+    [Fact]
+    public void Kiwahl_gibt_das_Malen_Gemini_und_den_Text_der_vorgezogenen_KI()
+    {
+        var e = new Einstellungen
+        {
+            KiPrimaer = "openai", OpenAiAdresse = "127.0.0.1:9/v1/", OpenAiModell = "textmodell", KiSchluesselGeschuetzt = "gemini-verschluesselt",
+        };
+        static string Lesen(string s) => s == "gemini-verschluesselt" ? "gemini-schluessel" : string.Empty;
+
+        // Bilder malt nur Gemini — mit seinem Schlüssel, als Ersatz für die vorgezogene KI.
+        var malen = Kiwahl.Fuer(e, Kiaufgabe.Bilderzeugung, Lesen)!;
+        Assert.Equal(("gemini", "gemini-schluessel", true), (malen.Kennung, malen.Schluessel, malen.Ersatz));
+        var text = Kiwahl.Fuer(e, Kiaufgabe.Text, Lesen)!;
+        Assert.Equal(("openai", "textmodell", false), (text.Kennung, text.Textmodell, text.Ersatz));
+    }
 
     [Fact]
     public async Task Openaianfrage_meldet_Abweisung_Grenzen_Netzfehler_und_Frist()

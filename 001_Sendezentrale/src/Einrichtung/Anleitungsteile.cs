@@ -4,7 +4,7 @@ using Sendezentrale.Sprachen;
 namespace Sendezentrale.Einrichtung;
 
 /// <summary>Was ein Anleitungsstück ist: Text, Link oder ein Wert zum Kopieren.</summary>
-public enum Teilart { Text, Link, Kopieren, Kopierfeld = Kopieren }
+public enum Teilart { Text, Link, Kopieren }
 
 /// <summary>
 /// Wert stays empty for text parts. It holds the link address or the text to copy.

@@ -80,8 +80,6 @@ public enum Gewicht
     /// How strongly a setup area is needed.
     /// </summary>
     Noetig,
-    /// <summary>Nicht nötig, aber dringend angeraten; zählt im Ablauf wie nötig.</summary>
-    Starkempfohlen,
     WennGenutzt,
     Freiwillig,
 }
@@ -146,11 +144,6 @@ public enum Sachgebiet
     Einzaehler,
     Mikroanzeige,
     Betrieb,
-    /// <summary>Die Clan-Portale in ihrem eigenen Kasten.</summary>
-    ClanPortale,
-    /// <summary>Quellen, Qualität, Ton und Kameras in ihren Kästen.</summary>
-    Quellen,
-    Technik,
 }
 
 public enum Sammlungsschritt
@@ -189,8 +182,6 @@ public enum Schrittanhang
     StummVerbinden,
     MyaiProfilmenue,
     MyaiApiKeys,
-    /// <summary>Die Anmeldung, mit den Feldern davor.</summary>
-    AnmeldungMitFelder,
 }
 
 public enum Sendeziel

@@ -15,13 +15,13 @@ public static class Konfigurationsablauf
 
     /// <summary>
     /// Was in einem Sachgebiet gerade auf der Reihe ist: die
-    /// <see cref="Gewicht.Noetig"/>- und <see cref="Gewicht.Starkempfohlen"/>-
+    /// <see cref="Gewicht.Noetig"/>-
     /// Punkte, die noch keinen Wert tragen.
     /// </summary>
     public static IReadOnlyList<Einstellungspunkt> Offen(
         Sachgebiet gebiet, Einstellungen e) =>
         Konfigurationsplan.Gebiet(gebiet).Where(p =>
-            p.Gewicht <= Gewicht.Starkempfohlen && !p.Gefuellt(e)).ToList();
+            p.Gewicht == Gewicht.Noetig && !p.Gefuellt(e)).ToList();
 
     /// <summary>Der Zustand eines Sachgebiets im Ablauf.</summary>
     public static Gebietszustand Zustand(Sachgebiet gebiet, Einstellungen e)

@@ -19,9 +19,6 @@ public enum Erkennungsstand
     Nutzbar,
     Bereit,
     Werkmuster,
-    Nachweis,
-    Fehlt,
-    Aufnehmen,
 }
 
 public interface IKianfrage
@@ -45,14 +42,6 @@ public enum Kiaufgabe
     Text,
     Bildanalyse,
     Bilderzeugung,
-    Analyse,
-    Bestaetigung,
-    Bildlesung,
-    Designwerkstatt,
-    Erkennung,
-    RahmenZeichnen,
-    Start,
-    Startbildhandlung,
 }
 
 public enum Kikosten
@@ -60,7 +49,6 @@ public enum Kikosten
     Preisliste,
     Abo,
     Lokal,
-    Unbekannt,
 }
 
 public enum Kilaufende

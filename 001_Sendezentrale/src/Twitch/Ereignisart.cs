@@ -16,7 +16,5 @@ public enum Ereignisart
     Kanalpunkte,
     HypeTrain,
     Werbung,
-    /// <summary>Eine Meldung der Regie selbst im Leitstand, kein Ereignis von Twitch.</summary>
-    Regie,
     Sonstiges,
 }
