@@ -134,6 +134,7 @@ public class GrundlageTests
     }
 
     [Theory]
+    [InlineData("{ \"Product\": null, \"IssuedTo\": \"Test GmbH\", \"Signature\": \"AAAA\" }", LicenseResult.Unreadable)]
     [InlineData(null, LicenseResult.Missing)]
     [InlineData("Das ist keine Lizenz.", LicenseResult.Unreadable)]
     [InlineData("null", LicenseResult.Unreadable)]

@@ -43,7 +43,9 @@ public class OverlayTests
     {
         var datei = "rahmen-" + Guid.NewGuid().ToString("N")[..6] + ".png";
         File.WriteAllBytes(Path.Combine(Overlayserver.Rahmenordner, datei), WeissesPng(40, 30));
-        var (ablage, design) = DesignMitRahmen("Testshow Abend", datei);
+        var (ablage, design) = DesignMitRahmen("Testshow Bühne", datei);
+        design.LogoDatei = Path.Combine(Overlayserver.Rahmenordner, datei);
+        ablage.Speichern(design);
         var befehle = new List<string>();
         var port = Testumgebung.FreierPort();
         await using var server = new Overlayserver(port, name => ablage.Finden(name)!,
@@ -54,12 +56,13 @@ public class OverlayTests
         server.Starten();
         using var http = Klient();
 
-        // Die Seite, wie OBS sie über die Anschrift des Designs lädt.
+        // Die Seite, wie OBS sie über die Anschrift des Designs lädt — das «ü» kommt prozentkodiert an, ebenso beim Logo.
         var seite = await http.GetAsync(server.OverlayUrl(design));
         Assert.Equal(HttpStatusCode.OK, seite.StatusCode);
         Assert.Equal("text/html", seite.Content.Headers.ContentType?.MediaType);
         var html = await seite.Content.ReadAsStringAsync();
-        Assert.Contains("<title>Testshow Abend</title>", html);
+        Assert.Contains("<title>Testshow Bühne</title>", WebUtility.HtmlDecode(html));
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(server.Url + "logo/testshow-bühne.png")).StatusCode);
         Assert.Contains("\"/daten.json\"", html);
 
         // Der Rahmen unter der Anschrift, die die Seite nennt: auf die Kachel gebracht und grün getönt.

@@ -269,6 +269,29 @@ public class TwitchdienstTests
     }
 
     [Fact]
+    public async Task Terminabgleich_traegt_den_Stream_ein_aber_keine_reine_Aufnahme()
+    {
+        var twitch = new Twitchattrappe();
+        var (_, dienst, _) = Angemeldet(twitch);
+        Streamtermin[] termine =
+        [
+            new() { Titel = "Rennabend", Beginn = Montag.AddDays(1).AddHours(20), DauerMinuten = 90 },
+            new() { Titel = "Nur für mich", Beginn = Montag.AddDays(2).AddHours(20), NurAufnahme = true },
+        ];
+        var gespeichert = new List<Streamtermin>();
+
+        // Wie das Programm: die Termine, Twitch als Ziel, jede Änderung gleich gespeichert.
+        var ergebnis = await Zeitplanabgleich.AusfuehrenAsync(termine, Montag.AddHours(12), dienst,
+            t => { gespeichert.Add(t); return Task.CompletedTask; });
+
+        Assert.Equal((1, 0), (ergebnis.Angelegt, ergebnis.Fehler.Count));
+        var segment = Assert.Single(twitch.Segmente);
+        Assert.Equal(("Rennabend", false), (segment.Titel, segment.Wiederkehrend));
+        Assert.Equal([termine[0]], gespeichert);
+        Assert.Equal(string.Empty, termine[1].TwitchKennung);
+    }
+
+    [Fact]
     public async Task Zeitplan_wird_seitenweise_gelesen_hoechstens_zehn_Seiten()
     {
         var twitch = new Twitchattrappe();

@@ -62,8 +62,8 @@ public sealed class Kilauf
         Action<Kilaufstand> sichern,
         CancellationToken abbruch)
     {
-        // The price is looked up only when the cost mode is Frei; in any other mode it stays null
-        // and no cost is added.
+        // The price is looked up only when the cost mode is Preisliste; in any other mode it stays
+        // null and no cost is added.
         var preis = stand.Kosten == Kikosten.Preisliste ? Kipreise.Fuer(stand.Modell) : null;
         var kennungen = ereignisse.Select(e => e.Ereignis.Kennung).ToList();
 

@@ -31,7 +31,8 @@ public sealed class LicenseVerifier
         {
             content = JsonSerializer.Deserialize<LicenseFile>(File.ReadAllText(path).TrimStart('\uFEFF'),
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            if (content is null || content.Product.Length == 0 || content.IssuedTo.Length == 0) return LicenseResult.Unreadable;
+            if (content is null || string.IsNullOrEmpty(content.Product) || string.IsNullOrEmpty(content.IssuedTo)
+                || content.Signature is null) return LicenseResult.Unreadable;
             signature = Convert.FromBase64String(content.Signature);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or FormatException or NotSupportedException)

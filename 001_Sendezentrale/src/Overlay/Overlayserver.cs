@@ -327,7 +327,7 @@ public sealed class Overlayserver : IAsyncDisposable
             }
             if (pfad.StartsWith("/overlay/", StringComparison.Ordinal))
             {
-                var code = System.IO.Path.GetFileNameWithoutExtension(pfad.Substring("/overlay/".Length));
+                var code = System.IO.Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(pfad.Substring("/overlay/".Length)));
                 var d = _designFinden(code);
                 if (d is null)
                 {
@@ -343,7 +343,7 @@ public sealed class Overlayserver : IAsyncDisposable
             if (pfad.StartsWith("/logo/", StringComparison.Ordinal))
             {
                 // das Logo des Designs, so wie es hinterlegt ist
-                var code = System.IO.Path.GetFileNameWithoutExtension(pfad.Substring("/logo/".Length));
+                var code = System.IO.Path.GetFileNameWithoutExtension(Uri.UnescapeDataString(pfad.Substring("/logo/".Length)));
                 var d = _designFinden(code);
                 if (d is null || !System.IO.File.Exists(d.LogoDatei))
                 {

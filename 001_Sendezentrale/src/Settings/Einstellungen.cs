@@ -19,7 +19,7 @@ public sealed class Einstellungen
     public const string TarifAbrechnung = "abrechnung";
     public const string TarifKostenlos = "kostenlos";
 
-    public Kianbieter? KiAnbieter { get; set; }
+    public Kianbieter? KiAnbieter { get => field ?? Kianbieter.Gemini; set; }
     public string KiSchluesselGeschuetzt { get; set; } = string.Empty;
     public string KiModell { get; set; } = string.Empty;
     public string StartbildModell { get; set; } = "gemini-2.5-flash-image";

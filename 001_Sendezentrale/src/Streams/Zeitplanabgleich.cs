@@ -16,7 +16,8 @@ public static class Zeitplanabgleich
     {
         var ergebnis = new Abgleichergebnis(ziel.Name);
         // Running and past appointments are left alone; the clean-up takes care of them.
-        foreach (var t in termine.Where(t => t.Beginn > jetzt).OrderBy(t => t.Beginn))
+        // Recording-only dates stay private.
+        foreach (var t in termine.Where(t => t.Beginn > jetzt && t.Oeffentlich).OrderBy(t => t.Beginn))
         {
             abbruch.ThrowIfCancellationRequested();
             var kennung = ziel.Kennung(t);
