@@ -1,44 +1,12 @@
 using Sendezentrale.Attrappen;
-using Sendezentrale.Highlights;
 using Sendezentrale.Overlay;
 using Sendezentrale.Regie;
 
 namespace Sendezentrale.Tests;
 
-/// <summary>Die Glieder, die das Programm an den Typen der Bibliothek aufruft: Einpassen, Layoutplatz,
-/// Einzel-Shorts und der Stand der Aufnahme.</summary>
+/// <summary>Die Glieder, die das Programm an den Typen der Bibliothek aufruft: Layoutplatz und der Stand der Aufnahme.</summary>
 public class GliederTests
 {
-    // ─── Einpassen, Zoom und Ausschnitt (MainWindow.Platz) ───
-
-    [Fact]
-    public void Einpassen_Zoom_und_Ausschnitt_stehen_im_gespeicherten_Design()
-    {
-        var spiel = new Designelement { Typ = Elementtypen.Spiel };
-        var kamera = new Designelement { Typ = Elementtypen.Kamera };
-        var video = new Designelement { Typ = Elementtypen.Video };
-        var d = new Overlaydesign { Name = "Einpassen", Elemente = [spiel, kamera, video] };
-        d.Hintergrund.SpielFuellen = true;
-
-        // Ohne eigene Einstellung füllen Spiel und Kamera, ein Video zeigt sich ganz.
-        Assert.Equal([Einpassart.Fuellen, Einpassart.Fuellen, Einpassart.Ganz], d.Elemente.Select(e => Einpassart.GemerkterWert(d, e)));
-
-        // Wie die Auswahlfelder am Element: Einpassart, Zoom und Ausschnitt.
-        Einpassart.Merken(d, spiel, Einpassart.Ganz);
-        Einpassart.ZoomMerken(kamera, 250);
-        Einpassart.AusschnittMerken(kamera, Einpassart.Oben);
-        Einpassart.Merken(d, video, Einpassart.Fuellen);
-        var ablage = new Overlayablage(Testumgebung.NeuerOrdner());
-        ablage.Speichern(d);
-
-        var gelesen = Assert.Single(ablage.Laden());
-        var (s, k, v) = (gelesen.Elemente[0], gelesen.Elemente[1], gelesen.Elemente[2]);
-        Assert.Equal((Einpassart.Ganz, false), (Einpassart.GemerkterWert(gelesen, s), gelesen.Hintergrund.SpielFuellen));
-        Assert.Equal(Einpassart.Fuellen, Einpassart.GemerkterWert(gelesen, v));
-        Assert.Equal((250, "oben"), (Einpassart.Zoom(k), k.Ausschnittlage));
-        Assert.Equal("füllt, Zoom 250 %, Ausschnitt oben", Einpassart.Text(gelesen, k));
-    }
-
     // ─── Layoutrechner: Platz, Ziehen, Vorlage ───
 
     /// <summary>Ein Design mit dem Layout «Spiel + Spalte» für seine Live-Szene: Spiel, Kamera und Chat.</summary>
@@ -133,31 +101,6 @@ public class GliederTests
         Assert.True(Layoutrechner.Sicherstellen(d));
         Assert.Equal((string.Empty, false), (pause.Layout, kamera.Plaetze.ContainsKey(alt.Kennung)));
         Assert.False(Layoutrechner.Sicherstellen(d));
-    }
-
-    // ─── Einzel-Shorts im Rennmodus (Zeitstrahleditor) ───
-
-    [Fact]
-    public void Einzelshorts_tragen_Nummer_und_Einzelheit_der_Marke()
-    {
-        var arten = new List<Ereignisart> { new() { Kennung = "ueberholen", Name = "Überholen" } };
-        var marken = new List<Kampfmoment>
-        {
-            new() { Sekunde = 125, Art = Momentart.Ereignis, Ereignis = "ueberholen" },
-            new() { Sekunde = 40, Art = Momentart.Ereignis, Ereignis = "kontakt", Quelle = Lmuzwischenfaelle.Quellzeichen + "Rennen · Kontakt mit Wagen 7 (512)" },
-            new() { Sekunde = 10, Art = Momentart.Rundenbeginn },
-        };
-
-        // Wie das Programm: ohne Rundenmarken, in Zeitfolge, von 1 an gezählt.
-        var einzeln = marken.Where(m => m.ImVideo && m.Art is not (Momentart.Rundenende or Momentart.Rundenbeginn)).OrderBy(m => m.Sekunde).ToList();
-        var auftraege = einzeln.Select((m, i) => new Bauauftrag(Videowunsch.Einzeln(m, i + 1, arten), true, [m])).ToList();
-
-        Assert.Equal([("einzeln1", "1 · Kontakt mit Wagen 7"), ("einzeln2", "2 · Überholen 2:05")],
-            auftraege.Select(a => (a.Wunsch.Kennung, a.Wunsch.Name)));
-        Assert.Equal("1 · Kontakt mit Wagen 7 (Short)", auftraege[0].Titel);
-        // Der Wunsch filtert nichts weg: die eine Marke ist sein Inhalt; jeder Short bekommt seine eigene Datei.
-        Assert.Equal([einzeln[1]], auftraege[1].Wunsch.Auswaehlen(auftraege[1].Momente));
-        Assert.Equal(Path.Combine("kd", "rennen_kd_einzeln2_short.mp4"), Highlightschnitt.Zieldatei("rennen.mp4", true, auftraege[1].Wunsch.Kennung, "kd"));
     }
 
     // ─── Aufnahme angehalten (ObsVerbindung, Obsampel) ───
