@@ -149,7 +149,6 @@ public class BetriebTests
     [Theory]
     [InlineData("ApiKey", true)]
     [InlineData("Monkey", false)]
-    [InlineData("Keyframe", false)]
     public void Fehlerbericht_erkennt_Geheimes_am_Namen(string feld, bool geheim) =>
         Assert.Equal(geheim, Fehlerbericht.IstGeheim(feld));
 

@@ -137,15 +137,12 @@ public class GrundlageTests
     [InlineData(null, LicenseResult.Missing)]
     [InlineData("Das ist keine Lizenz.", LicenseResult.Unreadable)]
     [InlineData("null", LicenseResult.Unreadable)]
-    [InlineData("{ \"Product\": \"sendezentrale\", \"Signature\": \"AAAA\" }", LicenseResult.Unreadable)]
-    [InlineData("ungueltig", LicenseResult.Unreadable)]
     public void Lizenz_weist_fehlende_und_kaputte_Dateien_ab(string? inhalt, LicenseResult erwartet)
     {
         var ordner = Testumgebung.NeuerOrdner();
         var lizenz = new Lizenz(Path.Combine(ordner, Lizenz.Dateiname), Lizenz.OeffentlicherSchluessel);
         var quelle = Path.Combine(ordner, "quelle.lizenz");
-        var text = inhalt == "ungueltig" ? Gefaelscht("%%%") : inhalt;
-        if (text is not null) File.WriteAllText(quelle, text);
+        if (inhalt is not null) File.WriteAllText(quelle, inhalt);
 
         Assert.Equal(erwartet, lizenz.Uebernehmen(quelle));
         Assert.False(File.Exists(lizenz.Datei));

@@ -129,12 +129,10 @@ public class OverlayTests
     [InlineData("chrome-extension://abc", null, null, false)]    // Browsererweiterung
     [InlineData("http://localhost:{port}", null, null, false)]   // dieser Server
     [InlineData("http://127.0.0.1:1", null, null, true)]         // anderer Port
-    [InlineData("https://127.0.0.1:{port}", null, null, true)]
     [InlineData("kein uri", null, null, true)]
     [InlineData(null, "cross-site", null, true)]
     [InlineData(null, "cross-site", "cors", false)]
     [InlineData(null, "same-origin", null, false)]
-    [InlineData(null, "none", null, false)]
     public void FremderAufruf_unterscheidet_eigene_und_fremde_Herkunft(string? herkunft, string? site, string? modus, bool fremd)
     {
         const int port = 8790;

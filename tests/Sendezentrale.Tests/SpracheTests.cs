@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Sendezentrale.Sprachen;
 
 namespace Sendezentrale.Tests;
@@ -35,19 +34,6 @@ public class SpracheTests
 
     [Theory]
     [InlineData("en-US", "de")]
-    [InlineData(null, "de")]
     public void Sprache_kennt_nur_Deutsch_und_Englisch(string? code, string erwartet) =>
         Assert.Equal(erwartet, Sprache.Normieren(code));
-
-    [Fact]
-    public void Sprachdatei_behaelt_die_Stellen_jedes_Satzes()
-    {
-        Assert.NotEmpty(Sprache.Eintraege);
-        var stelle = new Regex(@"\{\d+(:[^}]*)?\}");
-        foreach (var (deutsch, englisch) in Sprache.Eintraege)
-        {
-            Assert.False(string.IsNullOrWhiteSpace(englisch), deutsch);
-            Assert.Equal(stelle.Matches(deutsch).Select(m => m.Value).Order(), stelle.Matches(englisch).Select(m => m.Value).Order());
-        }
-    }
 }

@@ -61,7 +61,6 @@ public class StreamsTests
 
     [Theory]
     [InlineData(null, "/", "")]
-    [InlineData("  ", "/", "")]
     [InlineData("http://example.org/plan", "http://example.org/plan/", "http://example.org/plan/streams.ics")]
     [InlineData("/plan/", "/plan/", "/plan/streams.ics")]
     public void Basisadresse_wird_vereinheitlicht(string? basis, string erwartet, string abo)

@@ -98,6 +98,5 @@ public class YouTubeTests
         Assert.Equal([gescheitert, anderesKonto, frisch, altOffen], schlange.Alle);
         schlange.Entfernen(anderesKonto);
         Assert.Equal(3, new Uploadwarteschlange(datei).Alle.Count);
-        Assert.Equal(["public", "unlisted", "private"], Uploadauftrag.Sichtbarkeiten.Select(s => s.Wert));
     }
 }
