@@ -21,12 +21,20 @@ public class ImportTests
         {
             db.Open();
             using var befehl = db.CreateCommand();
-            befehl.CommandText = """
-                CREATE TABLE streams (kennung TEXT, titel TEXT, beginn TEXT, dauer INTEGER, spiel TEXT, abgesagt INTEGER);
-                INSERT INTO streams VALUES ('alt-1', 'Abendrunde', '2025-06-03T20:00:00', 90, 'iRacing', 0);
-                INSERT INTO streams VALUES ('', 'Ohne Kennung', '2025-06-04T20:00:00', 60, '', 0);
-                """;
+            befehl.CommandText = "CREATE TABLE streams (kennung TEXT, titel TEXT, beginn TEXT, dauer INTEGER, spiel TEXT, abgesagt INTEGER)";
             befehl.ExecuteNonQuery();
+            befehl.CommandText = "INSERT INTO streams VALUES ($kennung, $titel, $beginn, $dauer, $spiel, $abgesagt)";
+            foreach (var (kennung, titel, beginn, dauer, spiel) in new[] { ("alt-1", "Abendrunde", "2025-06-03T20:00:00", 90, "iRacing"), ("", "Ohne Kennung", "2025-06-04T20:00:00", 60, "") })
+            {
+                befehl.Parameters.Clear();
+                befehl.Parameters.AddWithValue("$kennung", kennung);
+                befehl.Parameters.AddWithValue("$titel", titel);
+                befehl.Parameters.AddWithValue("$beginn", beginn);
+                befehl.Parameters.AddWithValue("$dauer", dauer);
+                befehl.Parameters.AddWithValue("$spiel", spiel);
+                befehl.Parameters.AddWithValue("$abgesagt", 0);
+                befehl.ExecuteNonQuery();
+            }
         }
         File.WriteAllText(Path.Combine(quelle, "clips.json"), "[]");
         Directory.CreateDirectory(Path.Combine(quelle, "Overlays", "alt"));
