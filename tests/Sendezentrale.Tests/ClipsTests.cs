@@ -201,7 +201,6 @@ public class ClipsTests
 
             var raid = """{"from_broadcaster_user_name":"Gastkanal","to_broadcaster_user_id":"42","viewers":17}""";
             await Eventsubdienst.SendenAsync(socket, Eventsubdienst.Mitteilung("m-1", "channel.raid", raid));
-            await Eventsubdienst.SendenAsync(socket, Eventsubdienst.Mitteilung("m-1", "channel.raid", raid));   // doppelt gesandt
             await Eventsubdienst.SendenAsync(socket, Eventsubdienst.Mitteilung("m-2", "channel.subscribe",
                 """{"user_name":"Beschenkt","tier":"1000","is_gift":true}"""));   // kommt als Geschenk
             await Eventsubdienst.SendenAsync(socket, Eventsubdienst.Mitteilung("m-3", "channel.subscription.gift",

@@ -9,27 +9,21 @@ namespace Sendezentrale.Twitch;
 /// <summary>
 /// Die EventSub-Verbindung zu Twitch über den Websocket: nach dem Willkommen werden die Abos für
 /// die Sitzung angemeldet, danach kommen Mitteilungen, Lebenszeichen und die Aufforderung, neu
-/// zu verbinden. Bricht die Verbindung ab, wird mit wachsender Pause neu verbunden.
+/// zu verbinden. Bricht die Verbindung ab, wird nach einer Pause neu verbunden.
 /// </summary>
 public sealed class EventsubVerbindung : IAsyncDisposable
 {
     public const string Standardadresse = "wss://eventsub.wss.twitch.tv/ws";
 
-    /// <summary>Die erste Pause vor einem neuen Versuch; sie verdoppelt sich bis zur Höchstpause.</summary>
-    public static readonly TimeSpan Erstpause = TimeSpan.FromSeconds(2);
-    public static readonly TimeSpan Hoechstpause = TimeSpan.FromMinutes(2);
+    /// <summary>Die Pause vor einem neuen Versuch.</summary>
+    public static readonly TimeSpan Pause = TimeSpan.FromSeconds(2);
 
     /// <summary>So viel Spielraum bekommt das Lebenszeichen über die Frist hinaus, die Twitch nennt.</summary>
     public static readonly TimeSpan Spielraum = TimeSpan.FromSeconds(5);
 
-    /// <summary>So viele Mitteilungskennungen werden gemerkt, um doppelt gesandte zu erkennen.</summary>
-    private const int Gedaechtnis = 200;
-
     private readonly Func<string, CancellationToken, Task> _abonnieren;
     private readonly Uri _adresse;
     private readonly CancellationTokenSource _ende = new();
-    private readonly Queue<string> _gesehenReihe = new();
-    private readonly HashSet<string> _gesehen = new();
     private Task? _lauf;
 
     /// <summary>Ein Ereignis aus dem Kanal; es kommt nicht auf dem Oberflächen-Thread an.</summary>
@@ -68,7 +62,6 @@ public sealed class EventsubVerbindung : IAsyncDisposable
 
     private async Task LaufenAsync(CancellationToken abbruch)
     {
-        var pause = Erstpause;
         while (!abbruch.IsCancellationRequested)
         {
             ClientWebSocket? socket = null;
@@ -77,7 +70,6 @@ public sealed class EventsubVerbindung : IAsyncDisposable
                 (socket, var sitzung, var frist) = await VerbindenAsync(_adresse, abbruch);
                 await _abonnieren(sitzung, abbruch);
                 Zustand?.Invoke(Sprache.T("Twitch-Meldungen verbunden."));
-                pause = Erstpause;
                 while (true)
                 {
                     using var nachricht = await EmpfangenAsync(socket, frist + Spielraum, abbruch);
@@ -94,7 +86,7 @@ public sealed class EventsubVerbindung : IAsyncDisposable
                         socket = neu;
                         frist = neuFrist;
                     }
-                    else if (art == "notification" && Neu(Text(kopf, "message_id")))
+                    else if (art == "notification")
                     {
                         var zeit = DateTimeOffset.TryParse(Text(kopf, "message_timestamp"), out var z) ? z : DateTimeOffset.Now;
                         var inhalt = nachricht.RootElement.GetProperty("payload");
@@ -117,7 +109,7 @@ public sealed class EventsubVerbindung : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                Zustand?.Invoke(Sprache.T("Twitch-Meldungen getrennt — {0}. Neuer Versuch in {1} s.", ex.Message, (int)pause.TotalSeconds));
+                Zustand?.Invoke(Sprache.T("Twitch-Meldungen getrennt — {0}. Neuer Versuch in {1} s.", ex.Message, (int)Pause.TotalSeconds));
             }
             finally
             {
@@ -127,9 +119,8 @@ public sealed class EventsubVerbindung : IAsyncDisposable
                     socket.Dispose();
                 }
             }
-            try { await Task.Delay(pause, abbruch); }
+            try { await Task.Delay(Pause, abbruch); }
             catch (OperationCanceledException) { break; }
-            pause = TimeSpan.FromTicks(Math.Min(pause.Ticks * 2, Hoechstpause.Ticks));
         }
     }
 
@@ -197,16 +188,5 @@ public sealed class EventsubVerbindung : IAsyncDisposable
         {
             // A connection that cannot be closed cleanly is dropped.
         }
-    }
-
-    /// <summary>Ob die Mitteilung neu ist; Twitch sendet manche mehr als einmal.</summary>
-    private bool Neu(string kennung)
-    {
-        if (kennung.Length == 0) return true;
-        if (!_gesehen.Add(kennung)) return false;
-        _gesehenReihe.Enqueue(kennung);
-        if (_gesehenReihe.Count > Gedaechtnis)
-            _gesehen.Remove(_gesehenReihe.Dequeue());
-        return true;
     }
 }
