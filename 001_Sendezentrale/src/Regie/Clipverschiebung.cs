@@ -1,17 +1,10 @@
 namespace Sendezentrale.Regie;
 
 /// <summary>
-/// Bringt einen frisch gesicherten Clip aus dem Aufnahmeordner in den Clip-Ordner. OBS schreibt
-/// die Datei noch kurz nach der Meldung zu Ende; solange sie offen ist, wird gewartet.
+/// Bringt einen frisch gesicherten Clip aus dem Aufnahmeordner in den Clip-Ordner.
 /// </summary>
 public static class Clipverschiebung
 {
-    /// <summary>So oft wird versucht, eine noch offene Datei zu verschieben.</summary>
-    public const int Versuche = 20;
-
-    /// <summary>So lange wird zwischen zwei Versuchen gewartet.</summary>
-    public static readonly TimeSpan Pause = TimeSpan.FromMilliseconds(500);
-
     /// <summary>
     /// Ob der Clip bleibt, wo er ist: ohne Clip-Ordner, ohne Datei oder wenn er schon darin liegt.
     /// </summary>
@@ -28,26 +21,15 @@ public static class Clipverschiebung
     /// Verschiebt den Clip in den Ordner und gibt den neuen Pfad zurück. Liegt dort schon eine
     /// Datei dieses Namens, bekommt der Clip eine Nummer angehängt.
     /// </summary>
-    public static async Task<string> VerschiebenAsync(string pfad, string ordner, CancellationToken abbruch = default)
+    public static Task<string> VerschiebenAsync(string pfad, string ordner)
     {
         var zielordner = ordner.Trim();
         Directory.CreateDirectory(zielordner);
         var ziel = FreierName(zielordner, Path.GetFileName(pfad));
-        for (var versuch = 1; ; versuch++)
-        {
-            abbruch.ThrowIfCancellationRequested();
-            try
-            {
-                // Across drives File.Move copies and deletes; a file OBS still holds open fails with
-                // an IOException and is tried again.
-                File.Move(pfad, ziel);
-                return ziel;
-            }
-            catch (IOException) when (versuch < Versuche && File.Exists(pfad))
-            {
-                await Task.Delay(Pause, abbruch);
-            }
-        }
+        // Across drives File.Move copies and deletes; a file still held open fails with an
+        // IOException, and the caller keeps the clip where it is.
+        File.Move(pfad, ziel);
+        return Task.FromResult(ziel);
     }
 
     /// <summary>«Name.mkv», sonst «Name (2).mkv», «Name (3).mkv» …</summary>
