@@ -97,44 +97,21 @@ public sealed class Twitchdienst : IGeraeteanmeldung, IZeitplanziel, ITwitchplan
     /// <returns>Der Benutzername.</returns>
     public async Task<string> AnmeldungAbschliessenAsync(Geraetecode code, CancellationToken abbruch = default)
     {
-        var ende = DateTime.UtcNow.AddSeconds(code.GueltigSekunden);
-        // At least one second between polls, even if Twitch sends an interval of 0.
-        var pause = TimeSpan.FromSeconds(Math.Max(code.IntervalSekunden, 1));
-
-        while (DateTime.UtcNow < ende)
-        {
-            await Task.Delay(pause, abbruch);
-
-            using var antwort = await _http.PostAsync($"{Anmeldeadresse}/token",
+        var (bestaetigt, inhalt) = await YouTubedienst.ZugangAbwartenAsync(_http, $"{Anmeldeadresse}/token", code, () =>
                 YouTubedienst.Formular(("client_id", ClientId), ("scopes", Rechte), ("device_code", code.DeviceCode),
-                    ("grant_type", "urn:ietf:params:oauth:grant-type:device_code")), abbruch);
-            var inhalt = await antwort.Content.ReadAsStringAsync(abbruch);
+                    ("grant_type", "urn:ietf:params:oauth:grant-type:device_code")), Fehlertext, abbruch)
+            ?? throw new TimeoutException(
+                Sprache.T("Der Code ist abgelaufen, ohne dass er bei Twitch eingegeben wurde. Bitte neu anmelden."));
+        if (!bestaetigt)
+            throw new InvalidOperationException(Sprache.T("Twitch lehnt ab: {0}", Fehlertext(inhalt)));
 
-            if (antwort.IsSuccessStatusCode)
-            {
-                var (zugang, erneuerung) = TokenLesen(inhalt);
-                Stand.TwitchZugangGeschuetzt = EinstellungenSpeicher.Schuetzen(zugang);
-                Stand.TwitchErneuerungGeschuetzt = EinstellungenSpeicher.Schuetzen(erneuerung);
-                // The rights of the new sign-in are not known until the account is read.
-                Stand.TwitchRechte = string.Empty;
-                Sichern();
-                return await KontoPruefenAsync(abbruch);
-            }
-
-            var fehler = Fehlertext(inhalt);
-            // "authorization_pending": the code is not confirmed yet — keep polling.
-            if (fehler.Contains("authorization_pending", StringComparison.OrdinalIgnoreCase))
-                continue;
-            if (fehler.Contains("slow_down", StringComparison.OrdinalIgnoreCase))
-            {
-                pause += TimeSpan.FromSeconds(5);
-                continue;
-            }
-            throw new InvalidOperationException(Sprache.T("Twitch lehnt ab: {0}", fehler));
-        }
-
-        throw new TimeoutException(
-            Sprache.T("Der Code ist abgelaufen, ohne dass er bei Twitch eingegeben wurde. Bitte neu anmelden."));
+        var (zugang, erneuerung) = TokenLesen(inhalt);
+        Stand.TwitchZugangGeschuetzt = EinstellungenSpeicher.Schuetzen(zugang);
+        Stand.TwitchErneuerungGeschuetzt = EinstellungenSpeicher.Schuetzen(erneuerung);
+        // The rights of the new sign-in are not known until the account is read.
+        Stand.TwitchRechte = string.Empty;
+        Sichern();
+        return await KontoPruefenAsync(abbruch);
     }
 
     /// <summary>Vergisst die Anmeldung; Name und Kennung des Kanals bleiben stehen.</summary>

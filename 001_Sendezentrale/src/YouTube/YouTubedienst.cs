@@ -141,6 +141,54 @@ public sealed class YouTubedienst : IGeraeteanmeldung, IZeitplanziel
     /// <returns>Der Kanalname.</returns>
     public async Task<string> AnmeldungAbschliessenAsync(Geraetecode code, CancellationToken abbruch = default)
     {
+        var (bestaetigt, inhalt) = await ZugangAbwartenAsync(_http, $"{Anmeldeadresse}/token", code, () =>
+                Formular(("client_id", ClientId), ("client_secret", Geheimnis),
+                    ("device_code", code.DeviceCode), ("grant_type", "urn:ietf:params:oauth:grant-type:device_code")),
+                Fehlertext, abbruch)
+            ?? throw new TimeoutException(
+                Sprache.T("Der Code ist abgelaufen, ohne dass er bei Google eingegeben wurde. Bitte neu anmelden."));
+
+        if (bestaetigt)
+        {
+            var (zugang, erneuerung) = TokenLesen(inhalt);
+            // The tokens are kept temporarily in _konto so ApiAsync can ask for the channel of
+            // exactly this sign-in before anything reaches the settings.
+            _konto = new YouTubekonto
+            {
+                ZugangGeschuetzt = EinstellungenSpeicher.Schuetzen(zugang),
+                ErneuerungGeschuetzt = EinstellungenSpeicher.Schuetzen(erneuerung),
+            };
+            // Den Kanal zur frischen Anmeldung holen — ohne Kanal wird nichts eingetragen.
+            string kanalId, titel;
+            // On any failure _konto is cleared again; otherwise Konto would keep returning the
+            // half-finished sign-in instead of the chosen channel.
+            try { (kanalId, titel) = KanalLesen(await ApiAsync(HttpMethod.Get, $"{Api}/channels?part=snippet&mine=true", null, abbruch)); }
+            catch { _konto = null; throw; }
+            if (kanalId.Length == 0) { _konto = null; throw new InvalidOperationException(Sprache.T("Dieses Google-Konto hat keinen YouTube-Kanal.")); }
+            // Only when a channel exists is it entered and selected; after that _konto is
+            // dropped and the stored entry counts.
+            _gewaehlt = YouTubekonten.Eintragen(Stand, kanalId, titel, _konto.ZugangGeschuetzt, _konto.ErneuerungGeschuetzt).Kennung;
+            _konto = null;
+            Sichern();
+            return titel;
+        }
+
+        var fehler = Fehlertext(inhalt);
+        // access_denied usually comes from an app still in testing; the long text explains the
+        // way out in the console.
+        if (fehler.Contains("access_denied", StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException(Sprache.T(Zugriffblockiert));
+
+        throw new InvalidOperationException(Sprache.T("Google lehnt ab: {0}", fehler));
+    }
+
+    /// <summary>
+    /// Fragt im Takt des Geräte-Codes nach dem Zugang, bis der Code bestätigt ist (Google wie Twitch):
+    /// liefert die Antwort und ob sie den Zugang trägt, oder null, wenn der Code abgelaufen ist.
+    /// </summary>
+    internal static async Task<(bool Bestaetigt, string Inhalt)?> ZugangAbwartenAsync(HttpClient http, string adresse,
+        Geraetecode code, Func<FormUrlEncodedContent> formular, Func<string, string> fehlertext, CancellationToken abbruch)
+    {
         // The code's validity is measured from here, not from issue at Google, so the loop may
         // stop a little after the code has really expired; Google then returns an error and the
         // loop ends with the matching message.
@@ -155,38 +203,13 @@ public sealed class YouTubedienst : IGeraeteanmeldung, IZeitplanziel
             // straight after it is shown.
             await Task.Delay(pause, abbruch);
 
-            using var antwort = await _http.PostAsync($"{Anmeldeadresse}/token",
-                Formular(("client_id", ClientId), ("client_secret", Geheimnis),
-                    ("device_code", code.DeviceCode), ("grant_type", "urn:ietf:params:oauth:grant-type:device_code")),
-                abbruch);
+            using var antwort = await http.PostAsync(adresse, formular(), abbruch);
             var inhalt = await antwort.Content.ReadAsStringAsync(abbruch);
 
             if (antwort.IsSuccessStatusCode)
-            {
-                var (zugang, erneuerung) = TokenLesen(inhalt);
-                // The tokens are kept temporarily in _konto so ApiAsync can ask for the channel of
-                // exactly this sign-in before anything reaches the settings.
-                _konto = new YouTubekonto
-                {
-                    ZugangGeschuetzt = EinstellungenSpeicher.Schuetzen(zugang),
-                    ErneuerungGeschuetzt = EinstellungenSpeicher.Schuetzen(erneuerung),
-                };
-                // Den Kanal zur frischen Anmeldung holen — ohne Kanal wird nichts eingetragen.
-                string kanalId, titel;
-                // On any failure _konto is cleared again; otherwise Konto would keep returning the
-                // half-finished sign-in instead of the chosen channel.
-                try { (kanalId, titel) = KanalLesen(await ApiAsync(HttpMethod.Get, $"{Api}/channels?part=snippet&mine=true", null, abbruch)); }
-                catch { _konto = null; throw; }
-                if (kanalId.Length == 0) { _konto = null; throw new InvalidOperationException(Sprache.T("Dieses Google-Konto hat keinen YouTube-Kanal.")); }
-                // Only when a channel exists is it entered and selected; after that _konto is
-                // dropped and the stored entry counts.
-                _gewaehlt = YouTubekonten.Eintragen(Stand, kanalId, titel, _konto.ZugangGeschuetzt, _konto.ErneuerungGeschuetzt).Kennung;
-                _konto = null;
-                Sichern();
-                return titel;
-            }
+                return (true, inhalt);
 
-            var fehler = Fehlertext(inhalt);
+            var fehler = fehlertext(inhalt);
             // "authorization_pending" means the user has not confirmed yet: keep polling at the
             // same rate.
             if (fehler.Contains("authorization_pending", StringComparison.OrdinalIgnoreCase))
@@ -198,16 +221,10 @@ public sealed class YouTubedienst : IGeraeteanmeldung, IZeitplanziel
                 pause += TimeSpan.FromSeconds(5);
                 continue;
             }
-            // access_denied usually comes from an app still in testing; the long text explains the
-            // way out in the console.
-            if (fehler.Contains("access_denied", StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException(Sprache.T(Zugriffblockiert));
-
-            throw new InvalidOperationException(Sprache.T("Google lehnt ab: {0}", fehler));
+            return (false, inhalt);
         }
 
-        throw new TimeoutException(
-            Sprache.T("Der Code ist abgelaufen, ohne dass er bei Google eingegeben wurde. Bitte neu anmelden."));
+        return null;
     }
 
     /// <summary>Trennt den gewählten Kanal.</summary>
