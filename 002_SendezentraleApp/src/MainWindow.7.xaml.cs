@@ -413,18 +413,14 @@ public partial class MainWindow : Window
         var hilfe = new Button { Content = Sprache.T("Anleitung …"), Padding = new Thickness(14, 4, 14, 4) };
         var code = new Button { Content = Sprache.T("Code kopieren"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(6, 0, 0, 0) };
         var pruefen = new Button { Content = Sprache.T("Verbindung prüfen"), Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 0, 6, 0) };
-        var ok = new Button { Content = Sprache.T("Übernehmen"), IsDefault = true, Padding = new Thickness(14, 4, 14, 4), Margin = new Thickness(0, 0, 6, 0) };
-        var abbruch = new Button { Content = Sprache.T("Abbrechen"), IsCancel = true, Padding = new Thickness(14, 4, 14, 4) };
+        var (rechts, ok) = Dialogzeige.Knopfleiste(this, Sprache.T("Übernehmen"), 100, default);
+        rechts.Children.Insert(0, pruefen);
         var knoepfe = new DockPanel { Margin = new Thickness(0, 14, 0, 0) };
         var links = new StackPanel { Orientation = Orientation.Horizontal };
         links.Children.Add(hilfe);
         links.Children.Add(code);
         DockPanel.SetDock(links, Dock.Left);
         knoepfe.Children.Add(links);
-        var rechts = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        rechts.Children.Add(pruefen);
-        rechts.Children.Add(ok);
-        rechts.Children.Add(abbruch);
         knoepfe.Children.Add(rechts);
         var inhalt = new StackPanel { MinWidth = 560 };
         inhalt.Children.Add(raster);
@@ -432,13 +428,9 @@ public partial class MainWindow : Window
         inhalt.Children.Add(auswahlTeil);
         inhalt.Children.Add(stand);
         inhalt.Children.Add(knoepfe);
-        var fenster = new Window
-        {
-            Title = Sprache.T("Weitere Webseite"), Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
-            MaxHeight = SystemParameters.WorkArea.Height - 40, ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Background,
-            Content = new ScrollViewer { Content = new Border { Padding = new Thickness(16), Child = inhalt }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
-        };
+        var fenster = Dialogzeige.Rahmen(this, Sprache.T("Weitere Webseite"),
+            new ScrollViewer { Content = new Border { Padding = new Thickness(16), Child = inhalt }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        fenster.MaxHeight = SystemParameters.WorkArea.Height - 40;
 
         hilfe.Click += (_, _) =>
         {
