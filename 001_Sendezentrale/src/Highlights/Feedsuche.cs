@@ -107,13 +107,10 @@ public static class Feedsuche
             foreach (var (sekunde, dateien) in stellen)
             {
                 abbruch.ThrowIfCancellationRequested();
-                try
+                if (await StelleLesenAsync(wen, dateien, bereiche, sekunde, spielername, zoneJetzt, ereignisse, ablesungen, abbruch) is not (var funde, var breite, var hoehe))
+                    fehler++;
+                else
                 {
-                    var (gelesen, breite, hoehe) = await LesenAsync(dateien, bereiche, abbruch);
-                    var funde = wen.Deuten(gelesen, breite, hoehe, spielername, zoneJetzt);
-                    ereignisse.Melden(sekunde, funde);
-                    foreach (var (kennung, wert, gesamt) in wen.Ablesen(gelesen, breite, hoehe))
-                        Ablesung.Anhaengen(ablesungen, kennung, sekunde, wert, gesamt);
                     // Without a zone the lines that held a find show where the feed sits; from
                     // enough of them the zone is learned.
                     if (zoneJetzt is null)
@@ -126,19 +123,6 @@ public static class Feedsuche
                         }
                     }
                     bilder++;
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
-                catch (Exception)
-                {
-                    // Ein unlesbares Bild kostet nur dieses Bild, nicht die Suche.
-                    fehler++;
-                }
-                finally
-                {
-                    foreach (var datei in dateien) Loeschen(datei);
                 }
                 fortschritt?.Report(Stand(sekunde));
             }
@@ -187,27 +171,12 @@ public static class Feedsuche
             {
                 abbruch.ThrowIfCancellationRequested();
                 fortschritt?.Report((Math.Min(++nummer, alle), alle));
-                try
-                {
-                    if (sekunde > ende + 1e-6) continue;
-                    var (gelesen, breite, hoehe) = await LesenAsync(dateien, lesebereiche, abbruch);
-                    ereignisse.Melden(sekunde, wen.Deuten(gelesen, breite, hoehe, spielername, gueltig));
-                    foreach (var (kennung, wert, gesamt) in wen.Ablesen(gelesen, breite, hoehe))
-                        Ablesung.Anhaengen(ablesungen, kennung, sekunde, wert, gesamt);
-                    bilder++;
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
-                catch (Exception)
-                {
-                    fehler++;
-                }
-                finally
-                {
+                if (sekunde > ende + 1e-6)
                     foreach (var datei in dateien) Loeschen(datei);
-                }
+                else if (await StelleLesenAsync(wen, dateien, lesebereiche, sekunde, spielername, gueltig, ereignisse, ablesungen, abbruch) is null)
+                    fehler++;
+                else
+                    bilder++;
             }
             momente.AddRange(ereignisse.Momente);
         }
@@ -264,6 +233,34 @@ public static class Feedsuche
         return "-y -hide_banner -loglevel error "
                + $"-ss {Filmabtastung.Zahl(Math.Max(0, start))} -i \"{aufnahme}\" -t {Filmabtastung.Zahl(laenge)} "
                + $"-vf \"{filter}\" -q:v 2 \"{muster}\"";
+    }
+
+    /// <summary>
+    /// Liest eine Stelle, meldet ihre Funde und hängt ihre Ablesungen an; danach sind ihre Dateien
+    /// weg. Liefert die Funde und die Grösse des Bildes, bei einem unlesbaren Bild null.
+    /// </summary>
+    private static async Task<(IReadOnlyList<Feedfund> Funde, double Breite, double Hoehe)?> StelleLesenAsync(
+        Leseplan wen, IReadOnlyList<string> dateien, IReadOnlyList<Feedzone> bereiche, double sekunde, string spielername,
+        Feedzone? zone, Feeddeutung.Ereignisse ereignisse, List<Ablesung> ablesungen, CancellationToken abbruch)
+    {
+        try
+        {
+            var (gelesen, breite, hoehe) = await LesenAsync(dateien, bereiche, abbruch);
+            var funde = wen.Deuten(gelesen, breite, hoehe, spielername, zone);
+            ereignisse.Melden(sekunde, funde);
+            foreach (var (kennung, wert, gesamt) in wen.Ablesen(gelesen, breite, hoehe))
+                Ablesung.Anhaengen(ablesungen, kennung, sekunde, wert, gesamt);
+            return (funde, breite, hoehe);
+        }
+        catch (Exception e) when (e is not OperationCanceledException)
+        {
+            // Ein unlesbares Bild kostet nur dieses Bild, nicht die Suche.
+            return null;
+        }
+        finally
+        {
+            foreach (var datei in dateien) Loeschen(datei);
+        }
     }
 
     /// <summary>
