@@ -39,9 +39,9 @@ public static class JimengClient
 
     /// <summary>
     /// Erzeugt ein Bild im Querformat (16:9, hochgerechnet) nach dem Rezept und liefert den Pfad der
-    /// Datei; ohne <paramref name="ordner"/> landet sie in «Startbilder» der Ablage.
+    /// Datei in «Startbilder» der Ablage.
     /// </summary>
-    public static async Task<string> BildErzeugenNachRezeptAsync(string rezept, string? ordner = null, CancellationToken abbruch = default)
+    public static async Task<string> BildErzeugenNachRezeptAsync(string rezept, CancellationToken abbruch = default)
     {
         if (rezept.Trim().Length == 0)
             throw new ArgumentException(Sprachen.Sprache.T("Das Rezept ist leer."), nameof(rezept));
@@ -58,7 +58,7 @@ public static class JimengClient
         var bild = BildAusAntwort(inhalt)
             ?? throw new InvalidOperationException($"Jimeng antwortet {(int)antwort.StatusCode}: {Fehlertext(inhalt)}");
 
-        ordner ??= Path.Combine(Ablage.Ordner, "Startbilder");
+        var ordner = Path.Combine(Ablage.Ordner, "Startbilder");
         Directory.CreateDirectory(ordner);
         // PNG and JPEG are told apart by their first bytes.
         var endung = bild.Length > 1 && bild[0] == 0xFF && bild[1] == 0xD8 ? ".jpg" : ".png";
