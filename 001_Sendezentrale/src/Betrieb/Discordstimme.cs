@@ -93,7 +93,7 @@ public sealed class Discordstimme : IAsyncDisposable
         string? zugang = null;
         // A failed refresh is not fatal; the code falls back to the consent dialog, or returns
         // false when no dialog is allowed.
-        if (erneuerung.Trim().Length > 0)
+        if (erneuerung is not null && erneuerung.Trim().Length > 0)
         {
             try
             {
