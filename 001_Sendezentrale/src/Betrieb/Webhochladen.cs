@@ -294,7 +294,7 @@ public sealed class Webhochladen
         string bisher = pfad.StartsWith('/') ? "/" : string.Empty;
         foreach (string teil in teile)
         {
-            bisher = bisher.EndsWith('/') ? bisher + teil : bisher + "/" + teil;
+            bisher = bisher.Length == 0 || bisher.EndsWith('/') ? bisher + teil : bisher + "/" + teil;
             if (!sftp.Exists(bisher)) sftp.CreateDirectory(bisher);
         }
     }
