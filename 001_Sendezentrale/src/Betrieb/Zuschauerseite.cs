@@ -362,7 +362,8 @@ public static class Externeziele
                 if (antwort.StatusCode == System.Net.HttpStatusCode.TooManyRequests && versuch < Versuche)
                 {
                     // Die Wartezeit, die Discord nennt, begrenzt auf 0,5 bis 30 Sekunden.
-                    await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(Wartezeit(koerper, antwort), 0.5, 30)), abbruch);
+                    try { await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(Wartezeit(koerper, antwort), 0.5, 30)), abbruch); }
+                    catch (OperationCanceledException) { return new(false, 0, Sprache.T("Abgebrochen.")); }
                     continue;
                 }
                 return new(false, status, Fehlertext(antwort.StatusCode, koerper));
