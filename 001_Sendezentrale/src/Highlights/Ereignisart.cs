@@ -46,9 +46,9 @@ public sealed class Ereignisart
         // After the umlauts are folded, only a–z and 0–9 remain, so "Über-Holung!" gives
         // "uberholung".
         ascii = new string(ascii.Where(c => c is >= 'a' and <= 'z' or >= '0' and <= '9').ToArray());
-        // The keys "kills", "tode" and "short" get a "2" appended, so a user-named type can never
-        // take one of these keys.
-        return ascii is "kills" or "tode" or "short" ? ascii + "2" : ascii;
+        // The keys "kill", "tod", "kills", "tode" and "short" get a "2" appended, so a user-named
+        // type can never take one of these keys.
+        return ascii is KillKennung or TodKennung or "kills" or "tode" or "short" ? ascii + "2" : ascii;
     }
 
     /// <summary>Die wählbaren Farben der Ereignismarken; die erste ist die Standardfarbe.</summary>
