@@ -185,7 +185,7 @@ public static class Elementlage
     internal static bool GesetztOhneLage(string typ, string? name) => typ.ToLowerInvariant() switch
     {
         "werbung" or "chat" => false,
-        "text" => name is not ("Pausentext" or "Abschiedstext"),
+        "text" => name is not "Startkarte",
         _ => true,
     };
 
