@@ -46,6 +46,7 @@ public sealed class Lage
     {
         var e = (ecke ?? string.Empty).Trim().ToLowerInvariant();
         if (e.Length == 0) e = "unten-rechts";
+        e = new Lage { Anker = e }.Anker;
         return new Lage { Anker = Anker9.Contains(e) ? e : "unten-rechts" };
     }
 
