@@ -129,7 +129,7 @@ public static class Likeabo
         b.Append("<span class=\"la-text\" style=\"font-size:").Append(Z(textGroesse)).Append("px\">");
         var beschriftung = Anzeigetext(el);
         // Each character gets its own encoded span so per-letter animations can address it.
-        for (int i = 0; i < beschriftung.Length; i++) b.Append("<span class=\"z\">").Append(T(beschriftung[i].ToString())).Append("</span>");
+        for (int i = 0, l = 1; i < beschriftung.Length; i += l) { l = char.IsSurrogatePair(beschriftung, i) ? 2 : 1; b.Append("<span class=\"z\">").Append(T(beschriftung.Substring(i, l))).Append("</span>"); }
         b.Append("</span></div></div>");
         return b.ToString();
     }
