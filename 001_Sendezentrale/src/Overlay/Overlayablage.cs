@@ -40,7 +40,7 @@ public sealed class Overlayablage(string ordner)
             {
                 // Writing back is best effort: a read-only file keeps its old format and is
                 // upgraded again on the next load.
-                try { Speichern(design); } catch (IOException) { /* schreibgeschützt — nächstes Mal wieder */ }
+                try { Speichern(design); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* schreibgeschützt — nächstes Mal wieder */ }
             }
             return design;
         }
@@ -302,7 +302,7 @@ public sealed class Overlayablage(string ordner)
             Directory.CreateDirectory(Ordner);
             File.WriteAllLines(Umbenennungsdatei, d.Select(kv => kv.Key + "\t" + kv.Value), new System.Text.UTF8Encoding(false));
         }
-        catch (IOException) { } // schreibgeschützt — Notiz ohne Wirkung
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { } // schreibgeschützt — Notiz ohne Wirkung
     }
 
     private Overlaydesign? FindenDirekt(string name)
