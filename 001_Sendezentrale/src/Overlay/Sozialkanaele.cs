@@ -63,14 +63,29 @@ public static class Sozialzeile
     public static List<Sozialeintrag> AusText(string text)
     {
         var liste = new List<Sozialeintrag>();
-        // Splits on the same separators AlsText writes, so the platform names in printed text come
-        // back as separate entries.
+        // Splits on the same separators AlsText writes. "Twitch: Anna" gives Anna on Twitch, and
+        // bare platform names before it, as in "YouTube · Twitch: Anna", take the same name.
+        var offen = new List<string>();
         foreach (var stueck in (text ?? string.Empty).Split(new[] { ',', ';', '·', '|' }, StringSplitOptions.RemoveEmptyEntries))
         {
             var name = stueck.Trim();
             if (name.Length == 0) continue;
-            liste.Add(new Sozialeintrag { Plattform = Erraten(name), Name = name });
+            var trenner = name.IndexOf(": ", StringComparison.Ordinal);
+            var plattform = Sozialplattformen.Alle.FirstOrDefault(p => string.Equals(p.Anzeige, (trenner < 0 ? name : name[..trenner]).Trim(), StringComparison.OrdinalIgnoreCase));
+            if (plattform is not null && trenner < 0) { offen.Add(name); continue; }
+            if (plattform is not null && name[(trenner + 2)..].Trim() is { Length: > 0 } rest)
+            {
+                foreach (var o in offen) liste.Add(new Sozialeintrag { Plattform = Erraten(o), Name = rest });
+                liste.Add(new Sozialeintrag { Plattform = plattform.Kennung, Name = rest });
+            }
+            else
+            {
+                foreach (var o in offen) liste.Add(new Sozialeintrag { Plattform = Erraten(o), Name = o });
+                liste.Add(new Sozialeintrag { Plattform = Erraten(name), Name = name });
+            }
+            offen.Clear();
         }
+        foreach (var o in offen) liste.Add(new Sozialeintrag { Plattform = Erraten(o), Name = o });
         return liste;
     }
     private static string Erraten(string wert)
