@@ -373,7 +373,7 @@ public static class Meisterschaft
                 Fahrer = team ? s.Fahrer : [],
                 Punkte = Runden(gewertet.Sum(z => z.Punkte ?? 0)),
                 Laeufe = zellen,
-                Gefahren = gewertet.Count,
+                Gefahren = gewertet.Count(z => z.Punkte != null),
                 Siege = gewertet.Count(z => z.Platz == 1),
                 Podien = gewertet.Count(z => z.Platz is >= 1 and <= 3),
                 Pole = gewertet.Count(z => z.Pole),
