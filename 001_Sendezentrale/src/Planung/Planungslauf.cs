@@ -275,8 +275,10 @@ public static class Planungslauf
             }
             // The date of the existing appointment is kept and only the new time of day is
             // applied.
+            var folge = eintrag.NaechsteFolge;
             Streamtermin soll = AusEintrag(plan, eintrag,
                 termin.Beginn.Date + Uhrzeit(eintrag.Uhrzeit), planung.Regeln);
+            eintrag.NaechsteFolge = folge;
             Streamtermin kopie = termin.Kopie();
             // Mit Folgenzahl im Titel bleibt der vergebene Titel stehen.
             kopie.Titel = (eintrag.Titel ?? string.Empty).Contains("{n}", StringComparison.Ordinal)
