@@ -146,7 +146,7 @@ public static class Twitchplanabgleich
         for (int i = 0; i < reihen.Count; i++)
             for (int j = 0; j < i; j++)
                 if (Ueberschneiden(reihen[i].MinuteDerWoche, reihen[i].DauerMinuten, reihen[j].MinuteDerWoche, reihen[j].DauerMinuten)) {
-                    ueberschneidungen.Add((reihen[i], reihen[j]));
+                    ueberschneidungen.Add((reihen[j], reihen[i]));
                     break;
                 }
         return ueberschneidungen;
