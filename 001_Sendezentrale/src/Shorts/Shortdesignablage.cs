@@ -139,7 +139,7 @@ public sealed class Shortdesignablage(string ordner)
                         // Saving the converted design is best effort. If it fails, the design
                         // still loads and is converted again on the next load.
                         d.EbenenAnlegen(Umbaukamera);
-                        try { Speichern(d); } catch (IOException) { }
+                        try { Speichern(d); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                     }
                     liste.Add(d);
                 }
