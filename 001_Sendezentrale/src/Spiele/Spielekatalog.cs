@@ -880,7 +880,8 @@ public static partial class Spielekatalog
                     // The trailing separator is appended so that a folder such as "C:\Games\Foo"
                     // does not also claim "C:\Games\FooBar\x.exe". TrimEnd first keeps a folder
                     // that already ends in a backslash from gaining a second one.
-                    if (datei.StartsWith(spiel.Ordner.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                    if (datei.Equals(spiel.Ordner, StringComparison.OrdinalIgnoreCase)
+                        || datei.StartsWith(spiel.Ordner.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                     {
                         // The first hit wins. The order of processes and of catalogue entries
                         // decides which game is returned when several could match.
