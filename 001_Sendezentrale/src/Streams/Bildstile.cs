@@ -10,17 +10,17 @@ public static class Bildstile
     public const string Comic = "comic";
 
     /// <summary>
-    /// Not listed in Alle, so Text returns "foto" unchanged.
+    /// Fotografischer Stil.
     /// </summary>
     public const string Foto = "foto";
 
     /// <summary>
-    /// Not listed in Alle, so Text returns "malerei" unchanged.
+    /// Gemalter Stil.
     /// </summary>
     public const string Malerei = "malerei";
 
     /// <summary>
-    /// Not listed in Alle, so Text returns "neon" unchanged.
+    /// Neon-Stil.
     /// </summary>
     public const string Neon = "neon";
 
@@ -34,5 +34,8 @@ public static class Bildstile
     [
         (Poster, "Poster (dunkel, rote Akzente)"),
         (Comic, "Comic-Panel (Figur aus dem Vorlagebild)"),
+        (Foto, "Foto (kinoreif, echte Szene)"),
+        (Malerei, "Malerei (Konzeptkunst, Pinselstrich)"),
+        (Neon, "Neon (Nacht, nasse Strassen)"),
     ];
 }
