@@ -89,7 +89,7 @@ public static class Rennergebnisse
             var rundeFeld = (a["KlassenplatzJeRunde"] as JsonArray ?? new JsonArray()).Select(p => (int)(p?.GetValue<double>() ?? 0)).Where(p => p > 0).ToList();
             return basis with { Platz = platz, Feld = feld.Count, Start = (int)Zahl(a, "Klassenstart"),
                 Verlauf = rundeFeld, Klassenfeld = feld,
-                Schluessel = "lmu|" + Text(a, "Ergebnisdatei") };
+                Schluessel = Text(a, "Ergebnisdatei").Length > 0 ? "lmu|" + Text(a, "Ergebnisdatei") : string.Empty };
         }
         if (spiel == "iracing")
         {
