@@ -1235,8 +1235,8 @@ public static partial class Streameinbettung
                 var eintraege = planEintraege(q, Date.now(), wieviele);
                 var pause = pauseAnzeigen(q.pausen, Date.now());
                 stand = el._design + '|' + (pause ? pauseText(pause, Date.now()) : '') + '|' + eintraege.map(function (x) {
-                  return x.art === 'event' ? 'e' + x.e.kennung + x.e.beginn + x.e.ende + x.e.titel
-                    : x.t.kennung + (x.t.abgesagt ? '!' : '') + x.t.titel + x.t.beginn + (x.t.serie ? JSON.stringify(serieVon(q, x.t.serie.kennung)) : '');
+                  return x.art === 'event' ? 'e' + JSON.stringify(x.e)
+                    : JSON.stringify(x.t) + (x.t.serie ? JSON.stringify(serieVon(q, x.t.serie.kennung)) : '');
                 }).join(',');
                 if (stand === el._stand) { schildSetzen(el); return; }
                 el._stand = stand;
