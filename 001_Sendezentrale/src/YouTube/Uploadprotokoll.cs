@@ -161,7 +161,11 @@ public static class Uploadprotokoll
                         continue;
                     }
                     else if (nachfassen.StatusCode == System.Net.HttpStatusCode.Unauthorized)
-                    { token = await zugang(true); continue; }
+                    {
+                        token = await zugang(true);
+                        if (versuch == 0) continue;
+                        throw new HttpRequestException("Der Zugang wurde abgelehnt.", null, nachfassen.StatusCode);
+                    }
                     else
                     {
                         var wert = nachfassen.StatusCode;
