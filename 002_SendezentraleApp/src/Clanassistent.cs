@@ -514,6 +514,8 @@ public sealed class Clanassistent : Window
         var seite = _seiten[_nr];
         // Disabled while the step's check is awaited, so a second press or Enter cannot run the
         // check or the package import twice. The finally block turns it back on on every path.
+        // Focus moves to the button first, so fields that take their value on LostFocus commit it.
+        _weiter.Focus();
         _weiter.IsEnabled = false;
         try
         {

@@ -151,6 +151,8 @@ public sealed class Einrichtungsassistent : Window
 
     private void Weiter_Click(object? sender, RoutedEventArgs e)
     {
+        // Focus moves to the button first, so fields that take their value on LostFocus commit it.
+        _weiter.Focus();
         // On the last page the button reads "Fertig" and closes the dialog with success. The index
         // is never moved past the end.
         if (_seite >= Seiten.Count - 1)
