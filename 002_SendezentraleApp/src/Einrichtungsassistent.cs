@@ -414,6 +414,7 @@ public sealed class Einrichtungsassistent : Window
     /// OBS bereit ist, auch Mikrofon, Ton und Kameras; die Seite zeigt danach, was uebernommen wurde.</summary>
     private async Task AusObsUebernehmenAsync()
     {
+        Melden(null);
         _obs = Obserkennung.Erkennen();
         if (_obs.Bereit)
         {
