@@ -330,6 +330,7 @@ public partial class MainWindow : Window
         _mehrspielWechselLaeuft = true;
         MehrspielKnopfZeigen();
         RegieMelden(Sendezentrale.Sprachen.Sprache.T("=== Wechsel zu {0} ({1}) ===", ziel.Spiel, Sendezentrale.Sprachen.Sprache.T(grund)));
+        var aufnahmeGestoppt = false;
         try
         {
             _wechselText = Sendezentrale.Sprachen.Sprache.Z("Gleich geht's weiter mit {0}", new object[] { ziel.Spiel });
@@ -344,6 +345,7 @@ public partial class MainWindow : Window
                 try
                 {
                     await _obs.AufnahmeStoppenAsync();
+                    aufnahmeGestoppt = true;
                     RegieMelden(Sendezentrale.Sprachen.Sprache.T("Aufnahme von {0} geschlossen.", abschn[_mehrspielNr].Spiel));
                     var frist = DateTime.Now.AddSeconds(10);
                     // Polls every 500 ms for up to 10 s until OBS has closed the old file;
@@ -414,6 +416,7 @@ public partial class MainWindow : Window
             {
                 // A short wait between stopping and starting so OBS writes a separate new file.
                 await Task.Delay(TimeSpan.FromSeconds(1));
+                aufnahmeGestoppt = false;
                 try
                 {
                     await _obs.AufnahmeStartenAsync();
@@ -443,6 +446,15 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             RegieMelden(Sendezentrale.Sprachen.Sprache.T("⚠ Wechsel: {0}", ex.Message));
+            if (aufnahmeGestoppt)
+            {
+                try
+                {
+                    await _obs.AufnahmeStartenAsync();
+                    RegieMelden(Sendezentrale.Sprachen.Sprache.T("Aufnahme von {0} gestartet.", ziel.Spiel));
+                }
+                catch (Exception ex2) { RegieMelden(Sendezentrale.Sprachen.Sprache.T("⚠ Neue Aufnahme: {0}", ex2.Message)); }
+            }
         }
         finally
         {
