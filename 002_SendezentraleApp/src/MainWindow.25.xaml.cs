@@ -212,6 +212,9 @@ public partial class MainWindow : Window
             // review dialog asks for a new one again.
             neuerBereich = false;
 
+            // The buttons stay enabled while the frame is grabbed above, so another run may have
+            // started meanwhile; it keeps the shared token source.
+            if (_kdLaeuft) return;
             // This token lets the user cancel the read. It is disposed and cleared in finally, so
             // the next run starts with a fresh one.
             _kdAbbruch = new CancellationTokenSource();

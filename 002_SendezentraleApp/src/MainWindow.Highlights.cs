@@ -29,6 +29,9 @@ public partial class MainWindow
         var aufnahmeDauer = _kdEditor.Dauer;
         var termin = KdTermin(aufnahme);
         var spiel = termin?.Spiel.Trim() ?? string.Empty;
+        // A search of either kind is already running; starting a second one would overwrite the
+        // shared token source.
+        if (_kdLaeuft) return;
         // One shared token source; the finally block disposes it and sets the field to null so a
         // later click starts fresh.
         _kdAbbruch = new CancellationTokenSource();
