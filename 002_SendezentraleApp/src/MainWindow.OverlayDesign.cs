@@ -106,9 +106,9 @@ public partial class MainWindow
     private void OverlayNeu_Click(object sender, RoutedEventArgs e)
     {
         Overlaydesign neu = Overlayvorlagen.Neu();
-        // The fallback name counts designs, so with three existing it becomes "Standard 4"; that
-        // name is not checked against the list and may itself already be taken.
-        neu.Name = _overlays.Any(o => o.Name == neu.Name) ? $"Standard {_overlays.Count + 1}" : neu.Name;
+        // The fallback name counts designs, so with three existing it becomes "Standard 4"; if that
+        // name is taken as well, FreierName picks the next free numbered one.
+        neu.Name = FreierName(_overlays.Any(o => o.Name == neu.Name) ? $"Standard {_overlays.Count + 1}" : neu.Name);
         // Die Sozial-Zeile des offenen Designs als Vorlage übernehmen — sonst müsste man sie bei jedem neuen Design neu eintragen.
         neu.Sozial = _sozial.Where(s => s.Name.Trim().Length > 0).Select(s => s.Kopie()).ToList();
         _overlayAblage.Speichern(neu);
@@ -139,7 +139,8 @@ public partial class MainWindow
     {
         // An empty or whitespace-only wish falls back to "Design"; the result is trimmed.
         string kern = wunsch.Trim().Length > 0 ? wunsch.Trim() : "Design";
-        bool frei(string name) => _overlays.All(o => !string.Equals(o.Name, name, StringComparison.OrdinalIgnoreCase));
+        // Compared by file name, since the design is stored under it.
+        bool frei(string name) => _overlays.All(o => Overlaydesign.Dateikennung(o.Name) != Overlaydesign.Dateikennung(name));
         if (frei(kern))
             return kern;
         // Tries "Name 2" to "Name 999" case-insensitively, e.g. with "Rennen" and "Rennen 2" taken
