@@ -411,7 +411,7 @@ public partial class MainWindow
     /// The task is started and not awaited; exceptions from it are not observed here.
     /// </summary>
     private Button PlanKnopf(string text, Func<Task> klick, string? tooltip = null, bool haupt = false)
-        => PlanKnopf(text, () => klick(), tooltip, haupt);
+        => PlanKnopf(text, () => { _ = klick(); }, tooltip, haupt);
 
     private TextBlock PlanText(string text, double groesse = 12, bool leise = false, bool fett = false)
         => new()
