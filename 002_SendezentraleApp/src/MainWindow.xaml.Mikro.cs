@@ -19,6 +19,7 @@ namespace Sendezentrale.App;
 /// </para></summary>
 public partial class MainWindow
 {
+	private Boolean _mikroanzeigeSendungGeoeffnet;
 	/// <summary>Den Takt der Mikro-Anzeige anschließen und starten.</summary>
 	private void MikroanzeigeEinrichten()
 	{
@@ -183,12 +184,19 @@ public partial class MainWindow
 	{
 		Einstellungen e = _einstellungen;
 
+		if (_sendung == null)
+		{
+			_mikroanzeigeSendungGeoeffnet = false;
+		}
+
 		// Opens on its own only once per broadcast: not while a window exists, not when the box is
 		// already checked, and only with OBS connected and the overlay mode resolving to "live".
-		if (e.MikroanzeigeBeimSenden && _mikroanzeige == null && !e.MikroanzeigeAn && _sendung != null)
+		if (e.MikroanzeigeBeimSenden && _mikroanzeige == null && !e.MikroanzeigeAn && _sendung != null && !_mikroanzeigeSendungGeoeffnet)
 		{
 			if (_obs?.Verbunden == true && Overlaymodus.Bestimmen(DesignFuer(_sendung) ?? OverlayGewaehlt, true, _aktiveSzene ?? string.Empty, AktuellerStil) == "live")
 			{
+				_mikroanzeigeSendungGeoeffnet = true;
+
 				MikroanzeigeOeffnen(true);
 			}
 		}
