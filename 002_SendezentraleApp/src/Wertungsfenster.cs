@@ -560,11 +560,19 @@ public static class Wertungsfenster {
                 Button neueTabelle = new() { Content = "+ Tabelle", Margin = new Thickness(0, 0, 8, 0) };
                 neueTabelle.Click += (_, _) => {
                     // The new table is added to the template directly and counts as a change
-                    // before anything is saved; Neu then redraws the editor with it.
-                    v.Tabellen.Add(new Punktetabelle { Name = "Tabelle " + (v.Tabellen.Count + 1),
-                        Punkte = [25, 18, 15, 12, 10, 8, 6, 4, 2, 1] });
+                    // before anything is saved; a row for it is then appended to the editor,
+                    // leaving the other fields as typed.
+                    Punktetabelle zusatz = new() { Name = "Tabelle " + (v.Tabellen.Count + 1),
+                        Punkte = [25, 18, 15, 12, 10, 8, 6, 4, 2, 1] };
+                    v.Tabellen.Add(zusatz);
                     geaendert = true;
-                    Neu();
+                    TextBox zn = new() { Text = zusatz.Name, Width = 170, IsReadOnly = !eigen,
+                        Margin = new Thickness(0, 0, 8, 0) };
+                    TextBox zp = new() { Text = Wertungsfenster.Liste(zusatz.Punkte), Width = 460,
+                        IsReadOnly = !eigen, ToolTip = "Punkte je Platz, z. B. 25-18-15-12-10-8-6-4-2-1" };
+                    tabellen.Children.Add(new StackPanel { Orientation = Orientation.Horizontal,
+                        Margin = new Thickness(0, 0, 0, 4), Children = { zn, zp } });
+                    tabellenFelder.Add((zn, zp));
                 };
                 Button sichern = new() { Content = "Speichern",
                     Style = (Style)besitzer.FindResource("Hauptknopf"), Margin = new Thickness(0, 0, 8, 0) };
