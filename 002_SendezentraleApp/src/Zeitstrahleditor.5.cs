@@ -90,8 +90,9 @@ public sealed partial class Zeitstrahleditor
         foreach (var moment in alte)
             _liste.Remove(moment);
         _liste.AddRange(neu);
-        // The selection moves to the first new mark. It stays unchanged when neu is empty.
-        _gewaehlt = neu.FirstOrDefault() ?? _gewaehlt;
+        // The selection moves to the first new mark. When neu is empty it stays, unless its mark
+        // was removed.
+        _gewaehlt = neu.FirstOrDefault() ?? (_gewaehlt is not null && _liste.Contains(_gewaehlt) ? _gewaehlt : null);
         ListeFuellen();
         FelderZeigen();
         StandNachziehen();

@@ -287,17 +287,24 @@ public sealed partial class Zeitstrahleditor
 		if (moment == null)
 			return;
 		var vorher = (moment.Von, moment.Bis);
+		var plan = Plan();
+		// A field still showing its value is left alone, so a range that follows the plan keeps
+		// following it.
+		var anfang = moment.Anfang(plan).ToString("0.0", CultureInfo.InvariantCulture);
+		var ende = moment.Ende(plan).ToString("0.0", CultureInfo.InvariantCulture);
 		// Accepts either a comma or a point as the decimal mark, so "12,5" and "12.5" both give
 		// 12.5. Unparsable text leaves the value unchanged; parsed values are clamped to
 		// 0.._dauer.
-		if (double.TryParse(_vonFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var von))
+		if (_vonFeld.Text != anfang
+			&& double.TryParse(_vonFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var von))
 			moment.Von = Math.Clamp(von, 0, _dauer);
-		if (double.TryParse(_bisFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var bis))
+		if (_bisFeld.Text != ende
+			&& double.TryParse(_bisFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var bis))
 			moment.Bis = Math.Clamp(bis, 0, _dauer);
 		FelderZeigen();
 		StrahlZeichnen();
-		// Exact comparison is enough here: leaving a field without changing it stores the same
-		// double, so the list is not rebuilt and Geaendert is not raised.
+		// Leaving a field without changing it stores nothing, so the list is not rebuilt and
+		// Geaendert is not raised.
 		if (vorher.Von == moment.Von && vorher.Bis == moment.Bis)
 			return;
 		ListeFuellen();

@@ -1291,7 +1291,7 @@ public sealed class Zeitstrahleditor
             _liste.Remove(m);
         // The new marks are only appended; ListeFuellen sorts the list again.
         _liste.AddRange(neu);
-        _gewaehlt = neu.FirstOrDefault() ?? _gewaehlt;
+        _gewaehlt = neu.FirstOrDefault() ?? (_liste.Contains(_gewaehlt) ? _gewaehlt : null);
         ListeFuellen();
         FelderZeigen();
         StandNachziehen();
@@ -1864,10 +1864,15 @@ public sealed class Zeitstrahleditor
         var m = _gewaehlt;
         if (m is null) return;
         var vorher = (m.Von, m.Bis);
+        var plan = Plan();
+        var anfang = m.Anfang(plan).ToString("0.0", CultureInfo.InvariantCulture);
+        var ende = m.Ende(plan).ToString("0.0", CultureInfo.InvariantCulture);
         // A comma is read as a decimal point, so "12,5" and "12.5" give the same value.
-        if (double.TryParse(_vonFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var von))
+        if (_vonFeld.Text != anfang
+            && double.TryParse(_vonFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var von))
             m.Von = Math.Clamp(von, 0, _dauer);
-        if (double.TryParse(_bisFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var bis))
+        if (_bisFeld.Text != ende
+            && double.TryParse(_bisFeld.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var bis))
             m.Bis = Math.Clamp(bis, 0, _dauer);
         FelderZeigen();
         StrahlZeichnen();
