@@ -460,4 +460,12 @@ public class HighlightsTests
         Assert.Equal((0.0, 400.0), Rundenmarken.Handrunden([Hand(400, Momentart.Rundenende)], [], 1000)
             .Select(r => (r.Anfang, r.Ende)).Single());
     }
+
+    [Fact]
+    public void Selbst_benannte_Ereignisart_bleibt_ein_Ereignis()
+    {
+        // Eine Art, die jemand «Kill» oder «Tod» nennt, gibt Ereignismarken, keine Kill- oder Tod-Marken.
+        Assert.Equal((Momentart.Ereignis, "kill2"), Ereignisart.Marke(Ereignisart.KennungAus("Kill")));
+        Assert.Equal((Momentart.Ereignis, "tod2"), Ereignisart.Marke(Ereignisart.KennungAus("Tod")));
+    }
 }

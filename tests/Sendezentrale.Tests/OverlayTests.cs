@@ -338,4 +338,25 @@ public class OverlayTests
         var chat = Layoutrechner.RechteckVon(spalte, spalte.Elemente.First(e => e.Typ == "chat"), liveSpalte)!.Value;
         Assert.True(kamera.Unten <= chat.Y + 1e-9 || chat.Unten <= kamera.Y + 1e-9 || kamera.Rechts <= chat.X + 1e-9 || chat.Rechts <= kamera.X + 1e-9);
     }
+
+    [Fact]
+    public void Altes_Design_behaelt_beim_Umzug_Sozialzeile_und_Ecke()
+    {
+        // Vor 1.15 stand die Sozialzeile als Text im Design, so wie sie im Stream steht, dazu ihre Ecke.
+        var d = Overlayablage.AusJson("""
+            {"Name":"Alt","SozialText":"YouTube · Twitch: Anna   ·   Discord: anna#1 · twitch.tv/bob","SozialEcke":"links-mitte"}
+            """, null, out _)!;
+
+        Assert.Equal(["youtube:Anna", "twitch:Anna", "discord:anna#1", "twitch:twitch.tv/bob"], d.Sozial.Select(Sozialkanaele.Schluessel));
+        Assert.Equal("mitte-links", Elementlage.Element(d, "sozial")?.Lage?.Anker);
+    }
+
+    [Fact]
+    public void Likeabo_gibt_ein_Emoji_als_einen_Buchstaben_aus()
+    {
+        var html = Likeabo.Html(new Designelement { Typ = "likeabo", Text = "Abo 👍" }, string.Empty, string.Empty);
+
+        Assert.Contains("<span class=\"z\">&#128077;</span></span>", html);
+        Assert.DoesNotContain("\uFFFD", html);
+    }
 }
