@@ -251,6 +251,23 @@ public class PlanungTests
     }
 
     [Fact]
+    public void Wochenplan_zaehlt_die_Folge_beim_Nachziehen_nicht_weiter()
+    {
+        var jetzt = Montag.AddHours(12);
+        var eintrag = new Wocheneintrag { Wochentag = DayOfWeek.Tuesday, Titel = "Folge {n}" };
+        var plan = new Wochenplan { Ab = Montag, Eintraege = [eintrag] };
+        var planung = new Planungsdaten { Wochenplaene = [plan] };
+
+        var erster = Planungslauf.Wochenplaene(planung, [], jetzt, Montag.AddDays(7)).Neu;
+        // Eine neue Uhrzeit: der eingetragene Termin zieht nach und behält seinen Titel.
+        eintrag.Uhrzeit = "21:00";
+        var nachgezogen = Planungslauf.EintragNachziehen(planung, plan, eintrag, erster, jetzt).Geaendert.Single();
+        var zweiter = Planungslauf.Wochenplaene(planung, [nachgezogen], jetzt, Montag.AddDays(14)).Neu;
+
+        Assert.Equal(["Folge 1", "Folge 1", "Folge 2"], erster.Concat([nachgezogen]).Concat(zweiter).Select(t => t.Titel));
+    }
+
+    [Fact]
     public void Twitchplanabgleich_stellt_den_Plan_als_Reihen_auf()
     {
         var jetzt = Montag.AddDays(2).AddHours(12); // Mittwoch Mittag
@@ -273,7 +290,7 @@ public class PlanungTests
         ], soll.Select(r => (r.Quelle, r.Anzeige, r.Start, r.DauerMinuten, r.Titel, r.Kategorie)));
         Assert.Equal("6960|30|Kurz|", soll[1].Stand);
         // Freitag 20:00–20:30 und der Lauf ab 20:15 überschneiden sich in der Woche: die Serie weicht.
-        Assert.Equal([(soll[2], soll[1])], Twitchplanabgleich.Ueberschneidungen(soll));
+        Assert.Equal([(soll[1], soll[2])], Twitchplanabgleich.Ueberschneidungen(soll));
         Assert.False(soll[0].Gespielt(Montag.AddDays(4)));
     }
 

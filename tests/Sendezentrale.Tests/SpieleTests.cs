@@ -85,6 +85,15 @@ public class SpieleTests
         Assert.Empty(Spielekatalog.AusBattlenet(kaputt));
     }
 
+    [Fact]
+    public void Spielekatalog_erkennt_das_laufende_Spiel_an_seiner_Programmdatei()
+    {
+        // Battle.net merkt sich statt des Ordners die Programmdatei; hier die des laufenden Tests.
+        using var prozess = System.Diagnostics.Process.GetCurrentProcess();
+        var spiel = new Spiel("Eigenes Spiel", Spielquelle.Battlenet, prozess.MainModule!.FileName);
+        Assert.Same(spiel, Spielekatalog.Laufendes([spiel]));
+    }
+
     [Theory]
     [InlineData("Portal", "Portal 2", true)]
     [InlineData("Half-Life: Alyx!", "half life alyx", true)]

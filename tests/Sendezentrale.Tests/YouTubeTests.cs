@@ -99,4 +99,30 @@ public class YouTubeTests
         schlange.Entfernen(anderesKonto);
         Assert.Equal(3, new Uploadwarteschlange(datei).Alle.Count);
     }
+
+    /// <summary>Weist jede Anfrage mit 401 ab und zählt sie.</summary>
+    private sealed class Abweiser : HttpMessageHandler
+    {
+        public int Anfragen;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage anfrage, CancellationToken abbruch) =>
+            ++Anfragen > 50 ? throw new InvalidOperationException("Ohne Pause wiederholt.")
+                : Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized));
+    }
+
+    [Fact]
+    public async Task Upload_wartet_nach_abgewiesenem_Zugang()
+    {
+        var abweiser = new Abweiser();
+        using var http = new HttpClient(abweiser);
+        var auftrag = new Uploadauftrag { UploadUrl = "https://upload.example/sitzung" };
+        var erneuert = 0;
+        using var abbruch = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Uploadprotokoll.HochladenAsync(http, auftrag,
+            new MemoryStream(new byte[4096]), neu => { if (neu) erneuert++; return Task.FromResult("zugang"); }, null, null, abbruch.Token));
+
+        // Beide Male erneuert: nach dem ersten gleich wieder gefragt, nach dem zweiten ein Versuch mit Pause.
+        Assert.Equal((2, 2, 1), (abweiser.Anfragen, erneuert, auftrag.Versuche));
+    }
 }
