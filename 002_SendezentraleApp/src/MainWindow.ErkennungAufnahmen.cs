@@ -50,7 +50,7 @@ public partial class MainWindow
             // touching the loaded markers; the real rewrite happens after confirmation on the same
             // list in vordem.
             int vordemGefunden = vordem.Sum(st => Erkennungsumzug.MarkenUmschreiben(ErkMarkenKopie(st), hineinlegen, neu));
-            string wwf = Sprache.T(vorschau.Beispiele == 1 ? "{0} Beispiel" : "{0} Beispiele", vorschau.Beispiele)
+            string umzug = Sprache.T(vorschau.Beispiele == 1 ? "{0} Beispiel" : "{0} Beispiele", vorschau.Beispiele)
                 + Sprache.T(vorschau.Woerter == 1
                     ? " und {0} Wort ziehen zu «{1}» um, «{2}» verschwindet."
                     : " und {0} Wörter ziehen zu «{1}» um, «{2}» verschwindet.",
@@ -60,7 +60,7 @@ public partial class MainWindow
                     ? "{0} Marke in ausgewerteten Aufnahmen wird zu «{1}»."
                     : "{0} Marken in ausgewerteten Aufnahmen werden zu «{1}».", vordemGefunden, Sprache.T(neu.Name))
                 : string.Empty;
-            if (WMB.Show(this, Sprache.T("«{0}» in «{1}» legen?", Sprache.T(hineinlegen.Name), Sprache.T(neu.Name)) + "\n\n" + wwf + marken,
+            if (WMB.Show(this, Sprache.T("«{0}» in «{1}» legen?", Sprache.T(hineinlegen.Name), Sprache.T(neu.Name)) + "\n\n" + umzug + marken,
                     Sprache.T("Erkennung — zusammenlegen"), WMessageBoxButton.YesNo, WMessageBoxImage.Question) != WMessageBoxResult.Yes)
             {
                 return;

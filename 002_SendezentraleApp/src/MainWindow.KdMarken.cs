@@ -183,20 +183,20 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Den Fortschrittsbalken unter den Knöpfen zeigen.</summary>
-    private void KdFortschrittZeigen(double wie_weit, double gesamt, bool zeit = false, string einheit = "")
+    private void KdFortschrittZeigen(double erreicht, double gesamt, bool zeit = false, string einheit = "")
     {
         if (KdFortschritt is null) return;
         // A zero or negative total cannot give a fraction, so the bar is hidden instead.
         if (gesamt <= 0) { KdFortschrittVerstecken(); return; }
-        var anteil = Math.Clamp(wie_weit / gesamt, 0.0, 1.0);
+        var anteil = Math.Clamp(erreicht / gesamt, 0.0, 1.0);
         // Neu sichtbar oder zurückgesetzt: die Uhr beginnt jetzt.
         if (KdFortschrittKasten!.Visibility != Visibility.Visible || anteil < _kdFortschrittAnteil - 0.001) _kdFortschrittSeit = DateTime.Now;
         _kdFortschrittAnteil = anteil;
         KdFortschrittKasten!.Visibility = Visibility.Visible;
         KdFortschritt.Maximum = gesamt;
-        KdFortschritt.Value = Math.Clamp(wie_weit, 0, gesamt);
+        KdFortschritt.Value = Math.Clamp(erreicht, 0, gesamt);
         // The elapsed time since the start is passed so the text can show a time estimate.
-        KdFortschrittText!.Text = Fortschrittstext.Bauen(wie_weit, gesamt, zeit, einheit, DateTime.Now - _kdFortschrittSeit);
+        KdFortschrittText!.Text = Fortschrittstext.Bauen(erreicht, gesamt, zeit, einheit, DateTime.Now - _kdFortschrittSeit);
     }
 
     private void KdFortschrittVerstecken()

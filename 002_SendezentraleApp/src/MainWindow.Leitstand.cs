@@ -357,7 +357,7 @@ public partial class MainWindow : Window
                 GeaendertJetzt();
             };
             Zeile(symGrid, "Farbe", farbe);
-            Zeile(symGrid, "Grösse Symbole", Kennzif(a.Symbolgroesse,
+            Zeile(symGrid, "Grösse Symbole", Zahlfeld(a.Symbolgroesse,
                 v => a.Symbolgroesse = v, "Grösse der Symbole — unabhängig vom Text"));
             symGrid.Visibility = a.MitSymbol ? Visibility.Visible : Visibility.Collapsed;
             inhalt.SelectionChanged += (_, _) =>
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             };
 
             var groesse = Feldgitter();
-            Zeile(groesse, "Grösse Text", Kennzif(a.Textgroesse, v => a.Textgroesse = v,
+            Zeile(groesse, "Grösse Text", Zahlfeld(a.Textgroesse, v => a.Textgroesse = v,
                 "Grösse des Texts — unabhängig von den Symbolen"));
             var auto = new System.Windows.Controls.CheckBox
             {
@@ -378,11 +378,11 @@ public partial class MainWindow : Window
             Zeile(groesse, "Zeitsteuerung", auto);
 
             var zeit = Feldgitter();
-            Zeile(zeit, "Erstes Mal", Mit(Kennzif(a.ErstesNach, v => a.ErstesNach = v, 0, 240,
+            Zeile(zeit, "Erstes Mal", Mit(Zahlfeld(a.ErstesNach, v => a.ErstesNach = v, 0, 240,
                 "Minuten nach dem Live-Beginn"), " Min. nach Live-Beginn"));
-            Zeile(zeit, "Wiederholen", Mit(Kennzif(a.Minuten, v => a.Minuten = v, 1, 240,
+            Zeile(zeit, "Wiederholen", Mit(Zahlfeld(a.Minuten, v => a.Minuten = v, 1, 240,
                 "Abstand in Minuten"), " Min. Abstand"));
-            Zeile(zeit, "Höchstens", Mit(Kennzif(a.Hoechstens, v => a.Hoechstens = v, 0, 99,
+            Zeile(zeit, "Höchstens", Mit(Zahlfeld(a.Hoechstens, v => a.Hoechstens = v, 0, 99,
                 "Wie oft je Sendung — 0 = ohne Grenze"), " Mal je Sendung"));
             zeit.Visibility = a.Automatisch ? Visibility.Visible : Visibility.Collapsed;
             auto.Click += (_, _) =>
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
             };
 
             var dauer = Feldgitter();
-            Zeile(dauer, "Dauer", Mit(Kennzif(a.Sekunden, v => a.Sekunden = v, 3, 60,
+            Zeile(dauer, "Dauer", Mit(Zahlfeld(a.Sekunden, v => a.Sekunden = v, 3, 60,
                 "Wie lange der Hinweis steht"), " Sekunden"));
             var jetzt = new WpfButton
             {
@@ -445,7 +445,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Ein Regler für eine Grösse in Prozent (30–300, in Fünferschritten); übernommen beim Loslassen.</summary>
-    private FrameworkElement Kennzif(int wert, Action<int> setzen, string tipp)
+    private FrameworkElement Zahlfeld(int wert, Action<int> setzen, string tipp)
     {
         var feld = new DockPanel { ToolTip = tipp };
         // The label shows the stored value even outside the slider's range; the slider itself is
@@ -477,7 +477,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Ein Zahlenfeld von <paramref name="min"/> bis <paramref name="max"/>; übernommen beim Verlassen.</summary>
-    private TextBox Kennzif(int wert, Action<int> setzen, int min, int max, string tipp)
+    private TextBox Zahlfeld(int wert, Action<int> setzen, int min, int max, string tipp)
     {
         var feld = new TextBox
         {

@@ -106,8 +106,8 @@ public partial class MainWindow
 		feld.SelectionChanged += (_, _) => QualitaetFeldGeaendert();
 		if (zahl)
 		{
-			feld.LostKeyboardFocus += (_, _) => Bildbitrate_setzen(q, feld.Text);
-			feld.KeyUp += (_, e) => { if (e.Key is System.Windows.Input.Key.Enter or System.Windows.Input.Key.Return) Bildbitrate_setzen(q, feld.Text); };
+			feld.LostKeyboardFocus += (_, _) => BildbitrateSetzen(q, feld.Text);
+			feld.KeyUp += (_, e) => { if (e.Key is System.Windows.Input.Key.Enter or System.Windows.Input.Key.Return) BildbitrateSetzen(q, feld.Text); };
 		}
 		marke.MouseLeftButtonUp += (_, _) => QualitaetVorschlagUebernehmen(q);
 		return q;
@@ -129,7 +129,7 @@ public partial class MainWindow
 	}
 
 	/// <summary>Eine eingetippte Bitrate übernehmen — nur die Ziffern zählen, 0 oder nichts bleibt beim alten Wert.</summary>
-	private void Bildbitrate_setzen(Qfeld q, string text)
+	private void BildbitrateSetzen(Qfeld q, string text)
 	{
 		if (_qualitaetFuellt) return;
 		int zahl = Zahl(text);

@@ -381,15 +381,15 @@ public partial class MainWindow
                                          StringComparer.OrdinalIgnoreCase);
         // Works on a copy, so the stored style keeps its configured names.
         var k = stil.Kopie();
-        k.Startszene   = asv("Start",   stil.Startszene);
-        k.Introszene   = asv("Intro",   stil.Introszene);
-        k.Liveszene    = asv("Live",    stil.Liveszene);
-        k.Pausenszene  = asv("Pause",   stil.Pausenszene);
-        k.Endszene     = asv("Ende",    stil.Endszene);
+        k.Startszene   = Bekannt("Start",   stil.Startszene);
+        k.Introszene   = Bekannt("Intro",   stil.Introszene);
+        k.Liveszene    = Bekannt("Live",    stil.Liveszene);
+        k.Pausenszene  = Bekannt("Pause",   stil.Pausenszene);
+        k.Endszene     = Bekannt("Ende",    stil.Endszene);
         return k;
 
         // Die Szene der Rolle, wenn OBS sie kennt; sonst gemeldet und leer.
-        string asv(string was, string wunsch) => SzenePruefen(was, wunsch, szenen, stil.Name);
+        string Bekannt(string was, string wunsch) => SzenePruefen(was, wunsch, szenen, stil.Name);
     }
 
     /// <summary>

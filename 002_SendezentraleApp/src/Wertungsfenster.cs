@@ -607,7 +607,7 @@ public static class Wertungsfenster {
                     if (!(double.TryParse(pole.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
                               System.Globalization.CultureInfo.InvariantCulture, out double p)
                           && double.TryParse(sr.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
-                              System.Globalization.CultureInfo.InvariantCulture, out double swdr)
+                              System.Globalization.CultureInfo.InvariantCulture, out double schnellste)
                           && ListeLesen(quali.Text) is List<double> qua
                           && ListeLesen(zwischen.Text) is List<double> zw
                           && int.TryParse(mindest.Text, out int md) && md is >= 0 and <= 100
@@ -620,7 +620,7 @@ public static class Wertungsfenster {
                     v.Name = name.Text.Trim().Length > 0 ? name.Text.Trim() : "Eigene Vorlage";
                     v.Tabellen = tab;
                     v.PolePunkte = p;
-                    v.SchnellsteRundePunkte = swdr;
+                    v.SchnellsteRundePunkte = schnellste;
                     v.QualiPunkte = qua;
                     v.ZwischenPunkte = zw;
                     v.MindestdistanzProzent = md;

@@ -19,11 +19,11 @@ namespace Sendezentrale.Betrieb;
 /// </remarks>
 public sealed class Webhochladen
 {
-    private readonly Einstellungen clv;
+    private readonly Einstellungen _einstellungen;
 
-    public Webhochladen(Einstellungen einstellungen) => clv = einstellungen;
+    public Webhochladen(Einstellungen einstellungen) => _einstellungen = einstellungen;
 
-    private string Kennwort => EinstellungenSpeicher.Lesen(clv.WebKennwortGeschuetzt);
+    private string Kennwort => EinstellungenSpeicher.Lesen(_einstellungen.WebKennwortGeschuetzt);
 
     /// <summary>Der Rechnername aus dem, was einer einträgt.</summary>
     /// <remarks>
@@ -52,13 +52,13 @@ public sealed class Webhochladen
 
     private SftpClient Verbindung()
     {
-        string rechner = Rechnername(clv.WebServer);
+        string rechner = Rechnername(_einstellungen.WebServer);
         if (rechner.Length == 0) throw new InvalidOperationException(
             Sprache.T("Kein Server eingetragen (Einstellungen → Webspace)."));
         // Reading the password decrypts the stored setting on each access; here it is read twice.
         if (Kennwort.Length == 0) throw new InvalidOperationException(
             Sprache.T("Kein Kennwort hinterlegt (Einstellungen → Webspace)."));
-        return new SftpClient(rechner, clv.WebPort, clv.WebBenutzer, Kennwort)
+        return new SftpClient(rechner, _einstellungen.WebPort, _einstellungen.WebBenutzer, Kennwort)
         { OperationTimeout = TimeSpan.FromMinutes(10) };
     }
 
@@ -84,11 +84,11 @@ public sealed class Webhochladen
         catch (Exception fehler)
         {
             // Weicht der gesuchte Rechnername vom Feldinhalt ab, beides mit nennen.
-            string rechner = Rechnername(clv.WebServer);
+            string rechner = Rechnername(_einstellungen.WebServer);
             // The hint is added only when the cleaned name differs from what the field contains.
-            string hinweis = rechner.Equals(clv.WebServer?.Trim(), StringComparison.OrdinalIgnoreCase)
+            string hinweis = rechner.Equals(_einstellungen.WebServer?.Trim(), StringComparison.OrdinalIgnoreCase)
                 ? string.Empty
-                : Sprache.T(" (gesucht wurde: {0} — im Feld steht: {1})", rechner, clv.WebServer);
+                : Sprache.T(" (gesucht wurde: {0} — im Feld steht: {1})", rechner, _einstellungen.WebServer);
             return Sprache.T("Keine Verbindung: {0}{1}", fehler.Message, hinweis);
         }
     }
@@ -301,7 +301,7 @@ public sealed class Webhochladen
 
     private string Quellordner()
     {
-        string ordner = clv.WebQuelle;
+        string ordner = _einstellungen.WebQuelle;
         if (!Directory.Exists(ordner)) throw new DirectoryNotFoundException(Sprache.T("Den Quellordner gibt es nicht: {0}", ordner));
         return ordner;
     }
@@ -310,7 +310,7 @@ public sealed class Webhochladen
     {
         // A trailing slash is removed so callers can append "/" + path; an empty or blank setting
         // means the server root "/".
-        if (!string.IsNullOrWhiteSpace(clv.WebZielordner)) return clv.WebZielordner.TrimEnd('/');
+        if (!string.IsNullOrWhiteSpace(_einstellungen.WebZielordner)) return _einstellungen.WebZielordner.TrimEnd('/');
         return "/";
     }
 }

@@ -125,8 +125,8 @@ public static class Assistentenplan
         {
             // Only accounts flagged as signed in are listed; with none, the line stays open and
             // points to the channel settings.
-            List<string> ymi = e.YouTubeKonten.Where(k => k.Angemeldet).Select(k => k.Anzeige).ToList();
-            zeilen.Add(new("Bei YouTube angemeldet", ymi.Count > 0, ymi.Count > 0 ? string.Join(", ", ymi)
+            List<string> konten = e.YouTubeKonten.Where(k => k.Angemeldet).Select(k => k.Anzeige).ToList();
+            zeilen.Add(new("Bei YouTube angemeldet", konten.Count > 0, konten.Count > 0 ? string.Join(", ", konten)
                 : "Einstellungen → Kanäle → YouTube: dort steht, wie es geht"));
         }
         // Both Beide and NurAufnehmen add advice lines marked as Hinweis, with Erledigt false;

@@ -39,7 +39,7 @@ public sealed record Kilimit(string QuotaId, int? Wert, string Modell, TimeSpan?
                     verstösse.ValueKind == System.Text.Json.JsonValueKind.Array)
                     foreach (var verstoss in verstösse.EnumerateArray())
                     {
-                        var id = verstoss.TryGetProperty("quotaId", out var tib) ? tib.GetString() ?? string.Empty : string.Empty;
+                        var id = verstoss.TryGetProperty("quotaId", out var kennung) ? kennung.GetString() ?? string.Empty : string.Empty;
                         int? wert = null;
                         if (verstoss.TryGetProperty("quotaValue", out var zahl))
                         {

@@ -30,9 +30,9 @@ public sealed class Leseablage
     public const string Feed = "feed";
     public const string Runden = "runden";
 
-    readonly string bwl;
+    readonly string _ordner;
 
-    public Leseablage(string ordner) => bwl = ordner;
+    public Leseablage(string ordner) => _ordner = ordner;
 
     public string Datei(string aufnahme, string art)
     {
@@ -43,7 +43,7 @@ public sealed class Leseablage
         // The file size is part of the name, so a recording that is replaced under the same name
         // does not reuse an old state. A missing or unreadable file counts as size 0.
         try { if (File.Exists(aufnahme)) groesse = new FileInfo(aufnahme).Length; } catch (Exception) { }
-        return Path.Combine(bwl, $"{saeuberung}_{groesse}_{art}.json");
+        return Path.Combine(_ordner, $"{saeuberung}_{groesse}_{art}.json");
     }
 
     public Stand? Laden(string aufnahme, string art)
@@ -56,7 +56,7 @@ public sealed class Leseablage
 
     public void Speichern(string aufnahme, string art, Stand stand)
     {
-        Directory.CreateDirectory(bwl);
+        Directory.CreateDirectory(_ordner);
         stand.Aufnahme = aufnahme;
         stand.Gespeichert = DateTime.Now;
         var datei = Datei(aufnahme, art);
