@@ -4,7 +4,7 @@ using Sendezentrale.Overlay;
 
 namespace Sendezentrale.App;
 
-/// <summary>Die Auswahl des neuen Elements (§4.1): Art und die Szenen, in die es kommt.</summary>
+/// <summary>Die Auswahl des neuen Elements: Art und die Szenen, in die es kommt.</summary>
 public static class Elementwahlfenster
 {
     public const string VorlageLmuDash = "lmudash";

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         AblaufZeigen();
     }
 
-    // ---- OBS: Quellen aus Sicht von OBS holen (06 §3.4) ----
+    // ---- OBS: Quellen aus Sicht von OBS holen ----
     // Nicht selber raten, sondern fragen — und dabei zugleich die Verbindung prüfen.
     private async void QuellenHolen_Click(object sender, RoutedEventArgs e)
     {
@@ -173,14 +173,14 @@ public partial class MainWindow : Window
     }
 
     // Die Fernsteuerung neu fragen — wer OBS gerade öffnet oder die Fernsteuerung einschaltet, muss
-    // nicht das Programm neu starten. (08 §3)
+    // nicht das Programm neu starten.
     private void ObsSuchen_Click(object sender, RoutedEventArgs e)
     {
         ObsBefundZeigen();
         Melden("OBS neu geprüft.");
     }
 
-    // Den Befund aus OBS übernehmen. Nichts wird geraten: ohne Befund steht nur, was zu tun ist. (08 §2)
+    // Den Befund aus OBS übernehmen. Nichts wird geraten: ohne Befund steht nur, was zu tun ist.
     private void ObsUebernehmen_Click(object sender, RoutedEventArgs e)
     {
         Obsbefund befund = Obserkennung.Erkennen();
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Der Ausschnitt, auf dem der Einzähler steht — der Bildschirm, der im Einzähler-Reiter „Bildschirm“
-    /// steht, nicht immer der, auf dem das Programm liegt. (06 §9)
+    /// steht, nicht immer der, auf dem das Programm liegt.
     /// </summary>
     private Rect Einzaehlerflaeche()
     {

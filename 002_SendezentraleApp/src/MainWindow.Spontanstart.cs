@@ -28,7 +28,7 @@ public partial class MainWindow : Window
 {
     // ---------- Spontan-Knöpfe ----------------------------------------------
 
-    /// <summary>Eine Reserve-Sendung spontan neu anlegen — aus dem gewählten Stream (§44).</summary>
+    /// <summary>Eine Reserve-Sendung spontan neu anlegen — aus dem gewählten Stream.</summary>
     private async Task SpontanNeuAsync(Streamtermin? aus)
     {
         // AusTermin builds a button from the chosen row and takes its Vorlage. The dialog
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
         Melden(Sprache.T("Spontan-Knopf «{0}» geändert.", knopf.Name));
     }
 
-    /// <summary>Aus der gewählten Planungszeile einen Spontan-Knopf machen (§44).</summary>
+    /// <summary>Aus der gewählten Planungszeile einen Spontan-Knopf machen.</summary>
     private async void SpontanAusTermin_Click(object sender, RoutedEventArgs e)
     {
         Streamtermin? aus = GewaehlterStream;
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         await SpontanNeuAsync(aus);
     }
 
-    /// <summary>Einen Spontan-Knopf so starten wie den geplanten «JETZT LIVE» — oder den laufenden abbrechen (§44).</summary>
+    /// <summary>Einen Spontan-Knopf so starten wie den geplanten «JETZT LIVE» — oder den laufenden abbrechen.</summary>
     private async Task SpontanStartenAsync(Spontanknopf knopf)
     {
         // Order matters: a running start is checked first, so that a second press can cancel it.

@@ -3,7 +3,7 @@ using Sendezentrale.Shorts;
 namespace Sendezentrale.App;
 
 /// <summary>
-/// #672: Hilfsmethoden rund um Shorts-Ebenen, die im Code verwendet werden.
+/// Hilfsmethoden rund um Shorts-Ebenen, die im Code verwendet werden.
 /// </summary>
 internal static class Shortebenenhilfe
 {

@@ -55,7 +55,7 @@ public sealed partial class Overlaydesign
     public List<Ebene> Ebenen { get; set; } = new();
 
     // =====================================================================
-    // Streams (Designfassung 4.5.1): Designszenen sind die GELTENDE Szenenliste.
+    // Streams: Designszenen sind die GELTENDE Szenenliste.
     // =====================================================================
 
     public List<Designszene> Szenen { get; set; } = new();

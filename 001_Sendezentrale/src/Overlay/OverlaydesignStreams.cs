@@ -5,7 +5,7 @@ using Sendezentrale.Streams;
 namespace Sendezentrale.Overlay;
 
 /// <summary>
-/// Overlay-Designs (Designfassung 4.5.1): Stil für den Stream, Spielzone, Altfelder und Kopie.
+/// Overlay-Designs: Stil für den Stream, Spielzone, Altfelder und Kopie.
 /// </summary>
 public sealed partial class Overlaydesign
 {
@@ -37,7 +37,7 @@ public sealed partial class Overlaydesign
         return stil;
     }
     // =====================================================================
-    // Elemente und Rollen (Designfassung 4.5.1, Phase 2)
+    // Elemente und Rollen
     // =====================================================================
 
     /// <summary>Die Spielzone; fehlt sie, rechnet das Wiedergabesystem selbst.</summary>

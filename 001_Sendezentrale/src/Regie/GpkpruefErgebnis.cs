@@ -2,7 +2,7 @@ namespace Sendezentrale.Regie;
 
 /// <summary>
 /// Ein Befund der Prüfung: Stufe, Titel, die belegende Zeile, die Wirkung, die Schritte zur
-/// Abhilfe und das Erwartete (§34.5).
+/// Abhilfe und das Erwartete.
 /// </summary>
 public sealed record Befund(
     string Kennung,
@@ -15,6 +15,6 @@ public sealed record Befund(
     string Erwartet);
 
 /// <summary>
-/// Eine Zahl der Auswertung mit Wert, Unterzeile, Ampelfarbe und ihrer Herleitung (§34.7).
+/// Eine Zahl der Auswertung mit Wert, Unterzeile, Ampelfarbe und ihrer Herleitung.
 /// </summary>
 public sealed record Kennzahl(string Name, string Wert, string Unter, Ampel Farbe, string Herleitung);

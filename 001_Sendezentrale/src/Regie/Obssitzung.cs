@@ -6,13 +6,13 @@ public sealed record Zaehlung(long Teil, long Ganz, double Prozent, string Zeile
 /// <summary>Ein Videokodierer einer Sitzung — der Name sagt seine Rolle.</summary>
 public sealed record Kodiererinfo(string Name, string Art, int Breite, int Hoehe)
 {
-    /// <summary>H.264, H.265 oder AV1 (§34.14).</summary>
+    /// <summary>H.264, H.265 oder AV1.</summary>
     public string Format =>
         Art.Contains("av1", StringComparison.OrdinalIgnoreCase) ? "AV1"
         : Art.Contains("265", StringComparison.OrdinalIgnoreCase)
             || Art.Contains("hevc", StringComparison.OrdinalIgnoreCase) ? "H.265" : "H.264";
 
-    /// <summary>Stream, Aufnahme, Hochkant oder Twitch-Spur (§34.14).</summary>
+    /// <summary>Stream, Aufnahme, Hochkant oder Twitch-Spur.</summary>
     public string Rolle =>
         Name.Contains("multitrack", StringComparison.OrdinalIgnoreCase) ? "Twitch-Spur"
         : Name.Contains("vertical", StringComparison.OrdinalIgnoreCase) ? "Hochkant"
@@ -20,7 +20,7 @@ public sealed record Kodiererinfo(string Name, string Art, int Breite, int Hoehe
 }
 
 /// <summary>
-/// Was das Prüfprogramm aus der Aufnahme einer OBS-Sitzung gelesen hat (§34.9).
+/// Was das Prüfprogramm aus der Aufnahme einer OBS-Sitzung gelesen hat.
 /// </summary>
 public sealed class Obssitzung
 {

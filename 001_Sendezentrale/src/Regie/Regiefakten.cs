@@ -1,6 +1,6 @@
 namespace Sendezentrale.Regie;
 
-/// <summary>Was der Regiemitschnitt aus seinem Logplatz erkennen lässt (§29 Absatz 6).</summary>
+/// <summary>Was der Regiemitschnitt aus seinem Logplatz erkennen lässt.</summary>
 public sealed class Regiefakten
 {
     /// <summary>Wann das Programm den OBS-Stopp angefordert hat.</summary>
