@@ -17,28 +17,18 @@ public static class Designwerkstattfenster {
         string schluessel, string modell, string bildmodell, string rahmenordner,
         Action<string> melden, int varianten = 1,
         Kidienst textKi = null, string ersatzhinweis = "") {
-        var schluessel_ = schluessel;
-        var bildmodell_ = bildmodell;
-        var rahmenordner_ = rahmenordner;
         // Limits the number of frame drafts to 1 to 3; for example 5 becomes 3 and 0 becomes 1.
         varianten = Math.Clamp(varianten, 1, 3);
-        var varianten_ = varianten;
-        var melden_ = melden;
-        var besitzer_ = besitzer;
-        var design_ = design;
-        var textKi_ = textKi;
-        var modell_ = modell;
-        var ersatz_ = ersatzhinweis;
         // Without a key, the frame options are disabled further down. The key must not be null,
         // since Trim is called on it.
-        var kannEntwerfen = schluessel_.Trim().Length > 0;
+        var kannEntwerfen = schluessel.Trim().Length > 0;
 
-        var tb = (System.Windows.Media.Brush)besitzer_.FindResource("TextBrush");
-        var leise = (System.Windows.Media.Brush)besitzer_.FindResource("MutedBrush");
+        var tb = (System.Windows.Media.Brush)besitzer.FindResource("TextBrush");
+        var leise = (System.Windows.Media.Brush)besitzer.FindResource("MutedBrush");
 
-        var fenster = new System.Windows.Window { Title = "Design mit KI entwerfen", Width = 640, Height = 620, MinWidth = 520, MinHeight = 480, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, Owner = besitzer_, Background = (System.Windows.Media.Brush)besitzer_.FindResource("BgBrush") };
+        var fenster = new System.Windows.Window { Title = "Design mit KI entwerfen", Width = 640, Height = 620, MinWidth = 520, MinHeight = 480, WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner, Owner = besitzer, Background = (System.Windows.Media.Brush)besitzer.FindResource("BgBrush") };
         // The game name falls back to the design's name when its game field is blank.
-        var spiel = new System.Windows.Controls.TextBox { Text = design_.Spiel.Trim().Length > 0 ? design_.Spiel : design_.Name, Margin = new System.Windows.Thickness(0, 2, 0, 10) };
+        var spiel = new System.Windows.Controls.TextBox { Text = design.Spiel.Trim().Length > 0 ? design.Spiel : design.Name, Margin = new System.Windows.Thickness(0, 2, 0, 10) };
         var ausBild = new System.Windows.Controls.RadioButton { Content = "aus einem Bild des Spiels", GroupName = "Weg", Foreground = tb, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
         var ausName = new System.Windows.Controls.RadioButton { Content = "aus dem Spielnamen", GroupName = "Weg", IsChecked = true, Foreground = tb, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
         var nurRahmen = new System.Windows.Controls.RadioButton { Content = "nur die Umrandung — Farben bleiben, wie sie sind", GroupName = "Weg", Foreground = tb, Margin = new System.Windows.Thickness(0, 2, 0, 2) };
@@ -67,7 +57,7 @@ public static class Designwerkstattfenster {
         Designvorschlag vorschlag = null;
         // Reset on each run so an earlier run's frame is never applied with a new proposal.
         string gemalterRahmen = null; // Pfad einer KI-gemalten Umrandung
-        var entwerfen = new System.Windows.Controls.Button { Content = "Entwerfen", Style = (System.Windows.Style)besitzer_.FindResource("Hauptknopf"), Padding = new System.Windows.Thickness(18, 8, 18, 8) };
+        var entwerfen = new System.Windows.Controls.Button { Content = "Entwerfen", Style = (System.Windows.Style)besitzer.FindResource("Hauptknopf"), Padding = new System.Windows.Thickness(18, 8, 18, 8) };
         var uebernehmen = new System.Windows.Controls.Button { Content = "Übernehmen", Padding = new System.Windows.Thickness(18, 8, 18, 8), Margin = new System.Windows.Thickness(8, 0, 0, 0), IsEnabled = false };
         var abbrechen = new System.Windows.Controls.Button { Content = "Abbrechen", Padding = new System.Windows.Thickness(18, 8, 18, 8), Margin = new System.Windows.Thickness(8, 0, 0, 0) };
         // Die Umrandung malt die KI in einer eigenen Anfrage, nach der Farbwelt.
@@ -75,10 +65,10 @@ public static class Designwerkstattfenster {
         async System.Threading.Tasks.Task<string> RahmenMalenAsync(string spielname, string anmutung, string akzent) {
             // The frame is always requested full-surface ("voll") at 16:9. Uebernehmen later
             // inserts it with the same "voll" presets, so these two places must stay in step.
-            var entwuerfe = await Designwerkstatt.RahmenVariantenAsync(schluessel_, bildmodell_, spielname, anmutung, akzent, rahmenordner_, "voll", "16:9", null, null, varianten_);
-            foreach (var e in entwuerfe) melden_(Sprache.T("KI-Rahmen gemalt: {0}", System.IO.Path.GetFileName(e)));
+            var entwuerfe = await Designwerkstatt.RahmenVariantenAsync(schluessel, bildmodell, spielname, anmutung, akzent, rahmenordner, "voll", "16:9", null, null, varianten);
+            foreach (var e in entwuerfe) melden(Sprache.T("KI-Rahmen gemalt: {0}", System.IO.Path.GetFileName(e)));
             var (ausschnitt, weissweg) = Rahmenmalfenster.Vorgabe("voll");
-            return Rahmenwahlfenster.Zeigen(besitzer_, entwuerfe, new Rahmenbild.Bearbeitung(ausschnitt, akzent, 0, weissweg, 0), "Welcher Entwurf?");
+            return Rahmenwahlfenster.Zeigen(besitzer, entwuerfe, new Rahmenbild.Bearbeitung(ausschnitt, akzent, 0, weissweg, 0), "Welcher Entwurf?");
         }
         // Validation returns before the buttons are disabled, so no state needs restoring. The
         // finally block re-enables «Entwerfen» on every later path, including early returns.
@@ -95,35 +85,35 @@ public static class Designwerkstattfenster {
                 if (nurRahmen.IsChecked == true) {
                     // Uses the clamped count, not the raw argument.
                     stand.Text = varianten == 1 ? "Die KI malt die Umrandung … das dauert länger als Farben." : Sprache.T("Die KI malt {0} Umrandungen … das dauert länger als Farben.", varianten);
-                    gemalterRahmen = await RahmenMalenAsync(spiel.Text.Trim(), design_.Anmutung, design_.Akzent);
+                    gemalterRahmen = await RahmenMalenAsync(spiel.Text.Trim(), design.Anmutung, design.Akzent);
                     // Returns before the proposal is set, so «Übernehmen» stays disabled.
                     if (gemalterRahmen == null) { stand.Text = "Kein Entwurf gewählt — nichts geändert."; return; }
-                    vorschlag = new Designvorschlag(design_.Akzent, design_.Grundfarbe, design_.Schrift, design_.Anmutung, "Nur die Umrandung wurde neu gemalt — Farben und Formsprache sind unverändert.");
+                    vorschlag = new Designvorschlag(design.Akzent, design.Grundfarbe, design.Schrift, design.Anmutung, "Nur die Umrandung wurde neu gemalt — Farben und Formsprache sind unverändert.");
                     stand.Text = "Fertig. Die Umrandung ist da, die Farben blieben:";
                     Anzeigen(vorschlag); return;
                 }
                 // Texte macht der gewählte KI-Dienst nur, wenn es OpenAI ist — sonst Gemini.
-                Kidienst textdienst = textKi_ != null && textKi_.Kennung == "openai" ? textKi_ : null;
+                Kidienst textdienst = textKi != null && textKi.Kennung == "openai" ? textKi : null;
                 // Every other service, or none at all, goes through the Gemini calls with the key
                 // and model.
                 if (textdienst != null) {
                     stand.Text = Sprache.T("{0} entwirft … das dauert ein paar Sekunden.", textdienst.Name);
-                    vorschlag = await Designwerkstatt.VorschlagenAsync(textdienst.Anfrage, textdienst.Textmodell, spiel.Text.Trim(), design_, ausBild.IsChecked == true ? bildpfad.Text.Trim() : null);
+                    vorschlag = await Designwerkstatt.VorschlagenAsync(textdienst.Anfrage, textdienst.Textmodell, spiel.Text.Trim(), design, ausBild.IsChecked == true ? bildpfad.Text.Trim() : null);
                 } else {
                     vorschlag = ausBild.IsChecked == true
-                        ? await Designwerkstatt.AusBildAsync(schluessel_, modell_, spiel.Text.Trim(), bildpfad.Text.Trim(), design_)
-                        : await Designwerkstatt.AusSpielAsync(schluessel_, modell_, spiel.Text.Trim(), design_);
+                        ? await Designwerkstatt.AusBildAsync(schluessel, modell, spiel.Text.Trim(), bildpfad.Text.Trim(), design)
+                        : await Designwerkstatt.AusSpielAsync(schluessel, modell, spiel.Text.Trim(), design);
                 }
                 // The log names the passed-in service, or "Gemini" when none was given; the
                 // fallback note is appended only when it is non-empty.
-                melden_(Sprache.T("KI-Design entworfen von {0}", textKi_?.Name ?? "Gemini") + (ersatz_.Length > 0 ? " (" + ersatz_ + ")" : string.Empty));
-                melden_(Sprache.T("KI-Design «{0}»: {1} auf {2}, {3} — {4}", spiel.Text.Trim(), vorschlag.Akzent, vorschlag.Grundfarbe, vorschlag.Anmutung, vorschlag.Begruendung));
+                melden(Sprache.T("KI-Design entworfen von {0}", textKi?.Name ?? "Gemini") + (ersatzhinweis.Length > 0 ? " (" + ersatzhinweis + ")" : string.Empty));
+                melden(Sprache.T("KI-Design «{0}»: {1} auf {2}, {3} — {4}", spiel.Text.Trim(), vorschlag.Akzent, vorschlag.Grundfarbe, vorschlag.Anmutung, vorschlag.Begruendung));
                 // A failed frame still keeps the colour proposal: it is shown and can be applied
                 // without a frame, instead of the whole run failing.
                 if (dazuRahmen.IsChecked == true) {
                     stand.Text = "Farbwelt steht. Jetzt die Umrandung — das dauert länger.";
                     try { gemalterRahmen = await RahmenMalenAsync(spiel.Text.Trim(), vorschlag.Anmutung, vorschlag.Akzent); }
-                    catch (Exception erx) { melden_(Sprache.T("KI-Rahmen: {0}", erx.Message)); stand.Text = Sprache.T("Die Farbwelt steht. Die Umrandung hat nicht geklappt: {0}", erx.Message); Anzeigen(vorschlag); return; }
+                    catch (Exception erx) { melden(Sprache.T("KI-Rahmen: {0}", erx.Message)); stand.Text = Sprache.T("Die Farbwelt steht. Die Umrandung hat nicht geklappt: {0}", erx.Message); Anzeigen(vorschlag); return; }
                 }
                 stand.Text = "Fertig. So sähe das Design aus:";
                 Anzeigen(vorschlag);
@@ -131,7 +121,7 @@ public static class Designwerkstattfenster {
                 // Clearing the proposal means «Übernehmen» does nothing, even if it was enabled by
                 // an earlier run.
                 vorschlag = null;
-                stand.Text = ex.Message; melden_(Sprache.T("KI-Design: {0}", ex.Message));
+                stand.Text = ex.Message; melden(Sprache.T("KI-Design: {0}", ex.Message));
             } finally { entwerfen.IsEnabled = true; }
         };
         // Declared as a local function, so the click handler above can call it before this point
@@ -154,16 +144,16 @@ public static class Designwerkstattfenster {
         uebernehmen.Click += (_, __) => {
             // Guards against a proposal cleared by a later failed run.
             if (vorschlag == null) return;
-            vorschlag.Anwenden(design_);
+            vorschlag.Anwenden(design);
             // Eine KI-gemalte Umrandung ersetzt alle vollflaechigen Ebenen und wird
             // als Rahmen an den Anfang der Ebenenliste gesetzt.
-            if (gemalterRahmen != null) { var (ausschnitt, weissweg) = Rahmenmalfenster.Vorgabe("voll"); design_.Ebenen.RemoveAll(x => x.Vollflaechig); design_.Ebenen.Insert(0, new Ebene { Art = "rahmen", Datei = Path.GetFileName(gemalterRahmen), Ausschnitt = ausschnitt, Weissweg = weissweg }); }
+            if (gemalterRahmen != null) { var (ausschnitt, weissweg) = Rahmenmalfenster.Vorgabe("voll"); design.Ebenen.RemoveAll(x => x.Vollflaechig); design.Ebenen.Insert(0, new Ebene { Art = "rahmen", Datei = Path.GetFileName(gemalterRahmen), Ausschnitt = ausschnitt, Weissweg = weissweg }); }
             // Setting DialogResult closes the modal window, so ShowDialog below returns true.
             fenster.DialogResult = true;
         };
         abbrechen.Click += (_, __) => fenster.DialogResult = false;
         var inhalt = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
-        inhalt.Children.Add(new System.Windows.Controls.TextBlock { Text = "Design mit KI entwerfen", Style = (System.Windows.Style)besitzer_.FindResource("Ueberschrift"), Margin = new System.Windows.Thickness(0, 0, 0, 14), ToolTip = "Die KI schlägt Farbwelt und Formsprache vor. Elemente, Szenen, Spielquelle und Stile bleiben unberührt." });
+        inhalt.Children.Add(new System.Windows.Controls.TextBlock { Text = "Design mit KI entwerfen", Style = (System.Windows.Style)besitzer.FindResource("Ueberschrift"), Margin = new System.Windows.Thickness(0, 0, 0, 14), ToolTip = "Die KI schlägt Farbwelt und Formsprache vor. Elemente, Szenen, Spielquelle und Stile bleiben unberührt." });
         inhalt.Children.Add(new System.Windows.Controls.TextBlock { Text = "Spiel", Foreground = leise, FontSize = 11 });
         inhalt.Children.Add(spiel);
         inhalt.Children.Add(ausName); inhalt.Children.Add(ausBild);
