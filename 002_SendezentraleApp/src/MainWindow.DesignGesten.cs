@@ -97,7 +97,7 @@ namespace Sendezentrale.App
         private void FangAnwenden(Border kachel)
         {
             FanglinienWeg();
-            // Besides Alt, the EinrastenGewuenscht setting also turns snapping off.
+            // Besides Alt, Ctrl (EinrastenGewuenscht, snapping into a zone) also turns edge snapping off.
             if ((Keyboard.Modifiers & ModifierKeys.Alt) != 0 || EinrastenGewuenscht) return;
             var (breit, hoch) = Kachelmass(kachel);
             var links = Canvas.GetLeft(kachel);

@@ -149,8 +149,8 @@ partial class MainWindow
             StartDesignliste.Children.Add(reihen);
         }
 
-        // Counts what the button will handle: fixable findings except device values, plus one per
-        // design whose collection still has to be built. BrauchtErstellen null also counts as one.
+        // Counts what the button will handle: fixable findings except rebuilds, plus one per design
+        // whose collection still has to be built.
         var mögliche = _designpruefung
             .Sum(r => r.Befunde.Count(
                 b => b.Behebbar && b.Korrektur != Befundkorrektur.NeuErstellen) + (r.BrauchtErstellen != false ? 1 : 0));
@@ -286,7 +286,7 @@ partial class MainWindow
 
     private async void StartDesignAlleErstellen_Click(object sender, RoutedEventArgs e)
     {
-        // Takes every fixable finding, including device values; those are split off in
+        // Takes every fixable finding, including rebuilds; those are split off in
         // DesignpruefungBehebenAsync.
         var welche = _designpruefung
             .SelectMany(r => r.Befunde.Where(b => b.Behebbar)

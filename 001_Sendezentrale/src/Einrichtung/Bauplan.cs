@@ -11,10 +11,10 @@ public sealed record Bauplan(
     int Videos,
     IReadOnlyList<string> Fehlend)
 {
-    /// Die Vorlagen, auf die sich die Bausteine des Bauplans stützen — die Herkunft jedes Bausteins, ohne
+    /// Die Vorlagen, auf die sich die Bausteine des Bauplans stützen — die Herkunft jedes abgeschauten Bausteins, ohne
     /// Doppelte (Groß-/Kleinschreibung egal). Leitet sich aus den Bauschritten ab und wird nicht mitgesichert
     [JsonIgnore]
     public IReadOnlyList<string> Vorlagen =>
-        Schritte.Where(s => s.Art == default && s.Herkunft.Length > 0)
+        Schritte.Where(s => s.Art == Bauart.Abschauen && s.Herkunft.Length > 0)
             .Select(s => s.Herkunft).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 }
