@@ -512,6 +512,6 @@ public class BetriebTests
     {
         // Mit Schrägstrichen, damit der Dateiname auch hier unter Linux abgetrennt wird.
         Assert.True(Autostart.DarfEintragen("C:/Program Files/Sendezentrale/Sendezentrale.exe"));
-        Assert.False(Autostart.DarfEintragen("C:/Projekte/002_SendezentraleApp/bin/Release/net10.0-windows10.0.19041.0/Sendezentrale.exe"));
+        Assert.False(Autostart.DarfEintragen("C:/Projekte/SendezentraleApp/bin/Release/net10.0-windows10.0.19041.0/Sendezentrale.exe"));
     }
 }

@@ -16,12 +16,12 @@ public class RegieknopfTests
             ordner = ordner.Parent;
         Assert.True(ordner is not null, "Der Ordner mit Sendezentrale.sln liegt nicht über " + AppContext.BaseDirectory);
         var kandidaten = new[] { "Release", "Debug" }
-            .Select(k => Path.Combine(ordner!.FullName, "003_Regieknopf", "bin", k, "net48", "Regieknopf.exe"))
+            .Select(k => Path.Combine(ordner!.FullName, "Regieknopf", "bin", k, "net48", "Regieknopf.exe"))
             .Where(File.Exists)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .ToList();
         Assert.True(kandidaten.Count > 0,
-            "Regieknopf.exe fehlt unter 003_Regieknopf/bin/{Release,Debug}/net48 — erst `dotnet build Sendezentrale.sln` ausführen.");
+            "Regieknopf.exe fehlt unter Regieknopf/bin/{Release,Debug}/net48 — erst `dotnet build Sendezentrale.sln` ausführen.");
         return kandidaten[0];
     }
 
