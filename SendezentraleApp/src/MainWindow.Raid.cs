@@ -120,10 +120,10 @@ namespace Sendezentrale.App
         /// </summary>
         private string PartnerbildUmschalten()
         {
-            bool? num = _partnerbildVonHand;
-            _partnerbildVonHand = ((!num.HasValue) ? (bool?)true : (num == true ? new bool?(false) : ((bool?)null)));
-            num = _partnerbildVonHand;
-            return (!num.HasValue) ? Sprache.T("Partnerbild automatisch (SimDash)") : ((num == true) ? Sprache.T("Partnerbild an") : Sprache.T("Partnerbild aus"));
+            bool? vonHand = _partnerbildVonHand;
+            _partnerbildVonHand = (!vonHand.HasValue ? true : vonHand == true ? false : null);
+            vonHand = _partnerbildVonHand;
+            return (!vonHand.HasValue) ? Sprache.T("Partnerbild automatisch (SimDash)") : ((vonHand == true) ? Sprache.T("Partnerbild an") : Sprache.T("Partnerbild aus"));
         }
 
         /// <summary>
@@ -219,10 +219,10 @@ namespace Sendezentrale.App
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is TwitchFehler || ex is InvalidOperationException || ex is JsonException)
             {
-                string text2 = Sprache.T("Raid ging nicht: {0} — einmal bei Twitch neu anmelden (⚙ Einstellungen → Leitstand → «Bei Twitch neu anmelden …»).", ex.Message);
-                RegieMelden(text2);
-                Melden(text2);
-                return text2;
+                string meldung = Sprache.T("Raid ging nicht: {0} — einmal bei Twitch neu anmelden (⚙ Einstellungen → Leitstand → «Bei Twitch neu anmelden …»).", ex.Message);
+                RegieMelden(meldung);
+                Melden(meldung);
+                return meldung;
             }
         }
 
@@ -261,28 +261,28 @@ namespace Sendezentrale.App
                 Owner = this,
                 Background = (Brush)FindResource("BgBrush")
             };
-            StackPanel stackPanel = new StackPanel
+            StackPanel inhalt = new StackPanel
             {
                 Margin = new Thickness(18.0)
             };
-            stackPanel.Children.Add(new TextBlock
+            inhalt.Children.Add(new TextBlock
             {
                 Text = Sprache.T("Raid zu @{0} · {1} Zuschauer", kanal, zuschauer),
                 FontSize = 15.0,
                 Margin = new Thickness(0.0, 0.0, 0.0, 10.0),
                 Foreground = (Brush)FindResource("TextBrush")
             });
-            StackPanel stackPanel2 = new StackPanel
+            StackPanel knoepfe = new StackPanel
             {
                 Orientation = Orientation.Horizontal
             };
-            Button button = new Button
+            Button starten = new Button
             {
                 Content = Sprache.T("Raid starten"),
                 Padding = new Thickness(14.0, 5.0, 14.0, 5.0),
                 IsDefault = true
             };
-            Button button2 = new Button
+            Button beenden = new Button
             {
                 Content = Sprache.T("Nur beenden"),
                 Padding = new Thickness(14.0, 5.0, 14.0, 5.0),
@@ -291,35 +291,35 @@ namespace Sendezentrale.App
             };
             // The window is closed before the raid call, so a second click cannot start another
             // request from this dialog.
-            button.Click += async delegate
+            starten.Click += async delegate
             {
                 fenster.Close();
                 await RaidStartenAsync(kanal);
             };
-            button2.Click += delegate
+            beenden.Click += delegate
             {
                 fenster.Close();
             };
-            stackPanel2.Children.Add(button);
-            stackPanel2.Children.Add(button2);
-            stackPanel.Children.Add(stackPanel2);
-            fenster.Content = stackPanel;
+            knoepfe.Children.Add(starten);
+            knoepfe.Children.Add(beenden);
+            inhalt.Children.Add(knoepfe);
+            fenster.Content = inhalt;
             // After two minutes the dialog closes by itself, meaning no raid. The timer stops on
             // its first tick, so it fires only once.
-            DispatcherTimer dispatcherTimer = new DispatcherTimer
+            DispatcherTimer zeitgeber = new DispatcherTimer
             {
                 Interval = TimeSpan.FromMinutes(2.0)
             };
-            dispatcherTimer.Tick += delegate
+            zeitgeber.Tick += delegate
             {
-                dispatcherTimer.Stop();
+                zeitgeber.Stop();
                 // The check skips Close when the user has already dismissed the window.
                 if (fenster.IsVisible)
                 {
                     fenster.Close();
                 }
             };
-            dispatcherTimer.Start();
+            zeitgeber.Start();
             fenster.Show();
         }
 
@@ -542,8 +542,8 @@ namespace Sendezentrale.App
             }
             // Counts only folders that actually exist, to choose between "no folder known" and "no
             // recordings".
-            int num = wanted.Count((string o) => o.Trim().Length > 0 && Directory.Exists(o.Trim()));
-            KdAufnahmenHinweis.Text = ((aufnahmen.Count == 0) ? ((num == 0) ? "Kein Aufnahmeordner bekannt: ⚙ OBS → «Ordner der Aufzeichnungen» eintragen oder mit OBS verbinden." : "Keine Aufnahmen in den Ordnern.") : Sprache.T((aufnahmen.Count == 1) ? ((num == 1) ? "{0} Aufnahme aus {1} Ordner" : "{0} Aufnahme aus {1} Ordnern") : ((num == 1) ? "{0} Aufnahmen aus {1} Ordner" : "{0} Aufnahmen aus {1} Ordnern"), aufnahmen.Count, num));
+            int vorhanden = wanted.Count((string o) => o.Trim().Length > 0 && Directory.Exists(o.Trim()));
+            KdAufnahmenHinweis.Text = ((aufnahmen.Count == 0) ? ((vorhanden == 0) ? "Kein Aufnahmeordner bekannt: ⚙ OBS → «Ordner der Aufzeichnungen» eintragen oder mit OBS verbinden." : "Keine Aufnahmen in den Ordnern.") : Sprache.T((aufnahmen.Count == 1) ? ((vorhanden == 1) ? "{0} Aufnahme aus {1} Ordner" : "{0} Aufnahme aus {1} Ordnern") : ((vorhanden == 1) ? "{0} Aufnahmen aus {1} Ordner" : "{0} Aufnahmen aus {1} Ordnern"), aufnahmen.Count, vorhanden));
         }
 
         private void KdAufnahmenNeuLesen_Click(object sender, RoutedEventArgs e)
