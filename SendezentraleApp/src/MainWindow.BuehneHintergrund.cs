@@ -14,8 +14,6 @@ using Sendezentrale.Overlay;
 using Sendezentrale.Regie;
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
-using Text = System.Text.Json.JsonSerializer;
-using TextDok = System.Text.Json.JsonDocument;
 
 namespace Sendezentrale.App;
 
