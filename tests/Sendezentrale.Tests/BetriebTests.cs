@@ -47,10 +47,16 @@ public class BetriebTests
         datenbank.StreamSpeichern(termin);
         Directory.CreateDirectory(Ablage.Datei("Overlays"));
         File.WriteAllText(Path.Combine(Ablage.Datei("Overlays"), "Abend.json"), "{}");
+        var gesperrt = Path.Combine(Ablage.Datei("Overlays"), "Gesperrt.json");
+        File.WriteAllText(gesperrt, "{}");
 
         var sicherungen = Testumgebung.NeuerOrdner();
-        var datei = Sicherung.Anlegen(sicherungen);
+        string datei;
+        // Eine Datei, die ein anderer gerade ganz für sich hat, bleibt draussen — auch kein leerer Eintrag.
+        using (new FileStream(gesperrt, FileMode.Open, FileAccess.Read, FileShare.None))
+            datei = Sicherung.Anlegen(sicherungen);
         Assert.Equal(datei, Assert.Single(Sicherung.Vorhandene(sicherungen)).Datei);
+        using (var zip = ZipFile.OpenRead(datei)) Assert.Null(zip.GetEntry("Overlays/Gesperrt.json"));
 
         var inhalt = Wiederherstellung.Ansehen(datei);
         Assert.True(inhalt.Enthalten.HasFlag(Teile.Einstellungen | Teile.Termine | Teile.Overlays));

@@ -171,11 +171,11 @@ public static class Sicherung
 
     private static void DateiSichern(ZipArchive archiv, string quelle, string name)
     {
-        using var eintrag = archiv.CreateEntry(name, CompressionLevel.Optimal).Open();
         // Sharing read, write and delete lets the copy run while the application still has the
-        // file open.
+        // file open. The source is opened first, so a locked file leaves no empty entry behind.
         using var lesen = new FileStream(quelle, FileMode.Open, FileAccess.Read,
             FileShare.Read | FileShare.Write | FileShare.Delete);
+        using var eintrag = archiv.CreateEntry(name, CompressionLevel.Optimal).Open();
         lesen.CopyTo(eintrag);
     }
 
