@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Sendezentrale.Settings;
 using Sendezentrale.Sprachen;
+using Sendezentrale.Storage;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 
@@ -58,9 +59,33 @@ public sealed class Webhochladen
         // Reading the password decrypts the stored setting on each access; here it is read twice.
         if (Kennwort.Length == 0) throw new InvalidOperationException(
             Sprache.T("Kein Kennwort hinterlegt (Einstellungen → Webspace)."));
-        return new SftpClient(rechner, _einstellungen.WebPort, _einstellungen.WebBenutzer, Kennwort)
+        var sftp = new SftpClient(rechner, _einstellungen.WebPort, _einstellungen.WebBenutzer, Kennwort)
         { OperationTimeout = TimeSpan.FromMinutes(10) };
+        // Der Schlüssel des Servers wird beim ersten Mal gemerkt; zeigt er später einen anderen,
+        // geht das Kennwort nicht hinaus.
+        sftp.HostKeyReceived += (_, e) => e.CanTrust = SchluesselBekannt($"{rechner.ToLowerInvariant()}:{_einstellungen.WebPort}", e.FingerPrintSHA256);
+        return sftp;
     }
+
+    /// <summary>Die gemerkten Serverschlüssel, je Zeile «Rechner:Port Fingerabdruck».</summary>
+    private static string Schluesseldatei => Ablage.Datei("webspace-schluessel.txt");
+
+    /// <summary>
+    /// Passt der Fingerabdruck zu dem, den dieser Server beim ersten Mal zeigte? Ein Server, der
+    /// noch nicht bekannt ist, wird mit seinem Fingerabdruck gemerkt.
+    /// </summary>
+    private bool SchluesselBekannt(string server, string fingerabdruck)
+    {
+        string? bekannt = File.Exists(Schluesseldatei)
+            ? File.ReadLines(Schluesseldatei).Select(z => z.Split(' ')).LastOrDefault(t => t.Length == 2 && t[0] == server)?[1]
+            : null;
+        if (bekannt is null) File.AppendAllLines(Schluesseldatei, [server + " " + fingerabdruck]);
+        else if (bekannt != fingerabdruck) _fremderSchluessel = server;
+        return bekannt is null || bekannt == fingerabdruck;
+    }
+
+    /// <summary>Der Server, der zuletzt einen anderen Schlüssel zeigte als beim ersten Mal.</summary>
+    private string? _fremderSchluessel;
 
     // ── Prüfen ───────────────────────────────────────────────────────
 
@@ -89,6 +114,9 @@ public sealed class Webhochladen
             string hinweis = rechner.Equals(_einstellungen.WebServer?.Trim(), StringComparison.OrdinalIgnoreCase)
                 ? string.Empty
                 : Sprache.T(" (gesucht wurde: {0} — im Feld steht: {1})", rechner, _einstellungen.WebServer);
+            if (_fremderSchluessel is not null)
+                hinweis += Sprache.T(" (der Server {0} zeigt einen anderen Schlüssel als beim ersten Mal; ist der Wechsel richtig, seine Zeile in {1} löschen)",
+                    _fremderSchluessel, Schluesseldatei);
             return Sprache.T("Keine Verbindung: {0}{1}", fehler.Message, hinweis);
         }
     }
