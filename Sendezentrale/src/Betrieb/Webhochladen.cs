@@ -76,12 +76,18 @@ public sealed class Webhochladen
     /// </summary>
     private bool SchluesselBekannt(string server, string fingerabdruck)
     {
-        string? bekannt = File.Exists(Schluesseldatei)
-            ? File.ReadLines(Schluesseldatei).Select(z => z.Split(' ')).LastOrDefault(t => t.Length == 2 && t[0] == server)?[1]
+        string datei = Schluesseldatei;
+        string? bekannt = File.Exists(datei)
+            ? File.ReadLines(datei).Select(z => z.Split(' ')).LastOrDefault(t => t.Length == 2 && t[0] == server)?[1]
             : null;
-        if (bekannt is null) File.AppendAllLines(Schluesseldatei, [server + " " + fingerabdruck]);
-        else if (bekannt != fingerabdruck) _fremderSchluessel = server;
-        return bekannt is null || bekannt == fingerabdruck;
+        if (bekannt is null)
+        {
+            File.AppendAllLines(datei, [server + " " + fingerabdruck]);
+            return true;
+        }
+        if (bekannt == fingerabdruck) return true;
+        _fremderSchluessel = server;
+        return false;
     }
 
     /// <summary>Der Server, der zuletzt einen anderen Schlüssel zeigte als beim ersten Mal.</summary>
